@@ -1,0 +1,60 @@
+using Devart.Data;
+using System;
+using System.ComponentModel.Design;
+using System.Data.Common;
+using System.Security.Cryptography;
+
+namespace Devart.Common
+{
+  internal sealed class ValueConverter
+  {
+    private ValueConverter() {
+    }
+
+    internal static bool ToBoolean2(object value) {
+      Utils.CheckArgumentNull(value, "value");
+
+      string strValue = value as string;
+      if (strValue != null) {
+        if (Utils.CompareInvariant(strValue, "true") || Utils.CompareInvariant(strValue, "yes"))
+          return true;
+        if (Utils.CompareInvariant(strValue, "false") || Utils.CompareInvariant(strValue, "no"))
+          return false;
+
+        strValue = strValue.Trim();
+        if (Utils.CompareInvariant(strValue, "true") || Utils.CompareInvariant(strValue, "yes"))
+          return true;
+        if (Utils.CompareInvariant(strValue, "false") || Utils.CompareInvariant(strValue, "no"))
+          return false;
+
+        return bool.Parse(strValue);
+      }
+
+      try {
+        return System.Convert.ToBoolean(value, null);
+      } catch (Exception e) {
+        throw new InvalidOperationException(ErrorMessages.GetMessage("ConvertFailed", value.GetType(), typeof(bool)), e);
+      }
+    }
+
+    internal static int ToInt322(object value) {
+      Utils.CheckArgumentNull(value, "value");
+
+      try {
+        return System.Convert.ToInt32(value, null);
+      } catch (Exception e) {
+        throw new InvalidOperationException(ErrorMessages.GetMessage("ConvertFailed", value.GetType(), typeof(int)), e);
+      }
+    }
+
+    internal static string ToText(object value) {
+      Utils.CheckArgumentNull(value, "value");
+
+      try {
+        return ((IConvertible)value).ToString(null);
+      } catch (Exception e) {
+        throw new InvalidOperationException(ErrorMessages.GetMessage("ConvertFailed", value.GetType(), typeof(string)), e);
+      }
+    }
+  }
+}

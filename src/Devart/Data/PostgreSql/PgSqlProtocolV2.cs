@@ -1,0 +1,319 @@
+using System;
+using System.Data;
+using System.Collections;
+using Devart.Common;
+using System.Text;
+
+namespace Devart.Data.PostgreSql
+{
+    /// <summary>
+    /// Wire protocol 2.0: no extended query protocol, and messages carry no length word, so readers
+    /// must consume exactly the bytes each message defines.
+    /// </summary>
+    internal class PgSqlProtocolV2 : ProtocolBase
+    {
+        public PgSqlProtocolV2(PgSqlConnectionInternal connectionHandle)
+            : base(connectionHandle)
+        {
+        }
+
+        public override ProtocolVersion Version
+        {
+            get
+            {
+                return ProtocolVersion.Ver20;
+            }
+        }
+
+        public override void ExecuteQuery2(ResultSet result)
+        {
+            throw new NotSupportedException("Supported in 3.0 protocol only");
+        }
+
+        public override void FetchCursor(ResultSet result)
+        {
+            throw new NotSupportedException("Supported in 3.0 protocol only");
+        }
+
+        public override void Parse(ResultSet result)
+        {
+            throw new NotSupportedException("Supported in 3.0 protocol only");
+        }
+
+        public override void Describe(ResultSet result)
+        {
+            throw new NotSupportedException("Supported in 3.0 protocol only");
+        }
+
+        public override bool ProcessResponse(bool synchronous, bool isThrowExceptions)
+        {
+            try
+            {
+                // A trivial query is run and its result drained to confirm the connection
+                // responds; a failure is swallowed unless the caller asked for exceptions.
+                FinishResult(new ResultSet(this, "SELECT 1", true), true, false, true);
+                return true;
+            }
+            catch
+            {
+                if (isThrowExceptions)
+                    throw;
+                return false;
+            }
+        }
+
+        public override void ExecuteQuery(ResultSet result)
+        {
+            base.ExecuteQuery(result);
+            // Cleared so the next response is not attached to a finished result.
+            CurrentResult = null;
+        }
+
+        /// <summary>
+        /// Fast-path function call: 'F', a filler string, the function id, the argument count, then
+        /// for each argument its length and bytes, with -1 for null.
+        /// </summary>
+        internal override int ReadRowsInto(int functionId, byte[][] arguments, int[] argumentOffset, int[] argumentLenght, byte[] rawbuf, int offset)
+        {
+            // This total is computed but never written, because the v2 fast-path message has no
+            // length prefix.
+            int length = 16;
+
+            for (int i = 0; i < arguments.Length; i++)
+            {
+                if (arguments[i] == null)
+                    length += 4;
+                else
+                {
+                    int paramLength = arguments[i].Length;
+                    if (argumentLenght != null)
+                        paramLength = argumentLenght[i];
+                    length += 4 + paramLength;
+                }
+            }
+
+            Stream.WriteChar('F');
+            Stream.WriteString(" ");
+
+            Stream.WriteInt32(functionId);
+            Stream.WriteInt32(arguments.Length);
+
+            for (int i = 0; i < arguments.Length; i++)
+            {
+                if (arguments[i] == null)
+                    Stream.WriteInt32(-1); // null
+                else
+                {
+                    var offset2 = 0;
+                    int paramLength = arguments[i].Length;
+
+                    if (argumentOffset != null)
+                        offset2 = argumentOffset[i];
+                    if (argumentLenght != null)
+                        paramLength = argumentLenght[i];
+
+                    Stream.WriteInt32(paramLength);
+                    Stream.WriteBytes(arguments[i], offset2, paramLength);
+                }
+            }
+
+            FlushStream();
+            Sync(true);
+
+            int fresultlen = 0;
+            bool loop = true;
+
+            while (loop)
+            {
+                char response = Stream.ReadChar();
+                switch (response)
+                {
+                    case '0': // Fast Path complete
+                        loop = false;
+                        break;
+                    case 'G': // Fast Path returned data
+                        fresultlen = Stream.ReadInt32();
+                        // The result is read straight into rawbuf at offset, so the caller must
+                        // size it to hold the returned data.
+                        Stream.ReadBytes(rawbuf, offset, fresultlen);
+                        break;
+                    default:
+                        throw new PgSqlException(ErrorMessages.Get("Unexpected_Server_Response"));
+                }
+            }
+
+            Sync(true);
+            return fresultlen;
+        }
+
+        protected override void SendPassword(string password)
+        {
+            // The length counts itself (4 bytes) plus the password and its terminating zero, e.g.
+            // "abc" gives 8.
+            Stream.WriteInt32(4 + password.Length + 1);
+            Stream.WriteString(password);
+            FlushStream();
+        }
+
+        protected override void SendCryptPassword(string password)
+        {
+            // crypt authentication supplies a 2-byte salt right after the request.
+            var salt = new byte[] { (byte)Stream.ReadChar(), (byte)Stream.ReadChar() };
+            var newValue = Md5PasswordHasher.Crypt(Encoding.ASCII.GetString(salt, 0, 2), password);
+            Stream.WriteInt32(4 + newValue.Length + 1);
+            Stream.WriteString(newValue);
+            FlushStream();
+        }
+
+        protected override void SendMd5Password(string user, string password)
+        {
+            // md5 authentication supplies a 4-byte salt.
+            var salt = new byte[] { (byte)Stream.ReadChar(), (byte)Stream.ReadChar(), (byte)Stream.ReadChar(), (byte)Stream.ReadChar() };
+            var newValue = ComputeMd5Password(user, password, salt);
+            Stream.WriteBytes(newValue);
+            FlushStream();
+        }
+
+        protected override void SendGssToken(byte[] newValue)
+        {
+            Stream.WriteInt32(4 + newValue.Length);
+            Stream.WriteBytes(newValue);
+            FlushStream();
+        }
+
+        protected override void SendStartup(string database, string user)
+        {
+            // Fixed-size startup packet: 4 + 4 + 64 + 32 + 64 + 64 + 64 = 296.
+            Stream.WriteInt32(296);		// message length
+            // 128 * 1024 = 0x00020000, major 2 in the high 16 bits and minor 0 in the low.
+            Stream.WriteInt32(128 * 1024); // protocol version 2.0
+            Stream.WriteString(database, 64);
+            Stream.WriteString(user, 32);
+            Stream.WriteString("", 64);
+            Stream.WriteString("", 64);
+            Stream.WriteString("", 64);
+            FlushStream();
+        }
+
+        protected override bool HandleMessage(char messageType, bool readMessageLength, bool synchronous)
+        {
+            switch (messageType)
+            {
+                case 'I': // empty query
+                    Stream.ReadInt16();
+                    return false;
+                // The string is read and skipped so the stream stays aligned.
+                case 'P':
+                    Stream.ReadString();
+                    return true;
+                default:
+                    return base.HandleMessage(messageType, readMessageLength, synchronous);
+            }
+        }
+
+        protected override int ReadMessageType()
+        {
+            // In v2 the message type is not read here, so 0 is returned.
+            return 0;
+        }
+
+        protected override void HandleNotification()
+        {
+            int processId = Stream.ReadInt32();
+            string condition = Stream.ReadString();
+            Connection.ReportNotice(processId, condition, string.Empty);
+        }
+
+        protected override void HandleDataRow(bool useRowBuffer)
+        {
+            // A v2 data row starts with a null bitmap, one bit per column, most significant bit
+            // first; a 0 bit means null.
+            Stream.ReadBytes(CurrentResult.RawBuffer);
+            int bitMask = 128;
+            int curByteInd = 0;
+
+            for (int i = 0; (i < CurrentResult.ColumnCount); i++)
+            {
+                bool isNull = (CurrentResult.RawBuffer[curByteInd] & bitMask) == 0;
+                bitMask >>= 1;
+                if (bitMask == 0)
+                {
+                    curByteInd++;
+                    bitMask = 128;
+                }
+
+                if (isNull)
+                    CurrentResult.Rows.Add(null);
+                else
+                {
+                    // The length on the wire includes its own 4 bytes; a value below 4 is treated
+                    // as empty.
+                    int len = Stream.ReadInt32() - 4;
+                    if (len < 0)
+                        len = 0;
+
+                    byte[] bytesValues = Stream.ReadBytes(len);
+                    // The bytes are always read to keep the stream aligned, even when the row
+                    // buffer is in use and they are not kept.
+                    if (!useRowBuffer)
+                        CurrentResult.Rows.Add(bytesValues);
+                }
+            }
+        }
+
+        protected override void HandleRowDescription()
+        {
+            int count = Stream.ReadInt16();
+            ColumnInfo[] fdescs = new ColumnInfo[count];
+
+            for (int i = 0; i < count; i++)
+            {
+                ColumnInfo fdesc = new ColumnInfo();
+                fdesc.Name = Stream.ReadString();
+                // In v2 this Int32 is the type OID, which is why it is passed to the type mapping
+                // below.
+                fdesc.Length = Stream.ReadInt32();
+                fdesc.Format = Stream.ReadInt16();
+                fdesc.Modifier = Stream.ReadInt32();
+
+                // A column whose OID matches the connection's geometry OID is read as raw bytes.
+                if (Connection != null && Connection.GeometryOid == fdesc.Length)
+                    fdesc.TypeOid = (int)PgSqlType.ByteA;
+                else
+                    fdesc.TypeOid = (int)OidTypeMapper.ResolveSqlType(fdesc.Length, true);
+                fdescs[i] = fdesc;
+            }
+
+            CurrentResult.ColumnCount = count;
+            CurrentResult.Fields = fdescs;
+            // One bitmap bit per column, rounded up: 9 columns need (9 + 7) / 8 = 2 bytes.
+            CurrentResult.RawBuffer = new byte[(count + 7) / 8];
+            CurrentResult.Rows = new ArrayList();
+        }
+
+        protected override void SendExecute(ResultSet result)
+        {
+            SetState(PgSqlStage.Stage8, result);
+            Stream.WriteChar('Q');
+            Stream.WriteString(result.CommandText);
+            FlushStream();
+        }
+
+        protected override PgSqlError ReadError(char responseCode)
+        {
+            Severity severity = Severity.Error;
+            string text = Stream.ReadString();
+            // Text is split only at the first colon, so "ERROR:  a:b" gives severity ERROR and
+            // text "a:b"; with no colon the severity stays Error.
+            string[] tmp = text.Split(new char[] { ':' }, 2);
+            if (tmp.Length == 2)
+            {
+                severity = PgSqlConverter.ParseSeverity(tmp[0].Trim());
+                text = tmp[1].Trim();
+            }
+            else
+                text = tmp[0].Trim();
+            return new PgSqlError(severity, text);
+        }
+    }
+}
