@@ -121,6 +121,7 @@ namespace Devart.Common
 
 				DbConnectionPool newPool = new DbConnectionPool(this, options);
 				m_objectList.Add(new WeakReference(newPool));
+				AddPool(newPool);
 				return newPool;
 			}
 		}

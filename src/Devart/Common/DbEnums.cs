@@ -57,7 +57,7 @@ namespace Devart.Common {
             // reference, so it builds up across calls until the last Dispose. Nested uses always
             // get Raise.
             if ((this.useCount <= 1)) {
-                return this.connection.a(sender, cause, mode, exception, ref this.retryCount, this.forceReconnect);
+                return this.connection.OnConnectionLost(sender, cause, mode, exception, ref this.retryCount, this.forceReconnect);
             }
             return RetryMode.Raise;
         }

@@ -21,12 +21,12 @@ namespace Devart.Common
 		/// </summary>
 		public override int Read(byte[] buffer, int offset, int count)
 		{
-			return this.connection.Read(buffer, offset, count);
+			return this.connection.ReadBuffer(buffer, offset, count);
 		}
 
 		public override void Write(byte[] buffer, int offset, int count)
 		{
-			this.connection.Write(buffer, offset, count);
+			this.connection.WriteBuffer(buffer, offset, count);
 		}
 
 		public override long Seek(long offset, SeekOrigin origin)

@@ -33,7 +33,7 @@ namespace Devart.Common
       try {
         return System.Convert.ToBoolean(value, null);
       } catch (Exception e) {
-        throw new InvalidOperationException(ErrorMessages.GetMessage("ConvertFailed", value.GetType(), typeof(bool)), e);
+        throw new InvalidOperationException(ErrorMessages.GetString("ConvertFailed", value.GetType(), typeof(bool)), e);
       }
     }
 
@@ -43,7 +43,7 @@ namespace Devart.Common
       try {
         return System.Convert.ToInt32(value, null);
       } catch (Exception e) {
-        throw new InvalidOperationException(ErrorMessages.GetMessage("ConvertFailed", value.GetType(), typeof(int)), e);
+        throw new InvalidOperationException(ErrorMessages.GetString("ConvertFailed", value.GetType(), typeof(int)), e);
       }
     }
 
@@ -53,7 +53,7 @@ namespace Devart.Common
       try {
         return ((IConvertible)value).ToString(null);
       } catch (Exception e) {
-        throw new InvalidOperationException(ErrorMessages.GetMessage("ConvertFailed", value.GetType(), typeof(string)), e);
+        throw new InvalidOperationException(ErrorMessages.GetString("ConvertFailed", value.GetType(), typeof(string)), e);
       }
     }
   }

@@ -237,7 +237,7 @@ namespace Devart.Common
       catch (Exception ex)
       {
         throw new InvalidOperationException(
-          Errors.GetString("ConvertFailed", value.GetType(), typeof(bool)), ex);
+          ErrorMessages.GetString("ConvertFailed", value.GetType(), typeof(bool)), ex);
       }
     }
 
@@ -254,7 +254,7 @@ namespace Devart.Common
       catch (Exception ex)
       {
         throw new InvalidOperationException(
-          Errors.GetString("ConvertFailed", value.GetType(), typeof(int)), ex);
+          ErrorMessages.GetString("ConvertFailed", value.GetType(), typeof(int)), ex);
       }
     }
 
@@ -270,7 +270,7 @@ namespace Devart.Common
       catch (Exception ex)
       {
         throw new InvalidOperationException(
-          Errors.GetString("ConvertFailed", value.GetType(), typeof(string)), ex);
+          ErrorMessages.GetString("ConvertFailed", value.GetType(), typeof(string)), ex);
       }
     }
     #endregion

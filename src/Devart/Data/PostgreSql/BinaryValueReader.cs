@@ -139,12 +139,12 @@ namespace Devart.Data.PostgreSql
     /// <param name="index">Index to start from.</param>
     /// <param name="length">Maximum number of bytes to read.</param>
     /// <returns>Value of type corresponding to data bytes.</returns>
-    public override byte ReadByte2(byte[] data, int index, int length)
+    public override byte ReadByteValue(byte[] data, int index, int length)
     {
       if (this.sqlType == PgSqlType.Int || this.sqlType == PgSqlType.Oid)
         return Convert.ToByte(ReadInt32Value(data, index, length));
       else
-        return base.ReadByte2(data, index, length);
+        return base.ReadByteValue(data, index, length);
     }
     #endregion
 
@@ -801,7 +801,7 @@ namespace Devart.Data.PostgreSql
         if (seconds < 0)
           seconds += 86400;
 
-        return new TimeSpan((long)(seconds * 10000000));
+        return new TimeSpan((long)Math.Round(seconds * 1000000) * 10);
       }
     }
     #endregion
@@ -867,7 +867,7 @@ namespace Devart.Data.PostgreSql
         DateTime dt;
         try
         {
-          dt = COMPATIBLE_DATETIME.AddTicks((long)(Convert.ToDecimal(seconds) * Convert.ToDecimal(1e7)));
+          dt = COMPATIBLE_DATETIME.AddTicks((long)Math.Round(seconds * 1e6) * 10);
           if (sqlType == PgSqlType.TimeStampTZ)
             dt = dt.AddSeconds(TimeZone.CurrentTimeZone.GetUtcOffset(dt).TotalSeconds);
         }
@@ -1036,11 +1036,11 @@ namespace Devart.Data.PostgreSql
     protected override PgSqlRow ReadRowValue(byte[] data, int index, int length)
     {
       if (sqlType != PgSqlType.Row)
-        throw new PgSqlException(ErrorMessages.a("CannotConvert"));
+        throw new PgSqlException(ErrorMessages.GetString("CannotConvert"));
 
       PgSqlRowType rowType = PgSqlRowType.GetCachedRowTypeByOid(typeOid);
       if (rowType == null)
-        throw new PgSqlException(ErrorMessages.a("CannotConvert"));
+        throw new PgSqlException(ErrorMessages.GetString("CannotConvert"));
 
       int count = ReadInt32Value(data, index, 4);
       index += 4;
@@ -1054,7 +1054,7 @@ namespace Devart.Data.PostgreSql
         if (len > 0)
         {
           row[attribute] = PgSqlValueConverter.Create(connection, OidTypeMapper.GetSqlTypeForConnection(attribute.TypeOid, connection),
-            attribute.TypeOid, binaryFormat, encoding, timeAsDouble).ReadValue(data, index, len);
+            attribute.TypeOid, binaryFormat, pw, timeAsDouble).ReadValue(data, index, len);
           index += len;
         }
         else

@@ -20,7 +20,7 @@ namespace Devart.Data.PostgreSql
 
     public override object ConvertTo(ITypeDescriptorContext context, CultureInfo culture, object value, Type destinationType) {
       if (destinationType == null) {
-        throw new ArgumentException(ErrorMessages.GetMessage("Invalid_Dest_Type"));
+        throw new ArgumentException(ErrorMessages.GetString("Invalid_Dest_Type"));
       }
 
       if (destinationType == typeof(InstanceDescriptor) && value is PgSqlParameter) {

@@ -261,11 +261,11 @@ namespace Devart.Data.PostgreSql
 
                       default:
                         throw new PgSqlException(
-                          ErrorMessages.GetMessage("ParameterNameMissing"));
+                          ErrorMessages.GetString("ParameterNameMissing"));
                     }
 
                     if (ThrowParameterMissingException)
-                      throw new PgSqlException(string.Format(ErrorMessages.GetMessage("ParameterMissing"), paramName));
+                      throw new PgSqlException(string.Format(ErrorMessages.GetString("ParameterMissing"), paramName));
 
                     param.GetCoercedValue();
 
@@ -274,7 +274,7 @@ namespace Devart.Data.PostgreSql
                     if (Connection.ProtocolVersion == ProtocolVersion.Ver30 && !UnpreparedExecute)
                       strParam = "$" + (this.IndexOf(parameterGL, paramName) + 1);
                     else
-                      strParam = PgSqlConverter.FormatSqlLiteral(Connection.GetInnerConnection().Session().GetEncoding(), param.PgSqlType, param.Value, true);
+                      strParam = PgSqlConverter.FormatSqlLiteral(Connection.GetInnerConnection().Session.Encoding, param.PgSqlType, param.Value, true);
 
                     sqlBuilder = sqlBuilder.Remove(paramIndex - 1, index - paramIndex + 1);
                     sqlBuilder = sqlBuilder.Insert(paramIndex - 1, strParam);
@@ -679,7 +679,7 @@ namespace Devart.Data.PostgreSql
           {
             dr.Close();
             if (i == 0)
-              throw new InvalidOperationException(string.Format(ErrorMessages.GetMessage("Fun_Not_Found"), functionName));
+              throw new InvalidOperationException(string.Format(ErrorMessages.GetString("Fun_Not_Found"), functionName));
             else
               throw new InvalidOperationException(string.Format("Function {0} does not have overload number {1}.", functionName, callCounter));
           }
@@ -809,7 +809,7 @@ namespace Devart.Data.PostgreSql
       string sql = base.CreateSql();
 
       if (CommandType == CommandType.Text &&
-          innerConnection.NegotiatedVersion() == ProtocolVersion.Ver30 &&
+          innerConnection.NegotiatedVersion == ProtocolVersion.Ver30 &&
           !UnpreparedExecute)
         return this.RewriteParameterMarkers(sql, true);
       else
@@ -882,10 +882,10 @@ namespace Devart.Data.PostgreSql
           param.RowType = PgSqlRowType.GetRowType(param.RowTypeName, Connection);
       }
 
-      ResultSet stmt = new ResultSet(innerConnection.Protocol(), UpdateSQLForPaging(Sql, startRecord, maxRecords, CommandBehavior.Default), fetchAll);
+      ResultSet stmt = new ResultSet(innerConnection.Protocol, UpdateSQLForPaging(Sql, startRecord, maxRecords, CommandBehavior.Default), fetchAll);
       stmt.BinaryMode(UnpreparedExecute);
-      stmt.IsReady(implicitPrepare);
-      innerConnection.Protocol().SetCommandTimeout(CommandTimeout);
+      stmt.IsReady = implicitPrepare;
+      innerConnection.Protocol.SetCommandTimeout(CommandTimeout);
       if (!stmt.UseExtendedProtocol())
       {
         try
@@ -917,9 +917,9 @@ namespace Devart.Data.PostgreSql
       if (dpArr.Length != parameterGL.Count)
       {
         if (dpArr.Length > parameterGL.Count)
-          throw new PgSqlException(ErrorMessages.GetMessage("ParameterValueMissing"));
+          throw new PgSqlException(ErrorMessages.GetString("ParameterValueMissing"));
 
-        throw new PgSqlException(ErrorMessages.GetMessage("ParameterNameMissing"));
+        throw new PgSqlException(ErrorMessages.GetString("ParameterNameMissing"));
       }
 
       for (int i = 0; i < parameterGL.Count; i++)
@@ -986,7 +986,7 @@ namespace Devart.Data.PostgreSql
       }
       catch
       {
-        throw new ArgumentOutOfRangeException(paramName, string.Format(ErrorMessages.GetMessage("ParameterNameMissing"), paramName));
+        throw new ArgumentOutOfRangeException(paramName, string.Format(ErrorMessages.GetString("ParameterNameMissing"), paramName));
       }
     }
 
@@ -1017,16 +1017,16 @@ namespace Devart.Data.PostgreSql
     protected override DbDataReader InternalExecute(CommandBehavior behavior, IDisposable stmt, int startRecord, int maxRecords)
     {
       if (Connection.GetInnerConnection().Transaction == null && Connection.GetInnerConnection().LastTransaction != null)
-        throw new InvalidOperationException(ErrorMessages.GetMessage("TransactionNotDisposed"));
+        throw new InvalidOperationException(ErrorMessages.GetString("TransactionNotDisposed"));
 
       PgSqlConnectionInternal innerConnection = Connection.GetInnerConnection();
       ResultSet pgStmt = (ResultSet)stmt;
       try
       {
         if (pgStmt.UseExtendedProtocol())
-          pgStmt.CommandText(RewriteParameterMarkers(UpdateSQLForPaging(Sql, startRecord, maxRecords, behavior), true));
+          pgStmt.CommandText = RewriteParameterMarkers(UpdateSQLForPaging(Sql, startRecord, maxRecords, behavior), true);
         else
-          pgStmt.BinaryValues(CreateParamBufs(innerConnection.ServerVersionNormalized, innerConnection.Session().GetEncoding(), parameterGL, innerConnection.IntegerDatetimes()));
+          pgStmt.BinaryValues = CreateParamBufs(innerConnection.ServerVersionNormalized, innerConnection.Session.Encoding, parameterGL, innerConnection.IntegerDatetimes);
 
         PgSqlDataReader dataReader = new PgSqlDataReader(this, pgStmt, behavior);
         dataReader.FetchRows(fetchSize);  // should be initialized before calling CheckRowType
@@ -1035,9 +1035,9 @@ namespace Devart.Data.PostgreSql
 
         CheckRowType(dataReader);
 
-        if (pgStmt.Fields() != null && pgStmt.Fields().Length == 1 &&
-            pgStmt.Fields()[0].Length == 1790 &&
-            pgStmt.Fields()[0].Name == "return_value" &&
+        if (pgStmt.Fields != null && pgStmt.Fields.Length == 1 &&
+            pgStmt.Fields[0].Length == 1790 &&
+            pgStmt.Fields[0].Name == "return_value" &&
             pgStmt.FieldSetCount() == 1 &&
             pgStmt.RowCount() == 1)
         {
@@ -1264,12 +1264,12 @@ namespace Devart.Data.PostgreSql
             PgSqlConnectionOptions connOptions = (PgSqlConnectionOptions)connection.ConnectionOptions;
             if (!timeoutSet)
             {
-              CommandTimeout = connOptions.CommandTimeout();
+              CommandTimeout = connOptions.DefaultCommandTimeout;
               timeoutSet = false;
             }
             if (!unpreparedExecuteSet)
             {
-              UnpreparedExecute = connOptions.UnpreparedExecute();
+              UnpreparedExecute = connOptions.UnpreparedExecute;
               unpreparedExecuteSet = false;
             }
           }

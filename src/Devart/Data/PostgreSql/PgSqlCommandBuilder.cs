@@ -139,7 +139,7 @@ namespace Devart.Data.PostgreSql
 		/// Called for both detaching and attaching; the current adapter is unsubscribed and any
 		/// other adapter is subscribed.
 		/// </summary>
-		protected override void SetRowUpdatingHandler(DbDataAdapter adapter)
+		protected override void SetRowUpdatingHandler(System.Data.Common.DbDataAdapter adapter)
 		{
 			if (adapter != null)
 			{

@@ -63,7 +63,7 @@ namespace Devart.Data.PostgreSql
 			{
 				PgSqlConnectionInternal conn = InnerConnection as PgSqlConnectionInternal;
 				if (conn == null)
-					throw new InvalidOperationException(ErrorMessages.a("ConnMustOpen"));
+					throw new InvalidOperationException(ErrorMessages.GetString("ConnMustOpen"));
 				return conn;
 			}
 		}
@@ -84,8 +84,8 @@ namespace Devart.Data.PostgreSql
 
 				// Options are read only after base.Open has attached an inner connection;
 				// GetInnerConnection throws InvalidOperationException when none is present.
-				if (!conn.Options().n())
-					conn.ak();
+				if (!conn.Options.HasPersistablePassword)
+					conn.HidePassword();
 
 				// Autocommit is applied on every open, because a newly opened or pooled server
 				// connection does not carry the m_autocommit value from an earlier session.
@@ -124,11 +124,11 @@ namespace Devart.Data.PostgreSql
 
 			try
 			{
-				// Versions are compared as normalized strings, so "07.03" and later get the
+				// Versions are compared as normalized strings, so only "07.03" servers get the
 				// server-side autocommit switch. This relies on every part being zero-padded to
 				// equal width.
-				if (conn.ServerVersionNormalized.CompareTo("07.03") >= 0)
-					conn.AutoCommit(m_autocommit);
+				if (conn.ServerVersionNormalized.StartsWith("07.03"))
+					conn.AutoCommit = m_autocommit;
 				else
 				{ // Pgsql 7.2
 					// Older servers have no autocommit switch, so it is emulated: turning
@@ -294,8 +294,8 @@ namespace Devart.Data.PostgreSql
 			PgSqlConnectionOptions csb = ConnectionOptions as PgSqlConnectionOptions;
 			if (csb != null)
 			{
-				command.UnpreparedExecute = csb.h();
-				command.CommandTimeout = csb.o();
+				command.UnpreparedExecute = csb.UnpreparedExecute;
+				command.CommandTimeout = csb.DefaultCommandTimeout;
 			}
 			return command;
 		}
@@ -383,7 +383,7 @@ namespace Devart.Data.PostgreSql
 		{
 			// Each settings property reads from the parsed options, and falls back to a default
 			// when no options of this provider are present.
-			get { return (ConnectionOptions is PgSqlConnectionOptions) ? ((PgSqlConnectionOptions)ConnectionOptions).se() : ""; }
+			get { return (ConnectionOptions is PgSqlConnectionOptions) ? ((PgSqlConnectionOptions)ConnectionOptions).UserId : ""; }
 			set
 			{
 				if (UserId != value)
@@ -407,7 +407,7 @@ namespace Devart.Data.PostgreSql
 		[n("DbConnection_Password")]
 		public string Password
 		{
-			get { return (ConnectionOptions is PgSqlConnectionOptions) ? ((PgSqlConnectionOptions)ConnectionOptions).p() : ""; }
+			get { return (ConnectionOptions is PgSqlConnectionOptions) ? ((PgSqlConnectionOptions)ConnectionOptions).Password : ""; }
 			set
 			{
 				if (Password != value)
@@ -428,7 +428,7 @@ namespace Devart.Data.PostgreSql
 		[n("DbConnectionString_Host")]
 		public string Host
 		{
-			get { return (ConnectionOptions is PgSqlConnectionOptions) ? ((PgSqlConnectionOptions)ConnectionOptions).i() : ""; }
+			get { return (ConnectionOptions is PgSqlConnectionOptions) ? ((PgSqlConnectionOptions)ConnectionOptions).Host : ""; }
 			set
 			{
 				if (Host != value)
@@ -476,8 +476,8 @@ namespace Devart.Data.PostgreSql
 			{
 				// While open, the database name comes from the live connection; otherwise it comes
 				// from the connection string.
-				return (InnerConnection is PgSqlConnectionInternal) ? ((PgSqlConnectionInternal)InnerConnection).DataSource() : //Database	
-						 (ConnectionOptions is PgSqlConnectionOptions) ? ((PgSqlConnectionOptions)ConnectionOptions).b() : "";
+				return (InnerConnection is PgSqlConnectionInternal) ? ((PgSqlConnectionInternal)InnerConnection).DataSource : //Database	
+						 (ConnectionOptions is PgSqlConnectionOptions) ? ((PgSqlConnectionOptions)ConnectionOptions).Database : "";
 			}
 			set
 			{
@@ -519,7 +519,7 @@ namespace Devart.Data.PostgreSql
 					PgSqlCommand cmd = new PgSqlCommand("select current_schema()", this);
 					return Convert.ToString(cmd.ExecuteScalar());
 				}
-				return (ConnectionOptions is PgSqlConnectionOptions) ? ((PgSqlConnectionOptions)ConnectionOptions).s() : "";
+				return (ConnectionOptions is PgSqlConnectionOptions) ? ((PgSqlConnectionOptions)ConnectionOptions).Schema : "";
 
 			}
 			set
@@ -559,7 +559,7 @@ namespace Devart.Data.PostgreSql
 		[n("DbConnectionString_Port")]
 		public int Port
 		{
-			get { return (ConnectionOptions is PgSqlConnectionOptions) ? ((PgSqlConnectionOptions)ConnectionOptions).m() : 5432; }
+			get { return (ConnectionOptions is PgSqlConnectionOptions) ? ((PgSqlConnectionOptions)ConnectionOptions).Port : 5432; }
 			set
 			{
 				if (Port != value)
@@ -624,7 +624,7 @@ namespace Devart.Data.PostgreSql
 		/// </summary>
 		protected override int ConnectionTimeoutInternal
 		{
-			get { return (ConnectionOptions is PgSqlConnectionOptions) ? ((PgSqlConnectionOptions)ConnectionOptions).t() : 15; }
+			get { return (ConnectionOptions is PgSqlConnectionOptions) ? ((PgSqlConnectionOptions)ConnectionOptions).ConnectionTimeout : 15; }
 		}
 
 		/// <summary>
@@ -682,11 +682,11 @@ namespace Devart.Data.PostgreSql
 				{
 					// While connected, Unicode is true only when the negotiated client encoding is
 					// UTF8, whatever the connection string said.
-					if (((PgSqlConnectionInternal)InnerConnection).ClientEncodingName().ToUpper() == "UTF8")
+					if (((PgSqlConnectionInternal)InnerConnection).ClientEncodingName.ToUpper() == "UTF8")
 						return true;
 					return false;
 				}
-				return (ConnectionOptions is PgSqlConnectionOptions) ? ((PgSqlConnectionOptions)ConnectionOptions).g() : false;
+				return (ConnectionOptions is PgSqlConnectionOptions) ? ((PgSqlConnectionOptions)ConnectionOptions).Unicode : false;
 			}
 			set
 			{
@@ -725,8 +725,8 @@ namespace Devart.Data.PostgreSql
 		{
 			get
 			{
-				return (InnerConnection is PgSqlConnectionInternal) ? ((PgSqlConnectionInternal)InnerConnection).ClientEncodingName() :
-							(ConnectionOptions is PgSqlConnectionOptions) ? ((PgSqlConnectionOptions)ConnectionOptions).e() : "";
+				return (InnerConnection is PgSqlConnectionInternal) ? ((PgSqlConnectionInternal)InnerConnection).ClientEncodingName :
+							(ConnectionOptions is PgSqlConnectionOptions) ? ((PgSqlConnectionOptions)ConnectionOptions).CharacterSet : "";
 			}
 			set
 			{
@@ -748,8 +748,8 @@ namespace Devart.Data.PostgreSql
 		{
 			get
 			{
-				return (InnerConnection is PgSqlConnectionInternal) ? ((PgSqlConnectionInternal)InnerConnection).NegotiatedVersion() :
-				  (ConnectionOptions is PgSqlConnectionOptions) ? ((PgSqlConnectionOptions)ConnectionOptions).l() : ProtocolVersion.Undefined;
+				return (InnerConnection is PgSqlConnectionInternal) ? ((PgSqlConnectionInternal)InnerConnection).NegotiatedVersion :
+				  (ConnectionOptions is PgSqlConnectionOptions) ? ((PgSqlConnectionOptions)ConnectionOptions).Protocol : ProtocolVersion.Undefined;
 			}
 		}
 
@@ -869,7 +869,7 @@ namespace Devart.Data.PostgreSql
 		protected override void Reconnect()
 		{
 			if (InnerConnection is PgSqlConnectionInternal)
-				((PgSqlConnectionInternal)InnerConnection).ar();
+				((PgSqlConnectionInternal)InnerConnection).MarkAsBroken();
 			Close();
 			Open();
 		}

@@ -15,7 +15,7 @@ namespace Devart.Data.PostgreSql
     {
       PgSqlConnectionOptions options_ = (PgSqlConnectionOptions)options;
       // Returning null turns pooling off for this connection string.
-      if (options_.Pooling)
+      if (options_.PoolingEnabled)
         return new Devart.Common.DbConnectionPoolOptions(false, options_.MinPoolSize, options_.MaxPoolSize, options_.ConnectionTimeout, options_.ConnectionLifetime, false, true);
       return null;
     }

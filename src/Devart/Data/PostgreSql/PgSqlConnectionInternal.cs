@@ -55,13 +55,13 @@ namespace Devart.Data.PostgreSql
                 // falls back to the version 2 protocol.
                 if ((2 & (int)this.Options.Protocol) != 0)
                 {
-                    protocol = new PgSqlProtocolAlternate(this);
+                    protocol = new ProtocolV3Handler(this);
                 }
                 else
                 {
                     protocol = new PgSqlProtocolV2(this);
                 }
-                protocol.Connect(this.Options.Host, this.Options.Port, this.Options.ConnectionTimeout, this.Options.Database, this.Options.UserId, this.Options.Password, this.Options.UseSsl);
+                protocol.Connect(this.Options.Host, this.Options.Port, this.Options.ConnectionTimeout, this.Options.Database, this.Options.UserId, this.Options.Password);
             }
             catch (global::System.Exception exception)
             {
@@ -233,7 +233,7 @@ namespace Devart.Data.PostgreSql
 
         internal void ConfigureEncoding()
         {
-            PgSqlNetworkStream session = this.Session;
+            PgSqlStream session = this.Session;
             string commandText = @"SET datestyle=ISO";
             string encodingCommand = null;
             System.Text.Encoding encoding;
@@ -254,12 +254,12 @@ namespace Devart.Data.PostgreSql
             }
             else
             {
-                if (this.Options.Charset != string.Empty)
+                if (this.Options.CharacterSet != string.Empty)
                 {
                     // Single quotes in the charset are doubled so the name stays inside the SQL
                     // string literal.
-                    encodingCommand = string.Format(@"SET client_encoding='{0}'", this.Options.Charset.Replace("'", "''"));
-                    if (this.Options.Charset.ToUpper() == @"UTF8" || this.Options.Charset.ToUpper() == @"UNICODE")
+                    encodingCommand = string.Format(@"SET client_encoding='{0}'", this.Options.CharacterSet.Replace("'", "''"));
+                    if (this.Options.CharacterSet.ToUpper() == @"UTF8" || this.Options.CharacterSet.ToUpper() == @"UNICODE")
                     {
                         encoding = System.Text.Encoding.UTF8;
                     }
@@ -317,6 +317,22 @@ namespace Devart.Data.PostgreSql
             // The 4-byte big-endian reply is swapped back to host order; the swap is symmetric, so
             // HostToNetworkOrder works both ways.
             return System.Net.IPAddress.HostToNetworkOrder(System.BitConverter.ToInt32(result, 0));
+        }
+
+        private LargeObjectManager largeObjectManager;
+
+        /// <summary>
+        /// Built on first use (its constructor looks up the function OIDs, so the connection must
+        /// be idle) and then kept for the life of this connection.
+        /// </summary>
+        internal LargeObjectManager GetLargeObjectManager()
+        {
+            if (this.largeObjectManager == null)
+            {
+                this.largeObjectManager = new LargeObjectManager(this);
+            }
+
+            return this.largeObjectManager;
         }
 
         private void CreateTypeCache()
@@ -397,9 +413,9 @@ namespace Devart.Data.PostgreSql
                 {
                     LoadIntegerDatetimes();
                 }
-                // SET autocommit is sent only to servers 07.03 or newer, and it needs an owning
+                // SET autocommit is sent only to 07.03 servers (later ones lack it), and it needs an owning
                 // connection, otherwise GetOwnerConnection throws.
-                if (this.ServerVersionNormalized.CompareTo(@"07.03") >= 0)
+                if (this.ServerVersionNormalized.StartsWith(@"07.03"))
                 {
                     this.SetAutoCommit(this.GetOwnerConnection().InternalAutoCommit);
                 }
@@ -757,7 +773,7 @@ namespace Devart.Data.PostgreSql
             }
         }
 
-        public PgSqlNetworkStream Session
+        public PgSqlStream Session
         {
             get
             {
@@ -789,7 +805,7 @@ namespace Devart.Data.PostgreSql
                     return @"UTF8";
                 }
 
-                return this.Options.Charset;
+                return this.Options.CharacterSet;
             }
         }
 

@@ -1584,14 +1584,14 @@ namespace Devart.Data.PostgreSql
 				case PgSqlType.Row :
 				{
 					if (val is PgSqlRow)
-						return ((PgSqlRow)val).ToBytes(encoding);
+						return ((PgSqlRow)val).GetBytes(encoding);
 
 					if (val is string)
 					{
 						PgSqlRowType rowType = PgSqlRowType.GetCachedRowTypeByOid(length);
 						PgSqlRow row = PgSqlRow.Parse(rowType, (string)val);
 						if (row != null)
-							return row.ToBytes(encoding);
+							return row.GetBytes(encoding);
 
 						return null;
 					}
@@ -2031,7 +2031,7 @@ namespace Devart.Data.PostgreSql
 					else
 						sec += days * 86400;
 
-					tmms = (long)(sec * 1000000);
+					tmms = (long)Math.Round(sec * 1000000);
 					if (binary)
 						Buffer.BlockCopy(BitConverter.GetBytes(tmms), 0, vals, ind, 8);
 					else
@@ -2929,12 +2929,12 @@ namespace Devart.Data.PostgreSql
 			return encoding.GetChars(value);
 		}
 
-	    internal static void ParseIntervalParts(byte[] buf, int start, int length, out int year, out int month, out int week, out int day, ref sbyte[] times, out double fractional_secs, out int timezone)
+	    internal static void ParseIntervalParts(byte[] buf, int start, int length, out int year, out int month, out int week, out int day, ref int[] times, out double fractional_secs, out int timezone)
 		{
 			year = 0; month = 0; day = 0; week = 0; fractional_secs = 0;
 			// Slots of the time triple: index 0 hours, 1 minutes, 2 seconds; the ':' case fills
 			// them in order through timePart, so "12:34:56" yields 12, 34, 56.
-			times = new sbyte[3]; // 0 - hour, 1 - min, 2 - sec
+			times = new int[3]; // 0 - hour, 1 - min, 2 - sec
 			// int.MaxValue means no zone offset was found in the text; callers can test for it to
 			// tell "no zone" from a zero offset.
 			timezone = int.MaxValue;
@@ -2978,7 +2978,7 @@ namespace Devart.Data.PostgreSql
 							currend = -1;
 						}
 						else 
-							times[2] = (sbyte)ParseDigits(buf, currstart, curr_pos - currstart);
+							times[2] = (int)ParseDigits(buf, currstart, curr_pos - currstart);
 
 						prevSym = (char)buf[curr_pos];
 						currstart = curr_pos + 1;
@@ -3013,7 +3013,7 @@ namespace Devart.Data.PostgreSql
                                     // minutes
                                     else if (buf[curr_pos + 1] == 'i')
                                     {
-                                        times[1] = (sbyte)ParseDigits(buf, currstart, currend - currstart);
+                                        times[1] = (int)ParseDigits(buf, currstart, currend - currstart);
                                         if (buf[currstart] == '-')
                                             isNegative = true;
                                     }
@@ -3038,7 +3038,7 @@ namespace Devart.Data.PostgreSql
 									break;
 								case 'S':
 								case 's':
-									times[2] = (sbyte)ParseDigits(buf, currstart, currend - currstart);
+									times[2] = (int)ParseDigits(buf, currstart, currend - currstart);
 									if (buf[currstart] == '-')
 										isNegative = true;
 									currend = -1;
@@ -3047,7 +3047,7 @@ namespace Devart.Data.PostgreSql
 									break;
 								case 'H':
 								case 'h':
-									times[0] = (sbyte)ParseDigits(buf, currstart, currend - currstart);
+									times[0] = (int)ParseDigits(buf, currstart, currend - currstart);
 									if (buf[currstart] == '-')
 										isNegative = true;
 									currend = -1;
@@ -3055,7 +3055,7 @@ namespace Devart.Data.PostgreSql
 									pastDate = false;
 									break;
 								case ':':
-									times[timePart] = (sbyte)ParseDigits(buf, currstart, currend - currstart);
+									times[timePart] = (int)ParseDigits(buf, currstart, currend - currstart);
 									if (buf[currstart] == '-')
 										isNegative = true;
 									timePart ++;
@@ -3070,7 +3070,7 @@ namespace Devart.Data.PostgreSql
 										pastDate = false;
 									}
 									else
-										times[2] = (sbyte)ParseDigits(buf, currstart, currend - currstart);
+										times[2] = (int)ParseDigits(buf, currstart, currend - currstart);
 									currend = -1;
 									currstart = -1;
 
@@ -3098,7 +3098,7 @@ namespace Devart.Data.PostgreSql
 								isNegative = true;
 							break;
 						case ':' :
-							times[2] = (sbyte)ParseDigits(buf, currstart, currend - currstart);
+							times[2] = (int)ParseDigits(buf, currstart, currend - currstart);
 							if (buf[currstart] == '-')
 								isNegative = true;
 							break;
@@ -3129,9 +3129,9 @@ namespace Devart.Data.PostgreSql
 				if (isNegative)
 				{
 					fractional_secs = (fractional_secs <= 0.0) ? fractional_secs : -fractional_secs;
-					times[0] = (sbyte)(-Math.Abs(times[0]));
-					times[1] = (sbyte)(-Math.Abs(times[1]));
-					times[2] = (sbyte)(-Math.Abs(times[2]));
+					times[0] = (int)(-Math.Abs(times[0]));
+					times[1] = (int)(-Math.Abs(times[1]));
+					times[2] = (int)(-Math.Abs(times[2]));
 				}
 			}
 		}

@@ -79,7 +79,7 @@ namespace Devart.Data.PostgreSql
 			if (IsClosed)
 				throw new InvalidOperationException(String.Format(ErrorMessages.GetString("DataReaderClosed"), "access column"));
 
-			if (resultSet == null || i >= resultSet.ColumnCount())
+			if (resultSet == null || i >= resultSet.ColumnCount)
 				throw new IndexOutOfRangeException();
 		}
 
@@ -88,7 +88,7 @@ namespace Devart.Data.PostgreSql
 			if (IsClosed)
 				throw new InvalidOperationException(String.Format(ErrorMessages.GetString("DataReaderClosed"), methodName));
 
-			if (resultSet == null || i >= resultSet.ColumnCount())
+			if (resultSet == null || i >= resultSet.ColumnCount)
 				throw new IndexOutOfRangeException();
 
 			if (resultSet == null || resultSet.IsEmpty())
@@ -113,7 +113,7 @@ namespace Devart.Data.PostgreSql
 
 					// Prefetch loads the whole result at once, so the batch size is zero;
 					// otherwise the caller's count is used.
-					if (resultSet.Prefetch())
+					if (resultSet.Prefetch)
 						fetchRowCount = 0;
 					else
 						fetchRowCount = countForFetch;
@@ -122,15 +122,15 @@ namespace Devart.Data.PostgreSql
 					// reading the data; prefetch is turned off for the same reason.
 					if (IsCommandBehavior(CommandBehavior.SchemaOnly))
 					{
-						resultSet.Prefetch(false);
+						resultSet.Prefetch = false;
 						fetchRowCount = 1;
-						resultSet.FetchedCount(1);
+						resultSet.FetchedCount = 1;
 					}
 				}
 
 				// This runs in both protocol modes, so with the extended protocol the fetch size
 				// kept from the command is sent unchanged.
-				resultSet.FetchedCount(fetchRowCount);
+				resultSet.FetchedCount = fetchRowCount;
 				resultSet.Execute();
 			}
 			catch (Exception)
@@ -258,7 +258,7 @@ namespace Devart.Data.PostgreSql
 					currentRow++;
 					result = true;
 				}
-				else if (resultSet.Prefetch())
+				else if (resultSet.Prefetch)
 				{
 					result = false;
 				}
@@ -279,7 +279,7 @@ namespace Devart.Data.PostgreSql
 					// A new batch replaces the buffered rows, so the cursor restarts at the first
 					// row of that batch instead of advancing past the end.
 					currentRow = 0;
-					resultSet.FetchedCount(count);
+					resultSet.FetchedCount = count;
 					result = resultSet.FetchNext();
 				}
 			}
@@ -621,7 +621,7 @@ namespace Devart.Data.PostgreSql
 
 						// Geometry columns are described as bytea so the schema reports a binary
 						// type for them.
-						if (innerConnection != null && typeOid == innerConnection.GeometryOid())
+						if (innerConnection != null && typeOid == innerConnection.GeometryOid)
 							typeOid = ByteAOid;
 
 						PgSqlType type = (PgSqlType)typeOid;
@@ -705,7 +705,7 @@ namespace Devart.Data.PostgreSql
 							command.Dispose();
 						// The schema connection is closed here only when the result set is not
 						// prefetched.
-						if (!resultSet.Prefetch())
+						if (!resultSet.Prefetch)
 							schemaConnection.Close();
 					}
 
@@ -893,7 +893,7 @@ namespace Devart.Data.PostgreSql
 			// with no known base table get no base names and are read-only; unnamed ones become
 			// ?column1?, ?column2? in order.
 			if (name.Trim() == "?column?" ||
-				field.TableOid == 0 && innerConnection.NegotiatedVersion() != ProtocolVersion.Ver20 ||
+				field.TableOid == 0 && innerConnection.NegotiatedVersion != ProtocolVersion.Ver20 ||
 				clearWithoutBaseTable && baseSchema == string.Empty && baseTable == string.Empty)
 			{
 				if (name.Trim() == "?column?")
@@ -1121,7 +1121,7 @@ namespace Devart.Data.PostgreSql
 			assertValidColumnIndex(i);
 			// The Length field of the column info is read here as the type oid.
 			int typeOid = resultSet.FieldAt(i).Length;
-			if (innerConnection != null && typeOid == innerConnection.GeometryOid())
+			if (innerConnection != null && typeOid == innerConnection.GeometryOid)
 				return "GEOMETRY";
 			if (Enum.IsDefined(typeof(PgSqlType), typeOid))
 				return ((PgSqlType)typeOid).ToString().ToUpper();
@@ -1421,7 +1421,7 @@ namespace Devart.Data.PostgreSql
 
 			// Character counts use the session encoding, so fieldOffset and length are in
 			// characters relative to that decoding.
-			int actual = innerConnection.Session().GetEncoding().GetCharCount(buf);
+			int actual = innerConnection.Session.Encoding.GetCharCount(buf);
 
 			if (buffer == null || length <= 0)
 				return actual;
@@ -1429,7 +1429,7 @@ namespace Devart.Data.PostgreSql
 			if (fieldOffset + length > actual)
 				length = actual - (int)fieldOffset;
 
-			innerConnection.Session().GetEncoding().GetChars(buf, (int)fieldOffset, length, buffer, bufferOffset);
+			innerConnection.Session.Encoding.GetChars(buf, (int)fieldOffset, length, buffer, bufferOffset);
 			
 			return length;
 		}
@@ -1782,7 +1782,7 @@ namespace Devart.Data.PostgreSql
 			get
 			{
 				AssertReaderIsOpen("FieldCount");
-				return resultSet.ColumnCount();
+				return resultSet.ColumnCount;
 			}
 		}
 		// end of Accessors
@@ -1794,7 +1794,7 @@ namespace Devart.Data.PostgreSql
 		{
 			// Collects every FETCH statement in the command text, each ended by a semicolon or the
 			// end of text, as one cursor command per result set.
-			Lexer lexer = new Lexer(this.fetchCommandText, LexerTables.Keywords, LexerTables.Symbols, LexerBehavior.OmitComment | LexerBehavior.QuotedIdent);
+			Lexer lexer = new Lexer(this.fetchCommandText, TokenCodes.KeywordCodes, TokenCodes.SymbolCodes, LexerBehavior.OmitComment | LexerBehavior.QuotedIdent);
 
 			string fetch = string.Empty;
 			ArrayList statements = new ArrayList();

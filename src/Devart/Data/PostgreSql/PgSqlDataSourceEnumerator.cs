@@ -8,7 +8,7 @@ namespace Devart.Data.PostgreSql
   /// Represents a class, that provides a mechanism for enumerating all available PostgreSQL server instances on network.
   /// </summary>
   [ComVisible(true)]
-  public class PgSqlDataSourceEnumerator : DbDataSourceEnumerator
+  public class PgSqlDataSourceEnumerator : Devart.Common.DbDataSourceEnumerator
   {
     /// <summary>
     /// Initializes a new instance of the PgSqlDataSourceEnumerator class.

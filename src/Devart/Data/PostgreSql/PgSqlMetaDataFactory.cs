@@ -105,7 +105,7 @@ namespace Devart.Data.PostgreSql
         case "restrictions":
           return GetRestrictions();
         default:
-          throw new ArgumentException(ErrorMessages.a("RequestedCollectionNotDefined", (object)collectionName));
+          throw new ArgumentException(ErrorMessages.GetString("RequestedCollectionNotDefined", (object)collectionName));
       }
     }
 
@@ -286,7 +286,7 @@ namespace Devart.Data.PostgreSql
       else
         dataTable.Columns.Add("Name", typeof(string));
 
-      foreach (string word in ReservedWordCatalog.s.Keys)
+      foreach (string word in ReservedWordCatalog.ReservedKeywords.Keys)
         dataTable.Rows.Add(new object[] { word });
 
       return dataTable;

@@ -92,16 +92,16 @@ namespace Devart.Data.PostgreSql
                 }
             }
 
-            Stream.WriteChar('F');
-            Stream.WriteString(" ");
+            Stream.Send('F');
+            Stream.Send(" ");
 
-            Stream.WriteInt32(functionId);
-            Stream.WriteInt32(arguments.Length);
+            Stream.Send(functionId);
+            Stream.Send(arguments.Length);
 
             for (int i = 0; i < arguments.Length; i++)
             {
                 if (arguments[i] == null)
-                    Stream.WriteInt32(-1); // null
+                    Stream.Send(-1); // null
                 else
                 {
                     var offset2 = 0;
@@ -112,8 +112,8 @@ namespace Devart.Data.PostgreSql
                     if (argumentLenght != null)
                         paramLength = argumentLenght[i];
 
-                    Stream.WriteInt32(paramLength);
-                    Stream.WriteBytes(arguments[i], offset2, paramLength);
+                    Stream.Send(paramLength);
+                    Stream.Send(arguments[i], offset2, paramLength);
                 }
             }
 
@@ -125,20 +125,20 @@ namespace Devart.Data.PostgreSql
 
             while (loop)
             {
-                char response = Stream.ReadChar();
+                char response = Stream.RecvByteStrict();
                 switch (response)
                 {
                     case '0': // Fast Path complete
                         loop = false;
                         break;
                     case 'G': // Fast Path returned data
-                        fresultlen = Stream.ReadInt32();
+                        fresultlen = Stream.RecvInt();
                         // The result is read straight into rawbuf at offset, so the caller must
                         // size it to hold the returned data.
-                        Stream.ReadBytes(rawbuf, offset, fresultlen);
+                        Stream.RecvBytes(rawbuf, offset, fresultlen);
                         break;
                     default:
-                        throw new PgSqlException(ErrorMessages.Get("Unexpected_Server_Response"));
+                        throw new PgSqlException(ErrorMessages.GetString("Unexpected_Server_Response"));
                 }
             }
 
@@ -150,48 +150,48 @@ namespace Devart.Data.PostgreSql
         {
             // The length counts itself (4 bytes) plus the password and its terminating zero, e.g.
             // "abc" gives 8.
-            Stream.WriteInt32(4 + password.Length + 1);
-            Stream.WriteString(password);
+            Stream.Send(4 + password.Length + 1);
+            Stream.Send(password);
             FlushStream();
         }
 
         protected override void SendCryptPassword(string password)
         {
             // crypt authentication supplies a 2-byte salt right after the request.
-            var salt = new byte[] { (byte)Stream.ReadChar(), (byte)Stream.ReadChar() };
+            var salt = new byte[] { (byte)Stream.RecvByteStrict(), (byte)Stream.RecvByteStrict() };
             var newValue = Md5PasswordHasher.Crypt(Encoding.ASCII.GetString(salt, 0, 2), password);
-            Stream.WriteInt32(4 + newValue.Length + 1);
-            Stream.WriteString(newValue);
+            Stream.Send(4 + newValue.Length + 1);
+            Stream.Send(newValue);
             FlushStream();
         }
 
         protected override void SendMd5Password(string user, string password)
         {
             // md5 authentication supplies a 4-byte salt.
-            var salt = new byte[] { (byte)Stream.ReadChar(), (byte)Stream.ReadChar(), (byte)Stream.ReadChar(), (byte)Stream.ReadChar() };
+            var salt = new byte[] { (byte)Stream.RecvByteStrict(), (byte)Stream.RecvByteStrict(), (byte)Stream.RecvByteStrict(), (byte)Stream.RecvByteStrict() };
             var newValue = ComputeMd5Password(user, password, salt);
-            Stream.WriteBytes(newValue);
+            Stream.Send(newValue);
             FlushStream();
         }
 
         protected override void SendGssToken(byte[] newValue)
         {
-            Stream.WriteInt32(4 + newValue.Length);
-            Stream.WriteBytes(newValue);
+            Stream.Send(4 + newValue.Length);
+            Stream.Send(newValue);
             FlushStream();
         }
 
         protected override void SendStartup(string database, string user)
         {
             // Fixed-size startup packet: 4 + 4 + 64 + 32 + 64 + 64 + 64 = 296.
-            Stream.WriteInt32(296);		// message length
+            Stream.Send(296);		// message length
             // 128 * 1024 = 0x00020000, major 2 in the high 16 bits and minor 0 in the low.
-            Stream.WriteInt32(128 * 1024); // protocol version 2.0
-            Stream.WriteString(database, 64);
-            Stream.WriteString(user, 32);
-            Stream.WriteString("", 64);
-            Stream.WriteString("", 64);
-            Stream.WriteString("", 64);
+            Stream.Send(128 * 1024); // protocol version 2.0
+            Stream.Send(database, 64);
+            Stream.Send(user, 32);
+            Stream.Send("", 64);
+            Stream.Send("", 64);
+            Stream.Send("", 64);
             FlushStream();
         }
 
@@ -200,11 +200,11 @@ namespace Devart.Data.PostgreSql
             switch (messageType)
             {
                 case 'I': // empty query
-                    Stream.ReadInt16();
+                    Stream.RecvShort();
                     return false;
                 // The string is read and skipped so the stream stays aligned.
                 case 'P':
-                    Stream.ReadString();
+                    Stream.RecvString();
                     return true;
                 default:
                     return base.HandleMessage(messageType, readMessageLength, synchronous);
@@ -219,8 +219,8 @@ namespace Devart.Data.PostgreSql
 
         protected override void HandleNotification()
         {
-            int processId = Stream.ReadInt32();
-            string condition = Stream.ReadString();
+            int processId = Stream.RecvInt();
+            string condition = Stream.RecvString();
             Connection.ReportNotice(processId, condition, string.Empty);
         }
 
@@ -228,7 +228,7 @@ namespace Devart.Data.PostgreSql
         {
             // A v2 data row starts with a null bitmap, one bit per column, most significant bit
             // first; a 0 bit means null.
-            Stream.ReadBytes(CurrentResult.RawBuffer);
+            Stream.RecvBytes(CurrentResult.RawBuffer);
             int bitMask = 128;
             int curByteInd = 0;
 
@@ -248,11 +248,11 @@ namespace Devart.Data.PostgreSql
                 {
                     // The length on the wire includes its own 4 bytes; a value below 4 is treated
                     // as empty.
-                    int len = Stream.ReadInt32() - 4;
+                    int len = Stream.RecvInt() - 4;
                     if (len < 0)
                         len = 0;
 
-                    byte[] bytesValues = Stream.ReadBytes(len);
+                    byte[] bytesValues = Stream.RecvBytes(len);
                     // The bytes are always read to keep the stream aligned, even when the row
                     // buffer is in use and they are not kept.
                     if (!useRowBuffer)
@@ -263,18 +263,18 @@ namespace Devart.Data.PostgreSql
 
         protected override void HandleRowDescription()
         {
-            int count = Stream.ReadInt16();
+            int count = Stream.RecvShort();
             ColumnInfo[] fdescs = new ColumnInfo[count];
 
             for (int i = 0; i < count; i++)
             {
                 ColumnInfo fdesc = new ColumnInfo();
-                fdesc.Name = Stream.ReadString();
+                fdesc.Name = Stream.RecvString();
                 // In v2 this Int32 is the type OID, which is why it is passed to the type mapping
                 // below.
-                fdesc.Length = Stream.ReadInt32();
-                fdesc.Format = Stream.ReadInt16();
-                fdesc.Modifier = Stream.ReadInt32();
+                fdesc.Length = Stream.RecvInt();
+                fdesc.Format = Stream.RecvShort();
+                fdesc.Modifier = Stream.RecvInt();
 
                 // A column whose OID matches the connection's geometry OID is read as raw bytes.
                 if (Connection != null && Connection.GeometryOid == fdesc.Length)
@@ -294,15 +294,15 @@ namespace Devart.Data.PostgreSql
         protected override void SendExecute(ResultSet result)
         {
             SetState(PgSqlStage.Stage8, result);
-            Stream.WriteChar('Q');
-            Stream.WriteString(result.CommandText);
+            Stream.Send('Q');
+            Stream.Send(result.CommandText);
             FlushStream();
         }
 
         protected override PgSqlError ReadError(char responseCode)
         {
             Severity severity = Severity.Error;
-            string text = Stream.ReadString();
+            string text = Stream.RecvString();
             // Text is split only at the first colon, so "ERROR:  a:b" gives severity ERROR and
             // text "a:b"; with no colon the severity stays Error.
             string[] tmp = text.Split(new char[] { ':' }, 2);

@@ -435,7 +435,7 @@ namespace Devart.Data.PostgreSql
 
           bool IsNetworkSqlType = false;
           if (rowType.Connection != null && rowType.Connection.InnerConnection != null && (rowType.Connection.InnerConnection) is PgSqlConnectionInternal)
-            IsNetworkSqlType = rowType.Connection.GetInnerConnection().IntegerDatetimes();
+            IsNetworkSqlType = rowType.Connection.GetInnerConnection().IntegerDatetimes;
 
           PgSqlValueConverter info = PgSqlValueConverter.Create(rowType.Connection, OidTypeMapper.GetSqlTypeForConnection(attr.TypeOid, rowType.Connection), attr.TypeOid, true, encoding, IsNetworkSqlType);
           row[attr] = info.ReadTypedValue(bytes, off, length);
@@ -544,7 +544,7 @@ namespace Devart.Data.PostgreSql
           }
 
           attrBytes[i] = PgSqlConverter.GetBinaryValue(m_connection.InnerConnection.ServerVersionNormalized, encoding, 
-            attribute.DbType, value, attribute.TypeOid, m_connection.GetInnerConnection().IntegerDatetimes());
+            attribute.DbType, value, attribute.TypeOid, m_connection.GetInnerConnection().IntegerDatetimes);
           if (attrBytes[i] != null)
             length += attrBytes[i].Length;
 				}

@@ -237,7 +237,7 @@ namespace Devart.Data.PostgreSql
 				return;
 
 			type.Attributes.Clear();
-			type.Connection.GetInnerConnection().Session().TypeCache();
+			_ = type.Connection.GetInnerConnection().TypeCache;
 
 			for (int i = 0; i < fieldsInfo.Rows.Count; i++)
 			{

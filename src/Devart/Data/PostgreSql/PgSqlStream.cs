@@ -50,33 +50,34 @@ internal sealed class PgSqlStream {
 			channel.Close();
 			channel = null;
 		}
+		stream = null;
 		if(writeBuffer != null) {
 			writeBuffer.Close();
 			writeBuffer = null;
 		}
 	}
 
-	public int ReadInt32() {
-		ReadFully(scratch, 0, 4);
+	public int RecvInt() {
+		RecvBytes(scratch, 0, 4);
 		return IPAddress.NetworkToHostOrder(BitConverter.ToInt32(scratch, 0));
 	}
 
-	public short ReadInt16() {
-		ReadFully(scratch, 2, 2);
+	public short RecvShort() {
+		RecvBytes(scratch, 2, 2);
 		return IPAddress.NetworkToHostOrder(BitConverter.ToInt16(scratch, 2));
 	}
 
-	public char ReadChar() {
-		ReadFully(scratch, 0, 1);
+	public char RecvByteStrict() {
+		RecvBytes(scratch, 0, 1);
 		return (char)scratch[0];
 	}
 
 	public byte ReadByte() {
-		ReadFully(scratch, 0, 1);
+		RecvBytes(scratch, 0, 1);
 		return scratch[0];
 	}
 
-	public string ReadCString() {
+	public string RecvString() {
 		int i = 0;
 		byte[] b = new byte[512];
 
@@ -95,25 +96,28 @@ internal sealed class PgSqlStream {
 	}
 
 	public string ReadString(int length) {
-		byte[] bytes = ReadBytes(length);
+		byte[] bytes = RecvBytes(length);
 		return textEncoding.GetString(bytes, 0, length);
 	}
 
-	public void ReadBuffer(byte[] buffer) {
-		ReadFully(buffer, 0, buffer.Length);
+	public void RecvBytes(byte[] buffer) {
+		RecvBytes(buffer, 0, buffer.Length);
 	}
 
-	public void ReadFully(byte[] buffer, int offset, int count) {
-		stream.Read(buffer, offset, count);
+	public void RecvBytes(byte[] buffer, int offset, int count) {
+		// The channel returns fewer bytes only when the server closed the connection.
+		if(stream.Read(buffer, offset, count) < count) {
+			throw new PgSqlException("Stream closed", "08006", null);
+		}
 	}
 
-	public byte[] ReadBytes(int count) {
+	public byte[] RecvBytes(int count) {
 		byte[] bytes = new byte[count];
-		ReadFully(bytes, 0, count);
+		RecvBytes(bytes, 0, count);
 		return bytes;
 	}
 
-	public void WriteCString(string value) {
+	public void Send(string value) {
 		if(stream == null) {
 			throw new PgSqlException("Stream closed");
 		}
@@ -124,7 +128,7 @@ internal sealed class PgSqlStream {
 		WriteToBuffer(bytes, 0, bytes.Length);
 	}
 
-	public void WritePaddedString(string value, int length) {
+	public void Send(string value, int length) {
 		if(stream == null) {
 			throw new PgSqlException("Stream closed");
 		}
@@ -135,7 +139,7 @@ internal sealed class PgSqlStream {
 		WriteToBuffer(bytes, 0, bytes.Length);
 	}
 
-	public void WriteInt32(int value) {
+	public void Send(int value) {
 		WriteInt32At(value, -1);
 	}
 	public void WriteInt32At(int value, int position) {
@@ -148,7 +152,7 @@ internal sealed class PgSqlStream {
 		WriteToBufferAt(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(value)), 0, 4, position);
 	}
 
-	public void WriteInt16(short value) {
+	public void SendShort(short value) {
 		if(stream == null) {
 			throw new PgSqlException("Stream closed");
 		}
@@ -158,7 +162,7 @@ internal sealed class PgSqlStream {
 		WriteToBuffer(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(value)), 0, 2);
 	}
 
-	public void WriteChar(char value) {
+	public void Send(char value) {
 		if(stream == null) {
 			throw new PgSqlException("Stream closed");
 		}
@@ -169,11 +173,11 @@ internal sealed class PgSqlStream {
 		WriteToBuffer(bytes, 0, 1);
 	}
 
-	public void WriteBytes(byte[] buffer) {
+	public void Send(byte[] buffer) {
 		WriteToBuffer(buffer, 0, buffer.Length);
 	}
 
-	public void WriteRawBytes(byte[] buffer, int offset, int count) {
+	public void Send(byte[] buffer, int offset, int count) {
 		if(stream == null) {
 			throw new PgSqlException("Stream closed");
 		}
@@ -269,16 +273,16 @@ internal sealed class PgSqlStream {
 		}
 	}
 
-	public void MarkBufferPosition() {
+	public void BeginMessage() {
 		if(writeBuffer == null) {
 			return;
 		}
 		lengthPosition = (int)writeBuffer.Position;
-		WriteInt32(0);
+		Send(0);
 	}
 
-	public void FinishMessageLength() {
-		if(writeBuffer == null && lengthPosition == -1) {
+	public void EndMessage() {
+		if(writeBuffer == null || lengthPosition == -1) {
 			return;
 		}
 		int len = (int)writeBuffer.Position - lengthPosition;
@@ -289,41 +293,36 @@ internal sealed class PgSqlStream {
 
 	#region Properties
 
-	public bool get_IsBuffered() {
-		return isBuffered;
+	public bool IsBuffered {
+		get { return isBuffered; }
+		set { isBuffered = value; }
 	}
 
-	public void set_IsBuffered(bool value) {
-		isBuffered = value;
+	public Encoding Encoding {
+		get { return textEncoding; }
+		set { textEncoding = value; }
 	}
 
-	public Encoding get_TextEncoding() {
-		return textEncoding;
+	public bool IsClosed {
+		get { return stream == null && channel == null || channel != null && !channel.IsOpen(); }
 	}
 
-	public void set_TextEncoding(Encoding value) {
-		textEncoding = value;
-	}
-
-	public bool get_IsClosed() {
-		return stream == null && channel == null || channel != null && !channel.IsOpen();
-	}
-
-	public int get_Timeout() {
-		if(channel != null) {
-			return channel.GetTimeout();
+	public int Timeout {
+		get {
+			if(channel != null) {
+				return channel.GetTimeout();
+			}
+			return 0;
 		}
-		return 0;
-	}
-
-	public void set_Timeout(int value) {
-		if(channel != null) {
-			channel.SetTimeout(value);
+		set {
+			if(channel != null) {
+				channel.SetTimeout(value);
+			}
 		}
 	}
 
-	public IPEndPoint get_EndPoint() {
-		return ((HttpProxyStream)channel).RemoteEndPoint();
+	public IPEndPoint EndPoint {
+		get { return ((HttpProxyStream)channel).RemoteEndPoint; }
 	}
 	#endregion Properties
 }//PgSqlStream

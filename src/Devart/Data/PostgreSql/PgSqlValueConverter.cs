@@ -42,7 +42,7 @@ namespace Devart.Data.PostgreSql
       return Create(
           connection,
           fieldType, fieldTypeOID, binaryEncoding,
-          charFormat.Session().m(), charFormat.IntegerDatetimes());
+          charFormat.Session.Encoding, charFormat.IntegerDatetimes);
     }
 
     /// <summary>
@@ -448,7 +448,7 @@ namespace Devart.Data.PostgreSql
         case PgSqlType.VarChar:
           return this.ReadRowValue(aVarBindI, anOffset, aLen);
         default:
-          throw new InvalidOperationException(string.Format(ErrorMessages.a("ConvertFailed"), this.h(), typeof(PgSqlRow)));
+          throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.h(), typeof(PgSqlRow)));
       }
     }
 
@@ -466,7 +466,7 @@ namespace Devart.Data.PostgreSql
         case PgSqlType.VarChar:
           return PgSqlPath.Parse(this.ReadText(aVarBindI, anOffset, aLen));
         default:
-          throw new InvalidOperationException(string.Format(ErrorMessages.a("ConvertFailed"), this.h(), typeof(PgSqlPath)));
+          throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.h(), typeof(PgSqlPath)));
       }
     }
 
@@ -484,7 +484,7 @@ namespace Devart.Data.PostgreSql
         case PgSqlType.VarChar:
           return PgSqlLSeg.Parse(this.ReadText(aVarBindI, anOffset, aLen));
         default:
-          throw new InvalidOperationException(string.Format(ErrorMessages.a("ConvertFailed"), this.h(), typeof(PgSqlLSeg)));
+          throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.h(), typeof(PgSqlLSeg)));
       }
     }
 
@@ -501,7 +501,7 @@ namespace Devart.Data.PostgreSql
         case PgSqlType.Interval:
           return this.ReadIntervalValue(aVarBindI, anOffset, aLen);
         default:
-          throw new InvalidOperationException(string.Format(ErrorMessages.a("ConvertFailed"), this.h(), typeof(PgSqlInterval)));
+          throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.h(), typeof(PgSqlInterval)));
       }
     }
 
@@ -539,7 +539,7 @@ namespace Devart.Data.PostgreSql
         case PgSqlType.VarChar:
           return PgSqlCircle.Parse(this.ReadText(aVarBindI, anOffset, aLen));
         default:
-          throw new InvalidOperationException(string.Format(ErrorMessages.a("ConvertFailed"), this.h(), typeof(PgSqlCircle)));
+          throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.h(), typeof(PgSqlCircle)));
       }
     }
 
@@ -557,7 +557,7 @@ namespace Devart.Data.PostgreSql
         case PgSqlType.Box:
           return this.ParseBox(aVarBindI, anOffset, aLen);
         default:
-          throw new InvalidOperationException(string.Format(ErrorMessages.a("ConvertFailed"), this.h(), typeof(PgSqlBox)));
+          throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.h(), typeof(PgSqlBox)));
       }
     }
 
@@ -575,7 +575,7 @@ namespace Devart.Data.PostgreSql
         case PgSqlType.VarChar:
           return PgSqlPolygon.Parse(this.ReadText(aVarBindI, anOffset, aLen));
         default:
-          throw new InvalidOperationException(string.Format(ErrorMessages.a("ConvertFailed"), this.h(), typeof(PgSqlPolygon)));
+          throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.h(), typeof(PgSqlPolygon)));
       }
     }
 
@@ -593,7 +593,7 @@ namespace Devart.Data.PostgreSql
         case PgSqlType.VarChar:
           return PgSqlPoint.Parse(this.ReadText(aVarBindI, anOffset, aLen));
         default:
-          throw new InvalidOperationException(string.Format(ErrorMessages.a("ConvertFailed"), this.h(), typeof(PgSqlPoint)));
+          throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.h(), typeof(PgSqlPoint)));
       }
     }
 
@@ -637,7 +637,7 @@ namespace Devart.Data.PostgreSql
           string oidVector = this.ReadString(aVarBindI, anOffset, aLen);
           return ParseInt32Array(oidVector);
       }
-      throw new InvalidOperationException(string.Format(ErrorMessages.a("ConvertFailed"), this.h(), typeof(Int32[])));
+      throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.h(), typeof(Int32[])));
     }
 
     /// <summary>
@@ -658,7 +658,7 @@ namespace Devart.Data.PostgreSql
         case PgSqlType.VarBit:
           return this.ReadBits(aVarBindI, anOffset, aLen);
       }
-      throw new InvalidOperationException(string.Format(ErrorMessages.a("ConvertFailed"), this.h(), typeof(BitArray)));
+      throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.h(), typeof(BitArray)));
     }
 
     /// <summary>
@@ -681,7 +681,7 @@ namespace Devart.Data.PostgreSql
         case PgSqlType.Money:
           return this.ReadMoneyValue(aVarBindI, anOffset, aLen);
       }
-      throw new InvalidOperationException(string.Format(ErrorMessages.a("ConvertFailed"), this.h(), typeof(double)));
+      throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.h(), typeof(double)));
     }
 
     public virtual PgSqlArray ReadArray(Byte[] aVarBindI, Int32 anOffset, Int32 aLen)
@@ -698,7 +698,7 @@ namespace Devart.Data.PostgreSql
         case PgSqlType.Array:
           return this.ParseArray(aVarBindI, anOffset, aLen);
         default:
-          throw new InvalidOperationException(string.Format(ErrorMessages.a("ConvertFailed"), this.h(), typeof(PgSqlArray)));
+          throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.h(), typeof(PgSqlArray)));
       }
     }
 
@@ -838,7 +838,7 @@ namespace Devart.Data.PostgreSql
       // Int32.MaxValue marks that ParseIntervalParts found no zone offset; any other value is an
       // offset in seconds.
       int offset = Int32.MaxValue;
-      sbyte[] timeParts = null;
+      int[] timeParts = null;
       int y, m, d, w; double s;
       PgSqlConverter.ParseIntervalParts(aVarBindI, anOffset, aLen, out y, out m, out w, out d, ref timeParts, out s, out offset);
 
@@ -854,8 +854,8 @@ namespace Devart.Data.PostgreSql
         offset = 0;
 
       // There are 10,000,000 ticks per second, so one day is 864,000,000,000 ticks. Weeks count as
-      // 7 days, and the sum is done in double before truncating to long.
-      long ticks = (long)(
+      // 7 days, and the sum is done in double before rounding to long.
+      long ticks = (long)Math.Round(
           (24 * 3600 * 10000000L) * 1.0 * (w * 7 + d)
           + (60 * 60 * 10000000L * 1.0) * timeParts[0]
           + (60 * 10000000L * 1.0) * timeParts[1]
@@ -867,18 +867,18 @@ namespace Devart.Data.PostgreSql
     }
 
     /// <summary>
-    /// Weeks are folded into days, and fractional seconds become whole milliseconds with the
-    /// fraction truncated. For example, 1.5 s becomes 1500.
+    /// Weeks are folded into days, and fractional seconds are passed as milliseconds with their
+    /// fraction, so microseconds are kept. For example, 1.5 s becomes 1500.
     /// </summary>
     protected virtual PgSqlInterval ReadIntervalValue(Byte[] aVarBindI, Int32 anOffset, Int32 aLen)
     {
       if (aLen == -1 || aLen == 0)
         return PgSqlInterval.Null;
-      sbyte[] timeParts = null;
+      int[] timeParts = null;
       int y, m, d, w; double s; int t;
       PgSqlConverter.ParseIntervalParts(aVarBindI, anOffset, aLen, out y, out m, out w, out d, ref timeParts, out s, out t);
       // timeParts holds hours, minutes and seconds in that order, as filled by ParseIntervalParts.
-      return new PgSqlInterval(y, m, w * 7 + d, timeParts[0], timeParts[1], timeParts[2], (int)(s * 1000));
+      return new PgSqlInterval(y, m, w * 7 + d, timeParts[0], timeParts[1], timeParts[2], s * 1000);
     }
 
     protected virtual PgSqlTimeStamp ReadTimeStampValue(Byte[] aVarBindI, Int32 anOffset, Int32 aLen)
@@ -982,7 +982,7 @@ namespace Devart.Data.PostgreSql
           if (value[j] == '0')
             ret.Set(i - j, false);
           else
-            throw new PgSqlException(ErrorMessages.a("CannotConvert"));
+            throw new PgSqlException(ErrorMessages.GetString("CannotConvert"));
       }
       return ret;
     }
@@ -1019,7 +1019,7 @@ namespace Devart.Data.PostgreSql
             return false;
           }
         default:
-          throw new PgSqlException(ErrorMessages.a("Can_Not_Convert_To_Bool"));
+          throw new PgSqlException(ErrorMessages.GetString("Can_Not_Convert_To_Bool"));
       }
     }
 
@@ -1040,10 +1040,10 @@ namespace Devart.Data.PostgreSql
     protected virtual PgSqlRow ReadRowValue(Byte[] aVarBindI, Int32 anOffset, Int32 aLen)
     {
       if (this.sqlType != PgSqlType.Row)
-        throw new PgSqlException(ErrorMessages.a("CannotConvert"));
+        throw new PgSqlException(ErrorMessages.GetString("CannotConvert"));
       PgSqlRowType rowType = PgSqlRowType.GetCachedRowTypeByOid(typeOid);
       if (rowType == null)
-        throw new PgSqlException(ErrorMessages.a("CannotConvert"));
+        throw new PgSqlException(ErrorMessages.GetString("CannotConvert"));
       return PgSqlRow.ParseRaw(rowType, aVarBindI, anOffset, aLen, pw, 0);
     }
 

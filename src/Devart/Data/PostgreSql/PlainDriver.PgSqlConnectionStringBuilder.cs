@@ -291,7 +291,7 @@ namespace Devart.Data.PostgreSql
       }
       // This is reached only for a Keyword with no case above. The message uses the canonical name
       // from _Keywords.
-      throw new NotSupportedException(ErrorMessages.a("KeywordNotSupported", _Keywords[(int)value]));
+      throw new NotSupportedException(ErrorMessages.GetString("KeywordNotSupported", _Keywords[(int)value]));
     }
 
     /// <summary>
@@ -316,7 +316,7 @@ namespace Devart.Data.PostgreSql
       if (Devart.Common.Utils.TryGetValue(_KeywordsMap, keyword, out value))
         return (Keyword)value;
 
-      throw new NotSupportedException(ErrorMessages.a("KeywordNotSupported", keyword));
+      throw new NotSupportedException(ErrorMessages.GetString("KeywordNotSupported", keyword));
     }
 
     /// <exclude/>
@@ -454,7 +454,7 @@ namespace Devart.Data.PostgreSql
           _ValidateConnection = false;
           break;
         default:
-          throw new NotSupportedException(ErrorMessages.a("KeywordNotSupported", _Keywords[(int)index]));
+          throw new NotSupportedException(ErrorMessages.GetString("KeywordNotSupported", _Keywords[(int)index]));
       }
     }
 
@@ -577,7 +577,7 @@ namespace Devart.Data.PostgreSql
         case "ver30":
           return ProtocolVersion.Ver30;
         default:
-          throw new ArgumentException(ErrorMessages.a("InvalidProtocol"));
+          throw new ArgumentException(ErrorMessages.GetString("InvalidProtocol"));
       }
     }
 
@@ -596,7 +596,7 @@ namespace Devart.Data.PostgreSql
         case ProtocolVersion.Ver30:
           return "3";
         default:
-          throw new System.ArgumentException(ErrorMessages.a("InvalidProtocolValue"));
+          throw new System.ArgumentException(ErrorMessages.GetString("InvalidProtocolValue"));
       }
     }
 
@@ -694,7 +694,7 @@ namespace Devart.Data.PostgreSql
               return;
           }
           // This is reached only for a Keyword the switch does not handle.
-          throw new NotSupportedException(ErrorMessages.a("KeywordNotSupported", keyword));
+          throw new NotSupportedException(ErrorMessages.GetString("KeywordNotSupported", keyword));
         }
         Remove(keyword);
       }

@@ -1,0 +1,39 @@
+using System;
+
+namespace Devart.Common
+{
+  /// <summary>
+  /// Designer description given by a resource key (e.g. "DbConnection_User"); the key itself is
+  /// the description text.
+  /// </summary>
+  [AttributeUsage(AttributeTargets.Class | AttributeTargets.Property | AttributeTargets.Event)]
+  public class n : System.ComponentModel.DescriptionAttribute
+  {
+    public n(string resourceKey)
+      : base(resourceKey)
+    {
+    }
+  }
+
+  /// <summary>
+  /// The same description attribute under the name used on adapters and command builders.
+  /// </summary>
+  public class ResourceKeyAttribute : n
+  {
+    public ResourceKeyAttribute(string resourceKey)
+      : base(resourceKey)
+    {
+    }
+  }
+
+  /// <summary>
+  /// The same description attribute under the name used on parameters.
+  /// </summary>
+  public class DescriptionAttribute : n
+  {
+    public DescriptionAttribute(string resourceKey)
+      : base(resourceKey)
+    {
+    }
+  }
+}

@@ -1,0 +1,512 @@
+using System;
+using System.Collections;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using Devart.Common;
+
+namespace Devart.Data.PostgreSql
+{
+	#region PgSqlStage
+
+	/// <summary>
+	/// Where the protocol is in an exchange with the server.
+	/// </summary>
+	internal enum PgSqlStage
+	{
+		/// <summary>Idle: ReadyForQuery was received, or the last batch ended.</summary>
+		Stage0,
+		/// <summary>Startup and authentication are in progress.</summary>
+		Stage1,
+		/// <summary>A statement has been parsed and described.</summary>
+		Stage5,
+		/// <summary>Parse and Describe are being sent.</summary>
+		Stage6,
+		/// <summary>A query or a portal is executing.</summary>
+		Stage8,
+		/// <summary>The portal is suspended; more rows can be fetched.</summary>
+		Stage9
+	}
+
+	#endregion
+
+	#region ProtocolBase
+
+	/// <summary>
+	/// The protocol engine shared by the version 2 and version 3 handlers. It owns the stream, the
+	/// startup and authentication exchange, the receive loop and the cancel request. Message
+	/// layouts that differ between the versions are left to the handlers' hooks.
+	/// </summary>
+	internal abstract class ProtocolBase
+	{
+		private PgSqlConnectionInternal connection;
+		private PgSqlStream stream;
+		private PgSqlStage state;
+		private ResultSet currentResult;
+		private int processId;
+		private int secretKey;
+		private string userName;
+		private string password;
+
+		/// <summary>
+		/// Names of statements to close after the next query.
+		/// </summary>
+		protected readonly ArrayList notices = new ArrayList();
+
+		#region Constructors
+
+		protected ProtocolBase(PgSqlConnectionInternal connection)
+		{
+			this.connection = connection;
+			this.state = PgSqlStage.Stage0;
+		}
+
+		#endregion
+
+		#region Properties
+
+		public abstract ProtocolVersion Version { get; }
+
+		public PgSqlStream Stream
+		{
+			get { return stream; }
+		}
+
+		public PgSqlConnectionInternal Connection
+		{
+			get { return connection; }
+		}
+
+		public PgSqlStage State
+		{
+			get { return state; }
+		}
+
+		public ResultSet CurrentResult
+		{
+			get { return currentResult; }
+			set { currentResult = value; }
+		}
+
+		/// <summary>
+		/// True when the current result runs as a simple Query with the parameters inlined; false
+		/// when it uses Parse, Bind and Execute.
+		/// </summary>
+		public bool IsExtendedProtocol
+		{
+			get { return currentResult != null && currentResult.UseExtendedProtocol(); }
+		}
+
+		#endregion
+
+		#region Abstract members
+
+		public abstract void ExecuteQuery2(ResultSet result);
+
+		public abstract void FetchCursor(ResultSet result);
+
+		public abstract void Parse(ResultSet result);
+
+		public abstract void Describe(ResultSet result);
+
+		public abstract bool ProcessResponse(bool async, bool throwError);
+
+		internal abstract int ReadRowsInto(int functionId, byte[][] arguments, int[] offsets, int[] lengths, byte[] result, int resultOffset);
+
+		protected abstract void SendPassword(string password);
+
+		protected abstract void SendCryptPassword(string password);
+
+		protected abstract void SendMd5Password(string userName, string password);
+
+		protected abstract void SendGssToken(byte[] data);
+
+		protected abstract void SendStartup(string database, string userName);
+
+		/// <summary>
+		/// Reads the length word of a message: the version 3 length, or 0 in version 2, which has
+		/// none.
+		/// </summary>
+		protected abstract int ReadMessageType();
+
+		protected abstract void HandleNotification();
+
+		protected abstract void HandleDataRow(bool useRowBuffer);
+
+		protected abstract void HandleRowDescription();
+
+		protected abstract void SendExecute(ResultSet result);
+
+		protected abstract PgSqlError ReadError(char messageType);
+
+		#endregion
+
+		#region Connect and disconnect
+
+		/// <summary>
+		/// Opens the stream and runs startup and authentication up to the first ReadyForQuery. On
+		/// failure the stream is closed before the exception leaves.
+		/// </summary>
+		public void Connect(string host, int port, int timeout, string database, string userName, string password)
+		{
+			stream = new PgSqlStream(host, port, timeout);
+			this.userName = userName;
+			this.password = password;
+			try
+			{
+				SetState(PgSqlStage.Stage1, null);
+				SendStartup(database, userName);
+				Sync(true);
+			}
+			catch
+			{
+				stream.Close();
+				throw;
+			}
+			finally
+			{
+				this.password = null;
+			}
+		}
+
+		/// <summary>
+		/// Sends Terminate and closes the stream.
+		/// </summary>
+		public void Disconnect()
+		{
+			try
+			{
+				HandleMessageType('X');
+				OnStartup();
+				FlushStream();
+			}
+			finally
+			{
+				stream.Close();
+				SetState(PgSqlStage.Stage0, null);
+			}
+		}
+
+		/// <summary>
+		/// Checks that the server still answers. With throwError false a failure gives false.
+		/// </summary>
+		public bool ProcessUntil(bool throwError)
+		{
+			return ProcessResponse(true, throwError);
+		}
+
+		/// <summary>
+		/// Asks the server to cancel the running query. The request goes over a second connection
+		/// to the same server and carries the key from BackendKeyData.
+		/// </summary>
+		public void SendCancelRequest()
+		{
+			IPEndPoint endPoint = stream.EndPoint;
+			PgSqlStream cancelStream = new PgSqlStream(endPoint.Address.ToString(), endPoint.Port, stream.Timeout / 1000);
+			try
+			{
+				cancelStream.Send(16);
+				cancelStream.Send(80877102);
+				cancelStream.Send(processId);
+				cancelStream.Send(secretKey);
+				cancelStream.FlushBuffer();
+			}
+			finally
+			{
+				cancelStream.Close();
+			}
+		}
+
+		/// <summary>
+		/// The timeout is in seconds; 0 waits without limit.
+		/// </summary>
+		public void SetCommandTimeout(int seconds)
+		{
+			stream.Timeout = seconds * 1000;
+		}
+
+		/// <summary>
+		/// Brings the protocol back to idle after a failed execute. Nothing is sent when the
+		/// exchange already ended, so errors read up to ReadyForQuery cost no round trip.
+		/// </summary>
+		public void Recover()
+		{
+			if (state != PgSqlStage.Stage0 && stream != null && !stream.IsClosed)
+			{
+				try
+				{
+					ProcessResponse(true, false);
+				}
+				catch
+				{
+				}
+			}
+			SetState(PgSqlStage.Stage0, null);
+		}
+
+		#endregion
+
+		#region Execution
+
+		public virtual void Flush()
+		{
+			FlushStream();
+		}
+
+		/// <summary>
+		/// Runs the whole result: a simple Query, or with Parse/Bind/Execute a Describe that reads
+		/// every row.
+		/// </summary>
+		public virtual void ExecuteQuery(ResultSet result)
+		{
+			SetState(PgSqlStage.Stage8, result);
+			if (IsExtendedProtocol)
+			{
+				SendExecute(result);
+				Sync(true);
+			}
+			else
+				Describe(result);
+		}
+
+		/// <summary>
+		/// Runs the result if execute is set. Unless keepResult is set, the protocol forgets it
+		/// afterwards; with dispose it is disposed.
+		/// </summary>
+		protected void FinishResult(ResultSet result, bool execute, bool keepResult, bool dispose)
+		{
+			try
+			{
+				if (execute)
+					ExecuteQuery(result);
+			}
+			finally
+			{
+				if (!keepResult && CurrentResult == result)
+					CurrentResult = null;
+				if (dispose)
+					result.Dispose();
+			}
+		}
+
+		protected void SetState(PgSqlStage state, ResultSet result)
+		{
+			this.state = state;
+			this.currentResult = result;
+		}
+
+		protected void FlushStream()
+		{
+			stream.FlushBuffer();
+		}
+
+		/// <summary>
+		/// Reads and dispatches messages until a handler returns false: at ReadyForQuery, at a
+		/// function result, or where a handler ends a batch.
+		/// </summary>
+		protected void Sync(bool synchronous)
+		{
+			while (HandleMessage(stream.RecvByteStrict(), true, synchronous))
+			{
+			}
+		}
+
+		/// <summary>
+		/// Writes the type byte of a message. Version 3 adds the length word.
+		/// </summary>
+		protected virtual void HandleMessageType(char type)
+		{
+			stream.Send(type);
+		}
+
+		/// <summary>
+		/// Ends a message. Version 3 writes its length here.
+		/// </summary>
+		protected virtual void OnStartup()
+		{
+		}
+
+		/// <summary>
+		/// Handles one message whose type byte was read. Returns false to end the receive loop.
+		/// A server error is read up to ReadyForQuery and then thrown; with throwError false it is
+		/// reported to the connection instead.
+		/// </summary>
+		protected virtual bool HandleMessage(char type, bool throwError, bool synchronous)
+		{
+			switch (type)
+			{
+				case 'R':
+					ReadMessageType();
+					Authenticate(stream.RecvInt());
+					return true;
+				case 'S':
+					stream.RecvString();
+					stream.RecvString();
+					return true;
+				case 'K':
+					processId = stream.RecvInt();
+					secretKey = stream.RecvInt();
+					return true;
+				case 'Z':
+					SetState(PgSqlStage.Stage0, currentResult);
+					return false;
+				case 'T':
+					HandleRowDescription();
+					return true;
+				case 'D':
+					HandleDataRow(false);
+					return true;
+				case 'C':
+					ReadMessageType();
+					HandleCommandComplete(stream.RecvString());
+					return true;
+				case 'I':
+					return true;
+				case 'n':
+					ReadMessageType();
+					return true;
+				case 's':
+					ReadMessageType();
+					SetState(PgSqlStage.Stage9, currentResult);
+					return false;
+				case 'V':
+					return false;
+				case 'A':
+					HandleNotification();
+					return true;
+				case 'N':
+				{
+					PgSqlErrorCollection errors = new PgSqlErrorCollection();
+					errors.Add(ReadError(type));
+					connection.ReportErrors(errors);
+					return true;
+				}
+				case 'E':
+				{
+					PgSqlError error = ReadError(type);
+					if (state != PgSqlStage.Stage1)
+						EndFailedExchange();
+					if (!throwError)
+					{
+						PgSqlErrorCollection errors = new PgSqlErrorCollection();
+						errors.Add(error);
+						connection.ReportErrors(errors);
+						return false;
+					}
+					throw new PgSqlException(error);
+				}
+				default:
+					throw new PgSqlException(ErrorMessages.GetString("Unexpected_Server_Response"));
+			}
+		}
+
+		/// <summary>
+		/// After an error the server skips to the next Sync. When the Execute was only flushed, a
+		/// Sync is sent first; then everything up to ReadyForQuery is read.
+		/// </summary>
+		private void EndFailedExchange()
+		{
+			if (Version == ProtocolVersion.Ver30 && state == PgSqlStage.Stage8 && currentResult != null
+				&& !IsExtendedProtocol && !currentResult.Prefetch)
+			{
+				ProcessResponse(true, true);
+				return;
+			}
+			while (HandleMessage(stream.RecvByteStrict(), false, false))
+			{
+			}
+		}
+
+		/// <summary>
+		/// Reads the tag of CommandComplete: "INSERT oid rows", "UPDATE rows", "SELECT rows" and
+		/// so on. The count is the last word; INSERT also carries the new row's OID.
+		/// </summary>
+		private void HandleCommandComplete(string tag)
+		{
+			if (currentResult == null)
+				return;
+			string[] words = tag.Split(' ');
+			int rows;
+			long oid = 0;
+			if (words.Length < 2 || !int.TryParse(words[words.Length - 1], out rows))
+				rows = -1;
+			if (words[0] == "INSERT" && words.Length > 2)
+				long.TryParse(words[1], out oid);
+			currentResult.CommandComplete(words[0], rows, oid);
+		}
+
+		#endregion
+
+		#region Authentication
+
+		private void Authenticate(int method)
+		{
+			switch (method)
+			{
+				case 0:
+					break;
+				case 3:
+					SendPassword(password);
+					break;
+				case 4:
+					SendCryptPassword(password);
+					break;
+				case 5:
+					SendMd5Password(userName, password);
+					break;
+				default:
+					throw new PgSqlException(String.Format("Authentication method {0} is not supported.", method));
+			}
+		}
+
+		/// <summary>
+		/// Builds the md5 password message body: the length word, then "md5" followed by the hex
+		/// md5 of (hex md5 of password + user) + salt, then a zero byte.
+		/// </summary>
+		protected byte[] ComputeMd5Password(string userName, string password, byte[] salt)
+		{
+			using (MD5 md5 = MD5.Create())
+			{
+				string inner = ToHex(md5.ComputeHash(Encoding.UTF8.GetBytes(password + userName)));
+				byte[] innerBytes = Encoding.ASCII.GetBytes(inner);
+				byte[] salted = new byte[innerBytes.Length + salt.Length];
+				innerBytes.CopyTo(salted, 0);
+				salt.CopyTo(salted, innerBytes.Length);
+				byte[] text = Encoding.ASCII.GetBytes("md5" + ToHex(md5.ComputeHash(salted)));
+
+				byte[] result = new byte[4 + text.Length + 1];
+				BitConverter.GetBytes(IPAddress.HostToNetworkOrder(result.Length)).CopyTo(result, 0);
+				text.CopyTo(result, 4);
+				return result;
+			}
+		}
+
+		private static string ToHex(byte[] data)
+		{
+			StringBuilder sb = new StringBuilder(data.Length * 2);
+			for (int i = 0; i < data.Length; i++)
+				sb.Append(data[i].ToString("x2"));
+			return sb.ToString();
+		}
+
+		#endregion
+	}
+
+	#endregion
+
+	#region Md5PasswordHasher
+
+	/// <summary>
+	/// Stand-in for the old crypt(3) login (authentication code 4), which no supported server
+	/// offers any more: it only refuses.
+	/// </summary>
+	internal static class Md5PasswordHasher
+	{
+		public static string Crypt(string salt, string password)
+		{
+			throw new PgSqlException("crypt authentication is not supported.");
+		}
+	}
+
+	#endregion
+}
