@@ -235,7 +235,7 @@ namespace Devart.Common {
         /// <summary>
         /// Drops the prepared statement; a derived command releases it on the server first.
         /// </summary>
-        protected virtual void Unprepare() {
+        public virtual void Unprepare() {
             bool wasPrepared = IsPrepared;
             stmt = null;
             sql = null;

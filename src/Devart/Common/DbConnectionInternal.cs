@@ -135,9 +135,12 @@ namespace Devart.Common
 			get { throw new InvalidOperationException(ErrorMessages.GetString("ConnMustOpen")); }
 		}
 
+		/// <summary>
+		/// A closed connection has no normalized version (callers catch NotSupportedException).
+		/// </summary>
 		public virtual string ServerVersionNormalized
 		{
-			get { throw new InvalidOperationException(ErrorMessages.GetString("ConnMustOpen")); }
+			get { throw new NotSupportedException(); }
 		}
 
 		public abstract ConnectionState State { get; }

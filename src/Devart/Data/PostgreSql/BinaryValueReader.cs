@@ -218,7 +218,13 @@ namespace Devart.Data.PostgreSql
         if (length != 4)
           throw new PgSqlException("Wrong format value");
         int daysFrom2000 = IPAddress.HostToNetworkOrder(BitConverter.ToInt32(data, index));
+        // int.MaxValue and int.MinValue are the server's infinity and -infinity.
+        if (daysFrom2000 == int.MaxValue)
+          return PgSqlTimeStamp.PositiveInfinity;
+        if (daysFrom2000 == int.MinValue)
+          return PgSqlTimeStamp.NegativeInfinity;
         PgSqlTimeStamp compatibleDateTime = new PgSqlTimeStamp(2000, 1, 1);
+        compatibleDateTime.Date = true;
         return compatibleDateTime.AddDays(daysFrom2000);
       }
 

@@ -77,7 +77,7 @@ namespace Devart.Data.PostgreSql
     /// <summary>
     /// Called to to release all resources that is used by prepared statement.
     /// </summary>
-    protected override void Unprepare()
+    public override void Unprepare()
     {
       this.ReleaseStatement();
     }

@@ -1114,6 +1114,10 @@ namespace Devart.Data.PostgreSql
 			string str = encoding.GetString(buffer, offset, length);
 			if (str == null)
 				return null;
+			// From 9.0 the server writes bytea in hex format by default: "\x" and two hex
+			// digits per byte.
+			if (str.StartsWith("\\x"))
+				return Convert.FromHexString(str.Substring(2));
 
 			int count = str.Length;
 			byte[] bytes = new byte[count];
@@ -2446,7 +2450,16 @@ namespace Devart.Data.PostgreSql
 					else if (val.GetType() == typeof(DateTime))
 						pdt = new PgSqlTimeStamp((DateTime)val);
 					else if (val.GetType() == typeof(string))
-						pdt = PgSqlTimeStamp.Parse((string)val, PgSqlTimeStamp.GetFormatForParse(DateTimeFormatInfo.CurrentInfo.ShortDatePattern, false));
+					{
+						try
+						{
+							pdt = PgSqlTimeStamp.Parse((string)val, PgSqlTimeStamp.GetFormatForParse(DateTimeFormatInfo.CurrentInfo.ShortDatePattern, false));
+						}
+						catch
+						{
+							pdt = PgSqlTimeStamp.Parse((string)val, false);
+						}
+					}
 					else
 						throw new PgSqlException(Devart.Common.ErrorMessages.GetString("CannotConvert"));
 
@@ -2510,6 +2523,10 @@ namespace Devart.Data.PostgreSql
 						ret = QuoteValue((string)val, q);
 					else
 						throw new PgSqlException(Devart.Common.ErrorMessages.GetString("CannotConvert"));
+					// A time with time zone given as TimeSpan or DateTime is local time, as in
+					// the binary form.
+					if (dataTypeOID == PgSqlType.TimeTZ && (val is TimeSpan || val is DateTime))
+						ret = ret.Substring(0, ret.Length - q.Length) + new PgSqlTimeStamp(DateTime.Now).ToString("TZH:TZM") + q;
 					break;
 				}
 				case PgSqlType.Interval :

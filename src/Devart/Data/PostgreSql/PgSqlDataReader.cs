@@ -848,10 +848,10 @@ namespace Devart.Data.PostgreSql
 		{
 			for (int i = 0; i < tables.Count; i++)
 			{
-				command.Parameters.Add(new PgSqlParameter("table" + i, tables[i].Name));
+				command.Parameters.Add(new PgSqlParameter("table" + i, (object)tables[i].Name));
 
 				if (withSchemas && !Devart.Common.Utils.IsEmpty(tables[i].Schema))
-					command.Parameters.Add(new PgSqlParameter("schema" + i, tables[i].Schema));
+					command.Parameters.Add(new PgSqlParameter("schema" + i, (object)tables[i].Schema));
 			}
 		}
 

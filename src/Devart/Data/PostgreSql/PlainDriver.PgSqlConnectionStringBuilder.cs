@@ -145,6 +145,7 @@ namespace Devart.Data.PostgreSql
       hash.Add("IntegratedSecurity", Keyword.IntegratedSecurity2);
       hash.Add("Enlist", Keyword.Enlist2);
       hash.Add("Transaction Scope Local", Keyword.TransactionScopeLocal2);
+      hash.Add("TransactionScopeLocal", Keyword.TransactionScopeLocal2);
       hash.Add("UnpreparedExecute", Keyword.UnpreparedExecute2);
       hash.Add("Unprepared Execute", Keyword.UnpreparedExecute2);
       hash.Add("Validate Connection", Keyword.ValidateConnection2);

@@ -1,0 +1,316 @@
+namespace Devart.Tests
+{
+    using System;
+    using System.Collections;
+    using System.Collections.Generic;
+    using System.Globalization;
+    using System.Linq;
+    using Devart.Data.PostgreSql;
+    using Xunit;
+
+    /// <summary>
+    /// P5: each value goes to the server as a parameter, on the prepared (binary) path and on the
+    /// UnpreparedExecute (text) path, and comes back through its typed getter equal to what was sent;
+    /// the server's own text of the value is checked too.
+    /// </summary>
+    public class ValueTypeTests : IClassFixture<ValueTypeTests.Schema>
+    {
+        public class Schema : IDisposable
+        {
+            public Schema()
+            {
+                using (var connection = TestServer.Open())
+                {
+                    TestServer.Scalar(connection, "DROP SCHEMA IF EXISTS t_val CASCADE");
+                    TestServer.Scalar(connection, "CREATE SCHEMA t_val");
+                    TestServer.Scalar(connection, "CREATE TYPE t_val.pair AS (a int, b text, c numeric, d timestamp)");
+                }
+            }
+
+            public void Dispose()
+            {
+                using (var connection = TestServer.Open())
+                {
+                    TestServer.Scalar(connection, "DROP SCHEMA IF EXISTS t_val CASCADE");
+                }
+            }
+        }
+
+        /// <summary>Each case once per path: prepared (false) and UnpreparedExecute (true).</summary>
+        private static IEnumerable<object[]> BothPaths(params object[][] cases)
+        {
+            foreach (var unprepared in new[] { false, true })
+            {
+                foreach (var row in cases)
+                {
+                    yield return new object[] { unprepared }.Concat(row).ToArray();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Sends the parameter in SELECT CAST(:p AS type), CAST(CAST(:p AS type) AS text) and gives the reader on
+        /// its row to <paramref name="read"/>; also returns the server's text of the value.
+        /// </summary>
+        private static T RoundTrip<T>(bool unprepared, string sqlType, PgSqlParameter parameter, Func<PgSqlDataReader, T> read, out string serverText, string setup = null)
+        {
+            using (var connection = TestServer.Open())
+            {
+                if (setup != null)
+                {
+                    TestServer.Scalar(connection, setup);
+                }
+                var sql = string.Format("SELECT CAST(:p AS {0}), CAST(CAST(:p AS {0}) AS text)", sqlType);
+                using (var command = new PgSqlCommand(sql, connection))
+                {
+                    command.UnpreparedExecute = unprepared;
+                    parameter.ParameterName = "p";
+                    command.Parameters.Add(parameter);
+                    using (var reader = command.ExecuteReader())
+                    {
+                        Assert.True(reader.Read());
+                        serverText = reader.GetString(1);
+                        return read(reader);
+                    }
+                }
+            }
+        }
+
+        public static IEnumerable<object[]> TimeStamps => BothPaths(
+            new object[] { "date", PgSqlType.Date, "2024-02-29", "2024-02-29" },
+            new object[] { "date", PgSqlType.Date, "0044-03-15 BC", "0044-03-15 BC" },
+            new object[] { "date", PgSqlType.Date, "infinity", "infinity" },
+            new object[] { "timestamp", PgSqlType.TimeStamp, "2024-02-29 13:14:15.123456", "2024-02-29 13:14:15.123456" },
+            new object[] { "timestamp", PgSqlType.TimeStamp, "0044-03-15 12:00:01.5 BC", "0044-03-15 12:00:01.5 BC" },
+            new object[] { "timestamp", PgSqlType.TimeStamp, "-infinity", "-infinity" },
+            new object[] { "timestamptz", PgSqlType.TimeStampTZ, "2024-07-01 13:14:15.25+00", "2024-07-01 18:44:15.25+05:30" },
+            new object[] { "timestamptz", PgSqlType.TimeStampTZ, "infinity", "infinity" });
+
+        [Theory]
+        [MemberData(nameof(TimeStamps))]
+        public void TimeStampRoundTrips(bool unprepared, string sqlType, PgSqlType type, string text, string expectedServerText)
+        {
+            var sent = PgSqlTimeStamp.Parse(text, type == PgSqlType.TimeStampTZ);
+            Assert.Equal(text, sent.ToString());
+
+            string serverText;
+            var got = RoundTrip(unprepared, sqlType, new PgSqlParameter { PgSqlType = type, Value = sent },
+                r => r.GetPgSqlTimeStamp(0), out serverText, "SET TIME ZONE 'Asia/Kolkata'");
+
+            Assert.Equal(expectedServerText, serverText);
+            Assert.Equal(sent, got);
+            Assert.Equal(text, got.ToString());
+        }
+
+        public static IEnumerable<object[]> Times => BothPaths(
+            new object[] { "time", PgSqlType.Time, "13:14:15.25" },
+            new object[] { "timetz", PgSqlType.TimeTZ, "13:14:15.25+00" });
+
+        [Theory]
+        [MemberData(nameof(Times))]
+        public void TimeOfDayRoundTrips(bool unprepared, string sqlType, PgSqlType type, string expectedServerText)
+        {
+            var sent = PgSqlTimeStamp.Parse("13:14:15.25", "HH24:MI:SS.US");
+
+            string serverText;
+            var got = RoundTrip(unprepared, sqlType, new PgSqlParameter { PgSqlType = type, Value = sent },
+                r => r.GetTimeSpan(0), out serverText);
+
+            Assert.Equal(expectedServerText, serverText);
+            Assert.Equal(sent.TimeOfDay, got);
+        }
+
+        public static IEnumerable<object[]> Intervals => BothPaths(
+            new object[] { "1 year 2 mons 3 days 04:05:06.789" },
+            new object[] { "-1 days +02:00:00" },
+            new object[] { "200:00:00" },
+            new object[] { "-3 mons -00:00:00.000001" });
+
+        [Theory]
+        [MemberData(nameof(Intervals))]
+        public void IntervalRoundTrips(bool unprepared, string text)
+        {
+            var sent = PgSqlInterval.Parse(text);
+            Assert.Equal(text, sent.ToString());
+
+            string serverText;
+            var got = RoundTrip(unprepared, "interval", new PgSqlParameter { PgSqlType = PgSqlType.Interval, Value = sent },
+                r => r.GetPgSqlInterval(0), out serverText);
+
+            Assert.Equal(text, serverText);
+            Assert.Equal(sent, got);
+        }
+
+        public static IEnumerable<object[]> Arrays => BothPaths(
+            new object[] { "int[]", "{1,-2,3}" },
+            new object[] { "int[]", "{{1,2,3},{4,5,6}}" },
+            new object[] { "text[]", "{a,\"b c\",O'Brien}" },
+            new object[] { "numeric[]", "{1.5,123456789.123,5}" },
+            new object[] { "timestamp[]", "{\"2024-02-29 13:14:15.5\",\"1999-12-31 00:00:00\"}" },
+            new object[] { "point[]", "{\"(1,2)\",\"(3.5,-4)\"}" });
+
+        [Theory]
+        [MemberData(nameof(Arrays))]
+        public void ArrayRoundTrips(bool unprepared, string sqlType, string text)
+        {
+            var elementType = new Dictionary<string, PgSqlType>
+            {
+                { "int[]", PgSqlType.Int }, { "text[]", PgSqlType.Text }, { "numeric[]", PgSqlType.Numeric },
+                { "timestamp[]", PgSqlType.TimeStamp }, { "point[]", PgSqlType.Point },
+            }[sqlType];
+            var sent = PgSqlArray.Parse(text, elementType);
+            Assert.Equal(text, sent.ToString());
+
+            string serverText;
+            var got = RoundTrip(unprepared, sqlType, new PgSqlParameter { PgSqlType = PgSqlType.Array, Value = sent },
+                r => r.GetPgSqlArray(0), out serverText);
+
+            Assert.Equal(text, serverText);
+            Assert.Equal(sent.Rank, got.Rank);
+            Assert.Equal(sent.Cast<object>().Select(e => e.ToString()), got.Cast<object>().Select(e => e.ToString()));
+            Assert.True(sent == got);
+        }
+
+        public static IEnumerable<object[]> Geometrics => BothPaths(
+            new object[] { "point", PgSqlType.Point, "(1.5,-2)" },
+            new object[] { "lseg", PgSqlType.LSeg, "[(1,2),(3,4)]" },
+            new object[] { "box", PgSqlType.Box, "(3,4),(1,2)" },
+            new object[] { "path", PgSqlType.Path, "[(0,0),(1,1),(2,0)]" },
+            new object[] { "path", PgSqlType.Path, "((0,0),(1,1),(2,0))" },
+            new object[] { "polygon", PgSqlType.Polygon, "((0,0),(1,1),(2,0))" },
+            new object[] { "circle", PgSqlType.Circle, "<(1,2),3>" });
+
+        [Theory]
+        [MemberData(nameof(Geometrics))]
+        public void GeometricRoundTrips(bool unprepared, string sqlType, PgSqlType type, string text)
+        {
+            object sent;
+            Func<PgSqlDataReader, object> read;
+            switch (type)
+            {
+                case PgSqlType.Point: sent = PgSqlPoint.Parse(text); read = r => r.GetPgSqlPoint(0); break;
+                case PgSqlType.LSeg: sent = PgSqlLSeg.Parse(text); read = r => r.GetPgSqlLSeg(0); break;
+                case PgSqlType.Box: sent = PgSqlBox.Parse(text); read = r => r.GetPgSqlBox(0); break;
+                case PgSqlType.Path: sent = PgSqlPath.Parse(text); read = r => r.GetPgSqlPath(0); break;
+                case PgSqlType.Polygon: sent = PgSqlPolygon.Parse(text); read = r => r.GetPgSqlPolygon(0); break;
+                default: sent = PgSqlCircle.Parse(text); read = r => r.GetPgSqlCircle(0); break;
+            }
+            Assert.Equal(text, sent.ToString());
+
+            string serverText;
+            var got = RoundTrip(unprepared, sqlType, new PgSqlParameter { PgSqlType = type, Value = sent }, read, out serverText);
+
+            Assert.Equal(text, serverText);
+            Assert.Equal(sent, got);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void RowRoundTrips(bool unprepared)
+        {
+            using (var connection = TestServer.Open())
+            {
+                var sent = new PgSqlRow("t_val.pair", connection);
+                sent["a"] = 7;
+                sent["b"] = "x, \"y\"";
+                sent["c"] = 12.25m;
+                sent["d"] = new DateTime(2024, 2, 29, 13, 14, 15);
+
+                using (var command = new PgSqlCommand("SELECT CAST(:p AS t_val.pair), CAST(CAST(:p AS t_val.pair) AS text)", connection))
+                {
+                    command.UnpreparedExecute = unprepared;
+                    command.Parameters.Add(new PgSqlParameter { ParameterName = "p", RowTypeName = "t_val.pair", Value = sent });
+                    using (var reader = command.ExecuteReader())
+                    {
+                        Assert.True(reader.Read());
+                        Assert.Equal("(7,\"x, \"\"y\"\"\",12.25,\"2024-02-29 13:14:15\")", reader.GetString(1));
+
+                        var rowType = reader.GetPgSqlRowType(0);
+                        Assert.Equal("pair", rowType.Name.Split('.').Last());
+                        Assert.Equal(new[] { "a", "b", "c", "d" }, rowType.Attributes.Cast<PgSqlAttribute>().Select(a => a.Name));
+
+                        var got = reader.GetPgSqlRow(0);
+                        Assert.Equal(7, Convert.ToInt32(got["a"]));
+                        Assert.Equal("x, \"y\"", got["b"].ToString());
+                        Assert.Equal(12.25m, Convert.ToDecimal(got["c"]));
+                        Assert.Equal(new DateTime(2024, 2, 29, 13, 14, 15), Convert.ToDateTime(got["d"] is PgSqlTimeStamp ? ((PgSqlTimeStamp)got["d"]).Value : got["d"]));
+                    }
+                }
+            }
+        }
+
+        public static IEnumerable<object[]> Bits => BothPaths(
+            new object[] { "bit(5)", PgSqlType.Bit },
+            new object[] { "varbit", PgSqlType.VarBit });
+
+        [Theory]
+        [MemberData(nameof(Bits))]
+        public void BitArrayRoundTrips(bool unprepared, string sqlType, PgSqlType type)
+        {
+            var sent = new BitArray(new[] { true, true, false, false, false });
+
+            string serverText;
+            var got = RoundTrip(unprepared, sqlType, new PgSqlParameter { PgSqlType = type, Value = sent },
+                r => r.GetBitArray(0), out serverText);
+
+            Assert.Equal("11000", serverText);
+            Assert.Equal(sent.Cast<bool>(), got.Cast<bool>());
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void BlobAndTextRoundTrip(bool unprepared)
+        {
+            var bytes = new byte[] { 0, 1, 39, 92, 127, 128, 255 };
+            string serverText;
+            var blob = RoundTrip(unprepared, "bytea", new PgSqlParameter { PgSqlType = PgSqlType.ByteA, Value = new PgSqlBlob(bytes) },
+                r => r.GetPgSqlBlob(0), out serverText);
+            Assert.Equal("\\x0001275c7f80ff", serverText);
+            Assert.Equal(bytes, blob.Value);
+
+            var text = "it's a \\ \"test\"";
+            var got = RoundTrip(unprepared, "text", new PgSqlParameter { PgSqlType = PgSqlType.Text, Value = new PgSqlText(text) },
+                r => r.GetPgSqlText(0), out serverText);
+            Assert.Equal(text, serverText);
+            Assert.Equal(text, got.Value);
+        }
+
+        public static IEnumerable<object[]> Numbers => BothPaths(
+            new object[] { "money", PgSqlType.Money, "1.15", "$1.15" },
+            new object[] { "money", PgSqlType.Money, "0.29", "$0.29" },
+            new object[] { "money", PgSqlType.Money, "21474836.48", "$21,474,836.48" },
+            new object[] { "numeric", PgSqlType.Numeric, "1.005", "1.005" },
+            new object[] { "numeric", PgSqlType.Numeric, "1.0005", "1.0005" },
+            new object[] { "numeric", PgSqlType.Numeric, "-0.12340005", "-0.12340005" },
+            new object[] { "numeric(12,3)", PgSqlType.Numeric, "123456789.120", "123456789.120" });
+
+        [Theory]
+        [MemberData(nameof(Numbers))]
+        public void MoneyAndNumericRoundTrip(bool unprepared, string sqlType, PgSqlType type, string value, string expectedServerText)
+        {
+            var sent = decimal.Parse(value, CultureInfo.InvariantCulture);
+
+            string serverText;
+            var got = RoundTrip(unprepared, sqlType, new PgSqlParameter { PgSqlType = type, Value = sent },
+                r => r.GetDecimal(0), out serverText);
+
+            Assert.Equal(expectedServerText, serverText);
+            Assert.Equal(sent, got);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void UuidRoundTrips(bool unprepared)
+        {
+            var sent = new Guid("0f8fad5b-d9cb-469f-a165-70867728950e");
+            string serverText;
+            var got = RoundTrip(unprepared, "uuid", new PgSqlParameter { PgSqlType = PgSqlType.Uuid, Value = sent },
+                r => r.GetGuid(0), out serverText);
+            Assert.Equal(sent.ToString(), serverText);
+            Assert.Equal(sent, got);
+        }
+    }
+}
