@@ -21,7 +21,7 @@ namespace PgSqlExample
             using (PgSqlConnection connection = new PgSqlConnection(args[0]))
             {
                 connection.Open();
-                Console.WriteLine("Connected to PostgreSQL {0}", connection.ServerVersion);
+                Console.WriteLine("Server version: {0}", connection.ServerVersion);
 
                 PgSqlCommand command = new PgSqlCommand(
                     "CREATE TABLE example_items (id int PRIMARY KEY, name text, price numeric(10,2))", connection);

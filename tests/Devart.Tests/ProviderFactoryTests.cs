@@ -26,7 +26,7 @@ namespace Devart.Tests
                 DbCommand command = factory.CreateCommand();
                 command.Connection = connection;
                 foreach (string sql in new[] { "DROP SCHEMA IF EXISTS t_factory CASCADE", "CREATE SCHEMA t_factory",
-                    "CREATE TABLE t_factory.items (id int PRIMARY KEY, name text)" })
+                    "CREATE TABLE t_factory.items (id int PRIMARY KEY, \"Name\" text)" })
                 {
                     command.CommandText = sql;
                     command.ExecuteNonQuery();
@@ -47,18 +47,19 @@ namespace Devart.Tests
                     DbDataAdapter adapter = factory.CreateDataAdapter();
                     adapter.SelectCommand = factory.CreateCommand();
                     adapter.SelectCommand.Connection = connection;
-                    adapter.SelectCommand.CommandText = "SELECT id, name FROM t_factory.items";
+                    adapter.SelectCommand.CommandText = "SELECT * FROM t_factory.items";
                     DbCommandBuilder commandBuilder = factory.CreateCommandBuilder();
                     commandBuilder.DataAdapter = adapter;
+                    Assert.Equal("\"Name\"", commandBuilder.QuoteIdentifier("Name"));
                     var table = new DataTable();
                     adapter.Fill(table);
-                    Assert.Equal("one", table.Rows[0]["name"]);
-                    table.Rows[0]["name"] = "changed";
+                    Assert.Equal("one", table.Rows[0]["Name"]);
+                    table.Rows[0]["Name"] = "changed";
                     table.Rows.Add(2, "two");
                     Assert.Equal(2, adapter.Update(table));
 
                     command.Parameters.Clear();
-                    command.CommandText = "SELECT string_agg(id || '=' || name, ',' ORDER BY id) FROM t_factory.items";
+                    command.CommandText = "SELECT string_agg(id || '=' || \"Name\", ',' ORDER BY id) FROM t_factory.items";
                     Assert.Equal("1=changed,2=two", command.ExecuteScalar());
                 }
                 finally

@@ -38,5 +38,24 @@ namespace Devart.Tests
                 return command.ExecuteScalar();
             }
         }
+
+        /// <summary>
+        /// The pg_stat_activity state of a backend, null when it is gone; with waitGone, waits up
+        /// to 5 s for the backend to end.
+        /// </summary>
+        public static string BackendState(int pid, bool waitGone = false)
+        {
+            using (var connection = Open("Pooling=false;Enlist=false"))
+            {
+                var sql = "SELECT state FROM pg_stat_activity WHERE pid = " + pid;
+                var state = Scalar(connection, sql);
+                for (int i = 0; waitGone && state is string && i < 50; i++)
+                {
+                    System.Threading.Thread.Sleep(100);
+                    state = Scalar(connection, sql);
+                }
+                return state as string;
+            }
+        }
     }
 }

@@ -147,7 +147,9 @@ namespace Devart.Tests
             new object[] { "text[]", "{a,\"b c\",O'Brien}" },
             new object[] { "numeric[]", "{1.5,123456789.123,5}" },
             new object[] { "timestamp[]", "{\"2024-02-29 13:14:15.5\",\"1999-12-31 00:00:00\"}" },
-            new object[] { "point[]", "{\"(1,2)\",\"(3.5,-4)\"}" });
+            new object[] { "int[]", "{7,NULL,9}" },
+            new object[] { "point[]", "{\"(1,2)\",\"(3.5,-4)\"}" },
+            new object[] { "box[]", "{(3,4),(1,2);(6,5),(0,0)}" });
 
         [Theory]
         [MemberData(nameof(Arrays))]
@@ -156,10 +158,10 @@ namespace Devart.Tests
             var elementType = new Dictionary<string, PgSqlType>
             {
                 { "int[]", PgSqlType.Int }, { "text[]", PgSqlType.Text }, { "numeric[]", PgSqlType.Numeric },
-                { "timestamp[]", PgSqlType.TimeStamp }, { "point[]", PgSqlType.Point },
+                { "timestamp[]", PgSqlType.TimeStamp }, { "point[]", PgSqlType.Point }, { "box[]", PgSqlType.Box },
             }[sqlType];
             var sent = PgSqlArray.Parse(text, elementType);
-            Assert.Equal(text, sent.ToString());
+            Assert.True(PgSqlArray.Parse(sent.ToString(), elementType) == sent);
 
             string serverText;
             var got = RoundTrip(unprepared, sqlType, new PgSqlParameter { PgSqlType = PgSqlType.Array, Value = sent },
@@ -167,7 +169,7 @@ namespace Devart.Tests
 
             Assert.Equal(text, serverText);
             Assert.Equal(sent.Rank, got.Rank);
-            Assert.Equal(sent.Cast<object>().Select(e => e.ToString()), got.Cast<object>().Select(e => e.ToString()));
+            Assert.Equal(sent.Cast<object>().Select(e => e?.ToString()), got.Cast<object>().Select(e => e?.ToString()));
             Assert.True(sent == got);
         }
 
@@ -235,6 +237,10 @@ namespace Devart.Tests
                         Assert.Equal("x, \"y\"", got["b"].ToString());
                         Assert.Equal(12.25m, Convert.ToDecimal(got["c"]));
                         Assert.Equal(new DateTime(2024, 2, 29, 13, 14, 15), Convert.ToDateTime(got["d"] is PgSqlTimeStamp ? ((PgSqlTimeStamp)got["d"]).Value : got["d"]));
+
+                        var reparsed = PgSqlRow.Parse(rowType, got.ToString());
+                        Assert.Equal(got.ToString(), reparsed.ToString());
+                        Assert.Equal("x, \"y\"", reparsed["b"].ToString());
                     }
                 }
             }

@@ -24,6 +24,7 @@ namespace Devart.Common {
         private bool parameterCheck;
         private IDisposable stmt;
         private string sql;
+        private string storedProcSql;
 
         protected DbCommandBase() {
         }
@@ -39,6 +40,7 @@ namespace Devart.Common {
                 if (commandText != value) {
                     PropertyChanging();
                     commandText = value;
+                    CheckTextParameters();
                 }
             }
         }
@@ -47,11 +49,10 @@ namespace Devart.Common {
         public override CommandType CommandType {
             get { return commandType; }
             set {
-                if (value != CommandType.Text && value != CommandType.StoredProcedure && value != CommandType.TableDirect)
-                    throw new ArgumentOutOfRangeException("value");
                 if (commandType != value) {
                     PropertyChanging();
                     commandType = value;
+                    CheckTextParameters();
                 }
             }
         }
@@ -59,11 +60,7 @@ namespace Devart.Common {
         [DefaultValue(30)]
         public override int CommandTimeout {
             get { return commandTimeout; }
-            set {
-                if (value < 0)
-                    throw new ArgumentOutOfRangeException("value");
-                commandTimeout = value;
-            }
+            set { commandTimeout = value; }
         }
 
         [Browsable(false)]
@@ -86,8 +83,9 @@ namespace Devart.Common {
         }
 
         /// <summary>
-        /// When set, parameters are derived from the command text or the procedure description and
-        /// checked against the collection before execution. Changing it drops a prepared statement.
+        /// When set, parameters are derived from the command text (whenever the text changes; those
+        /// of the same name keep their settings and values) or from the procedure description (on
+        /// execution), and checked before execution. Changing it drops a prepared statement.
         /// </summary>
         [DefaultValue(false)]
         [Category("Behavior")]
@@ -97,6 +95,7 @@ namespace Devart.Common {
                 if (parameterCheck != value) {
                     PropertyChanging();
                     parameterCheck = value;
+                    CheckTextParameters();
                 }
             }
         }
@@ -141,12 +140,17 @@ namespace Devart.Common {
 
         /// <summary>
         /// Text: the command text; StoredProcedure: the call built by CreateStoredProcSql; TableDirect:
-        /// every table of the list (separated by ';') read whole.
+        /// every table of the list (separated by ';') read whole. With ParameterCheck the procedure is
+        /// described once: its call is kept until a property it depends on changes.
         /// </summary>
         protected virtual string CreateSql() {
             switch (CommandType) {
                 case CommandType.StoredProcedure:
-                    return CreateStoredProcSql(CommandText);
+                    if (!ParameterCheck)
+                        return CreateStoredProcSql(CommandText);
+                    if (storedProcSql == null)
+                        storedProcSql = CreateStoredProcSql(CommandText);
+                    return storedProcSql;
                 case CommandType.TableDirect:
                     StringBuilder sb = new StringBuilder();
                     foreach (string table in CommandText.Split(';')) {
@@ -184,6 +188,14 @@ namespace Devart.Common {
                 ParseSqlParameters(CommandText);
         }
 
+        /// <summary>
+        /// With ParameterCheck, brings the parameters of a text command in line with its markers.
+        /// </summary>
+        private void CheckTextParameters() {
+            if (parameterCheck && commandType == CommandType.Text)
+                CreateParameters();
+        }
+
         protected virtual void ClearParameters() {
             DbParameterCollection.Clear();
         }
@@ -199,7 +211,9 @@ namespace Devart.Common {
         /// A parameter of the collection changed in a way the prepared statement depends on.
         /// </summary>
         internal void NotifyDataContainerChanged() {
-            PropertyChanging();
+            if (IsPrepared)
+                Unprepare();
+            sql = null;
         }
 
         /// <summary>
@@ -210,6 +224,7 @@ namespace Devart.Common {
             if (IsPrepared)
                 Unprepare();
             sql = null;
+            storedProcSql = null;
         }
 
         #endregion
@@ -271,13 +286,14 @@ namespace Devart.Common {
         }
 
         /// <summary>
-        /// Prepares (unless prepared) and executes the command. A failure goes to the failover
-        /// manager: a Reexecute answer runs the command again (preparing it again if it was
+        /// Prepares (unless prepared) and executes the command. A page of rows is read through a
+        /// statement of its own, since the prepared one has no paging. A failure goes to the
+        /// failover manager: a Reexecute answer runs the command again (preparing it again if it was
         /// prepared, since the statement is lost with the connection), Raise rethrows.
         /// </summary>
         private DbDataReader ExecuteReaderInternal(CommandBehavior behavior, int startRecord, int maxRecords) {
             CheckConnection();
-            bool prepared = IsPrepared;
+            bool prepared = IsPrepared && startRecord == 0 && maxRecords == 0;
             using (LocalFailoverManager.StartUse())
                 while (true)
                     try {
@@ -304,10 +320,6 @@ namespace Devart.Common {
         /// (0 for both: all rows).
         /// </summary>
         public DbDataReader ExecutePageReader(CommandBehavior behavior, int startRecord, int maxRecords) {
-            if (startRecord < 0)
-                throw new ArgumentOutOfRangeException("startRecord");
-            if (maxRecords < 0)
-                throw new ArgumentOutOfRangeException("maxRecords");
             return ExecuteReaderInternal(behavior, startRecord, maxRecords);
         }
 

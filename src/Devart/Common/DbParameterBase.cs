@@ -57,11 +57,7 @@ namespace Devart.Common {
         [Category("Data")]
         public override int Size {
             get { return size; }
-            set {
-                if (value < -1)
-                    throw new ArgumentOutOfRangeException("value");
-                size = value;
-            }
+            set { size = value; }
         }
 
         [Browsable(false)]

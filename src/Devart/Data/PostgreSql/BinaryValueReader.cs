@@ -176,7 +176,11 @@ namespace Devart.Data.PostgreSql
             }
           }
           return res;
+        case (PgSqlType)OidTypeMapper.OidVectorAltTypeId:
         case PgSqlType.Int2Vector:
+          // An empty array is sent as the 12-byte header alone, without a dimension.
+          if (length == 12)
+            return new int[0];
           index += 12;
           int count = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(data, index));
           res = new int[count];

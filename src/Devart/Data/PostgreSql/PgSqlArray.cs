@@ -229,13 +229,17 @@ namespace Devart.Data.PostgreSql
 
         string[] strArray;
 
-        if (NeedTwoBrackets(pgSqlType))
+        // Quoted geometric values (as the server and GetStr write them) and boxes split at the
+        // delimiter outside quotes.
+        if (NeedTwoBrackets(pgSqlType) && pgSqlType != PgSqlType.Box && str.IndexOf('"') < 0)
           strArray = SplitForTwoBrackets(str, pgSqlType);
         else
           strArray = SplitArrays(str, pgSqlType, delim);
         length = strArray.Length;
+        // An unquoted NULL, in any case, is a null element.
         for (int i = 0; i < strArray.Length; i++)
-          vals.Add(PgSqlConverter.ConvertValue(GetPolygonPositionedStr(strArray[i], pgSqlType), pgSqlType));
+          vals.Add(string.Compare(strArray[i].Trim(), "NULL", StringComparison.OrdinalIgnoreCase) == 0 ? null :
+            PgSqlConverter.ConvertValue(GetPolygonPositionedStr(strArray[i], pgSqlType), pgSqlType));
       }
       else
       {
@@ -320,7 +324,7 @@ namespace Devart.Data.PostgreSql
       List<string> vals = new List<string>();
       if (s != string.Empty)
       {
-        if (IsNeedQuts(pgSqlType))
+        if (IsNeedQuts(pgSqlType) || NeedTwoBrackets(pgSqlType))
         {
           int i = 0;
           bool needComma = false;
@@ -332,7 +336,7 @@ namespace Devart.Data.PostgreSql
               if (i == 0 || i > 0 && s[i - 1] != '\\')
                 needComma = !needComma;
             }
-            if (s[i] == ',' && !needComma)
+            if (s[i] == delim && !needComma)
             {
               vals.Add(s.Substring(ind, i - ind));
               ind = i + 1;
@@ -613,7 +617,9 @@ namespace Devart.Data.PostgreSql
           }
           else
           {
-            string stringValue = PgSqlConverter.FormatSqlLiteral(
+            // Text elements take array escaping (a backslash before \ and "), not SQL escaping.
+            string stringValue = NeedOwnQuotes(PgSqlType) ? elements[i].ToString().Replace("\\", "\\\\") :
+              PgSqlConverter.FormatSqlLiteral(
               System.Text.Encoding.Default,
               PgSqlType,
               elements[i],

@@ -274,7 +274,14 @@ namespace Devart.Data.PostgreSql
                     if (Connection.ProtocolVersion == ProtocolVersion.Ver30 && !UnpreparedExecute)
                       strParam = "$" + (this.IndexOf(parameterGL, paramName) + 1);
                     else
+                    {
                       strParam = PgSqlConverter.FormatSqlLiteral(Connection.GetInnerConnection().Session.Encoding, param.PgSqlType, param.Value, true);
+                      // The literal doubles backslashes; from server 08.01 only an E'' string reads them
+                      // as escapes (standard_conforming_strings is on by default from 9.1).
+                      if (strParam.StartsWith("'") && strParam.IndexOf('\\') >= 0 &&
+                        string.Compare(Connection.InnerConnection.ServerVersionNormalized, "08.01") >= 0)
+                        strParam = "E" + strParam;
+                    }
 
                     sqlBuilder = sqlBuilder.Remove(paramIndex - 1, index - paramIndex + 1);
                     sqlBuilder = sqlBuilder.Insert(paramIndex - 1, strParam);

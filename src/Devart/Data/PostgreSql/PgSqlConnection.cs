@@ -137,7 +137,7 @@ namespace Devart.Data.PostgreSql
 					if (m_autocommit)
 					{
 						if (m_Transaction != null)
-							Commit();
+							m_Transaction.Commit();
 					}
 					else // autocommit == false
 					{

@@ -544,15 +544,19 @@ namespace Devart.Data.PostgreSql
                         }
                 }
 
-                using (ResultSet levelResultSet = new ResultSet(this.Protocol, @"SET TRANSACTION ISOLATION LEVEL " + levelName, true, true))
+                // SET TRANSACTION before BEGIN would only warn (25P01) and be lost, so the level
+                // goes with the BEGIN itself.
+                using (ResultSet levelResultSet = new ResultSet(this.Protocol, @"BEGIN ISOLATION LEVEL " + levelName, true, true))
                 {
                     this.ExecuteInternal(levelResultSet);
                 }
             }
-
+            else
+            {
             using (ResultSet beginResultSet = new ResultSet(this.Protocol, @"BEGIN", true, true))
             {
                 this.ExecuteInternal(beginResultSet);
+            }
             }
 
             // Resetting the prepared id makes Commit and Rollback send plain COMMIT or ROLLBACK
@@ -619,9 +623,15 @@ namespace Devart.Data.PostgreSql
             PgSqlConnection connection = ((PgSqlConnection)owner);
             // A pooled connection with an open local transaction is committed on Close, not rolled
             // back.
+            // Through the transaction object, so that it ends with its session and a reopened
+            // connection starts without it.
             if (connection.Transaction != null && Pool != null)
             {
-                connection.Commit();
+                connection.Transaction.Commit();
+            }
+            else if (connection.Transaction != null)
+            {
+                connection.Transaction.Dispose();
             }
 
             base.Close();

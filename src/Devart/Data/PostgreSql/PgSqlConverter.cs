@@ -1454,7 +1454,12 @@ namespace Devart.Data.PostgreSql
 				else
 					dWeight++;
 
-				dFractionalDigitCount = (ushort)(dWeight - exp);
+				// Four digits for each fraction group but the last, then the digits of the last
+				// group up to its last non-zero digit: 0050 (in 1.005) counts 3.
+				int lastGroupDigits = 4;
+				for (int d = currDigit; d % 10 == 0; d /= 10)
+					lastGroupDigits--;
+				dFractionalDigitCount = (ushort)((numDigits - 1) * 4 + lastGroupDigits);
 			}
 
 			if (dScale == 0)
@@ -1526,18 +1531,18 @@ namespace Devart.Data.PostgreSql
 					int nullVal = 0;
 
 					// The array header holds dimension count, null flag and element type (3 ints),
-					// plus length and lower bound per dimension.
+					// plus length and lower bound per dimension. Elements are encoded first, so the
+					// buffer takes the size they really have.
 					int length2 = 4 * (3 + 2 * ps.Rank);
+					byte[][] encoded = new byte[ps.elements.Length][];
 					for (int j = 0; j < ps.elements.Length; j++)
 					{
-						// adding length of element (int) and element
+						encoded[j] = GetBinaryValue(serverVersion, encoding, ps.PgSqlType, ps.elements[j], (int)ps.PgSqlType, binary);
 						length2 += 4;
-						// Bit elements are sized as a fixed 5 bytes, a 4-byte length plus one data
-						// byte, rather than by their own size.
-						if (ps.PgSqlType == PgSqlType.Bit || ps.PgSqlType == PgSqlType.VarBit)
-							length2 += 5;
+						if (encoded[j] != null)
+							length2 += encoded[j].Length;
 						else
-							length2 += GetValueSize(ps.elements[j], ps.PgSqlType, serverVersion, encoding);
+							nullVal = 1;
 					}
 
 					byte[] arr = new byte[length2];
@@ -1569,11 +1574,14 @@ namespace Devart.Data.PostgreSql
 
 					for (int j = 0; j < ps.elements.Length; j++)
 					{
-						// Elements are encoded recursively with the element type; a null element
-						// is skipped and writes neither length nor data.
-						byte[] res = GetBinaryValue(serverVersion, encoding, ps.PgSqlType, ps.elements[j], (int)ps.PgSqlType, binary);
+						// A null element is written as length -1 with no data.
+						byte[] res = encoded[j];
 						if (res == null)
+						{
+							Buffer.BlockCopy(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(-1)), 0, arr, ind, 4);
+							ind += 4;
 							continue;
+						}
 
 						il = BitConverter.GetBytes(IPAddress.HostToNetworkOrder(res.Length));
 						Buffer.BlockCopy(il, 0, arr, ind, 4);
@@ -1788,9 +1796,9 @@ namespace Devart.Data.PostgreSql
 					// before that as a 32-bit one; 12.34 becomes 1234. The string comparison
 					// relies on the zero-padded version format from NormalizeVersion.
 					if (string.Compare(serverVersion, "08.03") >= 0)
-						ret = BitConverter.GetBytes((long)(dmVal * 100));
+						ret = BitConverter.GetBytes((long)Math.Round(dmVal * 100));
                     else
-						ret = BitConverter.GetBytes((int)(dmVal * 100));
+						ret = BitConverter.GetBytes((int)Math.Round(dmVal * 100));
 
 					ReverseByteOrder(ret, 0, ret.Length, false);
 					return ret;
@@ -2257,7 +2265,7 @@ namespace Devart.Data.PostgreSql
 					if (val is String)						
 						ret = QuoteValue((string)val, q);
 					else if (val is BitArray)
-						ret = q + BitArrayToString((BitArray)val, true) + q;
+						ret = q + BitArrayToString((BitArray)val, false) + q;
 					else
                         if (val.GetType() == typeof(bool))
 						ret = q + ((bool)val ? "1" : "0") + q;

@@ -143,13 +143,8 @@ namespace Devart.Data.PostgreSql {
       PgSqlPoint[] ptArr = new PgSqlPoint[points.Count];
       points.CopyTo(ptArr);
 
-      bool closed;
-      // Whether the path is closed is inferred from the text: the first point must equal the last
-      // point exactly. Which bracket opened the text is not consulted.
-      if (ptArr[0].X == ptArr[ptArr.Length - 1].X && ptArr[0].Y == ptArr[ptArr.Length - 1].Y)
-        closed = true;
-      else
-        closed = false;
+      // As on the server, "[" opens an open path and "(" a closed one.
+      bool closed = val[0] != '[';
 
       return new PgSqlPath(closed, ptArr);
     }

@@ -115,11 +115,6 @@ namespace Devart.Data.PostgreSql
 			return new TimeSpan((long)ticks);
 		}
 
-		public static explicit operator PgSqlInterval(TimeSpan value)
-		{
-			return new PgSqlInterval(value);
-		}
-
 		public static bool operator ==(PgSqlInterval left, PgSqlInterval right)
 		{
 			if (left.notNull != right.notNull)

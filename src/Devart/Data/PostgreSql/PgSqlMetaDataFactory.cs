@@ -1572,9 +1572,8 @@ namespace Devart.Data.PostgreSql
               row["Name"] = reader2.GetString(0);
               row["Typename"] = reader2.GetString(1);
               row["Length"] = reader2.GetInt64(2);
-              // Precision may be computed as a wider integer than short. GetInt16 depends on the
-              // provider narrowing it.
-              row["Precision"] = reader2.GetInt16(3);
+              // Precision is computed as int4 (numeric(10,2) gives 655362), so it is read whole.
+              row["Precision"] = reader2.GetInt32(3);
               row["Nullable"] = reader2.GetBoolean(4);
               row["Position"] = reader2.GetInt16(5);
               // Comment is null for columns without a description. GetString on a null value is

@@ -330,6 +330,26 @@ namespace Devart.Data.PostgreSql
 
 			PgSqlRow row = new PgSqlRow(rowType);
 
+			bool integerDatetimes = false;
+			if (rowType.Connection != null && rowType.Connection.InnerConnection != null && (rowType.Connection.InnerConnection) is PgSqlConnectionInternal)
+				integerDatetimes = rowType.Connection.GetInnerConnection().IntegerDatetimes;
+
+			// The server's record text has its own quoting (see SplitRecordText).
+			if (!parseLiteral)
+			{
+				byte[][] fields = SplitRecordText(bytes, offset, size);
+				for (int f = 0; f < rowType.Attributes.Count; f++)
+				{
+					PgSqlAttribute attribute = rowType.Attributes[f];
+					if (f >= fields.Length || fields[f] == null)
+						row[attribute] = null;
+					else
+						row[attribute] = PgSqlValueConverter.Create(rowType.Connection, OidTypeMapper.GetSqlTypeForConnection(attribute.TypeOid, rowType.Connection),
+							attribute.TypeOid, true, encoding, integerDatetimes).ReadTypedValue(fields[f], 0, fields[f].Length);
+				}
+				return row;
+			}
+
 			// Size+1 slots always cover every comma-separated field. Indexes that reach past the
 			// last slot are clamped.
 			int[] offsets = new int[size + 1];
@@ -433,9 +453,7 @@ namespace Devart.Data.PostgreSql
             continue;
           }
 
-          bool IsNetworkSqlType = false;
-          if (rowType.Connection != null && rowType.Connection.InnerConnection != null && (rowType.Connection.InnerConnection) is PgSqlConnectionInternal)
-            IsNetworkSqlType = rowType.Connection.GetInnerConnection().IntegerDatetimes;
+          bool IsNetworkSqlType = integerDatetimes;
 
           PgSqlValueConverter info = PgSqlValueConverter.Create(rowType.Connection, OidTypeMapper.GetSqlTypeForConnection(attr.TypeOid, rowType.Connection), attr.TypeOid, true, encoding, IsNetworkSqlType);
           row[attr] = info.ReadTypedValue(bytes, off, length);
@@ -446,6 +464,41 @@ namespace Devart.Data.PostgreSql
 
       return row;
     }
+
+		/// <summary>
+		/// Splits a record as the server writes it: fields apart by commas; a field in double
+		/// quotes may hold commas, a doubled quote in it stands for one quote, and a backslash
+		/// takes the next character as it is. An empty unquoted field (null) gives null.
+		/// </summary>
+		private static byte[][] SplitRecordText(byte[] bytes, int offset, int size)
+		{
+			ArrayList fields = new ArrayList();
+			System.IO.MemoryStream field = new System.IO.MemoryStream();
+			bool quoted = false;
+			bool inQuotes = false;
+			int end = offset + size;
+			for (int i = offset; i <= end; i++)
+			{
+				if (i == end || (!inQuotes && bytes[i] == ','))
+				{
+					fields.Add(field.Length == 0 && !quoted ? null : field.ToArray());
+					field.SetLength(0);
+					quoted = false;
+				}
+				else if (bytes[i] == '\\' && i + 1 < end)
+					field.WriteByte(bytes[++i]);
+				else if (bytes[i] == '"' && inQuotes && i + 1 < end && bytes[i + 1] == '"')
+					field.WriteByte(bytes[++i]);
+				else if (bytes[i] == '"')
+				{
+					inQuotes = !inQuotes;
+					quoted = true;
+				}
+				else
+					field.WriteByte(bytes[i]);
+			}
+			return (byte[][])fields.ToArray(typeof(byte[]));
+		}
 
 		#region Writing methods
 
@@ -534,7 +587,7 @@ namespace Devart.Data.PostgreSql
 				{
 					PgSqlAttribute attribute = m_rowType.Attributes[i];
 					attrOids[i] = attribute.TypeOid;
-					object value = this[attribute];
+					object value = GetPgSqlValue(attribute);
 					// String values are unquoted as identifiers before binary encoding.
 					if (value is string)
           {

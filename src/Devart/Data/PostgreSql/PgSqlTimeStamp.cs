@@ -89,16 +89,6 @@ namespace Devart.Data.PostgreSql
 			get { return kind == 0; }
 		}
 
-		public bool IsPositiveInfinity
-		{
-			get { return kind == 2; }
-		}
-
-		public bool IsNegativeInfinity
-		{
-			get { return kind == 3; }
-		}
-
 		/// <summary>
 		/// Marks a timestamp with time zone; such a value is in local time.
 		/// </summary>
@@ -265,11 +255,6 @@ namespace Devart.Data.PostgreSql
 			return new PgSqlTimeStamp(value);
 		}
 
-		public static explicit operator DateTime(PgSqlTimeStamp value)
-		{
-			return value.Value;
-		}
-
 		#endregion
 
 		#region Calendar
@@ -394,19 +379,19 @@ namespace Devart.Data.PostgreSql
 		}
 
 		/// <summary>
-		/// The local UTC offset of a local time; outside the DateTime range the same day of year
-		/// 2000 (or 9999) stands in.
+		/// The local UTC offset at a local (or UTC) time; outside the DateTime range the same day
+		/// of year 2000 (or 9999) stands in.
 		/// </summary>
-		private TimeSpan LocalOffset()
+		private static TimeSpan LocalOffset(PgSqlTimeStamp value, bool isUtc)
 		{
 			try
 			{
-				DateTime dt = Value;
+				DateTime dt = value.Value;
 				if (dt == DateTime.MinValue)
-					dt = new DateTime(2000, Month, Day).AddTicks(time * 10);
+					dt = new DateTime(2000, value.Month, value.Day).AddTicks(value.time * 10);
 				else if (dt == DateTime.MaxValue)
-					dt = new DateTime(DateTime.MaxValue.Year, Month, Day).AddTicks(time * 10);
-				return TimeZoneInfo.Local.GetUtcOffset(dt);
+					dt = new DateTime(DateTime.MaxValue.Year, value.Month, value.Day).AddTicks(value.time * 10);
+				return TimeZoneInfo.Local.GetUtcOffset(isUtc ? DateTime.SpecifyKind(dt, DateTimeKind.Utc) : dt);
 			}
 			catch (ArgumentException)
 			{
@@ -420,21 +405,7 @@ namespace Devart.Data.PostgreSql
 		private PgSqlTimeStamp ZoneToLocal(int zoneSeconds, bool timeOnly)
 		{
 			PgSqlTimeStamp utc = AddSeconds(-zoneSeconds);
-			TimeSpan offset;
-			try
-			{
-				DateTime dt = utc.Value;
-				if (dt == DateTime.MinValue)
-					dt = new DateTime(2000, utc.Month, utc.Day).AddTicks(utc.time * 10);
-				else if (dt == DateTime.MaxValue)
-					dt = new DateTime(DateTime.MaxValue.Year, utc.Month, utc.Day).AddTicks(utc.time * 10);
-				offset = TimeZoneInfo.Local.GetUtcOffset(DateTime.SpecifyKind(dt, DateTimeKind.Utc));
-			}
-			catch (ArgumentException)
-			{
-				offset = TimeZoneInfo.Local.BaseUtcOffset;
-			}
-			PgSqlTimeStamp result = utc.AddSeconds(offset.TotalSeconds);
+			PgSqlTimeStamp result = utc.AddSeconds(LocalOffset(utc, true).TotalSeconds);
 			if (timeOnly)
 				result = new PgSqlTimeStamp(julianDay, result.time);
 			result.withTimeZone = true;
@@ -810,7 +781,7 @@ namespace Devart.Data.PostgreSql
 		/// </summary>
 		private void AppendZone(StringBuilder sb, bool hours, bool minutes)
 		{
-			int total = (int)LocalOffset().TotalMinutes;
+			int total = (int)LocalOffset(this, false).TotalMinutes;
 			if (hours)
 				sb.Append(total < 0 ? '-' : '+').Append((Math.Abs(total) / 60).ToString("00", CultureInfo.InvariantCulture));
 			if (hours && minutes)

@@ -74,13 +74,17 @@ namespace Devart.Data.PostgreSql
 						    level = "READ UNCOMMITTED";
 						    break;
 					}
-                    cmd.CommandText = "SET TRANSACTION ISOLATION LEVEL " + level;
+                    // SET TRANSACTION outside a transaction block only warns (25P01) and is lost,
+                    // so the level goes with the BEGIN itself.
+                    cmd.CommandText = "BEGIN ISOLATION LEVEL " + level;
 					cmd.ExecuteNonQuery();
 				}
-
+				else
+				{
 				// Begin the transaction
                 cmd.CommandText = "BEGIN";
 				cmd.ExecuteNonQuery();
+				}
 			}
 
 			// Set only after BEGIN succeeds, so a failed BEGIN leaves the connection without a
@@ -137,6 +141,8 @@ namespace Devart.Data.PostgreSql
             OnStateChanging(TransactionAction.Rollback, m_connection);
             m_connection.Rollback();
             OnStateChanged(TransactionAction.Rollback, m_connection);
+			// Cleared as in Commit, so Dispose does not send a second ROLLBACK.
+			m_ownsConnection = false;
 
 			Dispose(true);
 		}

@@ -926,7 +926,7 @@ namespace Devart.Data.PostgreSql
           anOffset++;
       }
 
-      int val = 0;
+      long val = 0;
       for (int i = anOffset; i < endOffset; i++)
       {
         if (aVarBindI[i] == '$' || aVarBindI[i] == ',' || aVarBindI[i] == '.')
@@ -947,7 +947,7 @@ namespace Devart.Data.PostgreSql
     }
 
     /// <summary>
-    /// The first character is the most significant bit. For example, "101" sets indexes 2 and 0.
+    /// The first character is index 0, as in the binary form: "110" sets indexes 0 and 1.
     /// Every character other than '1' leaves its bit false.
     /// </summary>
     protected virtual System.Collections.BitArray ReadBits(Byte[] aVarBindI, Int32 anOffset, Int32 aLen)
@@ -959,7 +959,7 @@ namespace Devart.Data.PostgreSql
         {
           case (byte)'1':
             {
-              ret.Set(i - j, true);
+              ret.Set(j - anOffset, true);
               break;
             }
         }

@@ -306,8 +306,33 @@ namespace Devart.Data.PostgreSql
 		/// </summary>
 		protected void Sync(bool synchronous)
 		{
-			while (HandleMessage(stream.RecvByteStrict(), true, synchronous))
+			while (HandleMessage(Receive(), true, synchronous))
 			{
+			}
+		}
+
+		/// <summary>
+		/// Reads the type byte of the next message. When the command timeout (the read timeout)
+		/// expires after startup, the command is cancelled on the server, a Sync ends a flushed
+		/// Execute, and the server's reply is drained, so the session stays usable; the timeout
+		/// reaches the caller without the connection-failure code.
+		/// </summary>
+		private char Receive()
+		{
+			try
+			{
+				return stream.RecvByteStrict();
+			}
+			catch (PgSqlException e)
+			{
+				if (!(e.InnerException is TimeoutException) || state == PgSqlStage.Stage1)
+					throw;
+				SendCancelRequest();
+				if (Version == ProtocolVersion.Ver30)
+					ProcessResponse(false, false);
+				stream.DrainInput();
+				SetState(PgSqlStage.Stage0, null);
+				throw new PgSqlException(e.Message, e.InnerException);
 			}
 		}
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Text;
 using System.Threading;
+using Devart.Common;
 
 namespace Devart.Data.PostgreSql
 {
@@ -207,7 +208,8 @@ namespace Devart.Data.PostgreSql
 		/// <summary>
 		/// Called by the protocol for each CommandComplete with the tag's command word, its row
 		/// count (-1 if none) and, for INSERT, the new row's OID. Counts rows affected by INSERT,
-		/// UPDATE and DELETE; in simple Query mode it also closes one result set.
+		/// UPDATE and DELETE; in simple Query mode it also closes the result set of a statement that
+		/// returned rows.
 		/// </summary>
 		public void CommandComplete(string command, int rowCount, long oid)
 		{
@@ -219,19 +221,16 @@ namespace Devart.Data.PostgreSql
 					insertedId = oid;
 			}
 
-			if (!UseExtendedProtocol())
+			// Only a statement that described rows gives a result set (the reader maps result set
+			// i to the i-th SELECT of the text).
+			if (!UseExtendedProtocol() || !described)
 				return;
 
 			ResultData data = new ResultData();
-			if (described)
-			{
-				data.Fields = fields;
-				data.ColumnCount = columnCount;
-				data.Rows = rows;
-				data.RawBuffer = rawBuffer;
-			}
-			if (data.Rows == null)
-				data.Rows = new ArrayList();
+			data.Fields = fields;
+			data.ColumnCount = columnCount;
+			data.Rows = rows == null ? new ArrayList() : rows;
+			data.RawBuffer = rawBuffer;
 			results.Add(data);
 			described = false;
 		}
@@ -246,11 +245,33 @@ namespace Devart.Data.PostgreSql
 		}
 
 		/// <summary>
-		/// Sets the mode flag; true selects the simple Query (see the class remarks).
+		/// Sets the mode flag; true selects the simple Query (see the class remarks). A text of
+		/// several statements always runs as a simple Query, since one named statement holds only
+		/// one; each statement then gives its own result set.
 		/// </summary>
 		public void BinaryMode(bool value)
 		{
-			simpleQuery = value;
+			simpleQuery = value || HasSeveralStatements(commandText);
+		}
+
+		/// <summary>
+		/// True when a ';' outside quotes and comments is followed by another token.
+		/// </summary>
+		private static bool HasSeveralStatements(string text)
+		{
+			if (text == null || text.IndexOf(';') < 0)
+				return false;
+
+			Lexer lexer = new Lexer(text, TokenCodes.KeywordCodes, TokenCodes.SymbolCodes, LexerBehavior.OmitBlank | LexerBehavior.OmitComment);
+			bool separated = false;
+			for (Token token = lexer.GetNextToken(); token.Type != TokenType.End; token = lexer.GetNextToken())
+			{
+				if (token.Id == TokenCodes.Semicolon)
+					separated = true;
+				else if (separated)
+					return true;
+			}
+			return false;
 		}
 
 		/// <summary>
