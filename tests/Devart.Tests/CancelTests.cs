@@ -13,10 +13,12 @@ namespace Devart.Tests
     /// </summary>
     public class CancelTests
     {
-        [Fact]
-        public void CancelEndsARunningSleepWithTheServerCancelError()
+        [Theory]
+        [InlineData("Pooling=false")]
+        [InlineData("Pooling=false;Unprepared Execute=true")]
+        public void CancelEndsARunningSleepWithTheServerCancelError(string extra)
         {
-            using (var connection = TestServer.Open("Pooling=false"))
+            using (var connection = TestServer.Open(extra))
             using (var monitor = TestServer.Open("Pooling=false"))
             using (var command = new PgSqlCommand("SELECT pg_sleep(30)", connection))
             {
@@ -43,10 +45,13 @@ namespace Devart.Tests
             }
         }
 
-        [Fact]
-        public void CommandTimeoutCancelsTheCommandAndKeepsTheConnection()
+        [Theory]
+        [InlineData("Pooling=false")]
+        [InlineData("Pooling=false;Unprepared Execute=true")]
+        [InlineData("Pooling=false;Protocol=2")]
+        public void CommandTimeoutCancelsTheCommandAndKeepsTheConnection(string extra)
         {
-            using (var connection = new PgSqlConnection(TestServer.With("Pooling=false")))
+            using (var connection = new PgSqlConnection(TestServer.With(extra + ";Default Command Timeout=2")))
             using (var monitor = TestServer.Open("Pooling=false"))
             using (var command = new PgSqlCommand("SELECT pg_sleep(30)", connection))
             {
@@ -60,7 +65,6 @@ namespace Devart.Tests
                 };
                 connection.Open();
                 int pid = FailoverTests.BackendPid(connection);
-                command.CommandTimeout = 2;
 
                 var watch = Stopwatch.StartNew();
                 var error = Assert.Throws<PgSqlException>(() => command.ExecuteNonQuery());

@@ -165,6 +165,25 @@ namespace Devart.Tests
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
+        public void GetCharsCountsCharactersOfNonAsciiText(bool unprepared)
+        {
+            using (var connection = TestServer.Open("Unicode=true"))
+            using (var command = Command(connection, "SELECT 'añb€cd'::text", unprepared))
+            using (var reader = command.ExecuteReader())
+            {
+                Assert.True(reader.Read());
+                Assert.Equal(6, reader.GetChars(0, 0, null, 0, 0));
+                var chars = new char[5];
+                Assert.Equal(3, reader.GetChars(0, 2, chars, 1, 3));
+                Assert.Equal("b€c", new string(chars, 1, 3));
+                Assert.Equal(2, reader.GetChars(0, 4, chars, 0, 5));
+                Assert.Equal("cd", new string(chars, 0, 2));
+            }
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
         public void SeveralStatementsGiveSeveralResults(bool unprepared)
         {
             using (var connection = TestServer.Open())
@@ -218,10 +237,11 @@ namespace Devart.Tests
         }
 
         [Theory]
-        [InlineData(false, 7)]
-        [InlineData(false, 0)]
-        [InlineData(true, 0)]
-        public void ReaderFetchesRowsInBatches(bool fetchAll, int fetchSize)
+        [InlineData(false, 7, false)]
+        [InlineData(false, 7, true)]
+        [InlineData(false, 0, false)]
+        [InlineData(true, 0, false)]
+        public void ReaderFetchesRowsInBatches(bool fetchAll, int fetchSize, bool prepare)
         {
             using (var connection = TestServer.Open())
             {
@@ -229,6 +249,10 @@ namespace Devart.Tests
                 {
                     command.FetchAll = fetchAll;
                     command.FetchSize = fetchSize;
+                    if (prepare)
+                    {
+                        command.Prepare();
+                    }
                     long sum = 0;
                     int count = 0;
                     using (var reader = command.ExecuteReader())
@@ -252,6 +276,7 @@ namespace Devart.Tests
                             Assert.Equal(i, reader.GetInt32(0));
                         }
                     }
+                    Assert.Equal(1, command.ExecuteScalar());
                 }
                 Assert.Equal(3, TestServer.Scalar(connection, "SELECT 3"));
             }

@@ -10,8 +10,17 @@ namespace Devart.Tests
     [Collection("t_sql")]
     public class ErrorTests
     {
-        private const string RaiseSql =
-            "DO $$ BEGIN RAISE EXCEPTION 'boom %', 42 USING DETAIL = 'the detail', HINT = 'the hint', ERRCODE = 'P0099'; END $$";
+        private const string RaiseSql = "SELECT t_sql.fail(42)";
+
+        public ErrorTests()
+        {
+            using (var connection = TestServer.Open())
+            {
+                TestServer.Scalar(connection,
+                    "CREATE OR REPLACE FUNCTION t_sql.fail(n int) RETURNS int LANGUAGE plpgsql AS $$ BEGIN " +
+                    "RAISE EXCEPTION 'boom %', n USING DETAIL = 'the detail', HINT = 'the hint', ERRCODE = 'P0099'; END $$");
+            }
+        }
 
         [Theory]
         [InlineData(RaiseSql, false, "P0099", "boom 42", "the detail", "the hint", 0)]

@@ -73,11 +73,14 @@ namespace Devart.Tests
             }
         }
 
-        [Fact]
-        public void ErrorEventCarriesTheServerError()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ErrorEventCarriesTheServerError(bool localFailover)
         {
             using (var connection = TestServer.Open())
             {
+                connection.LocalFailover = localFailover;
                 var errors = new List<PgSqlError>();
                 connection.Error += (sender, e) => errors.Add(e.Error);
 

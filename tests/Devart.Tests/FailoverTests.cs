@@ -30,57 +30,120 @@ namespace Devart.Tests
             }
         }
 
-        [Theory]
-        [InlineData(RetryMode.Reexecute)]
-        [InlineData(RetryMode.Raise)]
-        public void KilledBackendRaisesConnectionLost(RetryMode answer)
+        private static PgSqlConnection OpenWithFailover(List<ConnectionLostEventArgs> events, List<RetryMode> suggested, RetryMode answer)
         {
-            using (var connection = new PgSqlConnection(TestServer.With("Pooling=false")))
+            var connection = new PgSqlConnection(TestServer.With("Pooling=false"));
+            connection.LocalFailover = true;
+            connection.ConnectionLost += (sender, e) =>
             {
-                connection.LocalFailover = true;
-                connection.Open();
-                var events = new List<ConnectionLostEventArgs>();
-                var suggested = new List<RetryMode>();
-                connection.ConnectionLost += (sender, e) =>
+                events.Add(e);
+                suggested.Add(e.RetryMode);
+                e.RetryMode = answer;
+            };
+            connection.Open();
+            return connection;
+        }
+
+        [Theory]
+        [InlineData(RetryMode.Reexecute, false)]
+        [InlineData(RetryMode.Reexecute, true)]
+        [InlineData(RetryMode.Raise, false)]
+        public void KilledBackendRaisesConnectionLost(RetryMode answer, bool prepare)
+        {
+            var events = new List<ConnectionLostEventArgs>();
+            var suggested = new List<RetryMode>();
+            using (var connection = OpenWithFailover(events, suggested, answer))
+            using (var command = new PgSqlCommand("SELECT pg_backend_pid()", connection))
+            {
+                if (prepare)
                 {
-                    events.Add(e);
-                    suggested.Add(e.RetryMode);
-                    e.RetryMode = answer;
-                };
+                    command.Prepare();
+                }
                 int pid = BackendPid(connection);
                 Terminate(pid);
 
-                using (var command = new PgSqlCommand("SELECT pg_backend_pid()", connection))
+                if (answer == RetryMode.Reexecute)
                 {
-                    if (answer == RetryMode.Reexecute)
-                    {
-                        int newPid = Convert.ToInt32(command.ExecuteScalar());
-                        Assert.NotEqual(pid, newPid);
-                        Assert.Equal(ConnectionState.Open, connection.State);
-                    }
-                    else
-                    {
-                        Assert.Throws<PgSqlException>(() => command.ExecuteScalar());
-                    }
+                    Assert.NotEqual(pid, Convert.ToInt32(command.ExecuteScalar()));
+                    Assert.Equal(ConnectionState.Open, connection.State);
+                }
+                else
+                {
+                    Assert.Equal("08006", Assert.Throws<PgSqlException>(() => command.ExecuteScalar()).ErrorCode);
+                    Assert.Equal(ConnectionState.Closed, connection.State);
                 }
                 var lost = Assert.Single(events);
                 Assert.Equal(ConnectionLostCause.Execute, lost.Cause);
+                Assert.Equal(ConnectionLostContext.None, lost.Context);
                 Assert.Equal(1, lost.AttemptNumber);
                 Assert.Equal(RetryMode.Reexecute, suggested[0]);
             }
         }
 
-        [Fact]
-        public void WithoutLocalFailoverTheErrorReachesTheCallerAndClosesTheConnection()
+        [Theory]
+        [InlineData("Pooling=false")]
+        [InlineData("Pooling=true;Max Pool Size=8")]
+        public void LostTransactionSuggestsRaiseAndEndsQuietly(string extra)
         {
-            using (var connection = TestServer.Open("Pooling=false"))
+            using (var connection = new PgSqlConnection(TestServer.With(extra)))
+            {
+                var events = new List<ConnectionLostEventArgs>();
+                connection.LocalFailover = true;
+                connection.ConnectionLost += (sender, e) => events.Add(e);
+                connection.Open();
+                int pid = BackendPid(connection);
+                using (var transaction = connection.BeginTransaction())
+                {
+                    Terminate(pid);
+                    Assert.Equal("08006", Assert.Throws<PgSqlException>(() => TestServer.Scalar(connection, "SELECT 1")).ErrorCode);
+                }
+                var lost = Assert.Single(events);
+                Assert.Equal(ConnectionLostContext.InTransaction, lost.Context);
+                Assert.Equal(RetryMode.Raise, lost.RetryMode);
+                Assert.Equal(ConnectionState.Closed, connection.State);
+
+                // The next session starts without the lost transaction.
+                connection.Open();
+                Assert.NotEqual(pid, BackendPid(connection));
+                Assert.Equal(true, TestServer.Scalar(connection, "SELECT transaction_timestamp() = statement_timestamp()"));
+                connection.BeginTransaction().Commit();
+            }
+        }
+
+        [Fact]
+        public void BeginTransactionOnAKilledBackendBeginsOnANewOne()
+        {
+            var events = new List<ConnectionLostEventArgs>();
+            var suggested = new List<RetryMode>();
+            using (var connection = OpenWithFailover(events, suggested, RetryMode.Reexecute))
+            {
+                int pid = BackendPid(connection);
+                Terminate(pid);
+
+                var transaction = connection.BeginTransaction();
+                Assert.NotEqual(pid, BackendPid(connection));
+                // The new backend is inside a transaction begun by an earlier statement.
+                Assert.Equal(true, TestServer.Scalar(connection, "SELECT transaction_timestamp() < statement_timestamp()"));
+                transaction.Rollback();
+                var lost = Assert.Single(events);
+                Assert.Equal(ConnectionLostCause.StartTransaction, lost.Cause);
+                Assert.Equal(RetryMode.Reexecute, suggested[0]);
+            }
+        }
+
+        [Theory]
+        [InlineData("Pooling=false")]
+        [InlineData("Pooling=true;Max Pool Size=7")] // a pool of its own: the broken session must not come back
+        public void WithoutLocalFailoverTheErrorReachesTheCallerAndClosesTheConnection(string extra)
+        {
+            using (var connection = TestServer.Open(extra))
             {
                 int lost = 0;
                 connection.ConnectionLost += (sender, e) => lost++;
                 int pid = BackendPid(connection);
                 Terminate(pid);
 
-                Assert.Throws<PgSqlException>(() => TestServer.Scalar(connection, "SELECT 1"));
+                Assert.Equal("08006", Assert.Throws<PgSqlException>(() => TestServer.Scalar(connection, "SELECT 1")).ErrorCode);
                 Assert.Equal(0, lost);
                 Assert.Equal(ConnectionState.Closed, connection.State);
                 connection.Open();

@@ -60,10 +60,12 @@ namespace Devart.Tests
             Run(connection, "CREATE OR REPLACE FUNCTION t_adp.f_pair(k int) RETURNS t_adp.pair AS 'SELECT k, ''v'' || k' LANGUAGE sql");
         }
 
-        [Fact]
-        public void FunctionFillsOutputParametersWithParameterCheck()
+        [Theory]
+        [InlineData("Protocol=3")]
+        [InlineData("Protocol=2")]
+        public void FunctionFillsOutputParametersWithParameterCheck(string protocol)
         {
-            using (var connection = TestServer.Open())
+            using (var connection = TestServer.Open(protocol))
             {
                 CreateFunctions(connection);
                 using (var command = new PgSqlCommand("t_adp.f_args", connection) { CommandType = CommandType.StoredProcedure, ParameterCheck = true })
@@ -151,10 +153,12 @@ namespace Devart.Tests
             }
         }
 
-        [Fact]
-        public void RefcursorFunctionReturnsTheCursorRows()
+        [Theory]
+        [InlineData("Protocol=3")]
+        [InlineData("Protocol=2")]
+        public void RefcursorFunctionReturnsTheCursorRows(string protocol)
         {
-            using (var connection = TestServer.Open())
+            using (var connection = TestServer.Open(protocol))
             {
                 CreateFunctions(connection);
                 using (var transaction = connection.BeginTransaction())
@@ -175,10 +179,12 @@ namespace Devart.Tests
             }
         }
 
-        [Fact]
-        public void SeveralRefcursorsAreReadOneByOne()
+        [Theory]
+        [InlineData("Protocol=3")]
+        [InlineData("Protocol=2")]
+        public void SeveralRefcursorsAreReadOneByOne(string protocol)
         {
-            using (var connection = TestServer.Open())
+            using (var connection = TestServer.Open(protocol))
             {
                 CreateFunctions(connection);
                 using (var transaction = connection.BeginTransaction())

@@ -10,18 +10,21 @@ namespace Devart.Tests
 
     /// <summary>
     /// Jobs P7 (local transactions) and P8 (System.Transactions). Each test gets a fresh table
-    /// t_txn.t and reads its rows back over a connection of its own.
+    /// t_txn_&lt;process id&gt;.t (so that test runs of several processes do not meet) and reads its
+    /// rows back over a connection of its own.
     /// </summary>
     public class TransactionTests : IDisposable
     {
         private static readonly string Plain = TestServer.With("Pooling=false;Enlist=false");
+        private static readonly string Schema = "t_txn_" + Environment.ProcessId;
+        private static readonly string Table = Schema + ".t";
 
         public TransactionTests()
         {
             using (var connection = new PgSqlConnection(Plain))
             {
                 connection.Open();
-                Exec(connection, "DROP SCHEMA IF EXISTS t_txn CASCADE; CREATE SCHEMA t_txn; CREATE TABLE t_txn.t (id int PRIMARY KEY)");
+                Exec(connection, "DROP SCHEMA IF EXISTS " + Schema + " CASCADE; CREATE SCHEMA " + Schema + "; CREATE TABLE " + Table + " (id int PRIMARY KEY)");
             }
         }
 
@@ -30,7 +33,7 @@ namespace Devart.Tests
             using (var connection = new PgSqlConnection(Plain))
             {
                 connection.Open();
-                Exec(connection, "DROP SCHEMA t_txn CASCADE");
+                Exec(connection, "DROP SCHEMA " + Schema + " CASCADE");
             }
         }
 
@@ -41,7 +44,7 @@ namespace Devart.Tests
 
         private static void Insert(PgSqlConnection connection, int id)
         {
-            Exec(connection, "INSERT INTO t_txn.t VALUES (" + id + ")");
+            Exec(connection, "INSERT INTO " + Table + " VALUES (" + id + ")");
         }
 
         /// <summary>The committed rows, as seen by another session ("" for none).</summary>
@@ -50,7 +53,7 @@ namespace Devart.Tests
             using (var connection = new PgSqlConnection(Plain))
             {
                 connection.Open();
-                var rows = Exec(connection, "SELECT string_agg(id::text, ',' ORDER BY id) FROM t_txn.t");
+                var rows = Exec(connection, "SELECT string_agg(id::text, ',' ORDER BY id) FROM " + Table);
                 return rows is string ? (string)rows : "";
             }
         }
@@ -272,7 +275,7 @@ namespace Devart.Tests
 
         /// <summary>
         /// A second participant: during the prepare phase it counts the prepared transactions that
-        /// hold a lock on t_txn.t (prepared transactions hold locks without a pid; -1 when no prepare
+        /// hold a lock on the table (prepared transactions hold locks without a pid; -1 when no prepare
         /// phase ran).
         /// </summary>
         private sealed class PreparedCheck : IEnlistmentNotification
@@ -284,7 +287,7 @@ namespace Devart.Tests
                 using (var connection = new PgSqlConnection(Plain))
                 {
                     connection.Open();
-                    Count = (long)Exec(connection, "SELECT count(*) FROM pg_locks WHERE pid IS NULL AND relation = 't_txn.t'::regclass");
+                    Count = (long)Exec(connection, "SELECT count(*) FROM pg_locks WHERE pid IS NULL AND relation = '" + Table + "'::regclass");
                 }
                 preparingEnlistment.Prepared();
             }

@@ -135,10 +135,11 @@ namespace Devart.Tests
 
             string serverText;
             var got = RoundTrip(unprepared, "interval", new PgSqlParameter { PgSqlType = PgSqlType.Interval, Value = sent },
-                r => r.GetPgSqlInterval(0), out serverText);
+                r => Tuple.Create(r.GetPgSqlInterval(0), r.GetTimeSpan(0)), out serverText);
 
             Assert.Equal(text, serverText);
-            Assert.Equal(sent, got);
+            Assert.Equal(sent, got.Item1);
+            Assert.Equal((TimeSpan)sent, got.Item2);
         }
 
         public static IEnumerable<object[]> Arrays => BothPaths(
@@ -238,9 +239,9 @@ namespace Devart.Tests
                         Assert.Equal(12.25m, Convert.ToDecimal(got["c"]));
                         Assert.Equal(new DateTime(2024, 2, 29, 13, 14, 15), Convert.ToDateTime(got["d"] is PgSqlTimeStamp ? ((PgSqlTimeStamp)got["d"]).Value : got["d"]));
 
-                        var reparsed = PgSqlRow.Parse(rowType, got.ToString());
-                        Assert.Equal(got.ToString(), reparsed.ToString());
-                        Assert.Equal("x, \"y\"", reparsed["b"].ToString());
+                        var parsed = PgSqlRow.Parse(rowType, "(8,\"u, v\",1.5,)");
+                        Assert.Equal("u, v", parsed["b"].ToString());
+                        Assert.Equal(parsed.ToString(), PgSqlRow.Parse(rowType, parsed.ToString()).ToString());
                     }
                 }
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Threading;
+using System.Transactions;
 
 namespace Devart.Common
 {
@@ -141,6 +142,7 @@ namespace Devart.Common
 
 			lock (m_objects)
 			{
+				FillToMinimum();
 				while (true)
 				{
 					while (m_idle.Count > 0)
@@ -148,7 +150,9 @@ namespace Devart.Common
 						DbConnectionInternal idle = (DbConnectionInternal)m_idle[m_idle.Count - 1];
 						m_idle.RemoveAt(m_idle.Count - 1);
 						idle.InPool = false;
-						if (idle.IsDoomed || IsExpired(idle) || !idle.CanBePooled)
+						// With Validate Connection an idle session is asked whether its server is
+						// still there before it is handed out.
+						if (idle.IsDoomed || IsExpired(idle) || !idle.CanBePooled || !m_group.ValidateConnection(idle, m_options.ValidateConnection))
 						{
 							m_objects.Remove(idle);
 							m_group.DisposeConnection(idle);
@@ -185,6 +189,32 @@ namespace Devart.Common
 						m_waiting--;
 					}
 				}
+			}
+		}
+
+		/// <summary>
+		/// Opens sessions (without an owner, outside any ambient transaction) until the pool holds
+		/// MinPoolSize; they wait idle. A failure ends the filling: the caller's own session
+		/// reports it. Called under the pool lock.
+		/// </summary>
+		private void FillToMinimum()
+		{
+			while (m_objects.Count < m_poolOptions.MinPoolSize)
+			{
+				DbConnectionInternal created = (DbConnectionInternal)m_group.CreateConnection(this, null);
+				try
+				{
+					using (new TransactionScope(TransactionScopeOption.Suppress))
+						created.OpenConnection(null);
+				}
+				catch
+				{
+					m_group.DisposeConnection(created);
+					return;
+				}
+				m_objects.Add(created);
+				created.InPool = true;
+				m_idle.Insert(0, created);
 			}
 		}
 

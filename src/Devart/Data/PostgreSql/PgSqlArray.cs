@@ -681,7 +681,7 @@ namespace Devart.Data.PostgreSql
 
       for (int i = 0; i < elements.Length; i++)
       {
-        if (!elements[i].Equals(x.elements[i]))
+        if (!object.Equals(elements[i], x.elements[i]))
           return false;
       }
 

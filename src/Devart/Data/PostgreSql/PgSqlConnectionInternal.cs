@@ -625,11 +625,13 @@ namespace Devart.Data.PostgreSql
             // back.
             // Through the transaction object, so that it ends with its session and a reopened
             // connection starts without it.
-            if (connection.Transaction != null && Pool != null)
+            // A broken session sends nothing: its transaction died with the backend, and the
+            // transaction object stays for the failover check and for its owner's Dispose.
+            if (connection.Transaction != null && Pool != null && CanBePooled)
             {
                 connection.Transaction.Commit();
             }
-            else if (connection.Transaction != null)
+            else if (connection.Transaction != null && CanBePooled)
             {
                 connection.Transaction.Dispose();
             }

@@ -29,6 +29,7 @@ namespace Devart.Data.PostgreSql
 		private static readonly object	EVENT_ROWUPDATING = new object();
 		
 		private ArrayList			   batch;
+		private ArrayList			   batchCounts;
 
 		private DataColumn			   oidColumn;
 
@@ -308,8 +309,8 @@ namespace Devart.Data.PostgreSql
 			// After each update of a row that is not deleted, the command's InsertOid is stored in
 			// the remembered oid column. AcceptChanges then stops that write from leaving the row
 			// Modified. This runs after the RowUpdated handlers, so handlers see the row before
-			// the oid is set.
-			if (row.RowState != DataRowState.Deleted)
+			// the oid is set. A batch event of several rows has no single row.
+			if (row != null && row.RowState != DataRowState.Deleted)
 			{
 				// The check makes sure the remembered column belongs to this row's table, because
 				// it may come from a different fill.
@@ -330,7 +331,8 @@ namespace Devart.Data.PostgreSql
 		{
 			for (int i = 0; i < dR.FieldCount; i++)
 			{
-				PgSqlType type = dR.GetPgSqlType(i);
+				// The raw type oid: the resolved type of an oid field is Int.
+				PgSqlType type = (PgSqlType)dR.GetFieldTypeOid(i);
 				if (type == PgSqlType.ObjectId)
 				{
 					return MapColumnName(dR.GetName(i), srcTable);
@@ -486,12 +488,9 @@ namespace Devart.Data.PostgreSql
 					// Nested levels are reached through the recursion in InitializeRowTypeColumns.
 					if(columnTypeMapping[col.ColumnName] != null && col.ColumnName.IndexOf('.') < 0)
 					{
-						if(dataTable != null && !tableConfigured)
-							break;
 						string colName = col.ColumnName;
 						PgSqlRowType rowType = (PgSqlRowType)columnTypeMapping[colName];
 						InitializeRowTypeColumns(colName + ".", col, table, rowType.Attributes, tableConfigured);
-						break;
 					}
 				}
 			}
@@ -648,14 +647,17 @@ namespace Devart.Data.PostgreSql
 					foreach(DataRow r in table.Rows)
 					{
 						// Rows whose composite value is DBNull are skipped, so their sub-columns
-						// keep their default value.
+						// keep their default value. A row left unchanged by the fill stays so.
 						if (r[col] != DBNull.Value)
 						{
+							bool unchanged = r.RowState == DataRowState.Unchanged;
 							PgSqlRow row = (PgSqlRow)r[col];
 							if (!ReturnProviderSpecificTypes)
 								r[rowTypeColumn] = row[attribute];
 							else
 								r[rowTypeColumn] = row.GetPgSqlValue(attribute);
+							if (unchanged)
+								r.AcceptChanges();
 						}
 					}
 				}
@@ -756,11 +758,14 @@ namespace Devart.Data.PostgreSql
 			if (conn.ProtocolVersion == ProtocolVersion.Ver30 || conn.ProtocolVersion == ProtocolVersion.Undefined)
 			{
 				int res = 0;
+				batchCounts = new ArrayList();
 				foreach (IDbCommand command in batch)
 				{
 					try
 					{
-						res = command.ExecuteNonQuery();
+						int count = command.ExecuteNonQuery();
+						batchCounts.Add(count);
+						res += count;
 					}
 					catch (Exception exc)
 					{
@@ -773,6 +778,9 @@ namespace Devart.Data.PostgreSql
 				}
 				return res;
 			}
+
+			// The joined text gives only the total, not a count per command.
+			batchCounts = null;
 
 			// Otherwise every command's SQL, with its parameter markers rewritten, is joined with
 			// ";" into one text and sent in a single call. For example, two commands "A" and "B"
@@ -825,11 +833,27 @@ namespace Devart.Data.PostgreSql
 		}
 
 		/// <summary>
+		/// The rows affected by one command of the batch that ran one by one; a concurrency
+		/// violation is found from it.
+		/// </summary>
+		override protected bool GetBatchedRecordsAffected(int commandIdentifier, out int recordsAffected, out Exception error)
+		{
+			if (batchCounts != null && commandIdentifier < batchCounts.Count)
+			{
+				recordsAffected = (int)batchCounts[commandIdentifier];
+				error = null;
+				return true;
+			}
+			return base.GetBatchedRecordsAffected(commandIdentifier, out recordsAffected, out error);
+		}
+
+		/// <summary>
 		/// Terminates the batching process.
 		/// </summary>
 		override protected void TerminateBatching()
 		{
 			batch = null;
+			batchCounts = null;
 		}
 
 		/// <summary>

@@ -388,7 +388,7 @@ namespace Devart.Data.PostgreSql
 			columns.Add(SchemaTableColumn.BaseTableName, typeof(string));
 			columns.Add(SchemaTableColumn.BaseColumnName, typeof(string));
 			columns.Add(SchemaTableColumn.IsExpression, typeof(bool));
-			columns.Add(SchemaTableColumn.IsAliased, typeof(string));
+			columns.Add(SchemaTableColumn.IsAliased, typeof(bool));
 			columns.Add(SchemaTableOptionalColumn.DefaultValue, typeof(string));
 			columns.Add(SchemaTableOptionalColumn.ProviderSpecificDataType, typeof(Type));
 
@@ -1110,6 +1110,15 @@ namespace Devart.Data.PostgreSql
 			return PgSqlConverter.GetClrTypeByOid(resultSet.FieldAt(i).TypeOid);
 		}
 		
+		/// <summary>
+		/// The type oid the server sent for the field (before it is resolved to a PgSqlType).
+		/// </summary>
+		internal int GetFieldTypeOid(int i)
+		{
+			assertValidColumnIndex(i);
+			return resultSet.FieldAt(i).Length;
+		}
+
 		internal PgSqlType GetPgSqlType(int i)
 		{
 			assertValidColumnIndex(i);
@@ -1419,8 +1428,8 @@ namespace Devart.Data.PostgreSql
 
 			buf = conversions[ordinal].ReadBytes(buf, offset, len);	// get the memory we want
 
-			// Character counts use the session encoding, so fieldOffset and length are in
-			// characters relative to that decoding.
+			// fieldOffset and length count characters of the text decoded with the session
+			// encoding.
 			int actual = innerConnection.Session.Encoding.GetCharCount(buf);
 
 			if (buffer == null || length <= 0)
@@ -1429,7 +1438,7 @@ namespace Devart.Data.PostgreSql
 			if (fieldOffset + length > actual)
 				length = actual - (int)fieldOffset;
 
-			innerConnection.Session.Encoding.GetChars(buf, (int)fieldOffset, length, buffer, bufferOffset);
+			Array.Copy(innerConnection.Session.Encoding.GetChars(buf), (int)fieldOffset, buffer, bufferOffset, length);
 			
 			return length;
 		}

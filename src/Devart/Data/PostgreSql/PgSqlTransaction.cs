@@ -108,7 +108,8 @@ namespace Devart.Data.PostgreSql
                 Connection.Transaction = null;
 				// Still true when disposed without a commit, so the open transaction is rolled
 				// back here.
-				if (m_ownsConnection)
+				// A lost or closed session took the transaction with it; nothing is sent then.
+				if (m_ownsConnection && Connection.InnerConnection.CanBePooled)
 				{
                     OnStateChanging(TransactionAction.Rollback, m_connection);
                     Connection.Rollback();
