@@ -3,6 +3,7 @@ namespace Devart.Tests
     using System;
     using System.Collections.Generic;
     using System.Data;
+    using System.Linq;
     using Devart.Data.PostgreSql;
     using Xunit;
 
@@ -120,19 +121,9 @@ namespace Devart.Tests
                 Assert.Equal(5, adapter.Update(table));
                 Assert.Equal("1=first,2=second,3=third,4=n4,6=six", Names(connection));
                 Assert.Equal(DataRowState.Unchanged, table.Rows[0].RowState);
-                Assert.Equal(5, affected.Count == 0 ? 0 : SumOf(affected));
+                Assert.Equal(5, affected.Sum());
                 Assert.Equal(batchSize == 1 ? 5 : 2, affected.Count);
             }
-        }
-
-        private static int SumOf(List<int> values)
-        {
-            int sum = 0;
-            foreach (int value in values)
-            {
-                sum += value;
-            }
-            return sum;
         }
 
         [Fact]

@@ -53,6 +53,16 @@ namespace Devart.Tests
             }
         }
 
+        [Fact]
+        public void FatalErrorKeepsItsSeverity()
+        {
+            var connection = new PgSqlConnection(TestServer.With("Database=t_sql_missing;Pooling=false"));
+            var error = Assert.Throws<PgSqlException>(() => connection.Open());
+            Assert.Equal("3D000", error.ErrorCode);
+            Assert.Equal(Severity.Fatal, error.Severity);
+            Assert.Equal("database \"t_sql_missing\" does not exist", error.Message);
+        }
+
         private static T RoundTrip<T>(ISerializable value)
         {
             var info = new SerializationInfo(typeof(T), new FormatterConverter());

@@ -105,7 +105,7 @@ namespace Devart.Tests
                 // The next session starts without the lost transaction.
                 connection.Open();
                 Assert.NotEqual(pid, BackendPid(connection));
-                Assert.Equal(true, TestServer.Scalar(connection, "SELECT transaction_timestamp() = statement_timestamp()"));
+                Assert.Equal("25P01", Assert.Throws<PgSqlException>(() => TestServer.Scalar(connection, "SAVEPOINT t_evt")).ErrorCode);
                 connection.BeginTransaction().Commit();
             }
         }
@@ -122,8 +122,8 @@ namespace Devart.Tests
 
                 var transaction = connection.BeginTransaction();
                 Assert.NotEqual(pid, BackendPid(connection));
-                // The new backend is inside a transaction begun by an earlier statement.
-                Assert.Equal(true, TestServer.Scalar(connection, "SELECT transaction_timestamp() < statement_timestamp()"));
+                // A savepoint is refused outside a transaction block.
+                TestServer.Scalar(connection, "SAVEPOINT t_evt");
                 transaction.Rollback();
                 var lost = Assert.Single(events);
                 Assert.Equal(ConnectionLostCause.StartTransaction, lost.Cause);

@@ -125,6 +125,23 @@ namespace Devart.Tests
         }
 
         [Theory]
+        [InlineData(false, double.NaN)]
+        [InlineData(true, double.NaN)]
+        [InlineData(true, double.PositiveInfinity)]
+        [InlineData(true, double.NegativeInfinity)]
+        [InlineData(true, -1.5e300)]
+        public void SpecialFloatValuesBind(bool unprepared, double value)
+        {
+            using (var connection = TestServer.Open())
+            using (var command = new PgSqlCommand("SELECT CAST(:d AS float8), CAST(:r AS float4)", connection) { UnpreparedExecute = unprepared })
+            {
+                command.Parameters.AddWithValue("d", value);
+                command.Parameters.AddWithValue("r", (float)value);
+                Assert.Equal(new object[] { value, (float)value }, Row(command));
+            }
+        }
+
+        [Theory]
         [InlineData(false)]
         [InlineData(true)]
         public void ExplicitTypesConvertTheValue(bool unprepared)

@@ -2366,9 +2366,9 @@ namespace Devart.Data.PostgreSql
 					{
 						float res = Convert.ToSingle(val);
 						ret = res.ToString(CultureInfo.InvariantCulture);
-						// Exponent forms such as "1E+20" are quoted so the server reads them as a
-						// typed literal.
-						if (ret.IndexOf("E", StringComparison.InvariantCultureIgnoreCase) != -1)
+						// Exponent forms such as "1E+20", NaN and Infinity are quoted so the server
+						// reads them as a typed literal.
+						if (ret.IndexOf("E", StringComparison.InvariantCultureIgnoreCase) != -1 || float.IsNaN(res) || float.IsInfinity(res))
 							ret = q + ret + q;
 					}
 					catch(Exception e)
@@ -2390,7 +2390,7 @@ namespace Devart.Data.PostgreSql
 						else
 							ret = Convert.ToDouble(val).ToString("R", NumberFormatInfo.InvariantInfo);
 
-						if (ret.IndexOf("E", StringComparison.InvariantCultureIgnoreCase) != -1)
+						if (ret.IndexOf("E", StringComparison.InvariantCultureIgnoreCase) != -1 || ret == "NaN" || ret.EndsWith("Infinity"))
 							ret = q + ret + q;
 					}
 					catch(Exception e)
