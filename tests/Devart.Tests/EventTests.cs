@@ -10,10 +10,12 @@ namespace Devart.Tests
     /// </summary>
     public class EventTests
     {
-        [Fact]
-        public void InfoMessageCarriesNoticeFromFunctionAndServerWarning()
+        [Theory]
+        [InlineData("Pooling=false")]
+        [InlineData("Protocol=2")]
+        public void InfoMessageCarriesNoticeFromFunctionAndServerWarning(string extra)
         {
-            using (var connection = TestServer.Open())
+            using (var connection = TestServer.Open(extra))
             {
                 TestServer.Scalar(connection, "DROP SCHEMA IF EXISTS t_evt CASCADE");
                 TestServer.Scalar(connection, "CREATE SCHEMA t_evt");
@@ -32,6 +34,7 @@ namespace Devart.Tests
                     // ROLLBACK outside a transaction: the server answers with a WARNING.
                     TestServer.Scalar(connection, "ROLLBACK");
 
+                    foreach (var m in messages) Console.WriteLine("EVTDBG [" + m.Message + "] " + m.Severity + " [" + m.ErrorCode + "]");
                     Assert.Equal(2, messages.Count);
                     Assert.Equal("said hello", messages[0].Message);
                     Assert.Equal(Severity.Notice, messages[0].Severity);

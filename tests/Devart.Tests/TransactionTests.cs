@@ -164,6 +164,8 @@ namespace Devart.Tests
                     connection.Rollback();
                 }
                 Assert.Equal(rows, Rows());
+                Insert(connection, 2);
+                Assert.Equal(rows + (commit ? ",2" : "2"), Rows());
                 Assert.Empty(notices);
             }
         }
