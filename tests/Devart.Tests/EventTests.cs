@@ -11,9 +11,9 @@ namespace Devart.Tests
     public class EventTests
     {
         [Theory]
-        [InlineData("Pooling=false")]
-        [InlineData("Protocol=2")]
-        public void InfoMessageCarriesNoticeFromFunctionAndServerWarning(string extra)
+        [InlineData("Pooling=false", "00000", "25P01")]
+        [InlineData("Protocol=2", null, null)] // protocol 2 messages carry no SQLSTATE
+        public void InfoMessageCarriesNoticeFromFunctionAndServerWarning(string extra, string noticeCode, string warningCode)
         {
             using (var connection = TestServer.Open(extra))
             {
@@ -34,14 +34,13 @@ namespace Devart.Tests
                     // ROLLBACK outside a transaction: the server answers with a WARNING.
                     TestServer.Scalar(connection, "ROLLBACK");
 
-                    foreach (var m in messages) Console.WriteLine("EVTDBG [" + m.Message + "] " + m.Severity + " [" + m.ErrorCode + "]");
                     Assert.Equal(2, messages.Count);
                     Assert.Equal("said hello", messages[0].Message);
                     Assert.Equal(Severity.Notice, messages[0].Severity);
-                    Assert.Equal("00000", messages[0].ErrorCode);
+                    Assert.Equal(noticeCode, messages[0].ErrorCode);
                     Assert.Equal("there is no transaction in progress", messages[1].Message);
                     Assert.Equal(Severity.Warning, messages[1].Severity);
-                    Assert.Equal("25P01", messages[1].ErrorCode);
+                    Assert.Equal(warningCode, messages[1].ErrorCode);
                 }
                 finally
                 {

@@ -31,8 +31,8 @@ namespace Devart.Data.PostgreSql
 		#region Constructors
 
         /// <summary>
-        /// Unspecified means no SET TRANSACTION command is sent, so the server's default level
-        /// applies.
+        /// Unspecified means BEGIN is sent without an isolation level, so the server's default
+        /// level applies.
         /// </summary>
         internal PgSqlTransaction(PgSqlConnection connection)
 			: this(connection, IsolationLevel.Unspecified)
