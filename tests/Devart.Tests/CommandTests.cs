@@ -6,23 +6,10 @@ namespace Devart.Tests
     using Xunit;
 
     /// <summary>Schema t_sql for the command, parameter and error tests (one collection, so they run one after another).</summary>
-    public sealed class SqlSchema : IDisposable
+    public sealed class SqlSchema : TestSchema
     {
-        public SqlSchema()
+        public SqlSchema() : base("t_sql")
         {
-            using (var connection = TestServer.Open())
-            {
-                TestServer.Scalar(connection, "DROP SCHEMA IF EXISTS t_sql CASCADE");
-                TestServer.Scalar(connection, "CREATE SCHEMA t_sql");
-            }
-        }
-
-        public void Dispose()
-        {
-            using (var connection = TestServer.Open())
-            {
-                TestServer.Scalar(connection, "DROP SCHEMA IF EXISTS t_sql CASCADE");
-            }
         }
     }
 

@@ -7,23 +7,10 @@ namespace Devart.Tests
     using Xunit;
 
     /// <summary>Schema t_adp for the function, data adapter and command builder tests (one collection, run one after another).</summary>
-    public sealed class AdpSchema : IDisposable
+    public sealed class AdpSchema : TestSchema
     {
-        public AdpSchema()
+        public AdpSchema() : base("t_adp")
         {
-            using (var connection = TestServer.Open())
-            {
-                TestServer.Scalar(connection, "DROP SCHEMA IF EXISTS t_adp CASCADE");
-                TestServer.Scalar(connection, "CREATE SCHEMA t_adp");
-            }
-        }
-
-        public void Dispose()
-        {
-            using (var connection = TestServer.Open())
-            {
-                TestServer.Scalar(connection, "DROP SCHEMA IF EXISTS t_adp CASCADE");
-            }
         }
     }
 

@@ -58,4 +58,34 @@ namespace Devart.Tests
             }
         }
     }
+
+    /// <summary>
+    /// A fixture that gives a test class or collection its own schema, made anew and dropped at the end.
+    /// </summary>
+    public abstract class TestSchema : IDisposable
+    {
+        private readonly string name;
+
+        protected TestSchema(string name, params string[] setup)
+        {
+            this.name = name;
+            using (var connection = TestServer.Open())
+            {
+                TestServer.Scalar(connection, "DROP SCHEMA IF EXISTS " + name + " CASCADE");
+                TestServer.Scalar(connection, "CREATE SCHEMA " + name);
+                foreach (var sql in setup)
+                {
+                    TestServer.Scalar(connection, sql);
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            using (var connection = TestServer.Open())
+            {
+                TestServer.Scalar(connection, "DROP SCHEMA IF EXISTS " + name + " CASCADE");
+            }
+        }
+    }
 }

@@ -15,24 +15,10 @@ namespace Devart.Tests
     /// </summary>
     public class ValueTypeTests : IClassFixture<ValueTypeTests.Schema>
     {
-        public class Schema : IDisposable
+        public class Schema : TestSchema
         {
-            public Schema()
+            public Schema() : base("t_val", "CREATE TYPE t_val.pair AS (a int, b text, c numeric, d timestamp)")
             {
-                using (var connection = TestServer.Open())
-                {
-                    TestServer.Scalar(connection, "DROP SCHEMA IF EXISTS t_val CASCADE");
-                    TestServer.Scalar(connection, "CREATE SCHEMA t_val");
-                    TestServer.Scalar(connection, "CREATE TYPE t_val.pair AS (a int, b text, c numeric, d timestamp)");
-                }
-            }
-
-            public void Dispose()
-            {
-                using (var connection = TestServer.Open())
-                {
-                    TestServer.Scalar(connection, "DROP SCHEMA IF EXISTS t_val CASCADE");
-                }
             }
         }
 
