@@ -758,8 +758,7 @@ namespace Devart.Data.PostgreSql
 		/// </summary>
 		internal bool ForceProtocol20
 		{
-			// Any protocol value without the Ver30 flag, Undefined included, is treated as the 2.0
-			// protocol.
+			// Any protocol value without the Ver30 flag is treated as the 2.0 protocol.
 			get { return (ProtocolVersion & ProtocolVersion.Ver30) == 0; }
 		}
 
