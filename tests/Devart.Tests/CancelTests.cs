@@ -22,7 +22,7 @@ namespace Devart.Tests
             using (var monitor = TestServer.Open("Pooling=false"))
             using (var command = new PgSqlCommand("SELECT pg_sleep(30)", connection))
             {
-                int pid = FailoverTests.BackendPid(connection);
+                int pid = TestServer.BackendPid(connection);
                 var canceller = Task.Run(() =>
                 {
                     // Cancel once the server runs the sleep.
@@ -41,7 +41,7 @@ namespace Devart.Tests
                 canceller.Wait();
 
                 Assert.Equal(ConnectionState.Open, connection.State);
-                Assert.Equal(pid, FailoverTests.BackendPid(connection));
+                Assert.Equal(pid, TestServer.BackendPid(connection));
             }
         }
 
@@ -64,7 +64,7 @@ namespace Devart.Tests
                     e.RetryMode = Devart.Common.RetryMode.Raise;
                 };
                 connection.Open();
-                int pid = FailoverTests.BackendPid(connection);
+                int pid = TestServer.BackendPid(connection);
 
                 var watch = Stopwatch.StartNew();
                 var error = Assert.Throws<PgSqlException>(() => command.ExecuteNonQuery());
@@ -75,7 +75,7 @@ namespace Devart.Tests
                 // The server stopped the sleep, and the same backend runs the next command.
                 Assert.Equal("idle", TestServer.Scalar(monitor, "SELECT state FROM pg_stat_activity WHERE pid = " + pid));
                 Assert.Equal(ConnectionState.Open, connection.State);
-                Assert.Equal(pid, FailoverTests.BackendPid(connection));
+                Assert.Equal(pid, TestServer.BackendPid(connection));
             }
         }
     }

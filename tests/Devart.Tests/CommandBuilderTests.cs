@@ -9,25 +9,17 @@ namespace Devart.Tests
     [Collection("t_adp")]
     public class CommandBuilderTests
     {
-        private static void Run(PgSqlConnection connection, string sql)
-        {
-            using (var command = new PgSqlCommand(sql, connection))
-            {
-                command.ExecuteNonQuery();
-            }
-        }
-
         private static void CreateTables(PgSqlConnection connection)
         {
-            Run(connection, "DROP TABLE IF EXISTS t_adp.tags, t_adp.goods, t_adp.\"Odd Table\", t_adp.nokey");
-            Run(connection, "CREATE TABLE t_adp.goods (id serial PRIMARY KEY, code varchar(10) UNIQUE, name varchar(20) NOT NULL DEFAULT 'none', note text)");
-            Run(connection, "INSERT INTO t_adp.goods (code, name, note) VALUES ('a', 'apple', NULL), ('b', 'bread', 'x'), ('c', 'cheese', NULL)");
-            Run(connection, "CREATE TABLE t_adp.tags (item_id int REFERENCES t_adp.goods, label text)");
-            Run(connection, "INSERT INTO t_adp.tags VALUES (1, 'red'), (2, 'fresh'), (3, 'old')");
-            Run(connection, "CREATE TABLE t_adp.\"Odd Table\" (\"Key Col\" int PRIMARY KEY, \"Value\"\"Q\" text)");
-            Run(connection, "INSERT INTO t_adp.\"Odd Table\" VALUES (1, 'one'), (2, 'two'), (3, 'three')");
-            Run(connection, "CREATE TABLE t_adp.nokey (k int, v text)");
-            Run(connection, "INSERT INTO t_adp.nokey VALUES (1, 'one'), (2, 'two')");
+            TestServer.Scalar(connection, "DROP TABLE IF EXISTS t_adp.tags, t_adp.goods, t_adp.\"Odd Table\", t_adp.nokey");
+            TestServer.Scalar(connection, "CREATE TABLE t_adp.goods (id serial PRIMARY KEY, code varchar(10) UNIQUE, name varchar(20) NOT NULL DEFAULT 'none', note text)");
+            TestServer.Scalar(connection, "INSERT INTO t_adp.goods (code, name, note) VALUES ('a', 'apple', NULL), ('b', 'bread', 'x'), ('c', 'cheese', NULL)");
+            TestServer.Scalar(connection, "CREATE TABLE t_adp.tags (item_id int REFERENCES t_adp.goods, label text)");
+            TestServer.Scalar(connection, "INSERT INTO t_adp.tags VALUES (1, 'red'), (2, 'fresh'), (3, 'old')");
+            TestServer.Scalar(connection, "CREATE TABLE t_adp.\"Odd Table\" (\"Key Col\" int PRIMARY KEY, \"Value\"\"Q\" text)");
+            TestServer.Scalar(connection, "INSERT INTO t_adp.\"Odd Table\" VALUES (1, 'one'), (2, 'two'), (3, 'three')");
+            TestServer.Scalar(connection, "CREATE TABLE t_adp.nokey (k int, v text)");
+            TestServer.Scalar(connection, "INSERT INTO t_adp.nokey VALUES (1, 'one'), (2, 'two')");
         }
 
         private static DataTable SchemaOf(PgSqlConnection connection, string sql)
@@ -172,18 +164,18 @@ namespace Devart.Tests
         }
 
         [Theory]
-        [InlineData("Protocol=3", 1)]
-        [InlineData("Protocol=3", 5)]
-        public void ConcurrencyConflictIsReported(string protocol, int batchSize)
+        [InlineData(1)]
+        [InlineData(5)]
+        public void ConcurrencyConflictIsReported(int batchSize)
         {
-            using (var connection = TestServer.Open(protocol))
+            using (var connection = TestServer.Open())
             {
                 CreateTables(connection);
                 var adapter = new PgSqlDataAdapter("SELECT id, code, name, note FROM t_adp.goods ORDER BY id", connection) { UpdateBatchSize = batchSize };
                 var builder = new PgSqlCommandBuilder(adapter);
                 var table = new DataTable();
                 adapter.Fill(table);
-                Run(connection, "UPDATE t_adp.goods SET note = 'changed' WHERE id = 2");
+                TestServer.Scalar(connection, "UPDATE t_adp.goods SET note = 'changed' WHERE id = 2");
                 table.Rows[0]["name"] = "mine";
                 table.Rows[1]["name"] = "mine";
                 Assert.Throws<DBConcurrencyException>(() => adapter.Update(table));

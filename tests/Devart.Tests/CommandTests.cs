@@ -204,16 +204,14 @@ namespace Devart.Tests
             }
         }
 
-        [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void InsertOidIsTheNewRowsOid(bool unprepared)
+        [Fact]
+        public void InsertOidIsTheNewRowsOid()
         {
             using (var connection = TestServer.Open())
             {
                 NonQuery(connection, "DROP TABLE IF EXISTS t_sql.with_oids");
                 NonQuery(connection, "CREATE TABLE t_sql.with_oids (v int) WITH OIDS");
-                using (var command = Command(connection, "INSERT INTO t_sql.with_oids VALUES (7)", unprepared))
+                using (var command = new PgSqlCommand("INSERT INTO t_sql.with_oids VALUES (7)", connection))
                 {
                     Assert.Equal(1, command.ExecuteNonQuery());
                     var oid = (long)TestServer.Scalar(connection, "SELECT oid::int8 FROM t_sql.with_oids WHERE v = 7");

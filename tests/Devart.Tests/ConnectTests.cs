@@ -87,6 +87,8 @@ namespace Devart.Tests
             var connection = new PgSqlConnection(TestServer.With("Password=wrong"));
             var error = Assert.Throws<PgSqlException>(() => connection.Open());
             Assert.Equal("28P01", error.ErrorCode);
+            Assert.Equal(Severity.Fatal, error.Severity);
+            Assert.Equal("password authentication failed for user \"test\"", error.Message);
         }
     }
 }

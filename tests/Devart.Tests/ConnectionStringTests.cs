@@ -10,8 +10,18 @@ namespace Devart.Tests
     public class ConnectionStringTests
     {
         [Fact]
-        public void BuilderRoundTripsAndOpens()
+        public void BuilderDefaultsRoundTripAndOpen()
         {
+            var defaults = new PgSqlConnectionStringBuilder();
+            var closed = new PgSqlConnection("Host=h");
+            Assert.Equal(5432, defaults.Port);
+            Assert.Equal(5432, closed.Port);
+            Assert.Equal(15, defaults.ConnectionTimeout);
+            Assert.Equal(15, closed.ConnectionTimeout);
+            Assert.True(defaults.Pooling);
+            Assert.Equal(100, defaults.MaxPoolSize);
+            Assert.Equal(ProtocolVersion.Undefined, defaults.Protocol);
+
             var builder = new PgSqlConnectionStringBuilder(TestServer.ConnectionString);
             builder.Protocol = ProtocolVersion.Ver20;
             builder.Schema = "pg_catalog";
@@ -27,43 +37,27 @@ namespace Devart.Tests
             }
         }
 
-        [Theory]
-        [InlineData("User Id", "uid", "user")]
-        [InlineData("Host", "server", "data source")]
-        [InlineData("Password", "pwd", "Password")]
-        [InlineData("Connection Timeout", "connect timeout", "Connection Timeout")]
-        [InlineData("Character Set", "charset", "Character Set")]
-        [InlineData("Schema", "initial schema", "Schema")]
-        [InlineData("Unprepared Execute", "UnpreparedExecute", "Unprepared Execute")]
-        [InlineData("Validate Connection", "ValidateConnection", "Validate Connection")]
-        [InlineData("Integrated Security", "IntegratedSecurity", "Integrated Security")]
-        [InlineData("Transaction Scope Local", "TransactionScopeLocal", "Transaction Scope Local")]
-        public void SynonymsMapToOneKey(string key, string synonym1, string synonym2)
-        {
-            var value = key.Contains("Timeout") ? "9" : key.Contains("Execute") || key.Contains("Local") || key.Contains("Connection") || key.Contains("Security") ? "True" : "v";
-            var a = new PgSqlConnectionStringBuilder(synonym1 + "=" + value);
-            var b = new PgSqlConnectionStringBuilder(synonym2 + "=" + value);
-            Assert.True(a.ContainsKey(key));
-            Assert.Equal(a[key].ToString(), b[key].ToString());
-            Assert.Equal(value, a[key].ToString(), ignoreCase: true);
-            new PgSqlConnection(synonym1 + "=" + value).Dispose();
-            Assert.True(a.Remove(synonym1));
-            Assert.Equal(b[key].ToString(), value, ignoreCase: true);
-        }
-
         [Fact]
-        public void Defaults()
+        public void SynonymsMapToOneKey()
         {
-            var builder = new PgSqlConnectionStringBuilder();
-            Assert.Equal(5432, builder.Port);
-            Assert.Equal(15, builder.ConnectionTimeout);
-            Assert.Equal(30, builder.DefaultCommandTimeout);
-            Assert.True(builder.Pooling);
-            Assert.Equal(0, builder.MinPoolSize);
-            Assert.Equal(100, builder.MaxPoolSize);
-            Assert.Equal(ProtocolVersion.Undefined, builder.Protocol);
-            Assert.False(builder.PersistSecurityInfo);
-            Assert.True(builder.Enlist);
+            const string rest = ";Connection Timeout=9;Character Set=c;Schema=s;Unprepared Execute=true;Validate Connection=true;" +
+                "Integrated Security=true;Transaction Scope Local=true";
+            var canonical = new PgSqlConnectionStringBuilder("User Id=u;Host=h;Password=p" + rest).ConnectionString;
+            foreach (var synonyms in new[]
+            {
+                "uid=u;server=h;pwd=p;connect timeout=9;charset=c;initial schema=s;" +
+                    "UnpreparedExecute=true;ValidateConnection=true;IntegratedSecurity=true;TransactionScopeLocal=true",
+                "user=u;data source=h;Password=p" + rest,
+            })
+            {
+                var builder = new PgSqlConnectionStringBuilder(synonyms);
+                Assert.Equal(canonical, builder.ConnectionString);
+                new PgSqlConnection(synonyms).Dispose();
+                var user = synonyms.Substring(0, synonyms.IndexOf('='));
+                Assert.True(builder.ContainsKey(user));
+                Assert.True(builder.Remove(user));
+                Assert.Equal(canonical.Substring(canonical.IndexOf(';') + 1), builder.ConnectionString);
+            }
         }
 
         [Theory]

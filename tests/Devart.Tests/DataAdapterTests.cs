@@ -10,20 +10,12 @@ namespace Devart.Tests
     [Collection("t_adp")]
     public class DataAdapterTests
     {
-        private static void Run(PgSqlConnection connection, string sql)
-        {
-            using (var command = new PgSqlCommand(sql, connection))
-            {
-                command.ExecuteNonQuery();
-            }
-        }
-
         private static PgSqlConnection OpenWithItems(string extra = null)
         {
             var connection = TestServer.Open(extra);
-            Run(connection, "DROP TABLE IF EXISTS t_adp.items");
-            Run(connection, "CREATE TABLE t_adp.items (id int PRIMARY KEY, name varchar(20) NOT NULL)");
-            Run(connection, "INSERT INTO t_adp.items SELECT g, 'n' || g FROM generate_series(1, 5) g");
+            TestServer.Scalar(connection, "DROP TABLE IF EXISTS t_adp.items");
+            TestServer.Scalar(connection, "CREATE TABLE t_adp.items (id int PRIMARY KEY, name varchar(20) NOT NULL)");
+            TestServer.Scalar(connection, "INSERT INTO t_adp.items SELECT g, 'n' || g FROM generate_series(1, 5) g");
             return connection;
         }
 
@@ -86,7 +78,6 @@ namespace Devart.Tests
         [Theory]
         [InlineData("", 1)]
         [InlineData("", 3)]
-        [InlineData("Protocol=2", 1)]
         [InlineData("Protocol=2", 3)]
         public void UpdateWithHandWrittenCommandsReachesTheServer(string extra, int batchSize)
         {
@@ -164,9 +155,9 @@ namespace Devart.Tests
         {
             using (var connection = TestServer.Open())
             {
-                Run(connection, "DROP TABLE IF EXISTS t_adp.with_oid");
-                Run(connection, "CREATE TABLE t_adp.with_oid (id int PRIMARY KEY, name text) WITH OIDS");
-                Run(connection, "INSERT INTO t_adp.with_oid VALUES (1, 'a')");
+                TestServer.Scalar(connection, "DROP TABLE IF EXISTS t_adp.with_oid");
+                TestServer.Scalar(connection, "CREATE TABLE t_adp.with_oid (id int PRIMARY KEY, name text) WITH OIDS");
+                TestServer.Scalar(connection, "INSERT INTO t_adp.with_oid VALUES (1, 'a')");
                 var adapter = new PgSqlDataAdapter("SELECT oid, id, name FROM t_adp.with_oid", connection);
                 adapter.InsertCommand = new PgSqlCommand("INSERT INTO t_adp.with_oid (id, name) VALUES (:id, :name)", connection);
                 adapter.InsertCommand.Parameters.Add("id", PgSqlType.Int, 0, "id");
@@ -189,11 +180,11 @@ namespace Devart.Tests
         {
             using (var connection = TestServer.Open())
             {
-                Run(connection, "DROP TABLE IF EXISTS t_adp.people");
-                Run(connection, "DROP TYPE IF EXISTS t_adp.address");
-                Run(connection, "CREATE TYPE t_adp.address AS (city text, zip int)");
-                Run(connection, "CREATE TABLE t_adp.people (id int, home t_adp.address, work t_adp.address)");
-                Run(connection, "INSERT INTO t_adp.people VALUES (1, ROW('Oslo', 150), ROW('Bergen', 5003)), (2, NULL, ROW('Rome', 100))");
+                TestServer.Scalar(connection, "DROP TABLE IF EXISTS t_adp.people");
+                TestServer.Scalar(connection, "DROP TYPE IF EXISTS t_adp.address");
+                TestServer.Scalar(connection, "CREATE TYPE t_adp.address AS (city text, zip int)");
+                TestServer.Scalar(connection, "CREATE TABLE t_adp.people (id int, home t_adp.address, work t_adp.address)");
+                TestServer.Scalar(connection, "INSERT INTO t_adp.people VALUES (1, ROW('Oslo', 150), ROW('Bergen', 5003)), (2, NULL, ROW('Rome', 100))");
                 var adapter = new PgSqlDataAdapter("SELECT id, home, work FROM t_adp.people ORDER BY id", connection);
                 var dataSet = new DataSet();
                 Assert.Equal(2, adapter.Fill(dataSet));

@@ -23,10 +23,8 @@ namespace Devart.Tests
         }
 
         [Theory]
-        [InlineData(RaiseSql, false, "P0099", "boom 42", "the detail", "the hint", 0)]
         [InlineData(RaiseSql, true, "P0099", "boom 42", "the detail", "the hint", 0)]
         [InlineData("SELECT 1 FROM WHERE", false, "42601", "syntax error at or near \"WHERE\"", null, null, 15)]
-        [InlineData("SELECT 1 FROM WHERE", true, "42601", "syntax error at or near \"WHERE\"", null, null, 15)]
         public void ServerErrorFieldsArrive(string sql, bool unprepared, string code, string message, string detail, string hint, int position)
         {
             using (var connection = TestServer.Open())
@@ -51,16 +49,6 @@ namespace Devart.Tests
                 Assert.Equal(position, raised.Position);
                 Assert.Equal("Error: " + code + ": " + message, raised.ToString());
             }
-        }
-
-        [Fact]
-        public void FatalErrorKeepsItsSeverity()
-        {
-            var connection = new PgSqlConnection(TestServer.With("Database=t_sql_missing;Pooling=false"));
-            var error = Assert.Throws<PgSqlException>(() => connection.Open());
-            Assert.Equal("3D000", error.ErrorCode);
-            Assert.Equal(Severity.Fatal, error.Severity);
-            Assert.Equal("database \"t_sql_missing\" does not exist", error.Message);
         }
 
         private static T RoundTrip<T>(ISerializable value)

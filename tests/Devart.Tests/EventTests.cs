@@ -1,6 +1,5 @@
 namespace Devart.Tests
 {
-    using System;
     using System.Collections.Generic;
     using Devart.Data.PostgreSql;
     using Xunit;
@@ -8,8 +7,16 @@ namespace Devart.Tests
     /// <summary>
     /// Job P10: InfoMessage, Notification and Error events.
     /// </summary>
-    public class EventTests
+    public class EventTests : IClassFixture<EventTests.Schema>
     {
+        public class Schema : TestSchema
+        {
+            public Schema() : base("t_evt", "CREATE FUNCTION t_evt.say(t text) RETURNS int LANGUAGE plpgsql AS "
+                + "'BEGIN RAISE NOTICE ''said %'', t; RETURN 7; END'")
+            {
+            }
+        }
+
         [Theory]
         [InlineData("Pooling=false", "00000", "25P01")]
         [InlineData("Protocol=2", null, null)] // protocol 2 messages carry no SQLSTATE
@@ -17,35 +24,24 @@ namespace Devart.Tests
         {
             using (var connection = TestServer.Open(extra))
             {
-                TestServer.Scalar(connection, "DROP SCHEMA IF EXISTS t_evt CASCADE");
-                TestServer.Scalar(connection, "CREATE SCHEMA t_evt");
-                TestServer.Scalar(connection, "CREATE FUNCTION t_evt.say(t text) RETURNS int LANGUAGE plpgsql AS "
-                    + "'BEGIN RAISE NOTICE ''said %'', t; RETURN 7; END'");
-                try
-                {
-                    var messages = new List<PgSqlError>();
-                    connection.InfoMessage += (sender, e) => { foreach (PgSqlError error in e.Errors) messages.Add(error); };
+                var messages = new List<PgSqlError>();
+                connection.InfoMessage += (sender, e) => { foreach (PgSqlError error in e.Errors) messages.Add(error); };
 
-                    using (var command = new PgSqlCommand("SELECT t_evt.say(:t)", connection))
-                    {
-                        command.Parameters.AddWithValue("t", "hello");
-                        Assert.Equal(7, command.ExecuteScalar());
-                    }
-                    // ROLLBACK outside a transaction: the server answers with a WARNING.
-                    TestServer.Scalar(connection, "ROLLBACK");
-
-                    Assert.Equal(2, messages.Count);
-                    Assert.Equal("said hello", messages[0].Message);
-                    Assert.Equal(Severity.Notice, messages[0].Severity);
-                    Assert.Equal(noticeCode, messages[0].ErrorCode);
-                    Assert.Equal("there is no transaction in progress", messages[1].Message);
-                    Assert.Equal(Severity.Warning, messages[1].Severity);
-                    Assert.Equal(warningCode, messages[1].ErrorCode);
-                }
-                finally
+                using (var command = new PgSqlCommand("SELECT t_evt.say(:t)", connection))
                 {
-                    TestServer.Scalar(connection, "DROP SCHEMA t_evt CASCADE");
+                    command.Parameters.AddWithValue("t", "hello");
+                    Assert.Equal(7, command.ExecuteScalar());
                 }
+                // ROLLBACK outside a transaction: the server answers with a WARNING.
+                TestServer.Scalar(connection, "ROLLBACK");
+
+                Assert.Equal(2, messages.Count);
+                Assert.Equal("said hello", messages[0].Message);
+                Assert.Equal(Severity.Notice, messages[0].Severity);
+                Assert.Equal(noticeCode, messages[0].ErrorCode);
+                Assert.Equal("there is no transaction in progress", messages[1].Message);
+                Assert.Equal(Severity.Warning, messages[1].Severity);
+                Assert.Equal(warningCode, messages[1].ErrorCode);
             }
         }
 
@@ -61,7 +57,7 @@ namespace Devart.Tests
                 listener.Notification += (s, e) => received.Add(e);
                 TestServer.Scalar(listener, "LISTEN t_evt_channel");
 
-                var senderPid = Convert.ToInt32(TestServer.Scalar(sender, "SELECT pg_backend_pid()"));
+                var senderPid = TestServer.BackendPid(sender);
                 TestServer.Scalar(sender, "NOTIFY t_evt_channel, 'the payload'");
                 Assert.Empty(received);
 
@@ -75,14 +71,13 @@ namespace Devart.Tests
             }
         }
 
-        [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void ErrorEventCarriesTheServerError(bool localFailover)
+        /// <summary>ErrorTests checks the event without LocalFailover.</summary>
+        [Fact]
+        public void ErrorEventCarriesTheServerErrorWithLocalFailover()
         {
             using (var connection = TestServer.Open())
             {
-                connection.LocalFailover = localFailover;
+                connection.LocalFailover = true;
                 var errors = new List<PgSqlError>();
                 connection.Error += (sender, e) => errors.Add(e.Error);
 

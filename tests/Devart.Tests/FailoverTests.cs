@@ -3,7 +3,6 @@ namespace Devart.Tests
     using System;
     using System.Collections.Generic;
     using System.Data;
-    using System.Threading;
     using Devart.Common;
     using Devart.Data.PostgreSql;
     using Xunit;
@@ -13,23 +12,6 @@ namespace Devart.Tests
     /// </summary>
     public class FailoverTests
     {
-        internal static int BackendPid(PgSqlConnection connection)
-        {
-            return Convert.ToInt32(TestServer.Scalar(connection, "SELECT pg_backend_pid()"));
-        }
-
-        private static void Terminate(int pid)
-        {
-            using (var killer = TestServer.Open("Pooling=false"))
-            {
-                Assert.Equal(true, TestServer.Scalar(killer, "SELECT pg_terminate_backend(" + pid + ")"));
-                while (Convert.ToInt64(TestServer.Scalar(killer, "SELECT count(*) FROM pg_stat_activity WHERE pid = " + pid)) > 0)
-                {
-                    Thread.Sleep(50);
-                }
-            }
-        }
-
         private static PgSqlConnection OpenWithFailover(List<ConnectionLostEventArgs> events, List<RetryMode> suggested, RetryMode answer)
         {
             var connection = new PgSqlConnection(TestServer.With("Pooling=false"));
@@ -59,8 +41,8 @@ namespace Devart.Tests
                 {
                     command.Prepare();
                 }
-                int pid = BackendPid(connection);
-                Terminate(pid);
+                int pid = TestServer.BackendPid(connection);
+                TestServer.Terminate(pid);
 
                 if (answer == RetryMode.Reexecute)
                 {
@@ -91,10 +73,10 @@ namespace Devart.Tests
                 connection.LocalFailover = true;
                 connection.ConnectionLost += (sender, e) => events.Add(e);
                 connection.Open();
-                int pid = BackendPid(connection);
+                int pid = TestServer.BackendPid(connection);
                 using (var transaction = connection.BeginTransaction())
                 {
-                    Terminate(pid);
+                    TestServer.Terminate(pid);
                     Assert.Equal("08006", Assert.Throws<PgSqlException>(() => TestServer.Scalar(connection, "SELECT 1")).ErrorCode);
                 }
                 var lost = Assert.Single(events);
@@ -104,7 +86,7 @@ namespace Devart.Tests
 
                 // The next session starts without the lost transaction.
                 connection.Open();
-                Assert.NotEqual(pid, BackendPid(connection));
+                Assert.NotEqual(pid, TestServer.BackendPid(connection));
                 Assert.Equal("25P01", Assert.Throws<PgSqlException>(() => TestServer.Scalar(connection, "SAVEPOINT t_evt")).ErrorCode);
                 connection.BeginTransaction().Commit();
             }
@@ -117,11 +99,11 @@ namespace Devart.Tests
             var suggested = new List<RetryMode>();
             using (var connection = OpenWithFailover(events, suggested, RetryMode.Reexecute))
             {
-                int pid = BackendPid(connection);
-                Terminate(pid);
+                int pid = TestServer.BackendPid(connection);
+                TestServer.Terminate(pid);
 
                 var transaction = connection.BeginTransaction();
-                Assert.NotEqual(pid, BackendPid(connection));
+                Assert.NotEqual(pid, TestServer.BackendPid(connection));
                 // A savepoint is refused outside a transaction block.
                 TestServer.Scalar(connection, "SAVEPOINT t_evt");
                 transaction.Rollback();
@@ -140,14 +122,14 @@ namespace Devart.Tests
             {
                 int lost = 0;
                 connection.ConnectionLost += (sender, e) => lost++;
-                int pid = BackendPid(connection);
-                Terminate(pid);
+                int pid = TestServer.BackendPid(connection);
+                TestServer.Terminate(pid);
 
                 Assert.Equal("08006", Assert.Throws<PgSqlException>(() => TestServer.Scalar(connection, "SELECT 1")).ErrorCode);
                 Assert.Equal(0, lost);
                 Assert.Equal(ConnectionState.Closed, connection.State);
                 connection.Open();
-                Assert.NotEqual(pid, BackendPid(connection));
+                Assert.NotEqual(pid, TestServer.BackendPid(connection));
             }
         }
     }

@@ -51,7 +51,7 @@ namespace Devart.Tests
                 {
                     foreach (string sql in Setup)
                     {
-                        Execute(connection, sql);
+                        TestServer.Scalar(connection, sql);
                     }
                 }
             }
@@ -60,16 +60,8 @@ namespace Devart.Tests
             {
                 using (var connection = TestServer.Open())
                 {
-                    Execute(connection, "DROP SCHEMA t_meta CASCADE");
-                    Execute(connection, "DROP ROLE t_meta_group");
-                }
-            }
-
-            private static void Execute(PgSqlConnection connection, string sql)
-            {
-                using (var command = new PgSqlCommand(sql, connection))
-                {
-                    command.ExecuteNonQuery();
+                    TestServer.Scalar(connection, "DROP SCHEMA t_meta CASCADE");
+                    TestServer.Scalar(connection, "DROP ROLE t_meta_group");
                 }
             }
         }

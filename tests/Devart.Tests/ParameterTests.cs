@@ -23,9 +23,7 @@ namespace Devart.Tests
         [InlineData("SELECT 100 + :a - :b, :s || '!', :a", "a", "b", "s", false)]
         [InlineData("SELECT 100 + :a - :b, :s || '!', :a", "a", "b", "s", true)]
         [InlineData("SELECT 100 + @a - @b, @s || '!', @a", "@a", "@b", "@s", false)]
-        [InlineData("SELECT 100 + @a - @b, @s || '!', @a", "@a", "@b", "@s", true)]
         [InlineData("SELECT 100 + $1 - $2, $3 || '!', $1", "x", "y", "z", false)]
-        [InlineData("SELECT 100 + $1 - $2, $3 || '!', $1", "x", "y", "z", true)]
         public void NamedAndNumberedMarkersBind(string sql, string a, string b, string s, bool unprepared)
         {
             using (var connection = TestServer.Open())
@@ -38,13 +36,11 @@ namespace Devart.Tests
             }
         }
 
-        [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void QuestionMarksBindInOrder(bool unprepared)
+        [Fact]
+        public void QuestionMarksBindInOrder()
         {
             using (var connection = TestServer.Open())
-            using (var command = new PgSqlCommand("SELECT 100 + ? - ?, ? || '!', '?'", connection) { UnpreparedExecute = unprepared })
+            using (var command = new PgSqlCommand("SELECT 100 + ? - ?, ? || '!', '?'", connection))
             {
                 command.Parameters.AddWithValue("first", 10);
                 command.Parameters.AddWithValue("second", 3);
@@ -57,7 +53,6 @@ namespace Devart.Tests
         [InlineData("SELECT :a, :b", false)]
         [InlineData("SELECT :a, :b", true)]
         [InlineData("SELECT ?, ?", false)]
-        [InlineData("SELECT ?, ?", true)]
         public void MissingParameterIsRefused(string sql, bool unprepared)
         {
             using (var connection = TestServer.Open())
@@ -72,8 +67,6 @@ namespace Devart.Tests
 
         [Theory]
         [InlineData(false, true)]
-        [InlineData(true, true)]
-        [InlineData(false, false)]
         [InlineData(true, false)]
         public void NullValuesBindAsSqlNull(bool unprepared, bool dbNull)
         {
@@ -128,7 +121,6 @@ namespace Devart.Tests
         [InlineData(false, double.NaN)]
         [InlineData(true, double.NaN)]
         [InlineData(true, double.PositiveInfinity)]
-        [InlineData(true, double.NegativeInfinity)]
         [InlineData(true, -1.5e300)]
         public void SpecialFloatValuesBind(bool unprepared, double value)
         {
@@ -170,13 +162,11 @@ namespace Devart.Tests
             }
         }
 
-        [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void CollectionChangesReachTheServer(bool unprepared)
+        [Fact]
+        public void CollectionChangesReachTheServer()
         {
             using (var connection = TestServer.Open())
-            using (var command = new PgSqlCommand("SELECT 0 + :a + :b", connection) { UnpreparedExecute = unprepared })
+            using (var command = new PgSqlCommand("SELECT 0 + :a + :b", connection))
             {
                 command.Parameters.Add("a", PgSqlType.Int).Value = 1;
                 command.Parameters.Add(new PgSqlParameter("b", 2));

@@ -12,11 +12,6 @@ namespace Devart.Tests
     /// </summary>
     public class PoolingTests
     {
-        private static int Pid(PgSqlConnection connection)
-        {
-            return (int)TestServer.Scalar(connection, "SELECT pg_backend_pid()");
-        }
-
         [Theory]
         [InlineData("Pooling=true;Connection Lifetime=901", true)]
         [InlineData("Pooling=false;Connection Lifetime=901", false)]
@@ -24,11 +19,11 @@ namespace Devart.Tests
         {
             using (var connection = TestServer.Open(extra))
             {
-                var pid = Pid(connection);
+                var pid = TestServer.BackendPid(connection);
                 connection.Close();
                 Assert.Equal(pooled, TestServer.BackendState(pid, !pooled) == "idle");
                 connection.Open();
-                Assert.Equal(pooled, pid == Pid(connection));
+                Assert.Equal(pooled, pid == TestServer.BackendPid(connection));
             }
         }
 
@@ -44,10 +39,10 @@ namespace Devart.Tests
                 Assert.Throws<InvalidOperationException>(() => second.Open());
                 Assert.InRange(watch.Elapsed.TotalSeconds, 1.9, 10);
 
-                var pid = Pid(first);
+                var pid = TestServer.BackendPid(first);
                 first.Close();
                 second.Open();
-                Assert.Equal(pid, Pid(second));
+                Assert.Equal(pid, TestServer.BackendPid(second));
             }
         }
 
@@ -61,7 +56,7 @@ namespace Devart.Tests
                 first.Open();
                 var before = (DateTime)TestServer.Scalar(first, "SELECT clock_timestamp()");
                 second.Open();
-                Assert.NotEqual(Pid(first), Pid(second));
+                Assert.NotEqual(TestServer.BackendPid(first), TestServer.BackendPid(second));
                 Assert.True((DateTime)TestServer.Scalar(second, "SELECT backend_start FROM pg_stat_activity WHERE pid = pg_backend_pid()") < before);
             }
         }
@@ -71,12 +66,12 @@ namespace Devart.Tests
         {
             using (var connection = TestServer.Open("Connection Lifetime=1;Max Pool Size=91"))
             {
-                var pid = Pid(connection);
+                var pid = TestServer.BackendPid(connection);
                 System.Threading.Thread.Sleep(1500);
                 connection.Close();
                 Assert.Null(TestServer.BackendState(pid, true));
                 connection.Open();
-                Assert.NotEqual(pid, Pid(connection));
+                Assert.NotEqual(pid, TestServer.BackendPid(connection));
             }
         }
 
@@ -85,15 +80,11 @@ namespace Devart.Tests
         {
             using (var connection = TestServer.Open("Validate Connection=true;Connection Lifetime=904"))
             {
-                var pid = Pid(connection);
+                var pid = TestServer.BackendPid(connection);
                 connection.Close();
-                using (var other = TestServer.Open("Pooling=false"))
-                {
-                    Assert.Equal(true, TestServer.Scalar(other, "SELECT pg_terminate_backend(" + pid + ")"));
-                }
-                Assert.Null(TestServer.BackendState(pid, true));
+                TestServer.Terminate(pid);
                 connection.Open();
-                Assert.NotEqual(pid, Pid(connection));
+                Assert.NotEqual(pid, TestServer.BackendPid(connection));
             }
         }
 
@@ -109,8 +100,8 @@ namespace Devart.Tests
             using (var busy = TestServer.Open(extra))
             using (var idle = TestServer.Open(extra))
             {
-                var busyPid = Pid(busy);
-                var idlePid = Pid(idle);
+                var busyPid = TestServer.BackendPid(busy);
+                var idlePid = TestServer.BackendPid(idle);
                 idle.Close();
                 Assert.Equal("idle", TestServer.BackendState(idlePid));
                 if (all)
@@ -122,11 +113,11 @@ namespace Devart.Tests
                     PgSqlConnection.ClearPool(busy);
                 }
                 Assert.Null(TestServer.BackendState(idlePid, true));
-                Assert.Equal(busyPid, Pid(busy));
+                Assert.Equal(busyPid, TestServer.BackendPid(busy));
                 busy.Close();
                 Assert.Null(TestServer.BackendState(busyPid, true));
                 idle.Open();
-                Assert.NotEqual(busyPid, Pid(idle));
+                Assert.NotEqual(busyPid, TestServer.BackendPid(idle));
             }
         }
     }

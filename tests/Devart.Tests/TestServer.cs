@@ -2,6 +2,7 @@ namespace Devart.Tests
 {
     using System;
     using Devart.Data.PostgreSql;
+    using Xunit;
 
     /// <summary>
     /// The test server's connection string: PGTEST_CONNECTION, else the local server that scripts/test-server.sh starts.
@@ -37,6 +38,21 @@ namespace Devart.Tests
             {
                 return command.ExecuteScalar();
             }
+        }
+
+        public static int BackendPid(PgSqlConnection connection)
+        {
+            return Convert.ToInt32(Scalar(connection, "SELECT pg_backend_pid()"));
+        }
+
+        /// <summary>Ends a backend from another session and waits until it is gone.</summary>
+        public static void Terminate(int pid)
+        {
+            using (var killer = Open("Pooling=false;Enlist=false"))
+            {
+                Assert.Equal(true, Scalar(killer, "SELECT pg_terminate_backend(" + pid + ")"));
+            }
+            Assert.Null(BackendState(pid, true));
         }
 
         /// <summary>

@@ -24,7 +24,7 @@ namespace Devart.Tests
             using (var connection = new PgSqlConnection(Plain))
             {
                 connection.Open();
-                Exec(connection, "DROP SCHEMA IF EXISTS " + Schema + " CASCADE; CREATE SCHEMA " + Schema + "; CREATE TABLE " + Table + " (id int PRIMARY KEY)");
+                TestServer.Scalar(connection, "DROP SCHEMA IF EXISTS " + Schema + " CASCADE; CREATE SCHEMA " + Schema + "; CREATE TABLE " + Table + " (id int PRIMARY KEY)");
             }
         }
 
@@ -33,18 +33,13 @@ namespace Devart.Tests
             using (var connection = new PgSqlConnection(Plain))
             {
                 connection.Open();
-                Exec(connection, "DROP SCHEMA " + Schema + " CASCADE");
+                TestServer.Scalar(connection, "DROP SCHEMA " + Schema + " CASCADE");
             }
-        }
-
-        private static object Exec(PgSqlConnection connection, string sql)
-        {
-            return TestServer.Scalar(connection, sql);
         }
 
         private static void Insert(PgSqlConnection connection, int id)
         {
-            Exec(connection, "INSERT INTO " + Table + " VALUES (" + id + ")");
+            TestServer.Scalar(connection, "INSERT INTO " + Table + " VALUES (" + id + ")");
         }
 
         /// <summary>The committed rows, as seen by another session ("" for none).</summary>
@@ -53,7 +48,7 @@ namespace Devart.Tests
             using (var connection = new PgSqlConnection(Plain))
             {
                 connection.Open();
-                var rows = Exec(connection, "SELECT string_agg(id::text, ',' ORDER BY id) FROM " + Table);
+                var rows = TestServer.Scalar(connection, "SELECT string_agg(id::text, ',' ORDER BY id) FROM " + Table);
                 return rows is string ? (string)rows : "";
             }
         }
@@ -85,7 +80,7 @@ namespace Devart.Tests
                 var notices = Notices(connection);
                 var transaction = connection.BeginTransaction(level);
                 Assert.Equal(level, transaction.IsolationLevel);
-                Assert.Equal(serverLevel, Exec(connection, "SHOW transaction_isolation"));
+                Assert.Equal(serverLevel, TestServer.Scalar(connection, "SHOW transaction_isolation"));
                 Insert(connection, 1);
                 Assert.Equal("", Rows());
                 transaction.Commit();
@@ -193,7 +188,7 @@ namespace Devart.Tests
             using (var connection = TestServer.Open("Enlist=true;Pooling=false"))
             {
                 Assert.Throws<InvalidOperationException>(() => connection.BeginTransaction());
-                Assert.Equal("serializable", Exec(connection, "SHOW transaction_isolation"));
+                Assert.Equal("serializable", TestServer.Scalar(connection, "SHOW transaction_isolation"));
             }
         }
 
@@ -264,7 +259,7 @@ namespace Devart.Tests
             using (var scope = new TransactionScope())
             {
                 var connection = TestServer.Open("Enlist=true;Pooling=false");
-                pid = (int)Exec(connection, "SELECT pg_backend_pid()");
+                pid = TestServer.BackendPid(connection);
                 Insert(connection, 1);
                 connection.Close();
                 Assert.Equal(ConnectionState.Closed, connection.State);
@@ -289,7 +284,7 @@ namespace Devart.Tests
                 using (var connection = new PgSqlConnection(Plain))
                 {
                     connection.Open();
-                    Count = (long)Exec(connection, "SELECT count(*) FROM pg_locks WHERE pid IS NULL AND relation = '" + Table + "'::regclass");
+                    Count = (long)TestServer.Scalar(connection, "SELECT count(*) FROM pg_locks WHERE pid IS NULL AND relation = '" + Table + "'::regclass");
                 }
                 preparingEnlistment.Prepared();
             }

@@ -9,10 +9,6 @@ namespace Devart.Common
   /// </summary>
   internal abstract class BlockingModeStream : ProtocolChannel
   {
-    protected BlockingModeStream()
-    {
-    }
-
     /// <summary>
     /// Connects the socket and makes it ready for blocking reads and writes.
     /// </summary>

@@ -5,7 +5,6 @@ namespace Devart.Common
   /// <summary>
   /// Base of the exceptions raised by the shared channel layer.
   /// </summary>
-  [Serializable]
   internal class CommonException : Exception
   {
     public CommonException(string message, Exception innerException)

@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Data;
 using System.Data.Common;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -25,9 +24,6 @@ namespace Devart.Common {
         private IDisposable stmt;
         private string sql;
         private string storedProcSql;
-
-        protected DbCommandBase() {
-        }
 
         #region Properties
 
@@ -69,10 +65,7 @@ namespace Devart.Common {
         [EditorBrowsable(EditorBrowsableState.Never)]
         public override bool DesignTimeVisible {
             get { return designTimeVisible; }
-            set {
-                designTimeVisible = value;
-                TypeDescriptor.Refresh(this);
-            }
+            set { designTimeVisible = value; }
         }
 
         [DefaultValue(UpdateRowSource.Both)]
@@ -140,8 +133,8 @@ namespace Devart.Common {
 
         /// <summary>
         /// Text: the command text; StoredProcedure: the call built by CreateStoredProcSql; TableDirect:
-        /// every table of the list (separated by ';') read whole. With ParameterCheck the procedure is
-        /// described once: its call is kept until a property it depends on changes.
+        /// the table read whole. With ParameterCheck the procedure is described once: its call is kept
+        /// until a property it depends on changes.
         /// </summary>
         protected virtual string CreateSql() {
             switch (CommandType) {
@@ -152,30 +145,17 @@ namespace Devart.Common {
                         storedProcSql = CreateStoredProcSql(CommandText);
                     return storedProcSql;
                 case CommandType.TableDirect:
-                    StringBuilder sb = new StringBuilder();
-                    foreach (string table in CommandText.Split(';')) {
-                        if (table.Trim().Length == 0)
-                            continue;
-                        if (sb.Length > 0)
-                            sb.Append(";");
-                        sb.Append("SELECT * FROM ").Append(table.Trim());
-                    }
-                    return sb.ToString();
+                    return "SELECT * FROM " + CommandText;
                 default:
                     return CommandText;
             }
         }
 
-        protected virtual string CreateStoredProcSql(string name) {
-            throw new NotSupportedException();
-        }
+        protected abstract string CreateStoredProcSql(string name);
 
-        protected virtual void DescribeProcedure(string name) {
-            throw new NotSupportedException();
-        }
+        protected abstract void DescribeProcedure(string name);
 
-        protected virtual void ParseSqlParameters(string sql) {
-        }
+        protected abstract void ParseSqlParameters(string sql);
 
         /// <summary>
         /// Fills the parameter collection: from the procedure description for stored procedures,
@@ -193,12 +173,10 @@ namespace Devart.Common {
         /// </summary>
         private void CheckTextParameters() {
             if (parameterCheck && commandType == CommandType.Text)
-                CreateParameters();
+                ParseSqlParameters(commandText);
         }
 
-        protected virtual void ClearParameters() {
-            DbParameterCollection.Clear();
-        }
+        protected abstract void ClearParameters();
 
         /// <summary>
         /// Called for a parameter made by CreateParameter. Such a parameter is not added to the
@@ -232,7 +210,7 @@ namespace Devart.Common {
         #region Prepare
 
         public override void Prepare() {
-            CheckConnection();
+            Utils.CheckConnectionOpen(Connection);
             if (IsPrepared)
                 Unprepare();
             using (LocalFailoverManager.StartUse())
@@ -265,25 +243,15 @@ namespace Devart.Common {
         /// <summary>
         /// Registers a prepared command with its connection.
         /// </summary>
-        protected virtual void AddCommand() {
-        }
+        protected abstract void AddCommand();
 
-        protected virtual void RemoveCommand() {
-        }
+        protected abstract void RemoveCommand();
 
-        protected virtual void AddDataReader(DbDataReader reader) {
-        }
+        protected abstract void AddDataReader(DbDataReader reader);
 
         #endregion
 
         #region Execute
-
-        private void CheckConnection() {
-            if (Connection == null)
-                throw new InvalidOperationException("Connection property has not been initialized.");
-            if (Connection.State != ConnectionState.Open)
-                throw new InvalidOperationException("Connection must be opened.");
-        }
 
         /// <summary>
         /// Prepares (unless prepared) and executes the command. A page of rows is read through a
@@ -292,7 +260,7 @@ namespace Devart.Common {
         /// prepared, since the statement is lost with the connection), Raise rethrows.
         /// </summary>
         private DbDataReader ExecuteReaderInternal(CommandBehavior behavior, int startRecord, int maxRecords) {
-            CheckConnection();
+            Utils.CheckConnectionOpen(Connection);
             bool prepared = IsPrepared && startRecord == 0 && maxRecords == 0;
             using (LocalFailoverManager.StartUse())
                 while (true)
@@ -344,18 +312,6 @@ namespace Devart.Common {
             } finally {
                 reader.Close();
             }
-        }
-
-        public IAsyncResult BeginExecuteReader() {
-            return BeginExecuteReader(null, null, CommandBehavior.Default);
-        }
-
-        public IAsyncResult BeginExecuteReader(CommandBehavior behavior) {
-            return BeginExecuteReader(null, null, behavior);
-        }
-
-        public IAsyncResult BeginExecuteReader(AsyncCallback callback, object stateObject) {
-            return BeginExecuteReader(callback, stateObject, CommandBehavior.Default);
         }
 
         /// <summary>

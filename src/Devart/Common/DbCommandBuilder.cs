@@ -40,9 +40,6 @@ namespace Devart.Common {
         protected string[] refreshingFieldsList;
         protected string[] updatingFieldsList;
 
-        protected DbCommandBuilder() {
-        }
-
         #region Properties
 
         /// <summary>
@@ -95,13 +92,7 @@ namespace Devart.Common {
         /// </summary>
         [DefaultValue("")]
         [Category("Update")]
-        public virtual string UpdatingFields {
-            get { return updatingFieldsList == null ? string.Empty : string.Join(";", updatingFieldsList); }
-            set {
-                updatingFieldsList = Utils.IsEmpty(value) ? null : Utils.SplitItems(value, QuoteSymbols);
-                RefreshSchema();
-            }
-        }
+        public abstract string UpdatingFields { get; set; }
 
         /// <summary>
         /// Columns (separated by ';') read back after INSERT or UPDATE; when empty, every column.
@@ -134,9 +125,7 @@ namespace Devart.Common {
             }
         }
 
-        protected virtual char[] QuoteSymbols {
-            get { return new char[0]; }
-        }
+        protected abstract char[] QuoteSymbols { get; }
 
         public override string QuotePrefix {
             get { return base.QuotePrefix; }
@@ -156,9 +145,7 @@ namespace Devart.Common {
             }
         }
 
-        protected virtual bool IsValidQuote(string quote, bool prefix) {
-            return true;
-        }
+        protected abstract bool IsValidQuote(string quote, bool prefix);
 
         #endregion
 
@@ -195,7 +182,7 @@ namespace Devart.Common {
 
         private static string Unquote(string name) {
             name = name.Trim();
-            if (name.Length > 1 && (name[0] == '"' || name[0] == '`') && name[name.Length - 1] == name[0])
+            if (name.Length > 1 && name[0] == '"' && name[name.Length - 1] == '"')
                 return name.Substring(1, name.Length - 2);
             return name;
         }
@@ -207,8 +194,6 @@ namespace Devart.Common {
         /// </summary>
         protected override DataTable GetSchemaTable(DbCommand sourceCommand) {
             DataTable table = base.GetSchemaTable(sourceCommand);
-            if (table == null)
-                return null;
 
             string tableName = null;
             string schemaName = null;
@@ -219,8 +204,6 @@ namespace Devart.Common {
                     schemaName = Unquote(parts[parts.Length - 2]);
             }
             string[] keys = Utils.IsEmpty(keyFields) ? null : Utils.SplitItems(keyFields, QuoteSymbols);
-            bool hasCatalog = table.Columns.Contains(SchemaTableOptionalColumn.BaseCatalogName);
-            bool hasReadOnly = table.Columns.Contains(SchemaTableOptionalColumn.IsReadOnly);
 
             foreach (DataRow row in table.Rows) {
                 if (tableName != null) {
@@ -231,9 +214,9 @@ namespace Devart.Common {
                 }
                 if (keys != null)
                     row[SchemaTableColumn.IsKey] = InList(keys, row);
-                if (updatingFieldsList != null && hasReadOnly && !InList(updatingFieldsList, row))
+                if (updatingFieldsList != null && !InList(updatingFieldsList, row))
                     row[SchemaTableOptionalColumn.IsReadOnly] = true;
-                if (!useCatalog && hasCatalog)
+                if (!useCatalog)
                     row[SchemaTableOptionalColumn.BaseCatalogName] = DBNull.Value;
             }
 
@@ -246,13 +229,9 @@ namespace Devart.Common {
 
         #region Refresh
 
-        protected virtual void AddRefreshSql(IDbCommand command, StatementType statementType) {
-            AddRefreshSql(command, false, statementType);
-        }
+        protected abstract void AddRefreshSql(IDbCommand command, StatementType statementType);
 
-        protected virtual void AddRefreshSql(IDbCommand command, bool useColumnsForParameterNames, StatementType statementType) {
-            AddRefreshSql(command, null, useColumnsForParameterNames, statementType);
-        }
+        protected abstract void AddRefreshSql(IDbCommand command, bool useColumnsForParameterNames, StatementType statementType);
 
         /// <summary>
         /// Appends to a generated statement what makes it return the refreshed row.

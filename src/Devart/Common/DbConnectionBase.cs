@@ -1,9 +1,7 @@
 using System;
-using System.ComponentModel;
 using System.Data;
 using System.Data.Common;
 using System.Diagnostics;
-using System.Transactions;
 
 namespace Devart.Common
 {
@@ -192,7 +190,6 @@ namespace Devart.Common
 			catch
 			{
 				m_inner = DbConnectionClosed.Closed;
-				inner.SetSessionOwner(null);
 				inner.MarkAsBroken();
 				inner.Release();
 				throw;
@@ -206,22 +203,16 @@ namespace Devart.Common
 		/// </summary>
 		public override void Close()
 		{
-			DbConnectionInternal inner = m_inner;
-			if (inner is DbConnectionClosed)
+			if (m_inner is DbConnectionClosed)
 				return;
 			try
 			{
-				m_references.Notify(0, ReaderTag, inner);
+				m_references.Notify(0, ReaderTag, m_inner);
 			}
 			finally
 			{
-				inner = m_inner;
-				if (!(inner is DbConnectionClosed))
-				{
-					inner.Close();
-					if (m_inner == inner)
-						SetInnerConnection(DbConnectionClosed.Closed, true);
-				}
+				// A reader may have closed the connection already.
+				m_inner.Close();
 			}
 		}
 
@@ -256,13 +247,6 @@ namespace Devart.Common
 			return m_inner.BeginTransaction(isolationLevel);
 		}
 
-		public override void EnlistTransaction(Transaction transaction)
-		{
-			if (m_inner is DbConnectionClosed)
-				throw new InvalidOperationException(ErrorMessages.GetString("ConnMustOpen"));
-			m_inner.Enlist(transaction);
-		}
-
 		internal void AddCommand(DbCommand command)
 		{
 			m_references.Add(command, CommandTag);
@@ -293,11 +277,12 @@ namespace Devart.Common
 			return GetSchema(collectionName, null);
 		}
 
+		/// <summary>
+		/// On a closed connection the placeholder's ServerVersion throws InvalidOperationException.
+		/// </summary>
 		public override DataTable GetSchema(string collectionName, string[] restrictionValues)
 		{
 			DbConnectionInternal inner = m_inner;
-			if (inner is DbConnectionClosed)
-				throw new InvalidOperationException(ErrorMessages.GetString("ConnMustOpen"));
 			return m_factory.GetMetaDataFactory(inner).GetSchema(this, inner, collectionName, restrictionValues);
 		}
 

@@ -14,10 +14,6 @@ namespace Devart.Common
 		private readonly Hashtable m_poolGroups = new Hashtable();
 		private readonly Hashtable m_metaDataFactories = new Hashtable();
 
-		protected DbConnectionFactory()
-		{
-		}
-
 		public abstract DbProviderFactory ProviderFactory { get; }
 
 		protected abstract DbConnectionOptions CreateConnectionOptions(string connectionString, DbConnectionOptions previous);
@@ -68,19 +64,13 @@ namespace Devart.Common
 		{
 			DbConnectionPoolGroup group = GetPoolGroup(connectionString, options);
 			if (group == null)
-			{
-				DbConnectionInternal connection = CreateConnection(null, options, owner);
-				connection.SetSessionOwner(owner);
-				return connection;
-			}
+				return CreateConnection(null, options, owner);
 			return group.GetPool(options).GetConnection(owner);
 		}
 
 		internal DbConnectionInternal CreateConnection(DbConnectionPool pool, DbConnectionOptions options, DbConnectionBase owner)
 		{
 			DbConnectionInternal connection = CreateConnectionInternal(options, pool, owner);
-			if (connection.options == null)
-				connection.options = options;
 			connection.Pool = pool;
 			return connection;
 		}

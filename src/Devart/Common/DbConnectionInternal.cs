@@ -14,12 +14,12 @@ namespace Devart.Common
 		/// <summary>
 		/// The options the session was made for; derived constructors assign it.
 		/// </summary>
-		protected internal DbConnectionOptions options;
+		protected DbConnectionOptions options;
 		/// <summary>
 		/// The owning connection; null while the session is idle in its pool or waiting for its
 		/// transaction to end after a deferred close.
 		/// </summary>
-		protected internal WeakReference weakTarget;
+		protected WeakReference weakTarget;
 
 		private DbConnectionPool m_pool;
 		private readonly DateTime m_createTime = DateTime.UtcNow;
@@ -30,10 +30,6 @@ namespace Devart.Common
 		private bool m_inPool;
 		private Transaction m_transaction;
 		private Transaction m_lastTransaction;
-
-		protected DbConnectionInternal()
-		{
-		}
 
 		#region Properties
 
@@ -243,9 +239,7 @@ namespace Devart.Common
 		/// </summary>
 		internal void HidePassword()
 		{
-			DbConnectionBase owner = Owner as DbConnectionBase;
-			if (owner != null)
-				owner.HidePassword = true;
+			((DbConnectionBase)Owner).HidePassword = true;
 		}
 
 		/// <summary>
@@ -259,7 +253,6 @@ namespace Devart.Common
 		public void Dispose()
 		{
 			Dispose(true);
-			GC.SuppressFinalize(this);
 		}
 
 		protected virtual void Dispose(bool disposing)
@@ -296,30 +289,17 @@ namespace Devart.Common
 		}
 
 		/// <summary>
-		/// Enlists the session in a System.Transactions transaction and begins a server
-		/// transaction for it.
+		/// Enlists the session (fresh or deactivated, so in no transaction) in a System.Transactions
+		/// transaction and begins a server transaction for it.
 		/// </summary>
-		internal void Enlist(Transaction transaction)
+		private void Enlist(Transaction transaction)
 		{
-			if (transaction == null || transaction.Equals(m_transaction))
-				return;
-			if (m_transaction != null)
-				throw new InvalidOperationException();
-
 			m_transaction = transaction;
 			m_lastTransaction = null;
-			try
-			{
-				if (SupportsLocalTransaction)
-					transaction.EnlistVolatile(new LocalEnlistment(this), EnlistmentOptions.None);
-				else
-					transaction.EnlistVolatile(new TwoPhaseEnlistment(this), EnlistmentOptions.None);
-			}
-			catch
-			{
-				m_transaction = null;
-				throw;
-			}
+			if (SupportsLocalTransaction)
+				transaction.EnlistVolatile(new LocalEnlistment(this), EnlistmentOptions.None);
+			else
+				transaction.EnlistVolatile(new TwoPhaseEnlistment(this), EnlistmentOptions.None);
 			BeginTransaction(transaction.TransactionInformation.DistributedIdentifier, transaction.IsolationLevel);
 		}
 

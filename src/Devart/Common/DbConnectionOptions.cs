@@ -26,15 +26,12 @@ namespace Devart.Common
 
     protected DbConnectionOptions(string connectionString, Hashtable synonyms, bool useOdbcRules)
     {
-      this.usersConnectionString = connectionString ?? "";
+      this.usersConnectionString = connectionString;
       this.synonyms = synonyms;
       this.useOdbcRules = useOdbcRules;
       this.parsetable = new Hashtable();
       this.keys = new ArrayList();
       this.values = new ArrayList();
-
-      if (usersConnectionString.Length == 0)
-        return;
 
       System.Data.Common.DbConnectionStringBuilder parser = new System.Data.Common.DbConnectionStringBuilder(useOdbcRules);
       parser.ConnectionString = usersConnectionString;
@@ -62,17 +59,10 @@ namespace Devart.Common
 
     private string GetCanonicalName(string keyword)
     {
-      if (synonyms == null)
-        return keyword.ToLowerInvariant();
       return (string)synonyms[keyword];
     }
 
     #region Values
-
-    protected bool ContainsKey(string keyword)
-    {
-      return parsetable.ContainsKey(keyword);
-    }
 
     protected string ConvertValueToString(string keyword, string defaultValue)
     {
@@ -140,31 +130,18 @@ namespace Devart.Common
           values.RemoveAt(i);
         }
       }
-      usersConnectionString = BuildConnectionString(null);
-      return usersConnectionString;
-    }
-
-    private string BuildConnectionString(string skipCanonical)
-    {
       StringBuilder builder = new StringBuilder();
       for (int i = 0; i < keys.Count; i++)
-      {
-        if (skipCanonical == null || GetCanonicalName((string)keys[i]) != skipCanonical)
-          System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(builder, (string)keys[i], (string)values[i], useOdbcRules);
-      }
-      return builder.ToString();
+        System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(builder, (string)keys[i], (string)values[i], useOdbcRules);
+      usersConnectionString = builder.ToString();
+      return usersConnectionString;
     }
 
     /// <summary>
     /// The connection string as given, without the password when hidePassword is set and the
     /// password may not persist.
     /// </summary>
-    public virtual string UsersConnectionString(bool hidePassword)
-    {
-      if (hidePassword && !HasPersistablePassword)
-        return BuildConnectionString(PasswordKey);
-      return usersConnectionString;
-    }
+    public abstract string UsersConnectionString(bool hidePassword);
 
     public abstract bool Enlist { get; }
 
@@ -175,22 +152,6 @@ namespace Devart.Common
     public override string ToString()
     {
       return usersConnectionString;
-    }
-
-    /// <summary>
-    /// Options are equal when they hold the same values under the same canonical names.
-    /// </summary>
-    public override bool Equals(object obj)
-    {
-      DbConnectionOptions other = obj as DbConnectionOptions;
-      if (other == null || other.GetType() != GetType() || other.parsetable.Count != parsetable.Count)
-        return false;
-      foreach (DictionaryEntry entry in parsetable)
-      {
-        if ((string)entry.Value != (string)other.parsetable[entry.Key])
-          return false;
-      }
-      return true;
     }
 
     public override int GetHashCode()

@@ -11,28 +11,22 @@ namespace Devart.Common
 	/// </summary>
 	internal sealed class DbConnectionPoolOptions
 	{
-		private readonly bool m_poolByIdentity;
 		private readonly int m_minPoolSize;
 		private readonly int m_maxPoolSize;
 		private readonly int m_connectionTimeout;
 		private readonly int m_connectionLifetime;
-		private readonly bool m_hasTransactionAffinity;
 		private readonly bool m_useDeactivate;
 
+		/// <summary>
+		/// poolByIdentity and hasTransactionAffinity are taken but not used.
+		/// </summary>
 		public DbConnectionPoolOptions(bool poolByIdentity, int minPoolSize, int maxPoolSize, int connectionTimeout, int connectionLifetime, bool hasTransactionAffinity, bool useDeactivate)
 		{
-			m_poolByIdentity = poolByIdentity;
 			m_minPoolSize = minPoolSize;
 			m_maxPoolSize = maxPoolSize;
 			m_connectionTimeout = connectionTimeout;
 			m_connectionLifetime = connectionLifetime;
-			m_hasTransactionAffinity = hasTransactionAffinity;
 			m_useDeactivate = useDeactivate;
-		}
-
-		public bool PoolByIdentity
-		{
-			get { return m_poolByIdentity; }
 		}
 
 		public int MinPoolSize
@@ -53,11 +47,6 @@ namespace Devart.Common
 		public int ConnectionLifetime
 		{
 			get { return m_connectionLifetime; }
-		}
-
-		public bool HasTransactionAffinity
-		{
-			get { return m_hasTransactionAffinity; }
 		}
 
 		/// <summary>

@@ -1,5 +1,3 @@
-using System;
-
 namespace Devart.Common
 {
   /// <summary>
@@ -7,10 +5,6 @@ namespace Devart.Common
   /// </summary>
   public abstract class DbConnectionStringBuilder : System.Data.Common.DbConnectionStringBuilder
   {
-    protected DbConnectionStringBuilder()
-    {
-    }
-
     /// <summary>
     /// Compares with another builder: all settings, or only the login settings when loginOnly
     /// is set.

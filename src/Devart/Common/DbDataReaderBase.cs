@@ -46,9 +46,7 @@ namespace Devart.Common {
         /// <summary>
         /// True when no more rows can be read.
         /// </summary>
-        public virtual bool EndOfData {
-            get { return closed; }
-        }
+        public abstract bool EndOfData { get; }
 
         public override bool IsClosed {
             get { return closed; }
@@ -108,8 +106,6 @@ namespace Devart.Common {
             return new DbEnumerator(this, IsCommandBehavior(CommandBehavior.CloseConnection));
         }
 
-        public virtual DateTimeOffset GetDateTimeOffset(int ordinal) {
-            return new DateTimeOffset(GetDateTime(ordinal));
-        }
+        public abstract DateTimeOffset GetDateTimeOffset(int ordinal);
     }
 }

@@ -6,12 +6,13 @@ namespace Devart.Common {
 
     /// <summary>
     /// Base data source enumerator. It looks for a server on this machine only: a short TCP connect
-    /// to 127.0.0.1, then localhost, at the default port of the server.
+    /// to 127.0.0.1 at the default port of the server.
     /// </summary>
     [System.Runtime.InteropServices.ComVisible(true)]
     public abstract class DbDataSourceEnumerator : System.Data.Common.DbDataSourceEnumerator {
 
         private const int ConnectTimeout = 1000;
+        private const string LocalHost = "127.0.0.1";
 
         private readonly string providerName;
         private readonly string serverTypeName;
@@ -36,18 +37,15 @@ namespace Devart.Common {
             table.Columns.Add("Version", typeof(string));
             table.Columns.Add("FactoryName", typeof(string));
 
-            foreach (string host in new string[] { "127.0.0.1", "localhost" })
-                if (Probe(host)) {
-                    table.Rows.Add(host, null, false, null, providerName);
-                    break;
-                }
+            if (Probe())
+                table.Rows.Add(LocalHost, null, false, null, providerName);
             return table;
         }
 
-        private bool Probe(string host) {
+        private bool Probe() {
             try {
                 using (TcpClient client = new TcpClient()) {
-                    return client.ConnectAsync(host, defaultPort).Wait(ConnectTimeout) && client.Connected;
+                    return client.ConnectAsync(LocalHost, defaultPort).Wait(ConnectTimeout) && client.Connected;
                 }
             } catch (Exception) {
                 return false;

@@ -11,18 +11,11 @@ namespace Devart.Common {
     [System.Runtime.InteropServices.ComVisible(true)]
     public class DbDataTable : DataTable {
 
-        public DbDataTable() {
-        }
-
-        public DbDataTable(string tableName)
-            : base(tableName) {
-        }
-
         /// <summary>
         /// The properties of the rows of this table, or of the list reached from it through the
         /// given relation accessors.
         /// </summary>
-        public virtual PropertyDescriptorCollection GetItemProperties(PropertyDescriptor[] listAccessors) {
+        public PropertyDescriptorCollection GetItemProperties(PropertyDescriptor[] listAccessors) {
             return ((ITypedList)DefaultView).GetItemProperties(listAccessors);
         }
     }
@@ -32,13 +25,6 @@ namespace Devart.Common {
     /// </summary>
     [System.Runtime.InteropServices.ComVisible(true)]
     public class DbDataSet : DataSet {
-
-        public DbDataSet() {
-        }
-
-        public DbDataSet(string dataSetName)
-            : base(dataSetName) {
-        }
 
         /// <summary>
         /// Follows listAccessors from startIndex: the first one names a table of this set when
@@ -66,22 +52,15 @@ namespace Devart.Common {
     }
 
     /// <summary>
-    /// Describes a DbDataTable of a DataViewManager: the list property of the view manager, kept
-    /// together with its table.
+    /// Describes a DbDataTable of a DataViewManager: the list property of the view manager.
     /// </summary>
     internal class DataViewManagerPropertyDescriptor : PropertyDescriptor {
 
         private readonly PropertyDescriptor descriptor;
-        private readonly DbDataTable table;
 
         public DataViewManagerPropertyDescriptor(PropertyDescriptor descriptor, DbDataTable table)
             : base(descriptor) {
             this.descriptor = descriptor;
-            this.table = table;
-        }
-
-        public DbDataTable Table {
-            get { return table; }
         }
 
         public override Type ComponentType {

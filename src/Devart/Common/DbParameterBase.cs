@@ -23,9 +23,6 @@ namespace Devart.Common {
         private bool sourceColumnNullMapping;
         private ParameterDirection direction = ParameterDirection.Input;
 
-        protected DbParameterBase() {
-        }
-
         [DefaultValue("")]
         [Category("Data")]
         public override string ParameterName {
@@ -102,8 +99,6 @@ namespace Devart.Common {
         /// same kind.
         /// </summary>
         public void CopyTo(DbParameter destination) {
-            if (destination == null)
-                throw new ArgumentNullException("destination");
             for (Type type = GetType(); type != typeof(System.Data.Common.DbParameter); type = type.BaseType) {
                 if (!type.IsInstanceOfType(destination))
                     continue;

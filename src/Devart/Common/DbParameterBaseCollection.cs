@@ -16,22 +16,15 @@ namespace Devart.Common {
 
         private readonly ArrayList items = new ArrayList();
 
-        protected DbParameterBaseCollection() {
-        }
-
         /// <summary>
         /// The type every item must have.
         /// </summary>
-        protected virtual Type ItemType {
-            get { return typeof(DbParameter); }
-        }
+        protected abstract Type ItemType { get; }
 
         /// <summary>
         /// The command that owns the collection, if any.
         /// </summary>
-        protected virtual DbCommandBase Parent {
-            get { return null; }
-        }
+        protected abstract DbCommandBase Parent { get; }
 
         internal DbCommandBase owner {
             get { return Parent; }
@@ -40,13 +33,12 @@ namespace Devart.Common {
         /// <summary>
         /// Called after every change of the list.
         /// </summary>
-        protected virtual void OnChange() {
-        }
+        protected abstract void OnChange();
 
-        protected virtual void ValidateType(object value) {
-            if (value == null || !ItemType.IsInstanceOfType(value))
-                throw new ArgumentException(string.Format("Only non-null {0} objects are accepted.", ItemType.Name));
-        }
+        /// <summary>
+        /// Throws when value is not an item of ItemType.
+        /// </summary>
+        protected abstract void ValidateType(object value);
 
         /// <summary>
         /// The index of the named parameter; throws when there is none.
@@ -74,8 +66,6 @@ namespace Devart.Common {
         }
 
         public override void AddRange(Array values) {
-            if (values == null)
-                throw new ArgumentNullException("values");
             foreach (object value in values)
                 ValidateType(value);
             foreach (object value in values)
@@ -101,10 +91,6 @@ namespace Devart.Common {
         public override void RemoveAt(int index) {
             items.RemoveAt(index);
             OnChange();
-        }
-
-        public override void RemoveAt(string parameterName) {
-            RemoveAt(CheckName(parameterName));
         }
 
         public override void Clear() {

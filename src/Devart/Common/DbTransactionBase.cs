@@ -19,9 +19,6 @@ namespace Devart.Common {
     [System.Runtime.InteropServices.ComVisible(true)]
     public abstract class DbTransactionBase : System.Data.Common.DbTransaction {
 
-        protected DbTransactionBase() {
-        }
-
         protected virtual void OnStateChanging(TransactionAction action, DbConnection connection) {
         }
 

@@ -1,4 +1,3 @@
-using System;
 using System.Globalization;
 using System.Resources;
 
@@ -20,20 +19,8 @@ namespace Devart.Common
 
     public static string GetString(string key, params object[] args)
     {
-      string text = null;
-      if (key != null)
-      {
-        try
-        {
-          text = resources.GetString(key, CultureInfo.CurrentUICulture);
-        }
-        catch (MissingManifestResourceException)
-        {
-        }
-      }
-      if (text == null)
-        text = key;
-      if (args != null && args.Length > 0 && text != null)
+      string text = resources.GetString(key) ?? key;
+      if (args.Length > 0)
         return string.Format(CultureInfo.CurrentCulture, text, args);
       return text;
     }

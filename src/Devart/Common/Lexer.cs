@@ -10,7 +10,6 @@ namespace Devart.Common
     [Flags]
     internal enum LexerBehavior
     {
-        None = 0,
         OmitBlank = 1,
         OmitComment = 2,
         QuotedString = 4,
@@ -249,7 +248,7 @@ namespace Devart.Common
                     while (pos < text.Length && (char.IsLetterOrDigit(text[pos]) || text[pos] == '_' || text[pos] == '$'))
                         Skip(1);
                     string word = text.Substring(start, pos - start);
-                    object code = Lookup(keywords, word);
+                    object code = keywords[word];
                     if (code != null)
                     {
                         type = TokenType.Keyword;
@@ -269,7 +268,7 @@ namespace Devart.Common
                     int length = 1;
                     for (int l = Math.Min(3, text.Length - pos); l > 0; l--)
                     {
-                        object code = Lookup(symbols, text.Substring(pos, l));
+                        object code = symbols[text.Substring(pos, l)];
                         if (code != null)
                         {
                             length = l;
@@ -288,16 +287,6 @@ namespace Devart.Common
                 startColumn, pos - lineStart);
             token.Id = id;
             return token;
-        }
-
-        private static object Lookup(Hashtable table, string key)
-        {
-            if (table == null)
-                return null;
-            object code = table[key];
-            if (code == null)
-                code = table[key.ToUpperInvariant()];
-            return code;
         }
 
         /// <summary>

@@ -1,4 +1,3 @@
-using System;
 using System.ComponentModel;
 
 namespace Devart.Common
@@ -9,14 +8,10 @@ namespace Devart.Common
   [TypeConverter(typeof(ProxyOptionsConverter))]
   public class ProxyOptions
   {
-    private string host = "";
-    private int port;
-    private string user = "";
-    private string password = "";
-
-    public ProxyOptions()
-    {
-    }
+    private readonly string host;
+    private readonly int port;
+    private readonly string user;
+    private readonly string password;
 
     public ProxyOptions(string host, int port, string user, string password)
     {
@@ -29,26 +24,21 @@ namespace Devart.Common
     public string Host
     {
       get { return host; }
-      set { host = value; }
     }
 
     public int Port
     {
       get { return port; }
-      set { port = value; }
     }
 
     public string User
     {
       get { return user; }
-      set { user = value; }
     }
 
-    [PasswordPropertyText(true)]
     public string Password
     {
       get { return password; }
-      set { password = value; }
     }
   }
 }

@@ -44,11 +44,8 @@ namespace Devart.Common
         private SelectColumnCollection groupBy;
         private SelectColumnCollection orderBy;
         private string where;
-        private string having;
         private bool distinct;
         private bool all;
-        private string error;
-        private ParserBehavior behavior = ParserBehavior.All;
 
         #endregion
 
@@ -203,9 +200,11 @@ namespace Devart.Common
 
         #region Parsing
 
+        /// <summary>
+        /// Fails the parse; message tells why.
+        /// </summary>
         protected bool SetError(string message)
         {
-            error = message;
             return false;
         }
 
@@ -220,7 +219,7 @@ namespace Devart.Common
             tables = new SelectTableCollection(this, "from ");
             groupBy = new SelectColumnCollection(this, "group by ", false);
             orderBy = new SelectColumnCollection(this, "order by ", false);
-            where = having = error = null;
+            where = null;
             distinct = all = false;
             FHeadPart = new SelectStatementNode();
             FTailPart = new SelectStatementNode();
@@ -231,12 +230,11 @@ namespace Devart.Common
         }
 
         /// <summary>
-        /// Parses FText. Returns false (see Error) when it is not a SELECT this parser understands.
+        /// Parses FText. Returns false when it is not a SELECT this parser understands.
         /// </summary>
         internal bool ParseStatement(ParserBehavior behavior)
         {
             Clear();
-            this.behavior = behavior;
             Lexer lexer = (Lexer)CreateLexer();
             Token token = lexer.Current;
             if (token.Type != TokenType.Keyword || token.Id != TokenCodes.Select)
@@ -304,8 +302,7 @@ namespace Devart.Common
             token = lexer.Current;
             if (token.Type == TokenType.Keyword && token.Id == TokenCodes.Having)
             {
-                having = ParseCondition(lexer, false, FHavingHeadPart, FHavingTailPart);
-                if (having == null)
+                if (ParseCondition(lexer, false, FHavingHeadPart, FHavingTailPart) == null)
                     return false;
             }
 
@@ -324,7 +321,7 @@ namespace Devart.Common
         /// Parses a comma list starting at Current into collection. Returns the position just after
         /// the list, or -1 on error.
         /// </summary>
-        private int ParseList(Lexer lexer, IList collection, bool selectList, bool fill)
+        private int ParseList(Lexer lexer, SelectColumnCollection collection, bool selectList, bool fill)
         {
             int listStart = lexer.Current.StartPosition;
             int listEnd = listStart;
@@ -346,8 +343,7 @@ namespace Devart.Common
 
             if (fill)
             {
-                SelectStatementCollection node = ((collection == columns) ? columns.CollectionNode
-                    : (collection == groupBy) ? groupBy.CollectionNode : orderBy.CollectionNode);
+                SelectStatementCollection node = collection.CollectionNode;
                 node.Node.StartPosition = listStart;
                 node.Node.EndPosition = listEnd - 1;
                 node.ResetSqlPrefix();
@@ -634,30 +630,6 @@ namespace Devart.Common
                 position = tail.EndPosition + 1 + offset;
             else if (head.Binded)
                 position = head.EndPosition + 1 + offset;
-        }
-
-        private bool IsChanged()
-        {
-            foreach (SelectStatementCollection collection in new SelectStatementCollection[] {
-                columns.CollectionNode, tables.CollectionNode, groupBy.CollectionNode, orderBy.CollectionNode })
-            {
-                if (collection.Removed.Count > 0 || (collection.Node.Binded && !collection.Node.Current))
-                    return true;
-                foreach (SelectStatementNode item in collection.List)
-                    if (!item.Current)
-                        return true;
-            }
-            return false;
-        }
-
-        /// <summary>
-        /// The statement text, with edited parts written back.
-        /// </summary>
-        public override string ToString()
-        {
-            if (IsChanged() && PrepareColumns())
-                ParseStatement(behavior);
-            return FText;
         }
 
         #endregion

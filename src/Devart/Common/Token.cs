@@ -24,22 +24,19 @@ namespace Devart.Common
     {
         private readonly TokenType type;
         private readonly object value;
-        private readonly int startLine;
-        private readonly int endLine;
         private readonly int startPosition;
         private readonly int endPosition;
-        private readonly int lineCount;
         private int id;
 
+        /// <summary>
+        /// sl, el and lc (start line, end line, line count) are given by PositionedToken and not kept.
+        /// </summary>
         public Token(TokenType type, object val, int sl, int el, int sp, int ep, int lc)
         {
             this.type = type;
             this.value = val;
-            this.startLine = sl;
-            this.endLine = el;
             this.startPosition = sp;
             this.endPosition = ep;
-            this.lineCount = lc;
         }
 
         public TokenType Type { get { return type; } }
@@ -57,12 +54,6 @@ namespace Devart.Common
             get { return id; }
             set { id = value; }
         }
-
-        public int StartLine { get { return startLine; } }
-
-        public int EndLine { get { return endLine; } }
-
-        public int LineCount { get { return lineCount; } }
 
         public int StartPosition { get { return startPosition; } }
 

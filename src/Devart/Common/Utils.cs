@@ -47,7 +47,7 @@ namespace Devart.Common
     /// </summary>
     public static bool CompareInvariant(string value1, string value2)
     {
-      return string.Compare(value1, value2, true, CultureInfo.InvariantCulture) == 0;
+      return Compare(value1, value2, true);
     }
 
     /// <summary>
@@ -95,7 +95,7 @@ namespace Devart.Common
     public static bool IsIpAddress(string host)
     {
       IPAddress address;
-      return host != null && IPAddress.TryParse(host, out address);
+      return IPAddress.TryParse(host, out address);
     }
 
     /// <summary>

@@ -7,23 +7,21 @@ namespace Devart.Common
 {
     /// <summary>
     /// Base of the field value converters. The public ReadXxx methods turn a raw field value into
-    /// the requested .NET type: a field whose source type already is that type goes to the raw
-    /// reader of the type (the protected virtuals, which subclasses override for their wire format),
-    /// any other field is read as its own .NET value by ReadValue and converted from there. The
-    /// raw readers here parse the field as text.
+    /// the requested .NET type: ReadValue reads the field as the .NET value of its source type
+    /// through the raw reader of that type (the protected abstracts, which subclasses implement for
+    /// their wire format), and the other readers convert from there.
     /// </summary>
-    internal class w
+    internal abstract class w
     {
         /// <summary>The character set of the field data.</summary>
         protected Encoding pw;
 
         private DbType sourceType;
-        private DbType targetType;
 
-        public w(DbType sourceType, DbType targetType, Encoding encoding)
+        /// <summary>targetType is not kept: the subclass passes the source type again.</summary>
+        protected w(DbType sourceType, DbType targetType, Encoding encoding)
         {
             this.sourceType = sourceType;
-            this.targetType = targetType;
             this.pw = encoding;
         }
 
@@ -35,17 +33,7 @@ namespace Devart.Common
 
         private static bool IsString(DbType type)
         {
-            switch (type)
-            {
-                case DbType.String:
-                case DbType.StringFixedLength:
-                case DbType.AnsiString:
-                case DbType.AnsiStringFixedLength:
-                case DbType.Xml:
-                    return true;
-                default:
-                    return false;
-            }
+            return type == DbType.AnsiString || type == DbType.AnsiStringFixedLength;
         }
 
         private Exception ConvertFailed(Type target)
@@ -57,15 +45,11 @@ namespace Devart.Common
 
         public virtual bool ReadBoolean(byte[] data, int offset, int length)
         {
-            if (sourceType == DbType.Boolean)
-                return ReadBoolValue(data, offset, length);
             return Convert.ToBoolean(ReadValue(data, offset, length), CultureInfo.InvariantCulture);
         }
 
         public virtual byte ReadByteValue(byte[] data, int offset, int length)
         {
-            if (sourceType == DbType.Byte)
-                return ReadByte(data, offset, length);
             return Convert.ToByte(ReadValue(data, offset, length), CultureInfo.InvariantCulture);
         }
 
@@ -78,13 +62,6 @@ namespace Devart.Common
 
         public virtual DateTime ReadDateTime(byte[] data, int offset, int length)
         {
-            switch (sourceType)
-            {
-                case DbType.Date:
-                case DbType.DateTime:
-                case DbType.DateTime2:
-                    return ReadDateTimeValue(data, offset, length);
-            }
             object value = ReadValue(data, offset, length);
             if (value is string)
                 return DateTime.Parse((string)value, CultureInfo.InvariantCulture);
@@ -95,8 +72,6 @@ namespace Devart.Common
 
         public virtual TimeSpan ReadTimeSpan(byte[] data, int offset, int length)
         {
-            if (sourceType == DbType.Time)
-                return ReadTimeValue(data, offset, length);
             object value = ReadValue(data, offset, length);
             if (value is TimeSpan)
                 return (TimeSpan)value;
@@ -107,48 +82,31 @@ namespace Devart.Common
 
         public virtual decimal ReadDecimal(byte[] data, int offset, int length)
         {
-            switch (sourceType)
-            {
-                case DbType.Decimal:
-                case DbType.Currency:
-                case DbType.VarNumeric:
-                    return ReadDecimalValue(data, offset, length);
-            }
             return Convert.ToDecimal(ReadValue(data, offset, length), CultureInfo.InvariantCulture);
         }
 
         public virtual double ReadDouble(byte[] data, int offset, int length)
         {
-            if (sourceType == DbType.Double)
-                return ReadFloat64(data, offset, length);
             return Convert.ToDouble(ReadValue(data, offset, length), CultureInfo.InvariantCulture);
         }
 
         public virtual float ReadFloat(byte[] data, int offset, int length)
         {
-            if (sourceType == DbType.Single)
-                return ReadSingle(data, offset, length);
             return Convert.ToSingle(ReadValue(data, offset, length), CultureInfo.InvariantCulture);
         }
 
         public virtual short ReadInt16(byte[] data, int offset, int length)
         {
-            if (sourceType == DbType.Int16)
-                return ReadInt16Value(data, offset, length);
             return Convert.ToInt16(ReadValue(data, offset, length), CultureInfo.InvariantCulture);
         }
 
         public virtual int ReadInt32(byte[] data, int offset, int length)
         {
-            if (sourceType == DbType.Int32)
-                return ReadInt32Value(data, offset, length);
             return Convert.ToInt32(ReadValue(data, offset, length), CultureInfo.InvariantCulture);
         }
 
         public virtual long ReadInt64(byte[] data, int offset, int length)
         {
-            if (sourceType == DbType.Int64)
-                return ReadInt64Value(data, offset, length);
             return Convert.ToInt64(ReadValue(data, offset, length), CultureInfo.InvariantCulture);
         }
 
@@ -175,180 +133,85 @@ namespace Devart.Common
         }
 
         /// <summary>
-        /// Binary fields give their bytes decoded by ReadByteArray; any other field gives its raw
-        /// bytes.
+        /// The raw bytes of the field (the subclass reads binary fields itself).
         /// </summary>
         public virtual byte[] ReadBytes(byte[] data, int offset, int length)
         {
-            if (data == null || length < 0)
-                return null;
-            if (sourceType == DbType.Binary)
-                return ReadByteArray(data, offset, length);
             byte[] result = new byte[length];
             Buffer.BlockCopy(data, offset, result, 0, length);
             return result;
         }
 
         /// <summary>
-        /// Reads the field as the .NET type of its source type; SQL NULL (no buffer or length -1)
-        /// gives DBNull.
+        /// Reads the field as the .NET type of its source type (the subclass has already answered
+        /// SQL NULL and the types it reads itself).
         /// </summary>
         public virtual object ReadValue(byte[] data, int offset, int length)
         {
-            if (data == null || length == -1)
-                return DBNull.Value;
-
             switch (sourceType)
             {
                 case DbType.Boolean: return ReadBoolValue(data, offset, length);
-                case DbType.Byte: return ReadByte(data, offset, length);
                 case DbType.Int16: return ReadInt16Value(data, offset, length);
                 case DbType.Int32: return ReadInt32Value(data, offset, length);
                 case DbType.Int64: return ReadInt64Value(data, offset, length);
-                case DbType.UInt16: return ReadUInt16(data, offset, length);
-                case DbType.UInt32: return ReadUInt32(data, offset, length);
-                case DbType.UInt64: return ReadUInt64(data, offset, length);
                 case DbType.Single: return ReadSingle(data, offset, length);
                 case DbType.Double: return ReadFloat64(data, offset, length);
-                case DbType.Decimal:
-                case DbType.Currency:
-                case DbType.VarNumeric:
-                    return ReadDecimalValue(data, offset, length);
+                case DbType.Decimal: return ReadDecimalValue(data, offset, length);
                 case DbType.Date:
                 case DbType.DateTime:
-                case DbType.DateTime2:
                     return ReadDateTimeValue(data, offset, length);
                 case DbType.Time: return ReadTimeValue(data, offset, length);
                 case DbType.Binary: return ReadByteArray(data, offset, length);
-                case DbType.Guid: return new Guid(ReadText(data, offset, length));
                 default: return DecodeString(data, offset, length);
             }
         }
 
         #endregion
 
-        #region Raw readers (text)
+        #region Raw readers
 
-        protected virtual string ReadText(byte[] data, int offset, int length)
-        {
-            if (data == null)
-                return null;
-            return pw.GetString(data, offset, length);
-        }
+        protected abstract string ReadText(byte[] data, int offset, int length);
 
-        protected virtual string DecodeString(byte[] data, int offset, int length)
-        {
-            return ReadText(data, offset, length);
-        }
+        protected abstract string DecodeString(byte[] data, int offset, int length);
 
-        protected virtual bool ReadBoolValue(byte[] data, int offset, int length)
-        {
-            return bool.Parse(ReadText(data, offset, length).Trim());
-        }
+        protected abstract bool ReadBoolValue(byte[] data, int offset, int length);
 
-        protected virtual byte[] ReadByteArray(byte[] data, int offset, int length)
-        {
-            byte[] result = new byte[length];
-            Buffer.BlockCopy(data, offset, result, 0, length);
-            return result;
-        }
+        protected abstract byte[] ReadByteArray(byte[] data, int offset, int length);
 
-        protected virtual byte ReadByte(byte[] data, int offset, int length)
-        {
-            return byte.Parse(ReadText(data, offset, length), NumberStyles.Integer, CultureInfo.InvariantCulture);
-        }
+        protected abstract byte ReadByte(byte[] data, int offset, int length);
 
-        protected virtual char ReadChar(byte[] data, int offset, int length)
-        {
-            return ReadText(data, offset, length)[0];
-        }
+        protected abstract char ReadChar(byte[] data, int offset, int length);
 
-        protected virtual short ReadInt16Value(byte[] data, int offset, int length)
-        {
-            return short.Parse(ReadText(data, offset, length), NumberStyles.Integer, CultureInfo.InvariantCulture);
-        }
+        protected abstract short ReadInt16Value(byte[] data, int offset, int length);
 
-        protected virtual ushort ReadUInt16(byte[] data, int offset, int length)
-        {
-            return ushort.Parse(ReadText(data, offset, length), NumberStyles.Integer, CultureInfo.InvariantCulture);
-        }
+        protected abstract ushort ReadUInt16(byte[] data, int offset, int length);
 
-        protected virtual int ReadInt32Value(byte[] data, int offset, int length)
-        {
-            return a5(data, offset, length);
-        }
+        protected abstract int ReadInt32Value(byte[] data, int offset, int length);
 
-        protected virtual uint ReadUInt32(byte[] data, int offset, int length)
-        {
-            return uint.Parse(ReadText(data, offset, length), NumberStyles.Integer, CultureInfo.InvariantCulture);
-        }
+        protected abstract uint ReadUInt32(byte[] data, int offset, int length);
 
-        protected virtual long ReadInt64Value(byte[] data, int offset, int length)
-        {
-            return long.Parse(ReadText(data, offset, length), NumberStyles.Integer, CultureInfo.InvariantCulture);
-        }
+        protected abstract long ReadInt64Value(byte[] data, int offset, int length);
 
-        protected virtual ulong ReadUInt64(byte[] data, int offset, int length)
-        {
-            return ulong.Parse(ReadText(data, offset, length), NumberStyles.Integer, CultureInfo.InvariantCulture);
-        }
+        protected abstract ulong ReadUInt64(byte[] data, int offset, int length);
 
-        protected virtual float ReadSingle(byte[] data, int offset, int length)
-        {
-            return be(data, offset, length);
-        }
+        protected abstract float ReadSingle(byte[] data, int offset, int length);
 
-        protected virtual double ReadFloat64(byte[] data, int offset, int length)
-        {
-            return a6(data, offset, length);
-        }
+        protected abstract double ReadFloat64(byte[] data, int offset, int length);
 
-        protected virtual decimal ReadDecimalValue(byte[] data, int offset, int length)
-        {
-            return decimal.Parse(ReadText(data, offset, length), NumberStyles.Float, CultureInfo.InvariantCulture);
-        }
+        protected abstract decimal ReadDecimalValue(byte[] data, int offset, int length);
 
-        protected virtual DateTime ReadDateTimeValue(byte[] data, int offset, int length)
-        {
-            return DateTime.Parse(ReadText(data, offset, length), CultureInfo.InvariantCulture);
-        }
+        protected abstract DateTime ReadDateTimeValue(byte[] data, int offset, int length);
 
-        protected virtual TimeSpan ReadTimeValue(byte[] data, int offset, int length)
-        {
-            return TimeSpan.Parse(ReadText(data, offset, length), CultureInfo.InvariantCulture);
-        }
+        protected abstract TimeSpan ReadTimeValue(byte[] data, int offset, int length);
+
+        #endregion
+
+        #region Text parsers
 
         /// <summary>Parses a decimal integer written as text, with an optional sign.</summary>
         protected int a5(byte[] data, int offset, int length)
         {
-            int end = offset + length;
-            while (offset < end && data[offset] == ' ')
-                offset++;
-            while (end > offset && data[end - 1] == ' ')
-                end--;
-
-            bool negative = false;
-            if (offset < end && (data[offset] == '-' || data[offset] == '+'))
-            {
-                negative = data[offset] == '-';
-                offset++;
-            }
-            if (offset >= end)
-                throw new FormatException();
-
-            long value = 0;
-            for (int i = offset; i < end; i++)
-            {
-                int digit = data[i] - '0';
-                if (digit < 0 || digit > 9)
-                    throw new FormatException();
-                value = value * 10 + digit;
-                if (value > 2147483648L)
-                    throw new OverflowException();
-            }
-            if (negative)
-                value = -value;
-            return checked((int)value);
+            return int.Parse(ReadText(data, offset, length), NumberStyles.Integer, CultureInfo.InvariantCulture);
         }
 
         /// <summary>Parses a double written as text (also NaN, Infinity and -Infinity).</summary>

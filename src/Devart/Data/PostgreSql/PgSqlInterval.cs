@@ -150,8 +150,6 @@ namespace Devart.Data.PostgreSql
 		/// </summary>
 		public static PgSqlInterval Parse(string s)
 		{
-			if (s == null)
-				throw new ArgumentNullException("s");
 			string text = s.Trim().ToLowerInvariant();
 			if (text.StartsWith("@"))
 				text = text.Substring(1);

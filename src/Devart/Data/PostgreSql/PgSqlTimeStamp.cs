@@ -61,23 +61,11 @@ namespace Devart.Data.PostgreSql
 		}
 
 		/// <summary>
-		/// Creates a date. A negative year is a year BC (-1 is 1 BC); there is no year 0.
+		/// Midnight of a day of the year AD.
 		/// </summary>
 		public PgSqlTimeStamp(int year, int month, int day)
-			: this(year, month, day, 0, 0, 0, 0)
+			: this(ToJulianDay(year, month, day), 0)
 		{
-		}
-
-		/// <summary>
-		/// Creates a timestamp. A negative year is a year BC (-1 is 1 BC); there is no year 0.
-		/// </summary>
-		public PgSqlTimeStamp(int year, int month, int day, int hour, int minute, int second, int microsecond)
-			: this(ToJulianDay(ToAstronomicalYear(year), month, day),
-				((hour * 60L + minute) * 60L + second) * 1000000L + microsecond)
-		{
-			CheckDate(ToAstronomicalYear(year), month, day);
-			if (hour < 0 || hour > 23 || minute < 0 || minute > 59 || second < 0 || second > 59 || microsecond < 0 || microsecond > 999999)
-				throw new ArgumentOutOfRangeException();
 		}
 
 		#endregion
@@ -121,19 +109,6 @@ namespace Devart.Data.PostgreSql
 		public long TimeTicks
 		{
 			get { CheckFinite(); return time; }
-		}
-
-		/// <summary>
-		/// The year; negative for a year BC (-1 is 1 BC).
-		/// </summary>
-		public int Year
-		{
-			get
-			{
-				int y, m, d;
-				FromJulianDay(Days, out y, out m, out d);
-				return y > 0 ? y : y - 1;
-			}
 		}
 
 		public int Month
@@ -259,19 +234,6 @@ namespace Devart.Data.PostgreSql
 
 		#region Calendar
 
-		private static int ToAstronomicalYear(int year)
-		{
-			if (year == 0)
-				throw new ArgumentOutOfRangeException("year");
-			return year > 0 ? year : year + 1;
-		}
-
-		private static void CheckDate(int year, int month, int day)
-		{
-			if (month < 1 || month > 12 || day < 1 || day > DaysInMonth(year, month))
-				throw new ArgumentOutOfRangeException();
-		}
-
 		private static int DaysInMonth(int year, int month)
 		{
 			if (month == 2)
@@ -380,23 +342,14 @@ namespace Devart.Data.PostgreSql
 
 		/// <summary>
 		/// The local UTC offset at a local (or UTC) time; outside the DateTime range the same day
-		/// of year 2000 (or 9999) stands in.
+		/// of year 2000 stands in.
 		/// </summary>
 		private static TimeSpan LocalOffset(PgSqlTimeStamp value, bool isUtc)
 		{
-			try
-			{
-				DateTime dt = value.Value;
-				if (dt == DateTime.MinValue)
-					dt = new DateTime(2000, value.Month, value.Day).AddTicks(value.time * 10);
-				else if (dt == DateTime.MaxValue)
-					dt = new DateTime(DateTime.MaxValue.Year, value.Month, value.Day).AddTicks(value.time * 10);
-				return TimeZoneInfo.Local.GetUtcOffset(isUtc ? DateTime.SpecifyKind(dt, DateTimeKind.Utc) : dt);
-			}
-			catch (ArgumentException)
-			{
-				return TimeZoneInfo.Local.BaseUtcOffset;
-			}
+			int y, m, d;
+			FromJulianDay(value.julianDay, out y, out m, out d);
+			DateTime dt = new DateTime(y < 1 || y > 9999 ? 2000 : y, m, d).AddTicks(value.time * 10);
+			return TimeZoneInfo.Local.GetUtcOffset(isUtc ? DateTime.SpecifyKind(dt, DateTimeKind.Utc) : dt);
 		}
 
 		/// <summary>
@@ -523,8 +476,6 @@ namespace Devart.Data.PostgreSql
 		/// </summary>
 		public static PgSqlTimeStamp Parse(string s, bool withTimeZone)
 		{
-			if (s == null)
-				throw new ArgumentNullException("s");
 			s = s.Trim();
 			PgSqlTimeStamp special = Special(s);
 			if (!special.IsNull)
@@ -606,7 +557,7 @@ namespace Devart.Data.PostgreSql
 		}
 
 		private static readonly string[] tokens = {
-			"HH24", "HH12", "YYYY", "TZH", "TZM", "HH", "MM", "MI", "DD", "SS", "US", "MS", "TZ", "BC", "AD", "AM", "PM" };
+			"HH24", "YYYY", "TZH", "TZM", "MM", "MI", "DD", "SS", "US", "TZ", "BC", "AD" };
 
 		private static string TokenAt(string format, int pos)
 		{
@@ -617,17 +568,13 @@ namespace Devart.Data.PostgreSql
 		}
 
 		/// <summary>
-		/// Parses text by a format of the tokens YYYY, MM, DD, HH24, HH12 (HH), MI, SS, US
-		/// (microseconds), MS (milliseconds), TZ (zone), TZH and TZM (zone hours and minutes),
-		/// BC or AD (era, optional), AM or PM; tokens are case-insensitive, a space matches any
-		/// run of white space and other characters match themselves.
+		/// Parses text by a format of the tokens YYYY, MM, DD, HH24, MI, SS, US (microseconds),
+		/// TZ (zone), TZH and TZM (zone hours and minutes), BC or AD (era, optional); tokens are
+		/// case-insensitive, a space matches any run of white space and other characters match
+		/// themselves.
 		/// </summary>
 		public static PgSqlTimeStamp Parse(string s, string format)
 		{
-			if (s == null)
-				throw new ArgumentNullException("s");
-			if (format == null)
-				throw new ArgumentNullException("format");
 			s = s.Trim();
 			PgSqlTimeStamp special = Special(s);
 			if (!special.IsNull)
@@ -635,7 +582,7 @@ namespace Devart.Data.PostgreSql
 
 			int year = 1, month = 1, day = 1, hour = 0, minute = 0, second = 0, microsecond = 0;
 			int zoneSeconds = 0, zoneSign = 1;
-			bool hasDate = false, hasTime = false, hasZone = false, bc = false, pm = false, hour12 = false;
+			bool hasDate = false, hasTime = false, hasZone = false, bc = false;
 			int pos = 0;
 			int f = 0;
 			while (f < format.Length)
@@ -661,15 +608,9 @@ namespace Devart.Data.PostgreSql
 					case "MM": n = month = ReadNumber(s, ref pos, 2); hasDate = true; break;
 					case "DD": n = day = ReadNumber(s, ref pos, 2); hasDate = true; break;
 					case "HH24": n = hour = ReadNumber(s, ref pos, 2); hasTime = true; break;
-					case "HH12":
-					case "HH": n = hour = ReadNumber(s, ref pos, 2); hasTime = hour12 = true; break;
 					case "MI": n = minute = ReadNumber(s, ref pos, 2); hasTime = true; break;
 					case "SS": n = second = ReadNumber(s, ref pos, 2); hasTime = true; break;
 					case "US": n = microsecond = ReadFraction(s, ref pos); break;
-					case "MS":
-						n = ReadNumber(s, ref pos, 3);
-						microsecond = n * 1000;
-						break;
 					case "TZ":
 						if (!TryParseZone(s, ref pos, out zoneSeconds))
 							throw new FormatException();
@@ -690,19 +631,6 @@ namespace Devart.Data.PostgreSql
 					case "AD":
 						ReadEra(s, ref pos, ref bc);
 						break;
-					case "AM":
-					case "PM":
-						if (pos + 1 < s.Length)
-						{
-							string m = s.Substring(pos, 2).ToUpperInvariant();
-							if (m == "AM" || m == "PM")
-							{
-								pm = m == "PM";
-								pos += 2;
-								break;
-							}
-						}
-						throw new FormatException();
 				}
 				if (n < 0)
 					throw new FormatException();
@@ -710,12 +638,6 @@ namespace Devart.Data.PostgreSql
 			if (pos != s.Length)
 				throw new FormatException();
 
-			if (hour12)
-			{
-				if (hour < 1 || hour > 12)
-					throw new FormatException();
-				hour = hour % 12 + (pm ? 12 : 0);
-			}
 			PgSqlTimeStamp value = Build(hasDate, year, month, day, bc, hour, minute, second, microsecond);
 			value.date = !hasTime;
 			if (hasZone)
@@ -724,8 +646,8 @@ namespace Devart.Data.PostgreSql
 		}
 
 		/// <summary>
-		/// Turns a .NET date and time pattern (such as the culture's ShortDatePattern) into a
-		/// format for Parse(string, string); with addTime set the format ends with HH24:MI:SS.
+		/// Turns a .NET date pattern (the culture's ShortDatePattern; callers pass addTime false)
+		/// into a format for Parse(string, string).
 		/// </summary>
 		public static string GetFormatForParse(string pattern, bool addTime)
 		{
@@ -741,14 +663,6 @@ namespace Devart.Data.PostgreSql
 					case 'y': sb.Append("YYYY"); break;
 					case 'M': sb.Append("MM"); break;
 					case 'd': sb.Append("DD"); break;
-					case 'H': sb.Append("HH24"); break;
-					case 'h': sb.Append("HH12"); break;
-					case 'm': sb.Append("MI"); break;
-					case 's': sb.Append("SS"); break;
-					case 'f':
-					case 'F': sb.Append("US"); break;
-					case 't': sb.Append("AM"); break;
-					case 'g': sb.Append("AD"); break;
 					case '\'':
 					case '"':
 						int end = pattern.IndexOf(c, i + 1);
@@ -766,8 +680,6 @@ namespace Devart.Data.PostgreSql
 				}
 				i += run - 1;
 			}
-			if (addTime)
-				sb.Append(" HH24:MI:SS");
 			return sb.ToString();
 		}
 
@@ -794,10 +706,10 @@ namespace Devart.Data.PostgreSql
 		}
 
 		/// <summary>
-		/// Writes the value by a format of the tokens YYYY, MM, DD, HH24, HH12 (HH), MI, SS, US
-		/// (six digits), MS (three digits), TZ (+hh[:mm]), TZH and TZM (local zone hours and
-		/// minutes), BC or AD (the era of the value), AM or PM; tokens are case-insensitive and
-		/// other characters are copied. Infinite values give infinity or -infinity.
+		/// Writes the value by a format of the tokens YYYY, MM, DD, HH24, MI, SS, US (six digits),
+		/// TZ (+hh[:mm]), TZH and TZM (local zone hours and minutes), BC or AD (the era of the
+		/// value); tokens are case-insensitive and other characters are copied. Infinite values
+		/// give infinity or -infinity.
 		/// </summary>
 		public string ToString(string format)
 		{
@@ -828,19 +740,14 @@ namespace Devart.Data.PostgreSql
 					case "MM": sb.Append(m.ToString("00", CultureInfo.InvariantCulture)); break;
 					case "DD": sb.Append(d.ToString("00", CultureInfo.InvariantCulture)); break;
 					case "HH24": sb.Append(Hour.ToString("00", CultureInfo.InvariantCulture)); break;
-					case "HH12":
-					case "HH": sb.Append(((Hour + 11) % 12 + 1).ToString("00", CultureInfo.InvariantCulture)); break;
 					case "MI": sb.Append(Minute.ToString("00", CultureInfo.InvariantCulture)); break;
 					case "SS": sb.Append(Second.ToString("00", CultureInfo.InvariantCulture)); break;
 					case "US": sb.Append(Microsecond.ToString("000000", CultureInfo.InvariantCulture)); break;
-					case "MS": sb.Append((Microsecond / 1000).ToString("000", CultureInfo.InvariantCulture)); break;
 					case "TZ": AppendZone(sb, true, true); break;
 					case "TZH": AppendZone(sb, true, false); break;
 					case "TZM": AppendZone(sb, false, true); break;
 					case "BC":
 					case "AD": sb.Append(bc ? "BC" : "AD"); break;
-					case "AM":
-					case "PM": sb.Append(Hour < 12 ? "AM" : "PM"); break;
 				}
 			}
 			return sb.ToString();

@@ -1,20 +1,15 @@
-using System;
-
 namespace Devart.Data.PostgreSql
 {
 	#region PgSqlTypeInfoCache
 
 	/// <summary>
-	/// Per-connection cache of type information, created on first use of
-	/// <see cref="PgSqlConnectionInternal.TypeCache"/>.
+	/// Per-connection type cache, created on first use of
+	/// <see cref="PgSqlConnectionInternal.TypeCache"/>; callers only create it, so it holds nothing.
 	/// </summary>
 	internal class PgSqlTypeInfoCache
 	{
-		private PgSqlConnectionInternal connection;
-
 		public PgSqlTypeInfoCache(PgSqlConnectionInternal connection)
 		{
-			this.connection = connection;
 		}
 	}
 

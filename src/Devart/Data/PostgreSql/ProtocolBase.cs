@@ -163,10 +163,6 @@ namespace Devart.Data.PostgreSql
 				stream.Close();
 				throw;
 			}
-			finally
-			{
-				this.password = null;
-			}
 		}
 
 		/// <summary>
@@ -254,19 +250,13 @@ namespace Devart.Data.PostgreSql
 		}
 
 		/// <summary>
-		/// Runs the whole result: a simple Query, or with Parse/Bind/Execute a Describe that reads
-		/// every row.
+		/// Runs the result as a simple Query and reads the whole reply.
 		/// </summary>
 		public virtual void ExecuteQuery(ResultSet result)
 		{
 			SetState(PgSqlStage.Stage8, result);
-			if (IsExtendedProtocol)
-			{
-				SendExecute(result);
-				Sync(true);
-			}
-			else
-				Describe(result);
+			SendExecute(result);
+			Sync(true);
 		}
 
 		/// <summary>
@@ -492,26 +482,18 @@ namespace Devart.Data.PostgreSql
 		{
 			using (MD5 md5 = MD5.Create())
 			{
-				string inner = ToHex(md5.ComputeHash(Encoding.UTF8.GetBytes(password + userName)));
+				string inner = Convert.ToHexStringLower(md5.ComputeHash(Encoding.UTF8.GetBytes(password + userName)));
 				byte[] innerBytes = Encoding.ASCII.GetBytes(inner);
 				byte[] salted = new byte[innerBytes.Length + salt.Length];
 				innerBytes.CopyTo(salted, 0);
 				salt.CopyTo(salted, innerBytes.Length);
-				byte[] text = Encoding.ASCII.GetBytes("md5" + ToHex(md5.ComputeHash(salted)));
+				byte[] text = Encoding.ASCII.GetBytes("md5" + Convert.ToHexStringLower(md5.ComputeHash(salted)));
 
 				byte[] result = new byte[4 + text.Length + 1];
 				BitConverter.GetBytes(IPAddress.HostToNetworkOrder(result.Length)).CopyTo(result, 0);
 				text.CopyTo(result, 4);
 				return result;
 			}
-		}
-
-		private static string ToHex(byte[] data)
-		{
-			StringBuilder sb = new StringBuilder(data.Length * 2);
-			for (int i = 0; i < data.Length; i++)
-				sb.Append(data[i].ToString("x2"));
-			return sb.ToString();
 		}
 
 		#endregion

@@ -37,7 +37,6 @@ namespace Devart.Data.PostgreSql
 		private int fetchedCount;
 		private byte[][] binaryValues;
 		private bool pendingFetch;
-		private bool packedRows;
 
 		private int columnCount;
 		private ColumnInfo[] fields;
@@ -135,9 +134,12 @@ namespace Devart.Data.PostgreSql
 			set { pendingFetch = value; }
 		}
 
+		/// <summary>
+		/// No mode packs rows, so DataRow values are always read one by one.
+		/// </summary>
 		public bool HasPackedRows
 		{
-			get { return packedRows; }
+			get { return false; }
 		}
 
 		public int ColumnCount
@@ -226,12 +228,7 @@ namespace Devart.Data.PostgreSql
 			if (!UseExtendedProtocol() || !described)
 				return;
 
-			ResultData data = new ResultData();
-			data.Fields = fields;
-			data.ColumnCount = columnCount;
-			data.Rows = rows == null ? new ArrayList() : rows;
-			data.RawBuffer = rawBuffer;
-			results.Add(data);
+			results.Add(Current());
 			described = false;
 		}
 
