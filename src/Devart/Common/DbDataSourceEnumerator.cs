@@ -5,13 +5,12 @@ using System.Net.Sockets;
 namespace Devart.Common {
 
     /// <summary>
-    /// Base data source enumerator. It looks for a server on this machine only: a short TCP connect
-    /// to 127.0.0.1 at the default port of the server.
+    /// Base data source enumerator. It looks for a server on this machine only: a TCP connect to
+    /// 127.0.0.1 at the default port of the server.
     /// </summary>
     [System.Runtime.InteropServices.ComVisible(true)]
     public abstract class DbDataSourceEnumerator : System.Data.Common.DbDataSourceEnumerator {
 
-        private const int ConnectTimeout = 1000;
         private const string LocalHost = "127.0.0.1";
 
         private readonly string providerName;
@@ -45,7 +44,8 @@ namespace Devart.Common {
         private bool Probe() {
             try {
                 using (TcpClient client = new TcpClient()) {
-                    return client.ConnectAsync(LocalHost, defaultPort).Wait(ConnectTimeout) && client.Connected;
+                    client.Connect(LocalHost, defaultPort);
+                    return true;
                 }
             } catch (Exception) {
                 return false;

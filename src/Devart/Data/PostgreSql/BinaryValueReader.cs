@@ -178,9 +178,6 @@ namespace Devart.Data.PostgreSql
           return res;
         case (PgSqlType)OidTypeMapper.OidVectorAltTypeId:
         case PgSqlType.Int2Vector:
-          // An empty array is sent as the 12-byte header alone, without a dimension.
-          if (length == 12)
-            return new int[0];
           index += 12;
           int count = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(data, index));
           res = new int[count];
@@ -811,7 +808,7 @@ namespace Devart.Data.PostgreSql
         if (seconds < 0)
           seconds += 86400;
 
-        return new TimeSpan((long)Math.Round(seconds * 1000000) * 10);
+        return new TimeSpan((long)(seconds * 10000000));
       }
     }
     #endregion
@@ -877,7 +874,7 @@ namespace Devart.Data.PostgreSql
         DateTime dt;
         try
         {
-          dt = COMPATIBLE_DATETIME.AddTicks((long)Math.Round(seconds * 1e6) * 10);
+          dt = COMPATIBLE_DATETIME.AddTicks((long)(Convert.ToDecimal(seconds) * Convert.ToDecimal(1e7)));
           if (sqlType == PgSqlType.TimeStampTZ)
             dt = dt.AddSeconds(TimeZone.CurrentTimeZone.GetUtcOffset(dt).TotalSeconds);
         }

@@ -1531,18 +1531,20 @@ namespace Devart.Data.PostgreSql
 					int nullVal = 0;
 
 					// The array header holds dimension count, null flag and element type (3 ints),
-					// plus length and lower bound per dimension. Elements are encoded first, so the
-					// buffer takes the size they really have.
+					// plus length and lower bound per dimension.
 					int length2 = 4 * (3 + 2 * ps.Rank);
-					byte[][] encoded = new byte[ps.elements.Length][];
 					for (int j = 0; j < ps.elements.Length; j++)
 					{
-						encoded[j] = GetBinaryValue(serverVersion, encoding, ps.PgSqlType, ps.elements[j], (int)ps.PgSqlType, binary);
+						// adding length of element (int) and element
 						length2 += 4;
-						if (encoded[j] != null)
-							length2 += encoded[j].Length;
+						// Bit elements are sized as a fixed 5 bytes, a 4-byte length plus one data
+						// byte, rather than by their own size. A null element has no data.
+						if (ps.elements[j] == null)
+							continue;
+						if (ps.PgSqlType == PgSqlType.Bit || ps.PgSqlType == PgSqlType.VarBit)
+							length2 += 5;
 						else
-							nullVal = 1;
+							length2 += GetValueSize(ps.elements[j], ps.PgSqlType, serverVersion, encoding);
 					}
 
 					byte[] arr = new byte[length2];
@@ -1574,8 +1576,9 @@ namespace Devart.Data.PostgreSql
 
 					for (int j = 0; j < ps.elements.Length; j++)
 					{
-						// A null element is written as length -1 with no data.
-						byte[] res = encoded[j];
+						// Elements are encoded recursively with the element type; a null element
+						// is written as length -1 with no data.
+						byte[] res = GetBinaryValue(serverVersion, encoding, ps.PgSqlType, ps.elements[j], (int)ps.PgSqlType, binary);
 						if (res == null)
 						{
 							Buffer.BlockCopy(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(-1)), 0, arr, ind, 4);
@@ -2043,7 +2046,7 @@ namespace Devart.Data.PostgreSql
 					else
 						sec += days * 86400;
 
-					tmms = (long)Math.Round(sec * 1000000);
+					tmms = (long)(sec * 1000000);
 					if (binary)
 						Buffer.BlockCopy(BitConverter.GetBytes(tmms), 0, vals, ind, 8);
 					else
@@ -2458,16 +2461,7 @@ namespace Devart.Data.PostgreSql
 					else if (val.GetType() == typeof(DateTime))
 						pdt = new PgSqlTimeStamp((DateTime)val);
 					else if (val.GetType() == typeof(string))
-					{
-						try
-						{
-							pdt = PgSqlTimeStamp.Parse((string)val, PgSqlTimeStamp.GetFormatForParse(DateTimeFormatInfo.CurrentInfo.ShortDatePattern, false));
-						}
-						catch
-						{
-							pdt = PgSqlTimeStamp.Parse((string)val, false);
-						}
-					}
+						pdt = PgSqlTimeStamp.Parse((string)val, PgSqlTimeStamp.GetFormatForParse(DateTimeFormatInfo.CurrentInfo.ShortDatePattern, false));
 					else
 						throw new PgSqlException(Devart.Common.ErrorMessages.GetString("CannotConvert"));
 
@@ -2531,10 +2525,6 @@ namespace Devart.Data.PostgreSql
 						ret = QuoteValue((string)val, q);
 					else
 						throw new PgSqlException(Devart.Common.ErrorMessages.GetString("CannotConvert"));
-					// A time with time zone given as TimeSpan or DateTime is local time, as in
-					// the binary form.
-					if (dataTypeOID == PgSqlType.TimeTZ && (val is TimeSpan || val is DateTime))
-						ret = ret.Substring(0, ret.Length - q.Length) + new PgSqlTimeStamp(DateTime.Now).ToString("TZH:TZM") + q;
 					break;
 				}
 				case PgSqlType.Interval :

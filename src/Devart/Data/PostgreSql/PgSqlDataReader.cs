@@ -1428,8 +1428,8 @@ namespace Devart.Data.PostgreSql
 
 			buf = conversions[ordinal].ReadBytes(buf, offset, len);	// get the memory we want
 
-			// fieldOffset and length count characters of the text decoded with the session
-			// encoding.
+			// Character counts use the session encoding, so fieldOffset and length are in
+			// characters relative to that decoding.
 			int actual = innerConnection.Session.Encoding.GetCharCount(buf);
 
 			if (buffer == null || length <= 0)

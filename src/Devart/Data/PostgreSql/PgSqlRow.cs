@@ -587,7 +587,7 @@ namespace Devart.Data.PostgreSql
 				{
 					PgSqlAttribute attribute = m_rowType.Attributes[i];
 					attrOids[i] = attribute.TypeOid;
-					object value = GetPgSqlValue(attribute);
+					object value = this[attribute];
 					// String values are unquoted as identifiers before binary encoding.
 					if (value is string)
           {

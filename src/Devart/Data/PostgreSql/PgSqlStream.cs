@@ -50,7 +50,6 @@ internal sealed class PgSqlStream {
 			channel.Close();
 			channel = null;
 		}
-		stream = null;
 		if(writeBuffer != null) {
 			writeBuffer.Close();
 			writeBuffer = null;
@@ -282,7 +281,7 @@ internal sealed class PgSqlStream {
 	}
 
 	public void EndMessage() {
-		if(writeBuffer == null || lengthPosition == -1) {
+		if(writeBuffer == null && lengthPosition == -1) {
 			return;
 		}
 		int len = (int)writeBuffer.Position - lengthPosition;

@@ -854,8 +854,8 @@ namespace Devart.Data.PostgreSql
         offset = 0;
 
       // There are 10,000,000 ticks per second, so one day is 864,000,000,000 ticks. Weeks count as
-      // 7 days, and the sum is done in double before rounding to long.
-      long ticks = (long)Math.Round(
+      // 7 days, and the sum is done in double before truncating to long.
+      long ticks = (long)(
           (24 * 3600 * 10000000L) * 1.0 * (w * 7 + d)
           + (60 * 60 * 10000000L * 1.0) * timeParts[0]
           + (60 * 10000000L * 1.0) * timeParts[1]
