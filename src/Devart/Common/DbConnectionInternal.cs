@@ -340,17 +340,7 @@ namespace Devart.Common
 				}
 				catch (Exception ex)
 				{
-					try
-					{
-						connection.Rollback();
-					}
-					catch
-					{
-					}
-					finally
-					{
-						connection.TransactionEnded();
-					}
+					RollbackAfterFailure();
 					preparingEnlistment.ForceRollback(ex);
 					return;
 				}
@@ -388,6 +378,24 @@ namespace Devart.Common
 				connection.TransactionEnded();
 				enlistment.Done();
 			}
+
+			/// <summary>
+			/// After a failed prepare or commit: rolls back what it can and ends the transaction.
+			/// </summary>
+			protected void RollbackAfterFailure()
+			{
+				try
+				{
+					connection.Rollback();
+				}
+				catch
+				{
+				}
+				finally
+				{
+					connection.TransactionEnded();
+				}
+			}
 		}
 
 		/// <summary>
@@ -414,17 +422,7 @@ namespace Devart.Common
 				}
 				catch (Exception ex)
 				{
-					try
-					{
-						connection.Rollback();
-					}
-					catch
-					{
-					}
-					finally
-					{
-						connection.TransactionEnded();
-					}
+					RollbackAfterFailure();
 					singlePhaseEnlistment.Aborted(ex);
 					return;
 				}
