@@ -94,7 +94,8 @@ namespace Devart.Tests
             "SELECT 42::int4, 1234567890123::int8, (-7)::int2, 12.345::numeric, 1.5::float8, 2.5::float4, true, " +
             "'abc'::text, 'vc'::varchar(5), 'ch'::char(3), '\\x0102ff'::bytea, '2024-02-29'::date, '13:14:15.5'::time, " +
             "'2024-02-29 13:14:15.123456'::timestamp, '2024-02-29 13:14:15+02'::timestamptz, '1 day 02:03:04'::interval, " +
-            "'a0eebc99-9c0b-4ef8-bb6d-6bb9bd380a11'::uuid, 12.34::money, 1234::oid, NULL::int4";
+            "'a0eebc99-9c0b-4ef8-bb6d-6bb9bd380a11'::uuid, 12.34::money, 1234::oid, " +
+            "123456789012345678.123456789::numeric, 100000000.0000::numeric, 0.00::numeric, NULL::int4";
 
         [Theory]
         [InlineData(false)]
@@ -106,12 +107,12 @@ namespace Devart.Tests
                 42, 1234567890123L, (short)-7, 12.345m, 1.5d, 2.5f, true,
                 "abc", "vc", "ch ", new byte[] { 1, 2, 255 }, new DateTime(2024, 2, 29), new TimeSpan(0, 13, 14, 15, 500),
                 new DateTime(2024, 2, 29, 13, 14, 15).AddTicks(1234560), new DateTime(2024, 2, 29, 11, 14, 15), new TimeSpan(1, 2, 3, 4),
-                new Guid("a0eebc99-9c0b-4ef8-bb6d-6bb9bd380a11"), 12.34d, 1234, DBNull.Value,
+                new Guid("a0eebc99-9c0b-4ef8-bb6d-6bb9bd380a11"), 12.34d, 1234, 123456789012345678.123456789m, 100000000.0000m, 0.00m, DBNull.Value,
             };
             var names = new[]
             {
                 "INT", "BIGINT", "SMALLINT", "NUMERIC", "DOUBLE", "REAL", "BOOLEAN", "TEXT", "VARCHAR", "CHAR", "BYTEA", "DATE", "TIME",
-                "TIMESTAMP", "TIMESTAMPTZ", "INTERVAL", "UUID", "MONEY", "OID", "INT",
+                "TIMESTAMP", "TIMESTAMPTZ", "INTERVAL", "UUID", "MONEY", "OID", "NUMERIC", "NUMERIC", "NUMERIC", "INT",
             };
             using (var connection = TestServer.Open())
             {
@@ -143,7 +144,9 @@ namespace Devart.Tests
                     Assert.Equal(new DateTime(2024, 2, 29), reader.GetDateTime(11));
                     Assert.Equal(new TimeSpan(1, 2, 3, 4), reader.GetTimeSpan(15));
                     Assert.Equal(new Guid("a0eebc99-9c0b-4ef8-bb6d-6bb9bd380a11"), reader.GetGuid(16));
-                    Assert.True(reader.IsDBNull(19));
+                    Assert.Equal(decimal.GetBits(100000000.0000m), decimal.GetBits(reader.GetDecimal(20)));
+                    Assert.Equal(decimal.GetBits(0.00m), decimal.GetBits((decimal)reader.GetValue(21)));
+                    Assert.True(reader.IsDBNull(22));
                     Assert.False(reader.Read());
                 }
             }

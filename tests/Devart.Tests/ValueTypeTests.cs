@@ -224,8 +224,8 @@ namespace Devart.Tests
                         Assert.Equal(12.25m, Convert.ToDecimal(got["c"]));
                         Assert.Equal(new DateTime(2024, 2, 29, 13, 14, 15), Convert.ToDateTime(got["d"] is PgSqlTimeStamp ? ((PgSqlTimeStamp)got["d"]).Value : got["d"]));
 
-                        var parsed = PgSqlRow.Parse(rowType, "(8,\"u, v\",1.5,)");
-                        Assert.Equal("u, v", parsed["b"].ToString());
+                        var parsed = PgSqlRow.Parse(rowType, "(8,\"u, \"\"v\"\"\",1.5,)");
+                        Assert.Equal("u, \"v\"", parsed["b"].ToString());
                         Assert.Equal(parsed.ToString(), PgSqlRow.Parse(rowType, parsed.ToString()).ToString());
                     }
                 }

@@ -14,16 +14,6 @@ namespace Devart.Data.PostgreSql
   internal class BinaryValueReader : PgSqlValueConverter
   {
     private static DateTime COMPATIBLE_DATETIME = new DateTime(2000, 1, 1);
-    private static decimal[] digitGroupMultipliers = {
-      1,
-      10000,
-      100000000,
-      1000000000000L,
-      10000000000000000L,
-      100000000000000000000m,
-      1000000000000000000000000m,
-      10000000000000000000000000000m};
-
     internal static decimal[] PowersOfTen = {
       1,
       10,
@@ -52,7 +42,8 @@ namespace Devart.Data.PostgreSql
       1000000000000000000000000m,
       10000000000000000000000000m,
       100000000000000000000000000m,
-      1000000000000000000000000000m};
+      1000000000000000000000000000m,
+      10000000000000000000000000000m};
 
     private bool timeAsDouble = false;
 
@@ -1082,53 +1073,30 @@ namespace Devart.Data.PostgreSql
     protected override decimal ReadDecimalValue(byte[] data, int index, int length)
     {
       Int16 ndigits = IPAddress.NetworkToHostOrder(BitConverter.ToInt16(data, index));
+      Int16 dscale = IPAddress.NetworkToHostOrder(BitConverter.ToInt16(data, index + 6));
       if (ndigits == 0)
-        return new decimal(0);
+        return new decimal(0, 0, 0, false, (byte)dscale);
 
       short weight = (Int16)(4 * IPAddress.NetworkToHostOrder(BitConverter.ToInt16(data, index + 2)));
       Int16 sign = IPAddress.NetworkToHostOrder(BitConverter.ToInt16(data, index + 4));
 
       byte[] digits = PgSqlConverter.ReverseByteOrder(data, index + 8, ndigits * 2, true);
       decimal result = 0;
-      decimal multiplier = 0;
-      UInt16 digit = 0;
-      int i = 0;
 
-      for (; i < ndigits; i++)
+      // The groups (least significant first) sum to the value times 10^dscale, which then gets
+      // dscale as its scale; digits past dscale are trailing zeros, so a division is exact.
+      for (int i = 0; i < ndigits; i++)
       {
-        digit = BitConverter.ToUInt16(digits, i * 2);
-        multiplier = digitGroupMultipliers[i];
-        multiplier = decimal.Multiply(multiplier, digit);
-        result = decimal.Add(result, multiplier);
+        UInt16 digit = BitConverter.ToUInt16(digits, i * 2);
+        int power = weight - 4 * (ndigits - 1 - i) + dscale;
+        if (power >= 0)
+          result = decimal.Add(result, decimal.Multiply(PowersOfTen[power], digit));
+        else
+          result = decimal.Add(result, decimal.Divide(digit, PowersOfTen[-power]));
       }
 
-      int realScale = (i - 1) * 4;
-      if (digit >= 1000)
-        realScale += 4;
-      else if (digit >= 100)
-        realScale += 3;
-      else if (digit >= 10)
-        realScale += 2;
-      else
-        realScale++;
-
-      int shift = 0;
-      int realScaleMultiple = (realScale - 1) / 4 * 4;
-      if (realScaleMultiple < weight)
-      {
-        shift = weight - realScaleMultiple;
-        result = decimal.Multiply(result, PowersOfTen[shift]);
-      }
-      else if (realScaleMultiple > weight)
-      {
-        shift = realScaleMultiple - weight;
-        result = decimal.Divide(result, PowersOfTen[shift]);
-      }
-
-      if (sign != 0)
-        result = decimal.Negate(result);
-
-      return result;
+      int[] bits = decimal.GetBits(result);
+      return new decimal(bits[0], bits[1], bits[2], sign != 0, (byte)dscale);
     }
     #endregion
     #endregion

@@ -210,11 +210,11 @@ namespace Devart.Data.PostgreSql
 		}
 
     /// <summary>
-    /// Rewrites a row literal for ParseValues. Quoted identifiers are flattened recursively with
-    /// quote runs matching the nesting depth, tokens that contain commas are wrapped in single
-    /// quotes, and empty positions such as "(,1)" become NULL.
+    /// Rewrites a row literal for ParseValues. Tokens that contain commas, and quoted identifiers
+    /// that contain quotes, are wrapped in single quotes, and empty positions such as "(,1)"
+    /// become NULL.
     /// </summary>
-    private static void Parse(StringBuilder sb, string str, int groupLevel)
+    private static void Parse(StringBuilder sb, string str)
     {
       Lexer lexer = new Lexer(str, LexerBehavior.OmitComment | LexerBehavior.IdentDoubleQuote);
       lexer.StringQuote = "'";
@@ -242,19 +242,9 @@ namespace Devart.Data.PostgreSql
           }
         }
 
-        bool print = true;
         if ( type == TokenType.Identifier)
         {
-          if (text.IndexOf(lexer.IdentQuote) != -1)
-          {
-            for (int b = 0; b < groupLevel; b++ )
-              sb.Append("\"");
-            Parse(sb, text, groupLevel + 1);
-            for (int b = 0; b < groupLevel; b++)
-              sb.Append("\"");
-            print = false;
-          }
-          else if(text.IndexOf(",") != -1)
+          if (text.IndexOf(lexer.IdentQuote) != -1 || text.IndexOf(",") != -1)
             quote = true;
         }
 
@@ -269,8 +259,7 @@ namespace Devart.Data.PostgreSql
           if (quote)
             sb.Append("'");
 
-          if (print)
-            sb.Append(text);
+          sb.Append(text);
 
           bool nullAppended = false;
           if (last)
@@ -311,7 +300,7 @@ namespace Devart.Data.PostgreSql
         string str = encoding.GetString(bytes, offset, size);
         StringBuilder sb = new StringBuilder();
 
-        Parse(sb, str, 1);
+        Parse(sb, str);
         str = sb.ToString();
         bytes = encoding.GetBytes(str);
         offset = 0;
