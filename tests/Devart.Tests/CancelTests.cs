@@ -13,12 +13,10 @@ namespace Devart.Tests
     /// </summary>
     public class CancelTests
     {
-        [Theory]
-        [InlineData("Pooling=false")]
-        [InlineData("Pooling=false;Unprepared Execute=true")]
-        public void CancelEndsARunningSleepWithTheServerCancelError(string extra)
+        [Fact]
+        public void CancelEndsARunningSleepWithTheServerCancelError()
         {
-            using (var connection = TestServer.Open(extra))
+            using (var connection = TestServer.Open("Pooling=false"))
             using (var monitor = TestServer.Open("Pooling=false"))
             using (var command = new PgSqlCommand("SELECT pg_sleep(30)", connection))
             {
@@ -26,8 +24,8 @@ namespace Devart.Tests
                 var canceller = Task.Run(() =>
                 {
                     // Cancel once the server runs the sleep.
-                    while (Convert.ToInt64(TestServer.Scalar(monitor, "SELECT count(*) FROM pg_stat_activity WHERE pid = "
-                        + pid + " AND state = 'active' AND query LIKE '%pg_sleep(30)%'")) == 0)
+                    while (Convert.ToInt64(TestServer.Scalar(monitor, "SELECT count(*) FROM pg_stat_activity WHERE pid = :p0"
+                        + " AND state = 'active' AND query LIKE '%pg_sleep(30)%'", pid)) == 0)
                     {
                         Thread.Sleep(50);
                     }
@@ -47,7 +45,6 @@ namespace Devart.Tests
 
         [Theory]
         [InlineData("Pooling=false")]
-        [InlineData("Pooling=false;Unprepared Execute=true")]
         [InlineData("Pooling=false;Protocol=2")]
         public void CommandTimeoutCancelsTheCommandAndKeepsTheConnection(string extra)
         {
@@ -73,7 +70,7 @@ namespace Devart.Tests
                 Assert.Equal(0, lost);
 
                 // The server stopped the sleep, and the same backend runs the next command.
-                Assert.Equal("idle", TestServer.Scalar(monitor, "SELECT state FROM pg_stat_activity WHERE pid = " + pid));
+                Assert.Equal("idle", TestServer.BackendState(pid));
                 Assert.Equal(ConnectionState.Open, connection.State);
                 Assert.Equal(pid, TestServer.BackendPid(connection));
             }

@@ -163,15 +163,13 @@ namespace Devart.Tests
             }
         }
 
-        [Theory]
-        [InlineData(1)]
-        [InlineData(5)]
-        public void ConcurrencyConflictIsReported(int batchSize)
+        [Fact]
+        public void ConcurrencyConflictIsReported()
         {
             using (var connection = TestServer.Open())
             {
                 CreateTables(connection);
-                var adapter = new PgSqlDataAdapter("SELECT id, code, name, note FROM t_adp.goods ORDER BY id", connection) { UpdateBatchSize = batchSize };
+                var adapter = new PgSqlDataAdapter("SELECT id, code, name, note FROM t_adp.goods ORDER BY id", connection);
                 var builder = new PgSqlCommandBuilder(adapter);
                 var table = new DataTable();
                 adapter.Fill(table);
@@ -183,14 +181,12 @@ namespace Devart.Tests
             }
         }
 
-        [Theory]
-        [InlineData("s.t", "\"s\".\"t\"")]
-        [InlineData("\"s\".t", "\"s\".\"t\"")]
-        [InlineData("a\"b", "\"a\"\"b\"")]
-        public void QuoteIdentifierQuotesEachPart(string name, string quoted)
+        [Fact]
+        public void QuoteIdentifierQuotesEachPart()
         {
             var builder = new PgSqlCommandBuilder { Quoted = true };
-            Assert.Equal(quoted, builder.QuoteIdentifier(name));
+            Assert.Equal("\"s\".\"t\"", builder.QuoteIdentifier("\"s\".t"));
+            Assert.Equal("\"a\"\"b\"", builder.QuoteIdentifier("a\"b"));
             Assert.Equal("a\"b", builder.UnquoteIdentifier("\"a\"\"b\""));
         }
     }

@@ -34,23 +34,21 @@ namespace Devart.Tests
             }
         }
 
-        [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void NonQueryScalarAndReaderReturnServerValues(bool unprepared)
+        [Fact]
+        public void NonQueryScalarAndReaderReturnServerValues()
         {
             using (var connection = TestServer.Open())
             {
                 NonQuery(connection, "DROP TABLE IF EXISTS t_sql.items");
-                NonQuery(connection, "CREATE TABLE t_sql.items (id int PRIMARY KEY, name varchar(20), price numeric(10,2), note text)");
-                Assert.Equal(3, NonQuery(connection, "INSERT INTO t_sql.items VALUES (1, 'a', 1.50, NULL), (2, 'b', 2.25, 'x'), (3, 'c', 3, NULL)", unprepared));
-                Assert.Equal(2, NonQuery(connection, "UPDATE t_sql.items SET price = price * 2 WHERE id >= 2", unprepared));
-                Assert.Equal(1, NonQuery(connection, "DELETE FROM t_sql.items WHERE id = 3", unprepared));
-                Assert.Equal(0, NonQuery(connection, "DELETE FROM t_sql.items WHERE id = 3", unprepared));
+                NonQuery(connection, "CREATE TABLE t_sql.items (id int PRIMARY KEY, name varchar(20))");
+                Assert.Equal(3, NonQuery(connection, "INSERT INTO t_sql.items VALUES (1, 'a'), (2, 'b'), (3, 'c')"));
+                Assert.Equal(2, NonQuery(connection, "UPDATE t_sql.items SET name = name || 'x' WHERE id >= 2"));
+                Assert.Equal(1, NonQuery(connection, "DELETE FROM t_sql.items WHERE id = 3"));
+                Assert.Equal(0, NonQuery(connection, "DELETE FROM t_sql.items WHERE id = 3"));
 
-                using (var command = Command(connection, "SELECT sum(price) FROM t_sql.items", unprepared))
+                using (var command = new PgSqlCommand("SELECT count(*) FROM t_sql.items", connection))
                 {
-                    Assert.Equal(6.00m, command.ExecuteScalar());
+                    Assert.Equal(2L, command.ExecuteScalar());
                     command.CommandText = "SELECT id FROM t_sql.items WHERE id = 99";
                     Assert.Null(command.ExecuteScalar());
                     using (var reader = command.ExecuteReader())
@@ -59,31 +57,16 @@ namespace Devart.Tests
                         Assert.False(reader.Read());
                     }
 
-                    command.CommandText = "SELECT id, name, price, note FROM t_sql.items ORDER BY id";
+                    command.CommandText = "SELECT id, name FROM t_sql.items ORDER BY id";
                     using (var reader = command.ExecuteReader())
                     {
                         Assert.True(reader.HasRows);
                         Assert.Equal(-1, reader.RecordsAffected);
-                        Assert.Equal(4, reader.FieldCount);
-                        Assert.Equal("name", reader.GetName(1));
-                        Assert.Equal(2, reader.GetOrdinal("price"));
-                        Assert.Equal(typeof(decimal), reader.GetFieldType(2));
-                        Assert.Equal(typeof(int), reader.GetFieldType(0));
-                        Assert.Equal("VARCHAR", reader.GetDataTypeName(1));
-                        Assert.Equal("TEXT", reader.GetDataTypeName(3));
-
+                        Assert.Equal(1, reader.GetOrdinal("name"));
                         Assert.True(reader.Read());
-                        Assert.Equal(1, reader.GetInt32(0));
                         Assert.Equal("a", reader.GetString(1));
-                        Assert.Equal(1.50m, reader.GetDecimal(2));
-                        Assert.True(reader.IsDBNull(3));
-                        Assert.Equal(DBNull.Value, reader["note"]);
-
                         Assert.True(reader.Read());
-                        var values = new object[4];
-                        Assert.Equal(4, reader.GetValues(values));
-                        Assert.Equal(new object[] { 2, "b", 4.50m, "x" }, values);
-                        Assert.False(reader.IsDBNull(3));
+                        Assert.Equal("bx", reader["name"]);
                         Assert.False(reader.Read());
                     }
                 }

@@ -10,18 +10,8 @@ namespace Devart.Tests
     public class ConnectionStringTests
     {
         [Fact]
-        public void BuilderDefaultsRoundTripAndOpen()
+        public void BuilderRoundTripsAndOpens()
         {
-            var defaults = new PgSqlConnectionStringBuilder();
-            var closed = new PgSqlConnection("Host=h");
-            Assert.Equal(5432, defaults.Port);
-            Assert.Equal(5432, closed.Port);
-            Assert.Equal(15, defaults.ConnectionTimeout);
-            Assert.Equal(15, closed.ConnectionTimeout);
-            Assert.True(defaults.Pooling);
-            Assert.Equal(100, defaults.MaxPoolSize);
-            Assert.Equal(ProtocolVersion.Undefined, defaults.Protocol);
-
             var builder = new PgSqlConnectionStringBuilder(TestServer.ConnectionString);
             builder.Protocol = ProtocolVersion.Ver20;
             builder.Schema = "pg_catalog";

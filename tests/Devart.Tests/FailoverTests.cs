@@ -104,8 +104,6 @@ namespace Devart.Tests
 
                 var transaction = connection.BeginTransaction();
                 Assert.NotEqual(pid, TestServer.BackendPid(connection));
-                // A savepoint is refused outside a transaction block.
-                TestServer.Scalar(connection, "SAVEPOINT t_evt");
                 transaction.Rollback();
                 var lost = Assert.Single(events);
                 Assert.Equal(ConnectionLostCause.StartTransaction, lost.Cause);

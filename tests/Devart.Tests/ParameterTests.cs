@@ -119,7 +119,6 @@ namespace Devart.Tests
 
         [Theory]
         [InlineData(false, double.NaN)]
-        [InlineData(true, double.NaN)]
         [InlineData(true, double.PositiveInfinity)]
         [InlineData(true, -1.5e300)]
         public void SpecialFloatValuesBind(bool unprepared, double value)

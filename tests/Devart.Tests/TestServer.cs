@@ -32,10 +32,15 @@ namespace Devart.Tests
             return connection;
         }
 
-        public static object Scalar(PgSqlConnection connection, string sql)
+        /// <summary>Runs the SQL with the values bound to :p0, :p1, ...</summary>
+        public static object Scalar(PgSqlConnection connection, string sql, params object[] values)
         {
             using (var command = new PgSqlCommand(sql, connection))
             {
+                for (int i = 0; i < values.Length; i++)
+                {
+                    command.Parameters.AddWithValue("p" + i, values[i]);
+                }
                 return command.ExecuteScalar();
             }
         }
@@ -50,7 +55,7 @@ namespace Devart.Tests
         {
             using (var killer = Open("Pooling=false;Enlist=false"))
             {
-                Assert.Equal(true, Scalar(killer, "SELECT pg_terminate_backend(" + pid + ")"));
+                Assert.Equal(true, Scalar(killer, "SELECT pg_terminate_backend(:p0)", pid));
             }
             Assert.Null(BackendState(pid, true));
         }
@@ -63,12 +68,12 @@ namespace Devart.Tests
         {
             using (var connection = Open("Pooling=false;Enlist=false"))
             {
-                var sql = "SELECT state FROM pg_stat_activity WHERE pid = " + pid;
-                var state = Scalar(connection, sql);
+                var sql = "SELECT state FROM pg_stat_activity WHERE pid = :p0";
+                var state = Scalar(connection, sql, pid);
                 for (int i = 0; waitGone && state is string && i < 50; i++)
                 {
                     System.Threading.Thread.Sleep(100);
-                    state = Scalar(connection, sql);
+                    state = Scalar(connection, sql, pid);
                 }
                 return state as string;
             }

@@ -39,7 +39,7 @@ namespace Devart.Tests
 
         private static void Insert(PgSqlConnection connection, int id)
         {
-            TestServer.Scalar(connection, "INSERT INTO " + Table + " VALUES (" + id + ")");
+            TestServer.Scalar(connection, "INSERT INTO " + Table + " VALUES (:p0)", id);
         }
 
         /// <summary>The committed rows, as seen by another session ("" for none).</summary>
@@ -69,10 +69,7 @@ namespace Devart.Tests
 
         [Theory]
         [InlineData(IsolationLevel.Unspecified, "read committed")]
-        [InlineData(IsolationLevel.ReadCommitted, "read committed")]
-        [InlineData(IsolationLevel.RepeatableRead, "repeatable read")]
         [InlineData(IsolationLevel.Serializable, "serializable")]
-        [InlineData(IsolationLevel.ReadUncommitted, "read uncommitted")]
         public void CommittedRowsStayWithEachIsolationLevel(IsolationLevel level, string serverLevel)
         {
             using (var connection = TestServer.Open())

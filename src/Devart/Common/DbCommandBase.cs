@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Data;
 using System.Data.Common;
-using System.Threading;
 using System.Threading.Tasks;
 
 namespace Devart.Common {
@@ -314,24 +313,6 @@ namespace Devart.Common {
             }
         }
 
-        /// <summary>
-        /// Starts ExecuteReader on a pool thread; EndExecuteReader returns its reader or rethrows its
-        /// exception.
-        /// </summary>
-        public IAsyncResult BeginExecuteReader(AsyncCallback callback, object stateObject, CommandBehavior behavior) {
-            TaskCompletionSource<DbDataReader> source = new TaskCompletionSource<DbDataReader>(stateObject);
-            ThreadPool.QueueUserWorkItem(delegate(object state) {
-                try {
-                    source.SetResult(ExecuteDbDataReader(behavior));
-                } catch (Exception e) {
-                    source.SetException(e);
-                }
-                if (callback != null)
-                    callback(source.Task);
-            });
-            return source.Task;
-        }
-
         public DbDataReader EndExecuteReader(IAsyncResult result) {
             Task<DbDataReader> task = result as Task<DbDataReader>;
             if (task == null)
@@ -340,11 +321,5 @@ namespace Devart.Common {
         }
 
         #endregion
-
-        protected override void Dispose(bool disposing) {
-            if (disposing && IsPrepared && Connection != null && Connection.State == ConnectionState.Open)
-                Unprepare();
-            base.Dispose(disposing);
-        }
     }
 }

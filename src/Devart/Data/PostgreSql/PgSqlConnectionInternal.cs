@@ -513,9 +513,9 @@ namespace Devart.Data.PostgreSql
         {
             // Unspecified leaves the server default; Chaos, Snapshot and other levels are rejected
             // before BEGIN is sent.
+            string levelName = @"";
             if (isolationLevel != System.Transactions.IsolationLevel.Unspecified)
             {
-                string levelName = @"";
                 switch (isolationLevel)
                 {
                     case System.Transactions.IsolationLevel.ReadCommitted:
@@ -543,20 +543,20 @@ namespace Devart.Data.PostgreSql
                             throw new global::System.ArgumentException(string.Format(CultureInfo.CurrentCulture, @"Transaction isolation level {0} not supported.", isolationLevel.ToString()));
                         }
                 }
-
-                // SET TRANSACTION before BEGIN would only warn (25P01) and be lost, so the level
-                // goes with the BEGIN itself.
-                using (ResultSet levelResultSet = new ResultSet(this.Protocol, @"BEGIN ISOLATION LEVEL " + levelName, true, true))
-                {
-                    this.ExecuteInternal(levelResultSet);
-                }
             }
-            else
-            {
+
             using (ResultSet beginResultSet = new ResultSet(this.Protocol, @"BEGIN", true, true))
             {
                 this.ExecuteInternal(beginResultSet);
             }
+
+            // Sent inside the block: SET TRANSACTION before BEGIN would only warn (25P01) and be lost.
+            if (levelName.Length > 0)
+            {
+                using (ResultSet levelResultSet = new ResultSet(this.Protocol, @"SET TRANSACTION ISOLATION LEVEL " + levelName, true, true))
+                {
+                    this.ExecuteInternal(levelResultSet);
+                }
             }
 
             // Resetting the prepared id makes Commit and Rollback send plain COMMIT or ROLLBACK

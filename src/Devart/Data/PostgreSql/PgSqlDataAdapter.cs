@@ -29,7 +29,6 @@ namespace Devart.Data.PostgreSql
 		private static readonly object	EVENT_ROWUPDATING = new object();
 		
 		private ArrayList			   batch;
-		private ArrayList			   batchCounts;
 
 		private DataColumn			   oidColumn;
 
@@ -758,14 +757,11 @@ namespace Devart.Data.PostgreSql
 			if (conn.ProtocolVersion == ProtocolVersion.Ver30 || conn.ProtocolVersion == ProtocolVersion.Undefined)
 			{
 				int res = 0;
-				batchCounts = new ArrayList();
 				foreach (IDbCommand command in batch)
 				{
 					try
 					{
-						int count = command.ExecuteNonQuery();
-						batchCounts.Add(count);
-						res += count;
+						res += command.ExecuteNonQuery();
 					}
 					catch (Exception exc)
 					{
@@ -778,9 +774,6 @@ namespace Devart.Data.PostgreSql
 				}
 				return res;
 			}
-
-			// The joined text gives only the total, not a count per command.
-			batchCounts = null;
 
 			// Otherwise every command's SQL, with its parameter markers rewritten, is joined with
 			// ";" into one text and sent in a single call. For example, two commands "A" and "B"
@@ -833,27 +826,11 @@ namespace Devart.Data.PostgreSql
 		}
 
 		/// <summary>
-		/// The rows affected by one command of the batch that ran one by one; a concurrency
-		/// violation is found from it.
-		/// </summary>
-		override protected bool GetBatchedRecordsAffected(int commandIdentifier, out int recordsAffected, out Exception error)
-		{
-			if (batchCounts != null && commandIdentifier < batchCounts.Count)
-			{
-				recordsAffected = (int)batchCounts[commandIdentifier];
-				error = null;
-				return true;
-			}
-			return base.GetBatchedRecordsAffected(commandIdentifier, out recordsAffected, out error);
-		}
-
-		/// <summary>
 		/// Terminates the batching process.
 		/// </summary>
 		override protected void TerminateBatching()
 		{
 			batch = null;
-			batchCounts = null;
 		}
 
 		/// <summary>

@@ -292,9 +292,12 @@ internal sealed class PgSqlStream {
 
 	#region Properties
 
-	public bool IsBuffered {
-		get { return isBuffered; }
-		set { isBuffered = value; }
+	public bool get_IsBuffered() {
+		return isBuffered;
+	}
+
+	public void set_IsBuffered(bool value) {
+		isBuffered = value;
 	}
 
 	public Encoding Encoding {

@@ -31,8 +31,8 @@ namespace Devart.Data.PostgreSql
 		#region Constructors
 
         /// <summary>
-        /// Unspecified means BEGIN is sent without an isolation level, so the server's default
-        /// level applies.
+        /// Unspecified means no SET TRANSACTION command is sent, so the server's default level
+        /// applies.
         /// </summary>
         internal PgSqlTransaction(PgSqlConnection connection)
 			: this(connection, IsolationLevel.Unspecified)
@@ -55,7 +55,11 @@ namespace Devart.Data.PostgreSql
 			// connection's local reference to this.
 			using (PgSqlCommand cmd = new PgSqlCommand(null, connection))
 			{
-				// Set the isolation level
+				// Begin the transaction
+                cmd.CommandText = "BEGIN";
+				cmd.ExecuteNonQuery();
+
+				// Set the isolation level, inside the block: before BEGIN it would only warn (25P01)
 				if (lvl != IsolationLevel.Unspecified)
 				{
 					string level = "";
@@ -74,16 +78,8 @@ namespace Devart.Data.PostgreSql
 						    level = "READ UNCOMMITTED";
 						    break;
 					}
-                    // SET TRANSACTION outside a transaction block only warns (25P01) and is lost,
-                    // so the level goes with the BEGIN itself.
-                    cmd.CommandText = "BEGIN ISOLATION LEVEL " + level;
+                    cmd.CommandText = "SET TRANSACTION ISOLATION LEVEL " + level;
 					cmd.ExecuteNonQuery();
-				}
-				else
-				{
-				// Begin the transaction
-                cmd.CommandText = "BEGIN";
-				cmd.ExecuteNonQuery();
 				}
 			}
 
