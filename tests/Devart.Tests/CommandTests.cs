@@ -163,28 +163,31 @@ namespace Devart.Tests
             {
                 NonQuery(connection, "DROP TABLE IF EXISTS t_sql.multi");
                 NonQuery(connection, "CREATE TABLE t_sql.multi (v int)");
-                const string sql = "INSERT INTO t_sql.multi VALUES (1), (2); SELECT 'x;y' AS s, 2 AS n; " +
+                const string sql = "INSERT INTO t_sql.multi VALUES (:a), (2); SELECT 'x;y' AS s, 2 AS n; " +
                     "UPDATE t_sql.multi SET v = v * 10; SELECT v FROM t_sql.multi ORDER BY v; -- end ;\n";
                 using (var command = Command(connection, sql, unprepared))
-                using (var reader = command.ExecuteReader())
                 {
-                    Assert.Equal(4, reader.RecordsAffected);
-                    Assert.Equal(2, reader.FieldCount);
-                    Assert.Equal("s", reader.GetName(0));
-                    Assert.True(reader.Read());
-                    Assert.Equal("x;y", reader.GetString(0));
-                    Assert.Equal(2, reader.GetInt32(1));
-                    Assert.False(reader.Read());
+                    command.Parameters.AddWithValue("a", 1);
+                    using (var reader = command.ExecuteReader())
+                    {
+                        Assert.Equal(4, reader.RecordsAffected);
+                        Assert.Equal(2, reader.FieldCount);
+                        Assert.Equal("s", reader.GetName(0));
+                        Assert.True(reader.Read());
+                        Assert.Equal("x;y", reader.GetString(0));
+                        Assert.Equal(2, reader.GetInt32(1));
+                        Assert.False(reader.Read());
 
-                    Assert.True(reader.NextResult());
-                    Assert.Equal(1, reader.FieldCount);
-                    Assert.Equal("v", reader.GetName(0));
-                    Assert.True(reader.Read());
-                    Assert.Equal(10, reader.GetInt32(0));
-                    Assert.True(reader.Read());
-                    Assert.Equal(20, reader.GetInt32(0));
-                    Assert.False(reader.Read());
-                    Assert.False(reader.NextResult());
+                        Assert.True(reader.NextResult());
+                        Assert.Equal(1, reader.FieldCount);
+                        Assert.Equal("v", reader.GetName(0));
+                        Assert.True(reader.Read());
+                        Assert.Equal(10, reader.GetInt32(0));
+                        Assert.True(reader.Read());
+                        Assert.Equal(20, reader.GetInt32(0));
+                        Assert.False(reader.Read());
+                        Assert.False(reader.NextResult());
+                    }
                 }
                 Assert.Equal(2L, TestServer.Scalar(connection, "SELECT count(*) FROM t_sql.multi WHERE v IN (10, 20)"));
             }

@@ -78,6 +78,7 @@ namespace Devart.Tests
 
                 DataRow group = connection.GetSchema("Groups", new[] { "t_meta_group" }).Rows.Cast<DataRow>().Single();
                 Assert.Equal(new[] { userId }, (int[])group["Members"]);
+                Assert.Empty((int[])Row(connection.GetSchema("Groups"), "Name", "pg_signal_backend")["Members"]);
 
                 DataRow database = connection.GetSchema("Databases", new[] { null, null, "test" }).Rows.Cast<DataRow>().Single();
                 Assert.Equal("UTF8", database["encoding"]);

@@ -131,7 +131,7 @@ namespace Devart.Tests
         public static IEnumerable<object[]> Arrays => BothPaths(
             new object[] { "int[]", "{1,-2,3}" },
             new object[] { "int[]", "{{1,2,3},{4,5,6}}" },
-            new object[] { "text[]", "{a,\"b c\",O'Brien}" },
+            new object[] { "text[]", "{a,\"b c\",O'Brien,\"q\\\"x\",\"back\\\\slash\",\"NULL\",NULL}" },
             new object[] { "timestamp[]", "{\"2024-02-29 13:14:15.5\",\"1999-12-31 00:00:00\"}" },
             new object[] { "int[]", "{7,NULL,9}" },
             new object[] { "point[]", "{\"(1,2)\",\"(3.5,-4)\"}" },
@@ -271,7 +271,8 @@ namespace Devart.Tests
             new object[] { "money", PgSqlType.Money, "21474836.48", "$21,474,836.48" },
             new object[] { "numeric", PgSqlType.Numeric, "1.005", "1.005" },
             new object[] { "numeric", PgSqlType.Numeric, "-0.12340005", "-0.12340005" },
-            new object[] { "numeric(12,3)", PgSqlType.Numeric, "123456789.120", "123456789.120" });
+            new object[] { "numeric(12,3)", PgSqlType.Numeric, "123456789.120", "123456789.120" },
+            new object[] { "numeric", PgSqlType.Numeric, "79228162514264337593543950335", "79228162514264337593543950335" });
 
         [Theory]
         [MemberData(nameof(Numbers))]

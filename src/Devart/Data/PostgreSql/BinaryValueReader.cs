@@ -170,7 +170,8 @@ namespace Devart.Data.PostgreSql
         case (PgSqlType)OidTypeMapper.OidVectorAltTypeId:
         case PgSqlType.Int2Vector:
           index += 12;
-          int count = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(data, index));
+          // An empty array is the 12-byte header alone, with no dimension.
+          int count = index < maxIndex ? IPAddress.NetworkToHostOrder(BitConverter.ToInt32(data, index)) : 0;
           res = new int[count];
           index += 8;
           for (int i = 0; i < count && index < maxIndex; i++)

@@ -1,6 +1,7 @@
 using System;
 using System.Data.SqlTypes;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
@@ -690,8 +691,8 @@ namespace Devart.Data.PostgreSql
 
     /// <summary>
     /// Geometric values are always wrapped in double quotes. Row and timestamp values are quoted
-    /// only when they contain a comma. Text values are escaped, then quoted when they are empty or
-    /// contain a brace, comma or space.
+    /// only when they contain a comma. Text values are escaped, then quoted when they are empty,
+    /// the word NULL or contain a brace, comma or space.
     /// </summary>
     private static string GetStringBookmark(string result, PgSqlType pgSqlType)
     {
@@ -716,7 +717,8 @@ namespace Devart.Data.PostgreSql
               if (NeedOwnQuotes(pgSqlType))
               {
                 result = GetCorrectValue(result, pgSqlType);
-                if (result == string.Empty || result.IndexOfAny(new char[] { '{', '}', ',', ' ' }) != -1)
+                if (result == string.Empty || result.IndexOfAny(new char[] { '{', '}', ',', ' ' }) != -1 ||
+                  string.Compare(result, "NULL", StringComparison.OrdinalIgnoreCase) == 0)
                   result = string.Format("\"{0}\"", result);
               }
               break;
@@ -728,7 +730,7 @@ namespace Devart.Data.PostgreSql
 
     /// <summary>
     /// Trims the value and strips one pair of surrounding quotes, either plain or
-    /// backslash-escaped.
+    /// backslash-escaped. Then a text value's array escapes (\" and \\) are undone.
     /// </summary>
     private static string GetPolygonPositionedStr(string result, PgSqlType pgSqlType)
     {
@@ -743,6 +745,8 @@ namespace Devart.Data.PostgreSql
         {
           result = result.Substring(2, result.Length - 4);
         }
+        if (NeedOwnQuotes(pgSqlType))
+          result = Regex.Replace(result, @"\\(.)", "$1", RegexOptions.Singleline);
       }
       return result;
     }

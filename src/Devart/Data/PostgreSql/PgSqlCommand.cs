@@ -271,7 +271,8 @@ namespace Devart.Data.PostgreSql
 
                     string strParam = null;
 
-                    if (Connection.ProtocolVersion == ProtocolVersion.Ver30 && !UnpreparedExecute)
+                    // A text of several statements runs as a simple Query (ResultSet.BinaryMode) and takes literals.
+                    if (Connection.ProtocolVersion == ProtocolVersion.Ver30 && !UnpreparedExecute && !ResultSet.HasSeveralStatements(sqlStatement))
                       strParam = "$" + (this.IndexOf(parameterGL, paramName) + 1);
                     else
                     {
@@ -817,7 +818,7 @@ namespace Devart.Data.PostgreSql
 
       if (CommandType == CommandType.Text &&
           innerConnection.NegotiatedVersion == ProtocolVersion.Ver30 &&
-          !UnpreparedExecute)
+          !UnpreparedExecute && !ResultSet.HasSeveralStatements(sql))
         return this.RewriteParameterMarkers(sql, true);
       else
         return sql;

@@ -1162,15 +1162,16 @@ namespace Devart.Data.PostgreSql
       else if (point >= secondDecPartEnd)
         secondDecPartEnd--;
 
-      // Each group has at most 9 digits, so it fits in UInt32 without overflow.
-      UInt32 firstDecPart = 0;
+      // The last two groups have at most 9 digits each and fit in UInt32; the first holds the
+      // rest, up to the 11 leading digits of the largest Decimal, in a UInt64.
+      UInt64 firstDecPart = 0;
       for (i = anOffset; i < firstDecPartEnd; i++)
       {
         if (i != point)
         {
           if (aVarBindI[i] < '0' || aVarBindI[i] > '9')
             throw new FormatException("IncorrectFormat");
-          firstDecPart = (UInt32)(firstDecPart * 10 + (aVarBindI[i] - '0'));
+          firstDecPart = firstDecPart * 10 + (UInt64)(aVarBindI[i] - '0');
         }
       }
 
@@ -1196,29 +1197,9 @@ namespace Devart.Data.PostgreSql
         }
       }
 
-      // The groups are combined as first * 10^18 + second * 10^9 + third, carried across three
-      // 32-bit words. For example, "12.345" gives the integer 12345.
-      UInt64 firstPart = firstDecPart * 1000000000UL;
-
-      UInt32 low = (UInt32)firstPart;
-
-      firstPart = (firstPart >> 32) * 1000000000UL;
-
-      UInt32 mid = (UInt32)firstPart;
-
-      Int32 high = (Int32)(firstPart >> 32);
-
-      firstPart = ((UInt64)secondDecPart + low) * 1000000000UL + thirdDecPart;
-
-      Int32 lo = (Int32)firstPart;
-
-      firstPart = (firstPart >> 32) + mid;
-
-      high += (Int32)(firstPart >> 32);
-
-      // This word is the middle 32 bits of the mantissa, passed as the second Decimal constructor
-      // argument.
-      Int32 scale = (Int32)firstPart;
+      // The groups are combined as first * 10^18 + second * 10^9 + third into the three 32-bit
+      // words of the mantissa. For example, "12.345" gives the integer 12345.
+      int[] bits = Decimal.GetBits(firstDecPart * 1000000000000000000m + secondDecPart * 1000000000m + thirdDecPart);
 
       // The scale is the count of digits after the point; for "12.345" it is 3. Without a point
       // the scale is 0.
@@ -1227,7 +1208,7 @@ namespace Devart.Data.PostgreSql
       else
         point = 0;
 
-      return new Decimal(lo, scale, high, isNegativeSign, (byte)point);
+      return new Decimal(bits[0], bits[1], bits[2], isNegativeSign, (byte)point);
     }
 
     #endregion Methods

@@ -254,7 +254,7 @@ namespace Devart.Data.PostgreSql
 		/// <summary>
 		/// True when a ';' outside quotes and comments is followed by another token.
 		/// </summary>
-		private static bool HasSeveralStatements(string text)
+		internal static bool HasSeveralStatements(string text)
 		{
 			if (text == null || text.IndexOf(';') < 0)
 				return false;
