@@ -168,6 +168,8 @@ namespace Devart.Data.PostgreSql
       int positionalParametersCount = 0;
       string paramName = "";
       int createdParamIndex = 0;
+      // A text of several statements runs as a simple Query (ResultSet.BinaryMode) and takes literals.
+      bool severalStatements = replaceParameters && ResultSet.HasSeveralStatements(sqlStatement);
       while (index < textLength)
       {
         char ch = sqlBuilder[index];
@@ -271,8 +273,7 @@ namespace Devart.Data.PostgreSql
 
                     string strParam = null;
 
-                    // A text of several statements runs as a simple Query (ResultSet.BinaryMode) and takes literals.
-                    if (Connection.ProtocolVersion == ProtocolVersion.Ver30 && !UnpreparedExecute && !ResultSet.HasSeveralStatements(sqlStatement))
+                    if (Connection.ProtocolVersion == ProtocolVersion.Ver30 && !UnpreparedExecute && !severalStatements)
                       strParam = "$" + (this.IndexOf(parameterGL, paramName) + 1);
                     else
                     {
