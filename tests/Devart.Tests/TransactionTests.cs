@@ -75,6 +75,7 @@ namespace Devart.Tests
             using (var connection = TestServer.Open())
             {
                 var notices = Notices(connection);
+                Assert.Throws<PgSqlException>(() => connection.BeginTransaction(IsolationLevel.Chaos));
                 var transaction = connection.BeginTransaction(level);
                 Assert.Equal(level, transaction.IsolationLevel);
                 Assert.Equal(serverLevel, TestServer.Scalar(connection, "SHOW transaction_isolation"));

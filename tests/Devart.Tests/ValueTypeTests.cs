@@ -131,7 +131,7 @@ namespace Devart.Tests
         public static IEnumerable<object[]> Arrays => BothPaths(
             new object[] { "int[]", "{1,-2,3}" },
             new object[] { "int[]", "{{1,2,3},{4,5,6}}" },
-            new object[] { "text[]", "{a,\"b c\",O'Brien,\"q\\\"x\",\"back\\\\slash\",\"NULL\",NULL}" },
+            new object[] { "text[]", "{a,\"b c\",O'Brien,\"q\\\"x\",\"back\\\\slash\",\"C:\\\\dir\\\\\",\"NULL\",NULL}" },
             new object[] { "timestamp[]", "{\"2024-02-29 13:14:15.5\",\"1999-12-31 00:00:00\"}" },
             new object[] { "int[]", "{7,NULL,9}" },
             new object[] { "point[]", "{\"(1,2)\",\"(3.5,-4)\"}" },

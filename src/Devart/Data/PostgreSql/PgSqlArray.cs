@@ -316,9 +316,9 @@ namespace Devart.Data.PostgreSql
     }
 
     /// <summary>
-    /// For quoted types, a comma inside double quotes does not split. A quote preceded by a
-    /// backslash does not toggle the quoted state. An empty body yields one empty string, not an
-    /// empty list.
+    /// For quoted types, a comma inside double quotes does not split. A backslash escapes the one
+    /// character after it, so an escaped quote does not toggle the quoted state. An empty body
+    /// yields one empty string, not an empty list.
     /// </summary>
     private static string[] SplitArrays(string s, PgSqlType pgSqlType, char delim)
     {
@@ -332,12 +332,11 @@ namespace Devart.Data.PostgreSql
           int ind = 0;
           for (; i < s.Length; i++)
           {
-            if (s[i] == '"')
-            {
-              if (i == 0 || i > 0 && s[i - 1] != '\\')
-                needComma = !needComma;
-            }
-            if (s[i] == delim && !needComma)
+            if (s[i] == '\\')
+              i++;
+            else if (s[i] == '"')
+              needComma = !needComma;
+            else if (s[i] == delim && !needComma)
             {
               vals.Add(s.Substring(ind, i - ind));
               ind = i + 1;

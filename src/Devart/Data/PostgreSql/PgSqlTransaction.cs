@@ -79,7 +79,16 @@ namespace Devart.Data.PostgreSql
 						    break;
 					}
                     cmd.CommandText = "SET TRANSACTION ISOLATION LEVEL " + level;
-					cmd.ExecuteNonQuery();
+					try
+					{
+						cmd.ExecuteNonQuery();
+					}
+					catch
+					{
+						// A refused SET leaves the block that BEGIN opened aborted; end it first.
+						connection.Rollback();
+						throw;
+					}
 				}
 			}
 
