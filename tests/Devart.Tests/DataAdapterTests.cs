@@ -72,6 +72,9 @@ namespace Devart.Tests
                 Assert.Equal(2, adapter.FillPage(table, 1, 2));
                 Assert.Equal(new object[] { 2, 3 }, new[] { table.Rows[0]["id"], table.Rows[1]["id"] });
                 Assert.Equal(open ? ConnectionState.Open : ConnectionState.Closed, connection.State);
+                adapter.SelectCommand.CommandText = "SELECT no_such_column FROM t_adp.items";
+                Assert.Throws<PgSqlException>(() => adapter.FillPage(table, 0, 1));
+                Assert.Equal(open ? ConnectionState.Open : ConnectionState.Closed, connection.State);
             }
         }
 

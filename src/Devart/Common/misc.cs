@@ -56,16 +56,21 @@ namespace Devart.Common
       }
       // The reader gets cb, so if this method opened the connection, closing the reader also
       // closes it. A connection that was already open stays open.
-      DbDataReader reader = c.ExecutePageReader(cb, startRecord, maxRecords);
+      DbDataReader reader = null;
       try
       {
+        reader = c.ExecutePageReader(cb, startRecord, maxRecords);
         return LoadTable(dataTable, reader);
       }
       finally
       {
-        // This runs even when LoadTable throws, so the reader is always closed. With
-        // CloseConnection, the connection this method opened is closed too.
-        reader.Close();
+        // This runs even when ExecutePageReader or LoadTable throws, so the reader is always
+        // closed. With CloseConnection, the connection this method opened is closed too, also
+        // when no reader was returned.
+        if (reader != null)
+          reader.Close();
+        else if (cb == CommandBehavior.CloseConnection)
+          c.Connection.Close();
       }
     }
 
