@@ -491,9 +491,9 @@ namespace Devart.Common
         {
           return;
         }
-        // Setting null on a DbConnectionStringBuilder removes the key, so an empty string clears
-        // the option instead of storing an empty value.
-        if (PropertyType == typeof(string) && val.Equals(String.Empty))
+        // Setting null on a DbConnectionStringBuilder removes the key, so an empty string, like
+        // null, clears the option instead of storing an empty value.
+        if (PropertyType == typeof(string) && val != null && val.Equals(String.Empty))
           val = null;
 
         builder[this.DisplayName] = val;
