@@ -33,7 +33,11 @@ namespace Devart.Common
 
 				// With a single chunk, only the written bytes can be read.
 				if (parts.Count == 1)
+				{
 					canRead = Math.Min(writeHead - this.readHead, readLength);
+					if (canRead == 0)
+						throw new ArgumentException("There is not enough data to read.");
+				}
 				else
 					canRead = Math.Min(this.partSize - this.readHead, readLength);
 
