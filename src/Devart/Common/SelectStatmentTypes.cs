@@ -41,9 +41,9 @@ namespace Devart.Common
 		{
 			get
 			{
-				// Bound, unchanged nodes measure their source span; any other node measures its
-				// rendered text.
-				if (Current)
+				// Bound, unchanged nodes with an end measure their source span; a marker or any
+				// other node measures its rendered text.
+				if (Current && !Marker)
 					return EndPosition - StartPosition + 1;
 				else
 					return ToString().Length;
