@@ -56,7 +56,10 @@ namespace Devart.Common
 				{
 					// Each pool gets its own delay between 10 and 40 seconds (the upper bound is
 					// exclusive), so the pools do not all retry at the same moment.
-					int retryTime = RetryRandom.Next(MinRetryTime, MaxRetryTime);
+					// Random is not thread-safe and is shared by every pool group, so it is locked.
+					int retryTime;
+					lock (RetryRandom)
+						retryTime = RetryRandom.Next(MinRetryTime, MaxRetryTime);
 					pool.Clear(retryTime, forced);
 				}
 			}
