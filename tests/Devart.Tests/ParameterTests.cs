@@ -46,6 +46,9 @@ namespace Devart.Tests
                 command.Parameters.AddWithValue("second", 3);
                 command.Parameters.AddWithValue("third", "x");
                 Assert.Equal(new object[] { 107, "x!", "?" }, Row(command));
+
+                PgSqlCommandBuilder.DeriveParameters(command);
+                Assert.Equal(new[] { "Param1", "Param2", "Param3" }, new[] { command.Parameters[0].ParameterName, command.Parameters[1].ParameterName, command.Parameters[2].ParameterName });
             }
         }
 

@@ -22,6 +22,11 @@ namespace Devart.Tests
     [Collection("t_adp")]
     public class ProcedureTests
     {
+        private sealed class CallText : PgSqlCommand
+        {
+            public string Of(string name) { return CreateStoredProcSql(name); }
+        }
+
         private static void CreateFunctions(PgSqlConnection connection)
         {
             TestServer.Scalar(connection, "CREATE OR REPLACE FUNCTION t_adp.f_args(a int, INOUT b int, OUT c text) AS $$ BEGIN c := 'a=' || a || ',b=' || b; b := a + b; END $$ LANGUAGE plpgsql");
@@ -69,6 +74,7 @@ namespace Devart.Tests
                 {
                     Assert.Equal(1, command.ExecuteScalar());
                 }
+                Assert.Equal("SELECT * from t_adp.f_none() AS return_value", new CallText { Connection = connection }.Of("t_adp.f_none"));
 
                 using (var command = new PgSqlCommand("t_adp.f_args", connection) { CommandType = CommandType.StoredProcedure })
                 {

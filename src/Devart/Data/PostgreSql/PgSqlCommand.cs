@@ -338,7 +338,7 @@ namespace Devart.Data.PostgreSql
                       }
                       else
                       {
-                        if (!ParameterCheck && ch == '?')
+                        if (!ParameterCheck && ch == '?' && parameterGL != null && createdParamIndex < parameterGL.Count)
                         {
                           param = (PgSqlParameter)((PgSqlParameter)parameterGL[createdParamIndex]).Clone();
                           if (param.ParameterName == "")
@@ -474,7 +474,7 @@ namespace Devart.Data.PostgreSql
 
       bool isRecord = false;
 
-      foreach (PgSqlParameter param in parameters)
+      foreach (PgSqlParameter param in Parameters)
       {
         if (param.Direction == ParameterDirection.Output || param.Direction == ParameterDirection.InputOutput)
         {
