@@ -187,6 +187,8 @@ namespace Devart.Tests
             var builder = new PgSqlCommandBuilder { Quoted = true };
             Assert.Equal("\"s\".\"t\"", builder.QuoteIdentifier("\"s\".t"));
             Assert.Equal("\"a\"\"b\"", builder.QuoteIdentifier("a\"b"));
+            Assert.Equal("\"s\".\"\"\"\"", builder.QuoteIdentifier("s.\""));
+            Assert.Equal("\"s\".\"\"", builder.QuoteIdentifier("s."));
             Assert.Equal("a\"b", builder.UnquoteIdentifier("\"a\"\"b\""));
         }
     }

@@ -242,11 +242,11 @@ namespace Devart.Data.PostgreSql
 			{
 				string part = parts[i];
 				
-				// A part that is already fully quoted is appended as it is; a part beginning
-				// with a dot or empty would throw on the index.
+				// A part that is already fully quoted is appended as it is; an empty part or a
+				// lone quote is quoted like any other.
 				if (i > 0)
 					builder.Append(".");
-				if (part[0] != this.QuotePrefix[0] || part[part.Length - 1] != this.QuoteSuffix[0])
+				if (part.Length < 2 || part[0] != this.QuotePrefix[0] || part[part.Length - 1] != this.QuoteSuffix[0])
 				{
 					if (this.Quoted)
 						builder.Append(this.QuotePrefix + parts[i].Replace("\"", "\"\"") + this.QuoteSuffix);
