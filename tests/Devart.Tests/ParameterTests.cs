@@ -161,6 +161,14 @@ namespace Devart.Tests
                         new object[] { 42, 12.5m, true, new DateTime(2024, 2, 29), new Guid("a0eebc99-9c0b-4ef8-bb6d-6bb9bd380a11"), "17" },
                         Row(command));
                 }
+
+                foreach (bool nullMapping in new[] { false, true })
+                {
+                    var parameter = new PgSqlParameter("n", PgSqlType.Numeric) { Scale = 2, SourceColumnNullMapping = nullMapping };
+                    var descriptor = (System.ComponentModel.Design.Serialization.InstanceDescriptor)
+                        System.ComponentModel.TypeDescriptor.GetConverter(parameter).ConvertTo(parameter, typeof(System.ComponentModel.Design.Serialization.InstanceDescriptor));
+                    Assert.Equal(2, ((PgSqlParameter)descriptor.Invoke()).Scale);
+                }
             }
         }
 

@@ -49,7 +49,7 @@ namespace Devart.Data.PostgreSql
           ConstructorInfo ctor = typeof(PgSqlParameter).GetConstructor(constructor);
           if (ctor != null) {
             object[] args = new object[] {
-              p.ParameterName, p.PgSqlType, p.Size, p.Direction, p.IsNullable, (byte)0, (byte)0,
+              p.ParameterName, p.PgSqlType, p.Size, p.Direction, p.IsNullable, p.Precision, p.Scale,
               p.SourceColumn, p.SourceVersion, p.SourceColumnNullMapping,
               (p.Direction == ParameterDirection.Output || p.Direction == ParameterDirection.ReturnValue) ? null : p.Value
             };
@@ -72,7 +72,7 @@ namespace Devart.Data.PostgreSql
           ConstructorInfo ctor = typeof(PgSqlParameter).GetConstructor(constructor);
           if (ctor != null) {
             object[] args = new object[] {
-              p.ParameterName, p.PgSqlType, p.Size, p.Direction, p.IsNullable, (byte)0, (byte)0,
+              p.ParameterName, p.PgSqlType, p.Size, p.Direction, p.IsNullable, p.Precision, p.Scale,
               p.SourceColumn, p.SourceVersion,
               (p.Direction == ParameterDirection.Output || p.Direction == ParameterDirection.ReturnValue) ? null : p.Value
             };
