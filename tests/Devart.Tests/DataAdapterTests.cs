@@ -163,15 +163,25 @@ namespace Devart.Tests
                 adapter.InsertCommand.Parameters.Add("id", PgSqlType.Int, 0, "id");
                 adapter.InsertCommand.Parameters.Add("name", PgSqlType.Text, 0, "name");
                 adapter.InsertCommand.UpdatedRowSource = UpdateRowSource.None;
+                adapter.UpdateCommand = new PgSqlCommand("UPDATE t_adp.with_oid SET name = :name WHERE id = :id", connection);
+                adapter.UpdateCommand.Parameters.Add("name", PgSqlType.Text, 0, "name");
+                adapter.UpdateCommand.Parameters.Add("id", PgSqlType.Int, 0, "id");
+                adapter.UpdateCommand.UpdatedRowSource = UpdateRowSource.None;
+                adapter.ContinueUpdateOnError = true;
                 var dataSet = new DataSet();
                 adapter.Fill(dataSet, "with_oid");
                 DataTable table = dataSet.Tables["with_oid"];
+                object firstOid = table.Rows[0]["oid"];
+                table.Rows[0]["name"] = "z";
                 DataRow row = table.Rows.Add(DBNull.Value, 2, "b");
-                Assert.Equal(1, adapter.Update(table));
+                DataRow twin = table.Rows.Add(DBNull.Value, 2, "twin");
+                Assert.Equal(2, adapter.Update(table));
 
                 object serverOid = TestServer.Scalar(connection, "SELECT oid FROM t_adp.with_oid WHERE id = 2");
                 Assert.Equal(Convert.ToInt64(serverOid), Convert.ToInt64(row["oid"]));
                 Assert.Equal(DataRowState.Unchanged, row.RowState);
+                Assert.Equal(firstOid, table.Rows[0]["oid"]);
+                Assert.Equal(DataRowState.Added, twin.RowState);
             }
         }
 

@@ -305,11 +305,11 @@ namespace Devart.Data.PostgreSql
 				handler(this, (PgSqlRowUpdatedEventArgs)value);
 		
 			DataRow row = value.Row;
-			// After each update of a row that is not deleted, the command's InsertOid is stored in
+			// After each insert that succeeded, the command's InsertOid is stored in
 			// the remembered oid column. AcceptChanges then stops that write from leaving the row
-			// Modified. This runs after the RowUpdated handlers, so handlers see the row before
+			// Added. This runs after the RowUpdated handlers, so handlers see the row before
 			// the oid is set. A batch event of several rows has no single row.
-			if (row != null && row.RowState != DataRowState.Deleted)
+			if (row != null && value.StatementType == StatementType.Insert && value.Errors == null)
 			{
 				// The check makes sure the remembered column belongs to this row's table, because
 				// it may come from a different fill.
