@@ -162,8 +162,11 @@ namespace Devart.Data.PostgreSql
 
 			if (nextToken.Type == TokenType.Number)
 			{
-				// int.Parse throws on a literal that does not fit in an int.
-				iLimitValueNode.Value = int.Parse(nextToken.Value.ToString());
+				// A literal that does not fit in an int is not taken.
+				int value;
+				if (!int.TryParse(nextToken.Value.ToString(), out value))
+					return false;
+				iLimitValueNode.Value = value;
 			}
 			else
 			{

@@ -241,6 +241,9 @@ namespace Devart.Data.PostgreSql
         Result.Remove(Result.Length - 1, 1);
       }
 
+      if (FHavingTailPart.Binded)
+        Result.Append(" HAVING " + FText.Substring(FHavingTailPart.StartPosition, FHavingTailPart.EndPosition - FHavingTailPart.StartPosition + 1).Trim());
+
       if (this.OrderBy.Count > 0)
       {
         Result.Append(" ORDER BY ");
