@@ -46,6 +46,9 @@ namespace Devart.Tests
                 command.Parameters.AddWithValue("second", 3);
                 command.Parameters.AddWithValue("third", "x");
                 Assert.Equal(new object[] { 107, "x!", "?" }, Row(command));
+
+                PgSqlCommandBuilder.DeriveParameters(command);
+                Assert.Equal(new[] { "Param1", "Param2", "Param3" }, new[] { command.Parameters[0].ParameterName, command.Parameters[1].ParameterName, command.Parameters[2].ParameterName });
             }
         }
 
@@ -157,6 +160,14 @@ namespace Devart.Tests
                     Assert.Equal(
                         new object[] { 42, 12.5m, true, new DateTime(2024, 2, 29), new Guid("a0eebc99-9c0b-4ef8-bb6d-6bb9bd380a11"), "17" },
                         Row(command));
+                }
+
+                foreach (bool nullMapping in new[] { false, true })
+                {
+                    var parameter = new PgSqlParameter("n", PgSqlType.Numeric) { Scale = 2, SourceColumnNullMapping = nullMapping };
+                    var descriptor = (System.ComponentModel.Design.Serialization.InstanceDescriptor)
+                        System.ComponentModel.TypeDescriptor.GetConverter(parameter).ConvertTo(parameter, typeof(System.ComponentModel.Design.Serialization.InstanceDescriptor));
+                    Assert.Equal(2, ((PgSqlParameter)descriptor.Invoke()).Scale);
                 }
             }
         }
