@@ -111,6 +111,11 @@ namespace Devart.Tests
 
                 Insert(connection, 3);
                 Assert.Equal("3", Rows());
+
+                connection.BeginTransaction();
+                Insert(connection, 4);
+                connection.Close();
+                Assert.Equal("3", Rows());
             }
         }
 
@@ -192,12 +197,12 @@ namespace Devart.Tests
 
         /// <summary>
         /// The server has no autocommit switch, so AutoCommit=false begins a transaction, and
-        /// AutoCommit=true commits it. Close drops it, but a pooled Close commits it (as the code
-        /// says) and the next Open begins the next one.
+        /// AutoCommit=true commits it. Close drops it, pooled or not, and the next Open begins the
+        /// next one.
         /// </summary>
         [Theory]
         [InlineData("Pooling=false", "1")]
-        [InlineData("Pooling=true;Connection Lifetime=701", "1,2")]
+        [InlineData("Pooling=true;Connection Lifetime=701", "1")]
         public void AutoCommitOffBeginsATransaction(string extra, string rowsAfterClose)
         {
             using (var connection = new PgSqlConnection(TestServer.With(extra)))

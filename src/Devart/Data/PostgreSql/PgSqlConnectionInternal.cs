@@ -621,15 +621,15 @@ namespace Devart.Data.PostgreSql
             }
 
             PgSqlConnection connection = ((PgSqlConnection)owner);
-            // A pooled connection with an open local transaction is committed on Close, not rolled
-            // back.
+            // A pooled connection with an open local transaction is rolled back on Close, as an
+            // unpooled one is.
             // Through the transaction object, so that it ends with its session and a reopened
             // connection starts without it.
             // A broken session sends nothing: its transaction died with the backend, and the
             // transaction object stays for the failover check and for its owner's Dispose.
             if (connection.Transaction != null && Pool != null && CanBePooled)
             {
-                connection.Transaction.Commit();
+                connection.Transaction.Rollback();
             }
             else if (connection.Transaction != null && CanBePooled)
             {
