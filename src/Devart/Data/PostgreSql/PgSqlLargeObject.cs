@@ -535,7 +535,7 @@ namespace Devart.Data.PostgreSql
 
       // Transfers at most MAX_READ_WRITE_COUNT bytes per call until len bytes are done.
       while (res < len)
-        res += LargeObjectApi.Write(Fd, buf, off + res, Math.Min(len - res, MAX_READ_WRITE_COUNT));
+        res += LargeObjectApi.Read(Fd, buf, off + res, Math.Min(len - res, MAX_READ_WRITE_COUNT));
 
       return res;
     }
@@ -552,7 +552,7 @@ namespace Devart.Data.PostgreSql
 
       int res = 0;
       while (res < count)
-        res += LargeObjectApi.Read(Fd, buf, off + res, Math.Min(count - res, MAX_READ_WRITE_COUNT));
+        res += LargeObjectApi.Write(Fd, buf, off + res, Math.Min(count - res, MAX_READ_WRITE_COUNT));
 
       return res;
     }

@@ -802,7 +802,7 @@ namespace Devart.Data.PostgreSql
 			return connection.CallFunctionInt32(new int[] { loTruncateFunctionOID, loDesc, offset });
 		}
 
-		public int Write(int loDesc, byte[] buf, int offset, int len)
+		public int Read(int loDesc, byte[] buf, int offset, int len)
 		{
 			byte[][] args = new byte[2][];
 			// NetworkToHostOrder followed by GetBytes yields big-endian bytes on either host byte
@@ -812,7 +812,7 @@ namespace Devart.Data.PostgreSql
 			return connection.CallFunction(loReadFunctionOID, args, null, null, buf, offset);
 		}
 
-		public int Read(int loDesc, byte[] buf, int offset, int len)
+		public int Write(int loDesc, byte[] buf, int offset, int len)
 		{
 			byte[][] args = new byte[2][];
 			args[0] = System.BitConverter.GetBytes(IPAddress.NetworkToHostOrder(loDesc));
