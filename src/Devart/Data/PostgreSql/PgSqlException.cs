@@ -28,7 +28,7 @@ public class PgSqlException:DbException,ISerializable {
 	}
 
 	internal PgSqlException(Severity severity, string errorCode, string message, string detailMessage, string hint, int position, string callStack, string fileName, int lineNumber, string procedureName):base(message) {
-		error = new PgSqlError(Severity.Error, errorCode, message, detailMessage, hint, position, callStack, fileName, lineNumber, procedureName);
+		error = new PgSqlError(severity, errorCode, message, detailMessage, hint, position, callStack, fileName, lineNumber, procedureName);
 	}
 
 	internal PgSqlException(string message, Exception innerException):base(message, innerException) {
