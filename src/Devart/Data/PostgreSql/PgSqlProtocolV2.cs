@@ -199,9 +199,9 @@ namespace Devart.Data.PostgreSql
         {
             switch (messageType)
             {
-                case 'I': // empty query
-                    Stream.RecvShort();
-                    return false;
+                case 'I': // empty query: its string is only the zero byte; ReadyForQuery follows
+                    Stream.RecvByteStrict();
+                    return true;
                 // The string is read and skipped so the stream stays aligned.
                 case 'P':
                     Stream.RecvString();
