@@ -50,6 +50,7 @@ internal sealed class PgSqlStream {
 			channel.Close();
 			channel = null;
 		}
+		stream = null;
 		if(writeBuffer != null) {
 			writeBuffer.Close();
 			writeBuffer = null;
