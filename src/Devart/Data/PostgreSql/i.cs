@@ -38,7 +38,7 @@ namespace Devart.Data.PostgreSql
 		public const char FunctionCallTag	= 'F';
 		public const char FunctionResultTag	= 'V';
 		public const char CopyInTag			= 'G';
-		public const char ParameterStatusTag	= '0';
+		public const char ParameterStatusTag	= 'S';
 		public const char NoticeTag			= 'N';
 		public const char NotificationTag	= 'A';
 		public const char QueryTag			= 'Q';
@@ -49,7 +49,7 @@ namespace Devart.Data.PostgreSql
 		public const char CopyDataTag		= 'd';
 		public const char CopyDoneTag		= 'c';
 		public const char CopyFailTag		= 'f';
-		public const char CopyOutTag		= 'G';
+		public const char CopyOutTag		= 'H';
 		public const char FlushTag			= 'H';
 		public const char SyncTag			= 'S';
 
