@@ -516,8 +516,8 @@ namespace Devart.Data.PostgreSql
 				// of the server each time, which costs a round trip per read.
 				if (!DesignMode && State != ConnectionState.Closed)
 				{
-					PgSqlCommand cmd = new PgSqlCommand("select current_schema()", this);
-					return Convert.ToString(cmd.ExecuteScalar());
+					using (PgSqlCommand cmd = new PgSqlCommand("select current_schema()", this))
+						return Convert.ToString(cmd.ExecuteScalar());
 				}
 				return (ConnectionOptions is PgSqlConnectionOptions) ? ((PgSqlConnectionOptions)ConnectionOptions).Schema : "";
 
@@ -531,13 +531,15 @@ namespace Devart.Data.PostgreSql
 						// The new value is sent as the search_path setting for the whole session
 						// (is_local false), so it lasts past the current transaction. A null value
 						// is sent as DBNull.
-						PgSqlCommand cmd = new PgSqlCommand("select pg_catalog.set_config('search_path', :search_path, false)", this);
-						DbParameter searchPath = cmd.CreateParameter();
-						searchPath.ParameterName = "search_path";
-						searchPath.DbType = DbType.String;
-						searchPath.Value = (object)value ?? DBNull.Value;
-						cmd.Parameters.Add(searchPath);
-						cmd.ExecuteNonQuery();
+						using (PgSqlCommand cmd = new PgSqlCommand("select pg_catalog.set_config('search_path', :search_path, false)", this))
+						{
+							DbParameter searchPath = cmd.CreateParameter();
+							searchPath.ParameterName = "search_path";
+							searchPath.DbType = DbType.String;
+							searchPath.Value = (object)value ?? DBNull.Value;
+							cmd.Parameters.Add(searchPath);
+							cmd.ExecuteNonQuery();
+						}
 						return;
 					}
 
