@@ -2,6 +2,7 @@ namespace Devart.Tests
 {
     using System;
     using System.Data;
+    using System.Globalization;
     using System.Linq;
     using Devart.Data.PostgreSql;
     using Xunit;
@@ -28,6 +29,7 @@ namespace Devart.Tests
                 "CREATE FUNCTION t_meta.add_one(a int, OUT b int) AS 'SELECT a + 1' LANGUAGE sql",
                 "CREATE FUNCTION t_meta.add_one(a text, OUT b text) AS 'SELECT a || ''1''' LANGUAGE sql",
                 "CREATE FUNCTION t_meta.meta_acc(int, int, text) RETURNS int AS 'SELECT $1 + $2' LANGUAGE sql",
+                "CREATE FUNCTION t_meta.meta_var(VARIADIC v int[]) RETURNS TABLE (r int) AS 'SELECT unnest(v)' LANGUAGE sql",
                 "CREATE AGGREGATE t_meta.meta_sum(int) (SFUNC = int4pl, STYPE = int)",
                 "CREATE AGGREGATE t_meta.meta_sum2(int, text) (SFUNC = t_meta.meta_acc, STYPE = int)",
                 "CREATE FUNCTION t_meta.meta_trg() RETURNS trigger AS 'BEGIN RETURN NEW; END' LANGUAGE plpgsql",
@@ -156,6 +158,24 @@ namespace Devart.Tests
                 Assert.Equal("amount", indexColumn["Name"]);
                 Assert.Equal("numeric", indexColumn["Typename"]);
                 Assert.Equal((10 << 16) + 2, indexColumn["Precision"]);
+
+                using (connection.BeginTransaction())
+                {
+                    TestServer.Scalar(connection, "COMMENT ON TABLE t_meta.child IS 'table'");
+                    TestServer.Scalar(connection, "COMMENT ON COLUMN t_meta.child.amount IS 'column'");
+                    TestServer.Scalar(connection, "COMMENT ON INDEX t_meta.child_amount_idx IS 'index'");
+                    Assert.Equal(new[] { "index" }, Column(connection.GetSchema("Indexes", new[] { "t_meta", "child", "child_amount_idx" }), "description"));
+
+                    // Same-named tables in another schema and names that match as LIKE patterns stay apart.
+                    foreach (string sql in new[] { "CREATE SCHEMA t_meta2", "CREATE TABLE t_meta2.parent (x int)", "CREATE TABLE t_meta2.child (a int, b int)",
+                        "CREATE TABLE t_meta.pa_x (id int PRIMARY KEY)", "CREATE TABLE t_meta.paxx (other int)",
+                        "CREATE TABLE t_meta.ch_x (r int REFERENCES t_meta.pa_x)", "CREATE TABLE t_meta.chxx (s int)" })
+                    {
+                        TestServer.Scalar(connection, sql);
+                    }
+                    var pairs = connection.GetSchema("ForeignKeyColumns", new[] { "t_meta" }).Rows.Cast<DataRow>().Select(r => r["Name"] + ":" + r["RefColumn"]);
+                    Assert.Equal(new[] { "parent_id:id", "r:id" }, pairs.OrderBy(p => p, StringComparer.Ordinal));
+                }
             }
         }
 
@@ -185,6 +205,8 @@ namespace Devart.Tests
                 DataRow opClass = connection.GetSchema("OperatorClasses", new[] { "t_meta" }).Rows.Cast<DataRow>().Single();
                 Assert.Equal("gist", opClass["AccessMethod"]);
                 Assert.Equal("box", opClass["keytypename"]);
+                Assert.Contains(connection.GetSchema("OperatorClasses", new[] { "pg_catalog" }).Rows.Cast<DataRow>(),
+                    r => (string)r["intypename"] == "int4" && (string)r["AccessMethod"] == "btree");
 
                 DataRow cast = connection.GetSchema("Casts", new[] { null, null, "t_meta" }).Rows.Cast<DataRow>().Single();
                 Assert.Equal("meta_pair", cast["SourceType"]);
@@ -270,6 +292,7 @@ namespace Devart.Tests
         [InlineData("Functions", "name", "add_one", "t_meta", "add%", null, null, null, null, "text")]
         [InlineData("Arguments", "DataType", "text,text", "t_meta", "add_one:2")]
         [InlineData("Arguments", "DataType", "", "t_meta")]
+        [InlineData("Arguments", "Direction", "IN,OUT", "t_meta", "meta_var")]
         public void RestrictionsFilterRows(string collection, string column, string expected, params string[] restrictions)
         {
             Assert.Equal(expected, string.Join(",", Column(Schema(collection, restrictions), column)));
@@ -283,6 +306,17 @@ namespace Devart.Tests
                 Assert.Equal(new[] { "meta_seq", "metaxseq", "parent_id_seq" }, Column(connection.GetSchema("SEQUENCES"), "Name"));
                 string oid = Convert.ToString(TestServer.Scalar(connection, "SELECT 't_meta.meta_acc'::regproc::oid"));
                 Assert.Equal(new[] { "meta_acc" }, Column(connection.GetSchema("functions", new[] { null, null, null, null, null, null, null, oid }), "name"));
+
+                var culture = CultureInfo.CurrentCulture;
+                CultureInfo.CurrentCulture = new CultureInfo("tr-TR");
+                try
+                {
+                    Assert.Single(connection.GetSchema("Indexes", new[] { "t_meta", "child", "child_amount_idx" }).Rows);
+                }
+                finally
+                {
+                    CultureInfo.CurrentCulture = culture;
+                }
             }
         }
 

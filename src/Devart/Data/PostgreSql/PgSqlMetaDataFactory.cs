@@ -28,7 +28,7 @@ namespace Devart.Data.PostgreSql
         return GetMetaDataCollections(connection, restrictions);
 
       // Collection names match regardless of case. An unknown name throws ArgumentException.
-      switch (collectionName.ToLower())
+      switch (collectionName.ToLowerInvariant())
       {
         case "compositetypeattributes":
           return GetCompositeTypeAttributesCollection(connection, restrictions);
@@ -681,7 +681,7 @@ namespace Devart.Data.PostgreSql
         "            JOIN pg_namespace n ON n.oid=tab.relnamespace\r\n" +
         "            LEFT JOIN pg_depend dep ON (dep.classid = tab.tableoid AND dep.objid = tab.oid AND dep.refobjsubid = '0')\r\n" +
         "            LEFT OUTER JOIN pg_constraint con ON (con.tableoid = dep.refclassid AND con.oid = dep.refobjid)\r\n" +
-        "            LEFT OUTER JOIN pg_description des ON des.objoid=tab.oid\r\n" +
+        "            LEFT OUTER JOIN pg_description des ON des.objoid=cls.oid\r\n" +
         "            LEFT OUTER JOIN pg_description desp ON (desp.objoid=con.oid AND desp.objsubid = 0)\r\n" +
         "          WHERE conname IS NULL\r\n" +
         "            AND cls.oid::varchar like {3}\r\n" +
@@ -986,7 +986,8 @@ namespace Devart.Data.PostgreSql
                                           "          clr.relname as RefTableName, \r\n" +
                                           "          conname as Name,\r\n" +
                                           "          conkey as ColumnIndexes,\r\n" +
-                                          "          confkey as ColumnRefIndexes\r\n" +
+                                          "          confkey as ColumnRefIndexes,\r\n" +
+                                          "          conrelid, confrelid\r\n" +
                                           "        FROM pg_constraint\r\n" +
                                           "          INNER JOIN pg_namespace ON connamespace = pg_namespace.oid\r\n" +
                                           "          INNER JOIN pg_class cl ON conrelid = cl.oid\r\n" +
@@ -1014,9 +1015,9 @@ namespace Devart.Data.PostgreSql
                     "              FROM pg_attribute JOIN pg_class  ON oid = attrelid\r\n" +
                     "              WHERE attnum > 0\r\n" +
                     "                AND attisdropped IS FALSE\r\n" +
-                    "                AND relname like '{0}'\r\n" +
+                    "                AND attrelid = {0}\r\n" +
                     "                AND attnum in {1}\r\n" +
-                    "              ORDER BY attnum", EscapeLiteral(fkeyTables.GetString(1)), tableColumns)))
+                    "              ORDER BY attnum", fkeyTables.GetValue(6), tableColumns)))
           {
             using (IDataReader refColumnsNames = Execute(
                       connection,
@@ -1025,9 +1026,9 @@ namespace Devart.Data.PostgreSql
                         "              FROM pg_attribute JOIN pg_class  ON oid = attrelid\r\n" +
                         "              WHERE attnum > 0\r\n" +
                         "                AND attisdropped IS FALSE\r\n" +
-                        "                AND relname like '{0}'\r\n" +
+                        "                AND attrelid = {0}\r\n" +
                         "                AND attnum in {1}\r\n" +
-                        "              ORDER BY attnum", EscapeLiteral(fkeyTables.GetString(2)), refColumns)))
+                        "              ORDER BY attnum", fkeyTables.GetValue(7), refColumns)))
             {
               try
               {
@@ -1251,7 +1252,7 @@ namespace Devart.Data.PostgreSql
           "            case when typtype = 'b' then 'base'\r\n" +
           "              when typtype = 'd' then 'domain'\r\n" +
           "              when typtype = 'c' then 'composite'\r\n" +
-          "              when typtype = 'd' then 'pseudo'\r\n" +
+          "              when typtype = 'p' then 'pseudo'\r\n" +
           "            end as Type,\r\n" +
           "            case when typalign = 'c' then 'char' \r\n" +
           "              when typalign = 's' then 'short' \r\n" +
@@ -1398,7 +1399,7 @@ namespace Devart.Data.PostgreSql
           "                      ns.nspname like {0} and\r\n" +
           "                      pg_get_userbyid(op.opcowner)::varchar like {1} and\r\n" +
           "                      it.typname  like {2} and\r\n" +
-          "                      dt.typname  like {3} and\r\n" +
+          "                      coalesce(dt.typname, it.typname)  like {3} and\r\n" +
           "                      amname  like {4}\r\n" +
           "                      ORDER BY opcname;\r\n",
         restrictions,
@@ -1720,11 +1721,11 @@ namespace Devart.Data.PostgreSql
                 for (int j = 0; j < modes.Length; j++)
                 {
                   string mode = modes[j];
-                  if (mode == "i")
+                  if (mode == "i" || mode == "v")
                     mode = "IN";
                   else if (mode == "b")
                     mode = "INOUT";
-                  else if (mode == "o")
+                  else if (mode == "o" || mode == "t")
                     mode = "OUT";
                   else
                     throw new Exception("Unknown parameter direction.");
