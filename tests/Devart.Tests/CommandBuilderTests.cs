@@ -51,6 +51,16 @@ namespace Devart.Tests
                 Assert.Equal("code|t_adp|goods|code|False|True|True|", Describe(schema.Rows[1]));
                 Assert.Equal("name|t_adp|goods|name|False|False|False|'none'::character varying", Describe(schema.Rows[2]));
                 Assert.Equal("note|t_adp|goods|note|False|False|True|", Describe(schema.Rows[3]));
+                Assert.Equal(2, SchemaOf(connection, "VALUES (1, 'a')").Rows.Count);
+
+                // A failed catalog query (here in an aborted transaction) leaves the field metadata.
+                using (connection.BeginTransaction())
+                using (var command = new PgSqlCommand("SELECT id, code FROM t_adp.goods", connection))
+                using (var reader = command.ExecuteReader(CommandBehavior.KeyInfo))
+                {
+                    Assert.Throws<PgSqlException>(() => TestServer.Scalar(connection, "SELECT 1/0"));
+                    Assert.Equal(2, reader.GetSchemaTable().Rows.Count);
+                }
             }
         }
 

@@ -441,12 +441,9 @@ namespace Devart.Data.PostgreSql
 					if (cursorCommands == null)
 						ParseCommandStatements();
 
-					// If parsing found no FETCH statements, the cursor list stays null and no
-					// schema table is returned.
-					if (cursorCommands == null)
-						return null;
-
-					string commandText = cursorCommands[resultSet.CurrentIndex()];
+					// If parsing found no statements, the cursor list stays null and the whole
+					// command text is parsed.
+					string commandText = cursorCommands == null ? fetchCommandText : cursorCommands[resultSet.CurrentIndex()];
 
 					try
 					{
@@ -540,16 +537,15 @@ namespace Devart.Data.PostgreSql
 					}
 					catch
 					{
-						// Catalog query failure returns the table built so far without caching it,
-						// so the next call tries again.
-						return table;
+						// On a catalog query failure the rows come from the field metadata below.
+						fieldsTable = null;
 					}
 				}
 				finally
 				{
 					// Before 07.04 the command is kept open because the index query reuses it
 					// below and disposes it there.
-					if (!before74)
+					if (!before74 || fieldsTable == null)
 					{
 						if (adapter != null)
 							adapter.Dispose();
@@ -559,7 +555,8 @@ namespace Devart.Data.PostgreSql
 				}
 
 				int ordinal = 0;
-				for (int c = 0; c < selectColumns.Count; c++)
+				Hashtable columnNumbers = new Hashtable();
+				for (int c = 0; fieldsTable != null && c < selectColumns.Count; c++)
 				{
 					SelectColumn selectColumn = selectColumns[c];
 					DataRow[] rows = null;
@@ -593,11 +590,11 @@ namespace Devart.Data.PostgreSql
 
 						// The whole filter is lowercased because catalog relation names for
 						// unquoted identifiers are lowercase.
-						rows = fieldsTable.Select(condition.ToLower());
+						rows = fieldsTable.Select(condition.ToLowerInvariant());
 					}
 					else
 					{
-						string condition = String.Format("fieldname = '{0}'", selectColumn.Name.ToLower());
+						string condition = String.Format("fieldname = '{0}'", selectColumn.Name.ToLowerInvariant());
 
 						if (!Devart.Common.Utils.IsEmpty(selectColumn.Table))
 						{
@@ -605,7 +602,7 @@ namespace Devart.Data.PostgreSql
 							{
 								if (string.Compare(selectTable.Alias, selectColumn.Table, true) == 0 || string.Compare(selectTable.Name, selectColumn.Table, true) == 0)
 								{
-									condition += String.Format(" and tablename = '{0}'", selectTable.Name.ToLower());
+									condition += String.Format(" and tablename = '{0}'", selectTable.Name.ToLowerInvariant());
 									break;
 								}
 							}
@@ -667,10 +664,11 @@ namespace Devart.Data.PostgreSql
 						row[SchemaTableOptionalColumn.IsAutoIncrement] = false;
 						row[SchemaTableOptionalColumn.ProviderSpecificDataType] = PgSqlConverter.GetPgSqlTypeByOid(typeOid);
 						table.Rows.Add(row);
+						columnNumbers[row] = Convert.ToInt32(fieldRow["fieldordinal"]);
 					}
 				}
 
-				if (before74)
+				if (before74 && fieldsTable != null)
 				{
 					try
 					{
@@ -703,10 +701,6 @@ namespace Devart.Data.PostgreSql
 							adapter.Dispose();
 						if (command != null)
 							command.Dispose();
-						// The schema connection is closed here only when the result set is not
-						// prefetched.
-						if (!resultSet.Prefetch)
-							schemaConnection.Close();
 					}
 
 					foreach (DataRow indexRow in fieldsTable.Rows)
@@ -724,9 +718,9 @@ namespace Devart.Data.PostgreSql
 
 						foreach (DataRow row in table.Rows)
 						{
-							// Index keys are one-based column numbers, hence the ordinal plus one.
+							// Index keys are the table's column numbers, kept for each row above.
 							if ((string)row[SchemaTableColumn.BaseTableName] == tableName &&
-								Array.IndexOf(keyColumns, (int)row[SchemaTableColumn.ColumnOrdinal] + 1) != -1)
+								Array.IndexOf(keyColumns, (int)columnNumbers[row]) != -1)
 							{
 								row[SchemaTableColumn.IsUnique] = isUnique;
 								row[SchemaTableColumn.IsKey] = isKey;
@@ -837,7 +831,7 @@ namespace Devart.Data.PostgreSql
 			if (PgSqlConverter.IsQuoted(name) || name == null)
 				return PgSqlConverter.UnquoteIdentifier(name);
 
-			return name.ToLower();
+			return name.ToLowerInvariant();
 		}
 
 		/// <summary>
@@ -1133,7 +1127,7 @@ namespace Devart.Data.PostgreSql
 			if (innerConnection != null && typeOid == innerConnection.GeometryOid)
 				return "GEOMETRY";
 			if (Enum.IsDefined(typeof(PgSqlType), typeOid))
-				return ((PgSqlType)typeOid).ToString().ToUpper();
+				return ((PgSqlType)typeOid).ToString().ToUpperInvariant();
 			return OidTypeMapper.GetTypeName(typeOid);
 		}
 		
