@@ -166,15 +166,17 @@ namespace Devart.Tests
                     TestServer.Scalar(connection, "COMMENT ON INDEX t_meta.child_amount_idx IS 'index'");
                     Assert.Equal(new[] { "index" }, Column(connection.GetSchema("Indexes", new[] { "t_meta", "child", "child_amount_idx" }), "description"));
 
-                    // Same-named tables in another schema and names that match as LIKE patterns stay apart.
+                    // Same-named tables in another schema and names that match as LIKE patterns stay apart;
+                    // key columns pair in key order.
                     foreach (string sql in new[] { "CREATE SCHEMA t_meta2", "CREATE TABLE t_meta2.parent (x int)", "CREATE TABLE t_meta2.child (a int, b int)",
                         "CREATE TABLE t_meta.pa_x (id int PRIMARY KEY)", "CREATE TABLE t_meta.paxx (other int)",
-                        "CREATE TABLE t_meta.ch_x (r int REFERENCES t_meta.pa_x)", "CREATE TABLE t_meta.chxx (s int)" })
+                        "CREATE TABLE t_meta.ch_x (r int REFERENCES t_meta.pa_x)", "CREATE TABLE t_meta.chxx (s int)",
+                        "CREATE TABLE t_meta.pk2 (x int, y int, PRIMARY KEY (x, y))", "CREATE TABLE t_meta.fk2 (a int, b int, FOREIGN KEY (b, a) REFERENCES t_meta.pk2)" })
                     {
                         TestServer.Scalar(connection, sql);
                     }
                     var pairs = connection.GetSchema("ForeignKeyColumns", new[] { "t_meta" }).Rows.Cast<DataRow>().Select(r => r["Name"] + ":" + r["RefColumn"]);
-                    Assert.Equal(new[] { "parent_id:id", "r:id" }, pairs.OrderBy(p => p, StringComparer.Ordinal));
+                    Assert.Equal(new[] { "a:y", "b:x", "parent_id:id", "r:id" }, pairs.OrderBy(p => p, StringComparer.Ordinal));
                 }
             }
         }

@@ -1011,30 +1011,30 @@ namespace Devart.Data.PostgreSql
           using (IDataReader parentColumns = Execute(
                   connection,
                   string.Format(
-                    "SELECT DISTINCT attname AS Name, attnum\r\n" +
+                    "SELECT DISTINCT attname AS Name, attnum, strpos('{2}', ',' || attnum || ',') AS keypos\r\n" +
                     "              FROM pg_attribute JOIN pg_class  ON oid = attrelid\r\n" +
                     "              WHERE attnum > 0\r\n" +
                     "                AND attisdropped IS FALSE\r\n" +
                     "                AND attrelid = {0}\r\n" +
                     "                AND attnum in {1}\r\n" +
-                    "              ORDER BY attnum", fkeyTables.GetValue(6), tableColumns)))
+                    "              ORDER BY keypos", fkeyTables.GetValue(6), tableColumns, tableColumns.Replace('(', ',').Replace(')', ','))))
           {
             using (IDataReader refColumnsNames = Execute(
                       connection,
                       string.Format(
-                        "SELECT DISTINCT attname AS Name, attnum\r\n" +
+                        "SELECT DISTINCT attname AS Name, attnum, strpos('{2}', ',' || attnum || ',') AS keypos\r\n" +
                         "              FROM pg_attribute JOIN pg_class  ON oid = attrelid\r\n" +
                         "              WHERE attnum > 0\r\n" +
                         "                AND attisdropped IS FALSE\r\n" +
                         "                AND attrelid = {0}\r\n" +
                         "                AND attnum in {1}\r\n" +
-                        "              ORDER BY attnum", fkeyTables.GetValue(7), refColumns)))
+                        "              ORDER BY keypos", fkeyTables.GetValue(7), refColumns, refColumns.Replace('(', ',').Replace(')', ','))))
             {
               try
               {
                 short position = 0;
-                // Both column lists are ordered by attnum and zipped, so pairing assumes the key
-                // columns rise in the same order on both sides. The shorter list ends the loop.
+                // Both column lists are ordered by their place in the key and zipped. The shorter
+                // list ends the loop.
                 while (parentColumns.Read() && refColumnsNames.Read())
                 {
                   DataRow row = dataTable.NewRow();
