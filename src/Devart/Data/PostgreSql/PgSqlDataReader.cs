@@ -441,8 +441,8 @@ namespace Devart.Data.PostgreSql
 					if (cursorCommands == null)
 						ParseCommandStatements();
 
-					// If parsing found no statements, the cursor list stays null and the whole
-					// command text is parsed.
+					// If parsing found no SELECT statements, the cursor list stays null and the
+					// whole command text is parsed.
 					string commandText = cursorCommands == null ? fetchCommandText : cursorCommands[resultSet.CurrentIndex()];
 
 					try
@@ -543,8 +543,8 @@ namespace Devart.Data.PostgreSql
 				}
 				finally
 				{
-					// Before 07.04 the command is kept open because the index query reuses it
-					// below and disposes it there.
+					// Before 07.04 the command is kept open, unless the query failed, because the
+					// index query reuses it below and disposes it there.
 					if (!before74 || fieldsTable == null)
 					{
 						if (adapter != null)
