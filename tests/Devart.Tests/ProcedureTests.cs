@@ -196,6 +196,11 @@ namespace Devart.Tests
                     {
                         Assert.True(reader.Read());
                         PgSqlCursor cursor = reader.GetPgSqlCursor(1);
+                        using (var other = TestServer.Open(protocol))
+                        {
+                            TestServer.Scalar(other, "SELECT CAST(NULL AS refcursor)");
+                        }
+                        Assert.Same(connection, ((PgSqlCursor)reader.GetProviderSpecificValue(1)).Connection);
                         reader.Close();
                         using (var rows = cursor.GetDataReader())
                         {

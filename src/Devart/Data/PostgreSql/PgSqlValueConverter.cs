@@ -62,8 +62,9 @@ namespace Devart.Data.PostgreSql
 
       bool utf8 = charSet == Encoding.UTF8;
 
-      // Each combination of transfer mode, UTF-8 and hex bytea gets its own block of 10000 added
-      // to the OID. For example, OID 23 read as text over UTF-8 without hex bytea gets key 20023.
+      // Each combination of transfer mode, UTF-8 and hex bytea gets its own number below 100000,
+      // kept apart from the OID. For example, OID 23 read as text over UTF-8 without hex bytea
+      // gets key 2320000.
       int hashCode = (binaryEncoding) 
           ? ((utf8) ? 50000 : 40000)
           : ((utf8) 
@@ -76,7 +77,8 @@ namespace Devart.Data.PostgreSql
       {
         PgSqlValueConverter parserData = null;
 
-        parserData = (PgSqlValueConverter)_hashtable[fieldTypeOID + hashCode];
+        long key = (long)fieldTypeOID * 100000 + hashCode;
+        parserData = (PgSqlValueConverter)_hashtable[key];
 
         if (parserData == null)
         {
@@ -87,10 +89,14 @@ namespace Devart.Data.PostgreSql
           else
             parserData = new BinaryValueReader(connection, fieldType, fieldTypeOID, charSet, hex_ByteA);
 
-          _hashtable.Add(fieldTypeOID + hashCode, parserData);
+          _hashtable.Add(key, parserData);
         }
-        else
+        else if (parserData.connection != connection)
+        {
+          // A converter in use on another connection is not retargeted: this one gets its own copy.
+          parserData = (PgSqlValueConverter)parserData.MemberwiseClone();
           parserData.connection = connection;
+        }
 
         return parserData;
       }
@@ -733,7 +739,7 @@ namespace Devart.Data.PostgreSql
     public object ReadTypedValue(Byte[] aVarBindI, Int32 anOffset, Int32 aLen)
     {
       // This check comes before the type switch, so a refcursor column becomes a cursor whatever
-      // its sqlType. The cursor holds the connection last set by Create.
+      // its sqlType. The cursor holds the connection this converter was made or copied for.
       if (typeOid == RefCursorTypeOid)
         return new PgSqlCursor(this.ReadString(aVarBindI, anOffset, aLen), connection); 
       switch (sqlType)
