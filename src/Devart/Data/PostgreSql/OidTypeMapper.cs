@@ -213,8 +213,11 @@ namespace Devart.Data.PostgreSql
         }
         public static void RegisterUnknownType(int oid)
         {
-            if (!_customTypes.Contains(oid))
-                _customTypes.Add(oid, oid);
+            lock (_customTypes)
+            {
+                if (!_customTypes.Contains(oid))
+                    _customTypes.Add(oid, oid);
+            }
         }
 
         /// <summary>
@@ -222,8 +225,11 @@ namespace Devart.Data.PostgreSql
         /// </summary>
         public static void RegisterArrayElement(int oidType, int oidPgType)
         {
-            if (!_customTypesIntegrated.Contains(oidType))
-                _customTypesIntegrated.Add(oidType, oidPgType);
+            lock (_customTypesIntegrated)
+            {
+                if (!_customTypesIntegrated.Contains(oidType))
+                    _customTypesIntegrated.Add(oidType, oidPgType);
+            }
         }
 
         public static bool HasArrayElement(int oid)
