@@ -38,7 +38,7 @@ namespace Devart.Tests
         /// Sends the parameter in SELECT CAST(:p AS type), CAST(CAST(:p AS type) AS text) and gives the reader on
         /// its row to <paramref name="read"/>; also returns the server's text of the value.
         /// </summary>
-        private static T RoundTrip<T>(bool unprepared, string sqlType, PgSqlParameter parameter, Func<PgSqlDataReader, T> read, out string serverText, string setup = null)
+        private static T RoundTrip<T>(bool unprepared, string sqlType, PgSqlParameter parameter, Func<PgSqlDataReader, T> read, out string serverText, string setup = null, string more = "")
         {
             using (var connection = TestServer.Open())
             {
@@ -46,7 +46,7 @@ namespace Devart.Tests
                 {
                     TestServer.Scalar(connection, setup);
                 }
-                var sql = string.Format("SELECT CAST(:p AS {0}), CAST(CAST(:p AS {0}) AS text)", sqlType);
+                var sql = string.Format("SELECT CAST(:p AS {0}), CAST(CAST(:p AS {0}) AS text){1}", sqlType, more);
                 using (var command = new PgSqlCommand(sql, connection))
                 {
                     command.UnpreparedExecute = unprepared;
@@ -135,7 +135,8 @@ namespace Devart.Tests
             new object[] { "timestamp[]", "{\"2024-02-29 13:14:15.5\",\"1999-12-31 00:00:00\"}" },
             new object[] { "int[]", "{7,NULL,9}" },
             new object[] { "point[]", "{\"(1,2)\",\"(3.5,-4)\"}" },
-            new object[] { "box[]", "{(3,4),(1,2);(6,5),(0,0)}" });
+            new object[] { "box[]", "{(3,4),(1,2);(6,5),(0,0)}" },
+            new object[] { "numeric[]", "{1.5,123456789.123456}" });
 
         [Theory]
         [MemberData(nameof(Arrays))]
@@ -145,6 +146,7 @@ namespace Devart.Tests
             {
                 { "int[]", PgSqlType.Int }, { "text[]", PgSqlType.Text },
                 { "timestamp[]", PgSqlType.TimeStamp }, { "point[]", PgSqlType.Point }, { "box[]", PgSqlType.Box },
+                { "numeric[]", PgSqlType.Numeric }
             }[sqlType];
             var sent = PgSqlArray.Parse(text, elementType);
             Assert.True(PgSqlArray.Parse(sent.ToString(), elementType) == sent);
@@ -245,6 +247,10 @@ namespace Devart.Tests
 
             Assert.Equal("11000", serverText);
             Assert.Equal(sent.Cast<bool>(), got.Cast<bool>());
+
+            RoundTrip(unprepared, "varbit[]", new PgSqlParameter { PgSqlType = PgSqlType.Array, Value = PgSqlArray.Parse("{101,1100110011}", PgSqlType.VarBit) },
+                r => r.GetString(1), out serverText);
+            Assert.Equal("{101,1100110011}", serverText);
         }
 
         [Theory]
@@ -299,6 +305,10 @@ namespace Devart.Tests
                 r => r.GetGuid(0), out serverText);
             Assert.Equal(sent.ToString(), serverText);
             Assert.Equal(sent, got);
+
+            var array = RoundTrip(unprepared, "text", new PgSqlParameter { PgSqlType = PgSqlType.Text, Value = sent.ToString() },
+                r => r.GetPgSqlArray(2), out serverText, null, ", ARRAY[CAST(CAST(:p AS text) AS uuid)]");
+            Assert.Equal(new object[] { sent }, array.Cast<object>());
         }
     }
 }

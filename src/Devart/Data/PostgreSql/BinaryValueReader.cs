@@ -338,7 +338,7 @@ namespace Devart.Data.PostgreSql
       int pos = 0;
       int len = 0;
 
-      bool isOpen = data[index] == 0 ? false : true;
+      bool isClosed = data[index] == 0 ? false : true;
       pos = length - 5;
 
       value = PgSqlConverter.ReverseByteOrder(data, index + 1, length - 1, true);
@@ -353,7 +353,7 @@ namespace Devart.Data.PostgreSql
         pts[i] = new PgSqlPoint(x, y);
       }
 
-      return new PgSqlPath(isOpen, pts);
+      return new PgSqlPath(isClosed, pts);
     }
     #endregion
 
@@ -605,7 +605,7 @@ namespace Devart.Data.PostgreSql
           case PgSqlType.Numeric:
             return ReadDecimalValue(data, index, length);
           case PgSqlType.Uuid:
-            return new Guid(ReadText(data, index, length));
+            return new Guid(BitConverter.ToString(data, index, 16).Replace("-", ""));
           default:
             return ReadValue(data, index, length);
         }
@@ -948,7 +948,7 @@ namespace Devart.Data.PostgreSql
     /// <returns>Value of type corresponding to data bytes.</returns>
     protected override uint ReadUInt32(byte[] data, int index, int length)
     {
-      return BitConverter.ToUInt32(data, index);
+      return (uint)IPAddress.NetworkToHostOrder(BitConverter.ToInt32(data, index));
     }
     #endregion
 

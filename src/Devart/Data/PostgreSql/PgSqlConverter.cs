@@ -501,7 +501,7 @@ namespace Devart.Data.PostgreSql
 			}
 
 			if (val is decimal)
-				return (decimal)val != 0 ? 12 : 8;
+				return GetBitsDecimal((decimal)val).Length;
 
 			if (val is PgSqlInterval)
 				return 16;
@@ -614,12 +614,12 @@ namespace Devart.Data.PostgreSql
 
 		private static PgSqlTimeStamp ToTimeStampDataTypeOID(object val, Type t, PgSqlType dataTypeOID)
 		{
-			// A TimeSpan is cast to DateTime here, which throws InvalidCastException.
+			// A TimeSpan is taken as the ticks of a DateTime.
 			if (t == typeof(TimeSpan))
 				if (dataTypeOID == PgSqlType.TimeStampTZ)
-					return new PgSqlTimeStamp((DateTime)val) {WithTimeZone = true};
+					return new PgSqlTimeStamp(new DateTime(((TimeSpan)val).Ticks)) {WithTimeZone = true};
 				else
-					return new PgSqlTimeStamp((DateTime)val);
+					return new PgSqlTimeStamp(new DateTime(((TimeSpan)val).Ticks));
             
 			if (t == typeof(DateTime))
 				if (dataTypeOID == PgSqlType.TimeStampTZ)
@@ -1029,13 +1029,13 @@ namespace Devart.Data.PostgreSql
 					int secs = 0;
 					if (vals[i].Length > 5)
 						secs = int.Parse(vals[i].Substring(6, 2));
-					int millisecs = 0;
+					string millisecs = "0";
 					int indexMicroSeconds = vals[i].IndexOf('.');
 					if (indexMicroSeconds != -1)
 					{
 						string str3;
 						// At most six fractional digits are taken, ending at a zone sign if there
-						// is one. The digits are used as an integer, not scaled by their count.
+						// is one. The digits are kept as written, leading zeros included.
 						if (indexTimeZone!=-1 && indexTimeZone-indexMicroSeconds-1 > 6)
 							str3 = vals[i].Substring(indexMicroSeconds + 1, 6);
 						else 
@@ -1046,7 +1046,7 @@ namespace Devart.Data.PostgreSql
 							str3 = vals[i].Substring(indexMicroSeconds + 1, 6);
 						else
 							str3 = vals[i].Substring(indexMicroSeconds + 1, vals[i].Length-indexMicroSeconds-1);
-						millisecs = int.Parse(str3);
+						millisecs = str3;
 					}
 					if (timeZone != 0)
 					{
@@ -1537,12 +1537,12 @@ namespace Devart.Data.PostgreSql
 					{
 						// adding length of element (int) and element
 						length2 += 4;
-						// Bit elements are sized as a fixed 5 bytes, a 4-byte length plus one data
-						// byte, rather than by their own size. A null element has no data.
+						// Bit elements are sized by their own encoding, a 4-byte bit count plus the
+						// data bytes. A null element has no data.
 						if (ps.elements[j] == null)
 							continue;
 						if (ps.PgSqlType == PgSqlType.Bit || ps.PgSqlType == PgSqlType.VarBit)
-							length2 += 5;
+							length2 += GetBinaryValue(serverVersion, encoding, ps.PgSqlType, ps.elements[j], (int)ps.PgSqlType, binary).Length;
 						else
 							length2 += GetValueSize(ps.elements[j], ps.PgSqlType, serverVersion, encoding);
 					}
