@@ -38,7 +38,7 @@ namespace Devart.Tests
         /// Sends the parameter in SELECT CAST(:p AS type), CAST(CAST(:p AS type) AS text) and gives the reader on
         /// its row to <paramref name="read"/>; also returns the server's text of the value.
         /// </summary>
-        private static T RoundTrip<T>(bool unprepared, string sqlType, PgSqlParameter parameter, Func<PgSqlDataReader, T> read, out string serverText, string setup = null, string more = "")
+        private static T RoundTrip<T>(bool unprepared, string sqlType, PgSqlParameter parameter, Func<PgSqlDataReader, T> read, out string serverText, string setup = null)
         {
             using (var connection = TestServer.Open())
             {
@@ -46,7 +46,7 @@ namespace Devart.Tests
                 {
                     TestServer.Scalar(connection, setup);
                 }
-                var sql = string.Format("SELECT CAST(:p AS {0}), CAST(CAST(:p AS {0}) AS text){1}", sqlType, more);
+                var sql = string.Format("SELECT CAST(:p AS {0}), CAST(CAST(:p AS {0}) AS text)", sqlType);
                 using (var command = new PgSqlCommand(sql, connection))
                 {
                     command.UnpreparedExecute = unprepared;
@@ -136,7 +136,8 @@ namespace Devart.Tests
             new object[] { "int[]", "{7,NULL,9}" },
             new object[] { "point[]", "{\"(1,2)\",\"(3.5,-4)\"}" },
             new object[] { "box[]", "{(3,4),(1,2);(6,5),(0,0)}" },
-            new object[] { "numeric[]", "{1.5,123456789.123456}" });
+            new object[] { "numeric[]", "{1.5,123456789.123456}" },
+            new object[] { "uuid[]", "{0f8fad5b-d9cb-469f-a165-70867728950e,NULL}" });
 
         [Theory]
         [MemberData(nameof(Arrays))]
@@ -146,7 +147,7 @@ namespace Devart.Tests
             {
                 { "int[]", PgSqlType.Int }, { "text[]", PgSqlType.Text },
                 { "timestamp[]", PgSqlType.TimeStamp }, { "point[]", PgSqlType.Point }, { "box[]", PgSqlType.Box },
-                { "numeric[]", PgSqlType.Numeric }
+                { "numeric[]", PgSqlType.Numeric }, { "uuid[]", PgSqlType.Uuid }
             }[sqlType];
             var sent = PgSqlArray.Parse(text, elementType);
             Assert.True(PgSqlArray.Parse(sent.ToString(), elementType) == sent);
@@ -305,10 +306,6 @@ namespace Devart.Tests
                 r => r.GetGuid(0), out serverText);
             Assert.Equal(sent.ToString(), serverText);
             Assert.Equal(sent, got);
-
-            var array = RoundTrip(unprepared, "text", new PgSqlParameter { PgSqlType = PgSqlType.Text, Value = sent.ToString() },
-                r => r.GetPgSqlArray(2), out serverText, null, ", ARRAY[CAST(CAST(:p AS text) AS uuid)]");
-            Assert.Equal(new object[] { sent }, array.Cast<object>());
         }
     }
 }

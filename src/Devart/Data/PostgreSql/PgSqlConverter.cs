@@ -1543,6 +1543,8 @@ namespace Devart.Data.PostgreSql
 							continue;
 						if (ps.PgSqlType == PgSqlType.Bit || ps.PgSqlType == PgSqlType.VarBit)
 							length2 += GetBinaryValue(serverVersion, encoding, ps.PgSqlType, ps.elements[j], (int)ps.PgSqlType, binary).Length;
+						else if (ps.PgSqlType == PgSqlType.Uuid)
+							length2 += 16;
 						else
 							length2 += GetValueSize(ps.elements[j], ps.PgSqlType, serverVersion, encoding);
 					}
@@ -1584,6 +1586,14 @@ namespace Devart.Data.PostgreSql
 							Buffer.BlockCopy(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(-1)), 0, arr, ind, 4);
 							ind += 4;
 							continue;
+						}
+						// A uuid element is sent as its 16 bytes in the order of its text.
+						if (ps.PgSqlType == PgSqlType.Uuid)
+						{
+							res = new Guid(encoding.GetString(res)).ToByteArray();
+							Array.Reverse(res, 0, 4);
+							Array.Reverse(res, 4, 2);
+							Array.Reverse(res, 6, 2);
 						}
 
 						il = BitConverter.GetBytes(IPAddress.HostToNetworkOrder(res.Length));
