@@ -135,7 +135,9 @@ namespace Devart.Tests
             new object[] { "timestamp[]", "{\"2024-02-29 13:14:15.5\",\"1999-12-31 00:00:00\"}" },
             new object[] { "int[]", "{7,NULL,9}" },
             new object[] { "point[]", "{\"(1,2)\",\"(3.5,-4)\"}" },
-            new object[] { "box[]", "{(3,4),(1,2);(6,5),(0,0)}" });
+            new object[] { "box[]", "{(3,4),(1,2);(6,5),(0,0)}" },
+            new object[] { "numeric[]", "{1.5,123456789.123456}" },
+            new object[] { "uuid[]", "{0f8fad5b-d9cb-469f-a165-70867728950e,NULL}" });
 
         [Theory]
         [MemberData(nameof(Arrays))]
@@ -145,6 +147,7 @@ namespace Devart.Tests
             {
                 { "int[]", PgSqlType.Int }, { "text[]", PgSqlType.Text },
                 { "timestamp[]", PgSqlType.TimeStamp }, { "point[]", PgSqlType.Point }, { "box[]", PgSqlType.Box },
+                { "numeric[]", PgSqlType.Numeric }, { "uuid[]", PgSqlType.Uuid }
             }[sqlType];
             var sent = PgSqlArray.Parse(text, elementType);
             Assert.True(PgSqlArray.Parse(sent.ToString(), elementType) == sent);
@@ -245,6 +248,10 @@ namespace Devart.Tests
 
             Assert.Equal("11000", serverText);
             Assert.Equal(sent.Cast<bool>(), got.Cast<bool>());
+
+            RoundTrip(unprepared, "varbit[]", new PgSqlParameter { PgSqlType = PgSqlType.Array, Value = PgSqlArray.Parse("{101,1100110011}", PgSqlType.VarBit) },
+                r => r.GetString(1), out serverText);
+            Assert.Equal("{101,1100110011}", serverText);
         }
 
         [Theory]
