@@ -266,6 +266,31 @@ namespace Devart.Tests
             Assert.Equal(text, got.Value);
         }
 
+        [Fact]
+        public void ValueTypeCorners()
+        {
+            var matrix = PgSqlArray.Parse("{{1,2,3},{4,5,6}}", PgSqlType.Int);
+            Assert.Throws<ArgumentOutOfRangeException>(() => matrix.GetValue(1, 4));
+            Assert.False(matrix.Equals(null));
+            Assert.Equal(PgSqlArray.Null.GetHashCode(), new PgSqlArray().GetHashCode());
+            Assert.Empty(PgSqlArray.Parse("{}", PgSqlType.Int).Cast<object>());
+
+            var box = new PgSqlBox(0, 0, 1, 1);
+            Assert.Equal(new PgSqlPoint(0, 0), box.LowerLeft);
+            Assert.Equal(new PgSqlPoint(1, 1), box.UpperRight);
+
+            var blob = new PgSqlBlob(new byte[] { 1, 2, 3 });
+            Assert.Equal(3, blob.Read(new byte[3], 0, 3));
+            Assert.False(blob.Equals(null));
+            blob.Write(new byte[] { 4 }, 0, 1);
+            Assert.Equal(new byte[] { 1, 2, 3, 4 }, blob.Value);
+
+            var xmlBlob = (PgSqlBlob)new System.Xml.Serialization.XmlSerializer(typeof(PgSqlBlob)).Deserialize(new System.IO.StringReader("<PgSqlBlob>AQID</PgSqlBlob>"));
+            Assert.Equal(new byte[] { 1, 2, 3 }, xmlBlob.Value);
+            var xmlText = (PgSqlText)new System.Xml.Serialization.XmlSerializer(typeof(PgSqlText)).Deserialize(new System.IO.StringReader("<PgSqlText>abc</PgSqlText>"));
+            Assert.Equal("abc", xmlText.Value);
+        }
+
         public static IEnumerable<object[]> Numbers => BothPaths(
             new object[] { "money", PgSqlType.Money, "1.15", "$1.15" },
             new object[] { "money", PgSqlType.Money, "21474836.48", "$21,474,836.48" },

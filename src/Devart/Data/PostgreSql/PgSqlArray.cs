@@ -100,12 +100,12 @@ namespace Devart.Data.PostgreSql
         throw new InvalidOperationException("Data is Null. This method or property cannot be called on Null values.");
 
       if (indices.Length > Rank)
-        new ArgumentOutOfRangeException("Index was outside the bounds of the array.");
+        throw new ArgumentOutOfRangeException("Index was outside the bounds of the array.");
 
       for (int i = 0; i < indices.Length; i++)
       {
         if (indices[i] > dimensions[i] || indices[i] < 1)
-          new ArgumentOutOfRangeException("Index was outside the bounds of the array.");
+          throw new ArgumentOutOfRangeException("Index was outside the bounds of the array.");
       }
 
       if (indices.Length == Rank)
@@ -810,6 +810,9 @@ namespace Devart.Data.PostgreSql
     /// </summary>
     public override int GetHashCode()
     {
+      if (IsNull)
+        return 0;
+
       int r = Rank ^ this.PgSqlType.GetHashCode();
       for (int i = 0; i < Rank; i++)
       {
@@ -829,7 +832,7 @@ namespace Devart.Data.PostgreSql
       if (obj is PgSqlArray)
         return (PgSqlArray)obj == this;
       else
-        return obj.Equals(DBNull.Value) && IsNull;
+        return DBNull.Value.Equals(obj) && IsNull;
     }
 
     public IEnumerator GetEnumerator()
@@ -857,7 +860,7 @@ namespace Devart.Data.PostgreSql
 
       bool IEnumerator.MoveNext()
       {
-        if (index < parentArray.GetLength(1))
+        if (parentArray.Rank > 0 && index < parentArray.GetLength(1))
         {
           index++;
           return true;

@@ -35,6 +35,7 @@ namespace Devart.Data.PostgreSql
       {
         data = new MemoryStream(value.Length);
         data.Write(value, 0, value.Length);
+        data.Position = 0;
       }
     }
 
@@ -59,15 +60,14 @@ namespace Devart.Data.PostgreSql
     }
 
     /// <summary>
-    /// GetBuffer returns the stream's own buffer, not a copy. Its length is the capacity, which can
-    /// exceed Length after writes.
+    /// A copy of the bytes up to Length.
     /// </summary>
     internal byte[] GetRawBytes()
     {
       if (this.mIsNull || data == null)
         return new byte[0];
     
-      return data.GetBuffer();
+      return data.ToArray();
     }
 
     #region Properties
@@ -121,7 +121,7 @@ namespace Devart.Data.PostgreSql
         if (mIsNull || data == null)
           return null;
         else
-          return data.GetBuffer();
+          return data.ToArray();
       }
     }
 
@@ -188,8 +188,7 @@ namespace Devart.Data.PostgreSql
         return "";
       else
       {
-        // Decodes the whole buffer, including any unused capacity past Length.
-        byte[] bytes = data.GetBuffer();
+        byte[] bytes = data.ToArray();
         return System.Text.Encoding.Default.GetString(bytes, 0, bytes.Length);
       }
     }
@@ -199,7 +198,7 @@ namespace Devart.Data.PostgreSql
       if (obj is PgSqlBlob)
         return ((PgSqlBlob)obj == this);
       else
-        return obj.Equals(System.DBNull.Value) && IsNull;
+        return System.DBNull.Value.Equals(obj) && IsNull;
     }
 
 		public override int GetHashCode()
@@ -237,7 +236,7 @@ namespace Devart.Data.PostgreSql
     }
 
     /// <summary>
-    /// Writes the buffer from Value as base64, so any unused capacity past Length is written too.
+    /// Writes the bytes from Value as base64.
     /// </summary>
     void IXmlSerializable.WriteXml(XmlWriter writer)
     {

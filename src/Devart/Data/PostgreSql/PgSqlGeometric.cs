@@ -528,13 +528,13 @@ namespace Devart.Data.PostgreSql {
       // Expect pair that are put in are (x1,y1),(x2,y2)
       // However to avoid weirdness in equating two boxes we enforce this
 
-      if (x1 < x2) {
+      if (x1 > x2) {
         // flip two values
         double tmp = x1;
         x1 = x2;
         x2 = tmp;
       }
-      if (y1 < y2) {
+      if (y1 > y2) {
         // flip two values
         double tmp = y1;
         y1 = y2;
@@ -649,8 +649,9 @@ namespace Devart.Data.PostgreSql {
     public override string ToString() {
       if (IsNull)
         return string.Empty;
-      // This writes "(x,y),(x,y)" with lowerLeft first, and no outer brackets are added.
-      return string.Format("{0},{1}", _lowerLeft, _upperRight);
+      // This writes "(x,y),(x,y)" with upperRight first, as the server does, and no outer brackets
+      // are added.
+      return string.Format("{0},{1}", _upperRight, _lowerLeft);
     }
 
     /// <exclude/>

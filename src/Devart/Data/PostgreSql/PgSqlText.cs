@@ -37,10 +37,9 @@ namespace Devart.Data.PostgreSql
         if (mIsNull || data == null)
           return "";
 
-        byte[] stringData = data.GetBuffer();
+        byte[] stringData = data.ToArray();
 
-        // Trailing NUL characters are trimmed. They come from a pre-sized stream or from unused
-        // buffer capacity.
+        // Trailing NUL characters are trimmed. They come from a pre-sized stream.
         return System.Text.Encoding.Default.GetString(stringData, 0, stringData.Length).TrimEnd(new char[] { '\0' });
       }
     }
