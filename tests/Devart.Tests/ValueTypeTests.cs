@@ -227,6 +227,10 @@ namespace Devart.Tests
                         var parsed = PgSqlRow.Parse(rowType, "(8,\"u, \"\"v\"\"\",1.5,)");
                         Assert.Equal("u, \"v\"", parsed["b"].ToString());
                         Assert.Equal(parsed.ToString(), PgSqlRow.Parse(rowType, parsed.ToString()).ToString());
+                        Assert.False(new PgSqlRow(rowType).Equals(parsed));
+                        parsed.Clear();
+                        Assert.Equal("(,,,)", parsed.ToString());
+                        Assert.Equal("", PgSqlRow.Parse(rowType, "(8,'\"\"')")["b"].ToString());
                     }
                 }
             }

@@ -69,13 +69,15 @@ namespace Devart.Data.PostgreSql
 				return false;
 
 			PgSqlRow other = (PgSqlRow)obj;
+			if ((object)other == (object)this)
+				return true;
 
 			// make sure we're talking about the same type
 			if ((object)other.RowType != (object)RowType)
 				return false;
 
 			// compare the field vals
-			for (int idx = 0; idx < _attributeValues.Count; ++idx)
+			for (int idx = 0; idx < m_rowType.Attributes.Count; ++idx)
 			{
 				if (!(this[idx].Equals(other[idx])))
 					return false;
@@ -89,7 +91,7 @@ namespace Devart.Data.PostgreSql
 		/// <returns>A hash code for the current object.</returns>
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			return m_rowType.GetHashCode();
 		}
 		/// <summary>
 		/// Gets or sets the value of the attribute with the given name.
@@ -116,8 +118,7 @@ namespace Devart.Data.PostgreSql
 		{
 			get 
 			{ 
-				// A read registers the attribute with a null value, which changes the count used
-				// by Equals.
+				// A read registers the attribute with a null value.
 				object value = _attributeValues[attribute];
 				if (!_attributeValues.Contains(attribute)) 
 					_attributeValues.Add(attribute, null);
@@ -185,8 +186,7 @@ namespace Devart.Data.PostgreSql
 		/// </summary>
 		public void Clear()
 		{
-			// Clears values only; m_isDirty is left unchanged, so FormatText can still return the
-			// old cached text.
+			m_isDirty = true;
 			_attributeValues.Clear();
 		}
 
@@ -492,14 +492,14 @@ namespace Devart.Data.PostgreSql
 		#region Writing methods
 
 		/// <summary>
-		/// Counts how many times sym appears both at the front and, mirrored, at the back. The
-		/// mirror is taken as data[end - i], which is absolute only when index is 0.
+		/// Counts how many times sym appears both at the front and, mirrored, at the back, until
+		/// the two meet. The mirror is taken as data[end - i], which is absolute only when index is 0.
 		/// </summary>
 		private static int CountEnclosingChars(byte[] data, int index, int length, byte sym)
 		{
 			int end = index + length - 1;
 			int count = 0;
-			for (int i = index; i <= end; i++)
+			for (int i = index; i < end - i; i++)
 			{
 				if (data[i] != sym || data[end - i] != sym)
 					break;
