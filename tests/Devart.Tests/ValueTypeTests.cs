@@ -231,6 +231,7 @@ namespace Devart.Tests
                         parsed.Clear();
                         Assert.Equal("(,,,)", parsed.ToString());
                         Assert.Equal("", PgSqlRow.Parse(rowType, "(8,'\"\"')")["b"].ToString());
+                        Assert.False(rowType.Equals(null) || rowType.Equals("pair"));
                     }
                 }
             }
@@ -268,6 +269,45 @@ namespace Devart.Tests
                 r => r.GetPgSqlText(0), out serverText);
             Assert.Equal(text, serverText);
             Assert.Equal(text, got.Value);
+        }
+
+        [Fact]
+        public void RowTypeIsLoadedPerDatabase()
+        {
+            using (var connection = TestServer.Open("Pooling=false"))
+            {
+                TestServer.Scalar(connection, "DROP DATABASE IF EXISTS t_val_b");
+                TestServer.Scalar(connection, "DROP DATABASE IF EXISTS t_val_a");
+                TestServer.Scalar(connection, "CREATE DATABASE t_val_a");
+                using (var a = TestServer.Open("Pooling=false;Database=t_val_a"))
+                {
+                    TestServer.Scalar(a, "CREATE TYPE pair AS (a int)");
+                }
+                // A copy keeps the type's OID; the added attribute makes the two types differ.
+                TestServer.Scalar(connection, "CREATE DATABASE t_val_b TEMPLATE t_val_a");
+                try
+                {
+                    foreach (var db in new[] { "t_val_a", "t_val_b", "t_val_a" })
+                    {
+                        using (var other = TestServer.Open("Pooling=false;Database=" + db))
+                        {
+                            if (db == "t_val_b")
+                            {
+                                TestServer.Scalar(other, "ALTER TYPE pair ADD ATTRIBUTE b text");
+                            }
+                            using (var reader = new PgSqlCommand("SELECT CAST(NULL AS pair)", other).ExecuteReader())
+                            {
+                                Assert.Equal(db == "t_val_b" ? 2 : 1, reader.GetPgSqlRowType(0).Attributes.Count);
+                            }
+                        }
+                    }
+                }
+                finally
+                {
+                    TestServer.Scalar(connection, "DROP DATABASE t_val_b");
+                    TestServer.Scalar(connection, "DROP DATABASE t_val_a");
+                }
+            }
         }
 
         [Fact]

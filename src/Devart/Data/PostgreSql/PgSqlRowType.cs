@@ -14,8 +14,8 @@ namespace Devart.Data.PostgreSql
   public class PgSqlRowType
 	{
 		/// <summary>
-		/// Process-wide cache of row types keyed by type OID only, shared across every connection,
-		/// so two databases with the same OID share one entry.
+		/// Process-wide cache of row types keyed by type OID only, shared across every connection.
+		/// LoadRowType reuses an entry only for the server and database it was loaded from.
 		/// </summary>
 		private static Hashtable m_rowTypes = new Hashtable();
 		private PgSqlConnection m_connection;
@@ -90,22 +90,25 @@ namespace Devart.Data.PostgreSql
 		/// </summary>
 		internal static PgSqlRowType GetCachedRowTypeByName(string name)
 		{
-			IDictionaryEnumerator rowTypeEnum = m_rowTypes.GetEnumerator();
-			while (rowTypeEnum.MoveNext())
+			lock (m_rowTypes)
 			{
-				PgSqlRowType rowType = (PgSqlRowType)rowTypeEnum.Value;
-				if (String.Compare(rowType.Name, name, true) == 0)
-					return rowType;
-			}
+				IDictionaryEnumerator rowTypeEnum = m_rowTypes.GetEnumerator();
+				while (rowTypeEnum.MoveNext())
+				{
+					PgSqlRowType rowType = (PgSqlRowType)rowTypeEnum.Value;
+					if (String.Compare(rowType.Name, name, true) == 0)
+						return rowType;
+				}
 
-			rowTypeEnum.Reset();
-			while (rowTypeEnum.MoveNext())
-			{
-				PgSqlRowType rowType = (PgSqlRowType)rowTypeEnum.Value;
-				if (String.Compare(rowType.Name.ToLower(), name.ToLower(), true) == 0)
-					return rowType;
+				rowTypeEnum.Reset();
+				while (rowTypeEnum.MoveNext())
+				{
+					PgSqlRowType rowType = (PgSqlRowType)rowTypeEnum.Value;
+					if (String.Compare(rowType.Name.ToLower(), name.ToLower(), true) == 0)
+						return rowType;
+				}
+				return null;
 			}
-			return null;
 		}
 
     /// <summary>
@@ -117,7 +120,8 @@ namespace Devart.Data.PostgreSql
 			if (connection == null)
 				return null;
 			PgSqlRowType rowType = GetCachedRowTypeByOid(typeOid);
-			if (rowType != null)
+			if (rowType != null && rowType.Connection.Host == connection.Host &&
+				rowType.Connection.Port == connection.Port && rowType.Connection.Database == connection.Database)
 				return rowType;
 			// Registered OIDs are never treated as row types, so no server query is made for them.
 			if (OidTypeMapper.IsRegisteredType(typeOid))
@@ -219,10 +223,13 @@ namespace Devart.Data.PostgreSql
       dbType.SetTypeName(name);
       FillAttributes(dbType, dbTypeAttributes);
 
-      if (!m_rowTypes.Contains(typeOid))
-        m_rowTypes.Add(typeOid, dbType);
-      else
-        m_rowTypes[typeOid] = dbType;
+      lock (m_rowTypes)
+      {
+        if (!m_rowTypes.Contains(typeOid))
+          m_rowTypes.Add(typeOid, dbType);
+        else
+          m_rowTypes[typeOid] = dbType;
+      }
 
       return dbType;
 		}
@@ -290,10 +297,11 @@ namespace Devart.Data.PostgreSql
 		/// <returns>true if the value specified equals the current RowType object; otherwise, false. </returns>
 		public override bool Equals(object value)
 		{
-      // Throws InvalidCastException for a non-row value and NullReferenceException for null. With
-      // both connections set, the database, host and OID must all match; otherwise only the OIDs
-      // are compared.
-      PgSqlRowType rowType = (PgSqlRowType)value;
+      // Null and a non-row value are unequal. With both connections set, the database, host and
+      // OID must all match; otherwise only the OIDs are compared.
+      PgSqlRowType rowType = value as PgSqlRowType;
+      if (rowType == null)
+        return false;
       if (Connection != null && rowType.Connection != null)
       {
         if (Connection.Database == rowType.Connection.Database &&
