@@ -230,6 +230,11 @@ namespace Devart.Tests
                         var parsed = PgSqlRow.Parse(rowType, "(8,\"u, \"\"v\"\"\",1.5,)");
                         Assert.Equal("u, \"v\"", parsed["b"].ToString());
                         Assert.Equal(parsed.ToString(), PgSqlRow.Parse(rowType, parsed.ToString()).ToString());
+                        Assert.False(new PgSqlRow(rowType).Equals(parsed));
+                        parsed.Clear();
+                        Assert.Equal("(,,,)", parsed.ToString());
+                        Assert.Equal("", PgSqlRow.Parse(rowType, "(8,'\"\"')")["b"].ToString());
+                        Assert.False(rowType.Equals(null) || rowType.Equals("pair"));
                     }
                 }
             }
@@ -271,6 +276,70 @@ namespace Devart.Tests
                 r => r.GetPgSqlText(0), out serverText);
             Assert.Equal(text, serverText);
             Assert.Equal(text, got.Value);
+        }
+
+        [Fact]
+        public void RowTypeIsLoadedPerDatabase()
+        {
+            using (var connection = TestServer.Open("Pooling=false"))
+            {
+                TestServer.Scalar(connection, "DROP DATABASE IF EXISTS t_val_b");
+                TestServer.Scalar(connection, "DROP DATABASE IF EXISTS t_val_a");
+                TestServer.Scalar(connection, "CREATE DATABASE t_val_a");
+                using (var a = TestServer.Open("Pooling=false;Database=t_val_a"))
+                {
+                    TestServer.Scalar(a, "CREATE TYPE pair AS (a int)");
+                }
+                // A copy keeps the type's OID; the added attribute makes the two types differ.
+                TestServer.Scalar(connection, "CREATE DATABASE t_val_b TEMPLATE t_val_a");
+                try
+                {
+                    foreach (var db in new[] { "t_val_a", "t_val_b", "t_val_a" })
+                    {
+                        using (var other = TestServer.Open("Pooling=false;Database=" + db))
+                        {
+                            if (db == "t_val_b")
+                            {
+                                TestServer.Scalar(other, "ALTER TYPE pair ADD ATTRIBUTE b text");
+                            }
+                            using (var reader = new PgSqlCommand("SELECT CAST(NULL AS pair)", other).ExecuteReader())
+                            {
+                                Assert.Equal(db == "t_val_b" ? 2 : 1, reader.GetPgSqlRowType(0).Attributes.Count);
+                            }
+                        }
+                    }
+                }
+                finally
+                {
+                    TestServer.Scalar(connection, "DROP DATABASE t_val_b");
+                    TestServer.Scalar(connection, "DROP DATABASE t_val_a");
+                }
+            }
+        }
+
+        [Fact]
+        public void ValueTypeCorners()
+        {
+            var matrix = PgSqlArray.Parse("{{1,2,3},{4,5,6}}", PgSqlType.Int);
+            Assert.Throws<ArgumentOutOfRangeException>(() => matrix.GetValue(1, 4));
+            Assert.False(matrix.Equals(null));
+            Assert.Equal(PgSqlArray.Null.GetHashCode(), new PgSqlArray().GetHashCode());
+            Assert.Empty(PgSqlArray.Parse("{}", PgSqlType.Int).Cast<object>());
+
+            var box = new PgSqlBox(0, 0, 1, 1);
+            Assert.Equal(new PgSqlPoint(0, 0), box.LowerLeft);
+            Assert.Equal(new PgSqlPoint(1, 1), box.UpperRight);
+
+            var blob = new PgSqlBlob(new byte[] { 1, 2, 3 });
+            Assert.Equal(3, blob.Read(new byte[3], 0, 3));
+            Assert.False(blob.Equals(null));
+            blob.Write(new byte[] { 4 }, 0, 1);
+            Assert.Equal(new byte[] { 1, 2, 3, 4 }, blob.Value);
+
+            var xmlBlob = (PgSqlBlob)new System.Xml.Serialization.XmlSerializer(typeof(PgSqlBlob)).Deserialize(new System.IO.StringReader("<PgSqlBlob>AQID</PgSqlBlob>"));
+            Assert.Equal(new byte[] { 1, 2, 3 }, xmlBlob.Value);
+            var xmlText = (PgSqlText)new System.Xml.Serialization.XmlSerializer(typeof(PgSqlText)).Deserialize(new System.IO.StringReader("<PgSqlText>abc</PgSqlText>"));
+            Assert.Equal("abc", xmlText.Value);
         }
 
         public static IEnumerable<object[]> Numbers => BothPaths(
