@@ -322,6 +322,7 @@ namespace Devart.Tests
         {
             var matrix = PgSqlArray.Parse("{{1,2,3},{4,5,6}}", PgSqlType.Int);
             Assert.Throws<ArgumentOutOfRangeException>(() => matrix.GetValue(1, 4));
+            Assert.Throws<ArgumentOutOfRangeException>(() => matrix.GetLength(3));
             Assert.False(matrix.Equals(null));
             Assert.Equal(PgSqlArray.Null.GetHashCode(), new PgSqlArray().GetHashCode());
             Assert.Empty(PgSqlArray.Parse("{}", PgSqlType.Int).Cast<object>());

@@ -138,7 +138,7 @@ namespace Devart.Data.PostgreSql
     public int GetLength(int dimension)
     {
       if (dimension < 1 || dimension > rank)
-        new ArgumentOutOfRangeException("Index was outside the bounds of the array.");
+        throw new ArgumentOutOfRangeException("Index was outside the bounds of the array.");
 
       return dimensions[dimension - 1];
     }
@@ -146,7 +146,7 @@ namespace Devart.Data.PostgreSql
     public int GetLowerBound(int dimension)
     {
       if (dimension < 1 || dimension > rank)
-        new ArgumentOutOfRangeException("Index was outside the bounds of the array.");
+        throw new ArgumentOutOfRangeException("Index was outside the bounds of the array.");
 
       return leftBounds[dimension - 1];
     }
@@ -154,7 +154,7 @@ namespace Devart.Data.PostgreSql
     public int GetUpperBound(int dimension)
     {
       if (dimension < 1 || dimension > rank)
-        new ArgumentOutOfRangeException("Index was outside the bounds of the array.");
+        throw new ArgumentOutOfRangeException("Index was outside the bounds of the array.");
 
       return dimensions[dimension - 1];
     }
