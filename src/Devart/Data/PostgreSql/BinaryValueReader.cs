@@ -1053,7 +1053,7 @@ namespace Devart.Data.PostgreSql
         if (len > 0)
         {
           row[attribute] = PgSqlValueConverter.Create(connection, OidTypeMapper.GetSqlTypeForConnection(attribute.TypeOid, connection),
-            attribute.TypeOid, binaryFormat, pw, timeAsDouble).ReadValue(data, index, len);
+            attribute.TypeOid, binaryFormat, encoding, timeAsDouble).ReadValue(data, index, len);
           index += len;
         }
         else

@@ -9,7 +9,7 @@ namespace Devart.Data.PostgreSql
   using Devart.Common;
 
   //  Converts raw field values received from the server into .NET and provider-specific values.
-  internal class PgSqlValueConverter : w
+  internal class PgSqlValueConverter : FieldValueConverter
   {
     #region Data
 
@@ -138,7 +138,7 @@ namespace Devart.Data.PostgreSql
 
     #region Props
 
-    public bool IsUtf8() { return base.pw == Encoding.UTF8; }
+    public bool IsUtf8() { return base.encoding == Encoding.UTF8; }
     public bool IsBinary() { return binaryFormat; }
     public PgSqlType GetSqlType() { return sqlType; }
 
@@ -367,7 +367,7 @@ namespace Devart.Data.PostgreSql
       switch (sqlType)
       {
         case PgSqlType.ByteA:
-          return PgSqlConverter.UnescapeBytea(aVarBindI, anOffset, aLen, pw);
+          return PgSqlConverter.UnescapeBytea(aVarBindI, anOffset, aLen, encoding);
         default:
           return base.ReadBytes(aVarBindI, anOffset, aLen);
       }
@@ -454,7 +454,7 @@ namespace Devart.Data.PostgreSql
         case PgSqlType.VarChar:
           return this.ReadRowValue(aVarBindI, anOffset, aLen);
         default:
-          throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.h(), typeof(PgSqlRow)));
+          throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.GetSourceType(), typeof(PgSqlRow)));
       }
     }
 
@@ -472,7 +472,7 @@ namespace Devart.Data.PostgreSql
         case PgSqlType.VarChar:
           return PgSqlPath.Parse(this.ReadText(aVarBindI, anOffset, aLen));
         default:
-          throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.h(), typeof(PgSqlPath)));
+          throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.GetSourceType(), typeof(PgSqlPath)));
       }
     }
 
@@ -490,7 +490,7 @@ namespace Devart.Data.PostgreSql
         case PgSqlType.VarChar:
           return PgSqlLSeg.Parse(this.ReadText(aVarBindI, anOffset, aLen));
         default:
-          throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.h(), typeof(PgSqlLSeg)));
+          throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.GetSourceType(), typeof(PgSqlLSeg)));
       }
     }
 
@@ -507,7 +507,7 @@ namespace Devart.Data.PostgreSql
         case PgSqlType.Interval:
           return this.ReadIntervalValue(aVarBindI, anOffset, aLen);
         default:
-          throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.h(), typeof(PgSqlInterval)));
+          throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.GetSourceType(), typeof(PgSqlInterval)));
       }
     }
 
@@ -545,7 +545,7 @@ namespace Devart.Data.PostgreSql
         case PgSqlType.VarChar:
           return PgSqlCircle.Parse(this.ReadText(aVarBindI, anOffset, aLen));
         default:
-          throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.h(), typeof(PgSqlCircle)));
+          throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.GetSourceType(), typeof(PgSqlCircle)));
       }
     }
 
@@ -563,7 +563,7 @@ namespace Devart.Data.PostgreSql
         case PgSqlType.Box:
           return this.ParseBox(aVarBindI, anOffset, aLen);
         default:
-          throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.h(), typeof(PgSqlBox)));
+          throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.GetSourceType(), typeof(PgSqlBox)));
       }
     }
 
@@ -581,7 +581,7 @@ namespace Devart.Data.PostgreSql
         case PgSqlType.VarChar:
           return PgSqlPolygon.Parse(this.ReadText(aVarBindI, anOffset, aLen));
         default:
-          throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.h(), typeof(PgSqlPolygon)));
+          throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.GetSourceType(), typeof(PgSqlPolygon)));
       }
     }
 
@@ -599,7 +599,7 @@ namespace Devart.Data.PostgreSql
         case PgSqlType.VarChar:
           return PgSqlPoint.Parse(this.ReadText(aVarBindI, anOffset, aLen));
         default:
-          throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.h(), typeof(PgSqlPoint)));
+          throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.GetSourceType(), typeof(PgSqlPoint)));
       }
     }
 
@@ -643,7 +643,7 @@ namespace Devart.Data.PostgreSql
           string oidVector = this.ReadString(aVarBindI, anOffset, aLen);
           return ParseInt32Array(oidVector);
       }
-      throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.h(), typeof(Int32[])));
+      throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.GetSourceType(), typeof(Int32[])));
     }
 
     /// <summary>
@@ -664,7 +664,7 @@ namespace Devart.Data.PostgreSql
         case PgSqlType.VarBit:
           return this.ReadBits(aVarBindI, anOffset, aLen);
       }
-      throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.h(), typeof(BitArray)));
+      throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.GetSourceType(), typeof(BitArray)));
     }
 
     /// <summary>
@@ -687,7 +687,7 @@ namespace Devart.Data.PostgreSql
         case PgSqlType.Money:
           return this.ReadMoneyValue(aVarBindI, anOffset, aLen);
       }
-      throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.h(), typeof(double)));
+      throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.GetSourceType(), typeof(double)));
     }
 
     public virtual PgSqlArray ReadArray(Byte[] aVarBindI, Int32 anOffset, Int32 aLen)
@@ -704,7 +704,7 @@ namespace Devart.Data.PostgreSql
         case PgSqlType.Array:
           return this.ParseArray(aVarBindI, anOffset, aLen);
         default:
-          throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.h(), typeof(PgSqlArray)));
+          throw new InvalidOperationException(string.Format(ErrorMessages.GetString("ConvertFailed"), this.GetSourceType(), typeof(PgSqlArray)));
       }
     }
 
@@ -949,7 +949,7 @@ namespace Devart.Data.PostgreSql
 
     protected override String DecodeString(Byte[] aVarBindI, Int32 anOffset, Int32 aLen)
     {
-      return new string(pw.GetChars(aVarBindI, anOffset, aLen));
+      return new string(encoding.GetChars(aVarBindI, anOffset, aLen));
     }
 
     /// <summary>
@@ -1036,7 +1036,7 @@ namespace Devart.Data.PostgreSql
 
     protected override Byte[] ReadByteArray(Byte[] aVarBindI, Int32 anOffset, Int32 aLen)
     {
-      return PgSqlConverter.UnescapeBytea(aVarBindI, anOffset, aLen, pw);
+      return PgSqlConverter.UnescapeBytea(aVarBindI, anOffset, aLen, encoding);
     }
 
     /// <summary>
@@ -1050,7 +1050,7 @@ namespace Devart.Data.PostgreSql
       PgSqlRowType rowType = PgSqlRowType.GetCachedRowTypeByOid(typeOid);
       if (rowType == null)
         throw new PgSqlException(ErrorMessages.GetString("CannotConvert"));
-      return PgSqlRow.ParseRaw(rowType, aVarBindI, anOffset, aLen, pw, 0);
+      return PgSqlRow.ParseRaw(rowType, aVarBindI, anOffset, aLen, encoding, 0);
     }
 
     protected override Byte ReadByte(Byte[] aVarBindI, Int32 anOffset, Int32 aLen)
@@ -1060,12 +1060,12 @@ namespace Devart.Data.PostgreSql
 
     protected override double ReadFloat64(Byte[] aVarBindI, int anOffset, int aLen)
     {
-      return a6(aVarBindI, anOffset, aLen);
+      return ParseDouble(aVarBindI, anOffset, aLen);
     }
 
     protected override Single ReadSingle(Byte[] aVarBindI, Int32 anOffset, Int32 aLen)
     {
-      return be(aVarBindI, anOffset, aLen);
+      return ParseSingle(aVarBindI, anOffset, aLen);
     }
 
     protected override ulong ReadUInt64(Byte[] aVarBindI, Int32 anOffset, Int32 aLen)
@@ -1085,7 +1085,7 @@ namespace Devart.Data.PostgreSql
 
     protected override Int32 ReadInt32Value(Byte[] aVarBindI, Int32 anOffset, Int32 aLen)
     {
-      return a5(aVarBindI, anOffset, aLen);
+      return ParseInt32(aVarBindI, anOffset, aLen);
     }
 
     protected override UInt16 ReadUInt16(Byte[] aVarBindI, Int32 anOffset, Int32 aLen)
@@ -1103,7 +1103,7 @@ namespace Devart.Data.PostgreSql
     /// </summary>
     protected override Char ReadChar(Byte[] aVarBindI, Int32 anOffset, Int32 aLen)
     {
-      return pw.GetChars(aVarBindI, anOffset, aLen)[0];
+      return encoding.GetChars(aVarBindI, anOffset, aLen)[0];
     }
 
     /// <summary>
@@ -1113,7 +1113,7 @@ namespace Devart.Data.PostgreSql
     {
       if (aVarBindI == null)
         return null;
-      return base.pw.GetString(aVarBindI, anOffset, aLen);
+      return base.encoding.GetString(aVarBindI, anOffset, aLen);
     }
 
     /// <summary>

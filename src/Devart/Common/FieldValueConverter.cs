@@ -11,22 +11,22 @@ namespace Devart.Common
     /// through the raw reader of that type (the protected abstracts, which subclasses implement for
     /// their wire format), and the other readers convert from there.
     /// </summary>
-    internal abstract class w
+    internal abstract class FieldValueConverter
     {
         /// <summary>The character set of the field data.</summary>
-        protected Encoding pw;
+        protected Encoding encoding;
 
         private DbType sourceType;
 
         /// <summary>targetType is not kept: the subclass passes the source type again.</summary>
-        protected w(DbType sourceType, DbType targetType, Encoding encoding)
+        protected FieldValueConverter(DbType sourceType, DbType targetType, Encoding encoding)
         {
             this.sourceType = sourceType;
-            this.pw = encoding;
+            this.encoding = encoding;
         }
 
         /// <summary>The type of the field values this converter reads.</summary>
-        protected DbType h()
+        protected DbType GetSourceType()
         {
             return sourceType;
         }
@@ -209,19 +209,19 @@ namespace Devart.Common
         #region Text parsers
 
         /// <summary>Parses a decimal integer written as text, with an optional sign.</summary>
-        protected int a5(byte[] data, int offset, int length)
+        protected int ParseInt32(byte[] data, int offset, int length)
         {
             return int.Parse(ReadText(data, offset, length), NumberStyles.Integer, CultureInfo.InvariantCulture);
         }
 
         /// <summary>Parses a double written as text (also NaN, Infinity and -Infinity).</summary>
-        protected double a6(byte[] data, int offset, int length)
+        protected double ParseDouble(byte[] data, int offset, int length)
         {
             return double.Parse(ReadText(data, offset, length), NumberStyles.Float, CultureInfo.InvariantCulture);
         }
 
         /// <summary>Parses a float written as text (also NaN, Infinity and -Infinity).</summary>
-        protected float be(byte[] data, int offset, int length)
+        protected float ParseSingle(byte[] data, int offset, int length)
         {
             return float.Parse(ReadText(data, offset, length), NumberStyles.Float, CultureInfo.InvariantCulture);
         }
