@@ -12,7 +12,7 @@ namespace Devart.Data.PostgreSql
 
   /// <include file='Doc/Include/PgSqlCommand.xml' path='docs/class[@name="PgSqlCommand"]/*'/>
   [ToolboxItem(true)]
-  [Devart.Common.n("DbCommand_Description")]
+  [Devart.Common.LocalizedDescription("DbCommand_Description")]
   [DesignTimeVisibleAttribute(true)]
 #if !CLR2
   [System.Runtime.InteropServices.ComVisible(true)]
@@ -1215,7 +1215,7 @@ namespace Devart.Data.PostgreSql
     }
 
     /// <include file='Doc/Include/PgSqlCommand.xml' path='docs/property[@name="CommandText"]/*'/>
-    [Devart.Common.n("DbCommand_CommandText")]
+    [Devart.Common.LocalizedDescription("DbCommand_CommandText")]
     [RefreshProperties(RefreshProperties.Repaint)]
     [CategoryAttribute("Data")]
     [DefaultValue("")]
@@ -1240,7 +1240,7 @@ namespace Devart.Data.PostgreSql
     /// <include file='Doc/Include/PgSqlCommand.xml' path='docs/property[@name="CommandType"]/*'/>
     [DefaultValue(CommandType.Text)]
     [RefreshProperties(RefreshProperties.Repaint)]
-    [Devart.Common.n("DbCommand_CommandType")]
+    [Devart.Common.LocalizedDescription("DbCommand_CommandType")]
     [CategoryAttribute("Data")]
     public override CommandType CommandType
     {
@@ -1254,7 +1254,7 @@ namespace Devart.Data.PostgreSql
     }
 
     /// <include file='Doc/Include/PgSqlCommand.xml' path='docs/property[@name="Connection"]/*'/>
-    [Devart.Common.n("DbCommand_Connection")]
+    [Devart.Common.LocalizedDescription("DbCommand_Connection")]
     [CategoryAttribute("Behavior")]
     [MergableProperty(false)]
     public PgSqlConnection Connection
@@ -1286,7 +1286,7 @@ namespace Devart.Data.PostgreSql
       }
     }
 
-    [Devart.Common.n("DbCommand_Parameters")]
+    [Devart.Common.LocalizedDescription("DbCommand_Parameters")]
     [MergableProperty(false)]
     [CategoryAttribute("Data")]
     [DesignerSerializationVisibility(DesignerSerializationVisibility.Content)]
@@ -1324,7 +1324,7 @@ namespace Devart.Data.PostgreSql
     #endregion
 
     [RefreshProperties(RefreshProperties.Repaint)]
-    [Devart.Common.n("PgSqlCommand_FetchSize")]
+    [Devart.Common.LocalizedDescription("PgSqlCommand_FetchSize")]
     [DefaultValue(0)]
     [CategoryAttribute("Behavior")]
     public int FetchSize
@@ -1334,7 +1334,7 @@ namespace Devart.Data.PostgreSql
     }
 
     [CategoryAttribute("Behavior")]
-    [Devart.Common.n("PgSqlCommand_FetchAll")]
+    [Devart.Common.LocalizedDescription("PgSqlCommand_FetchAll")]
     [DefaultValue(true)]
     [RefreshProperties(RefreshProperties.Repaint)]
     public bool FetchAll
@@ -1354,7 +1354,7 @@ namespace Devart.Data.PostgreSql
     [CategoryAttribute("Behavior")]
     [RefreshProperties(RefreshProperties.Repaint)]
     [DefaultValue(false)]
-    [Devart.Common.n("PgSqlCommand_UnpreparedExecute")]
+    [Devart.Common.LocalizedDescription("PgSqlCommand_UnpreparedExecute")]
     public bool UnpreparedExecute
     {
       get { return unpreparedExecute; }

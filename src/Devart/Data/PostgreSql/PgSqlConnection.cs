@@ -11,7 +11,7 @@ namespace Devart.Data.PostgreSql
 	/// <summary>
 	/// Represents an open connection to a PostgreSQL database.
 	/// </summary>
-	[n("PgSqlConnection_Description")]
+	[LocalizedDescription("PgSqlConnection_Description")]
 	[ToolboxItem(true)]
 	[DesignTimeVisible(true)]
 	[System.Runtime.InteropServices.ComVisible(true)]
@@ -378,7 +378,7 @@ namespace Devart.Data.PostgreSql
 		[Category("Security")]
 		[RefreshProperties(RefreshProperties.Repaint)]
 		[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-		[n("DbConnection_User")]
+		[LocalizedDescription("DbConnection_User")]
 		public string UserId
 		{
 			// Each settings property reads from the parsed options, and falls back to a default
@@ -404,7 +404,7 @@ namespace Devart.Data.PostgreSql
 		[RefreshProperties(RefreshProperties.Repaint)]
 		[PasswordPropertyText(true)]
 		[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-		[n("DbConnection_Password")]
+		[LocalizedDescription("DbConnection_Password")]
 		public string Password
 		{
 			get { return (ConnectionOptions is PgSqlConnectionOptions) ? ((PgSqlConnectionOptions)ConnectionOptions).Password : ""; }
@@ -425,7 +425,7 @@ namespace Devart.Data.PostgreSql
 		[Category("Source")]
 		[RefreshProperties(RefreshProperties.Repaint)]
 		[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-		[n("DbConnectionString_Host")]
+		[LocalizedDescription("DbConnectionString_Host")]
 		public string Host
 		{
 			get { return (ConnectionOptions is PgSqlConnectionOptions) ? ((PgSqlConnectionOptions)ConnectionOptions).Host : ""; }
@@ -445,7 +445,7 @@ namespace Devart.Data.PostgreSql
 		/// </summary>
 		[Browsable(false)]
 		[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-		[n("DbConnection_DataSource")]
+		[LocalizedDescription("DbConnection_DataSource")]
 		public override string DataSource
 		{
 			get { return Host; }
@@ -459,7 +459,7 @@ namespace Devart.Data.PostgreSql
 		[RefreshProperties(RefreshProperties.Repaint)]
 		[MergableProperty(false)]
 		[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-		[n("DbConnectionString_Database")]
+		[LocalizedDescription("DbConnectionString_Database")]
 		[Browsable(true)]
 		public string Database
 		{
@@ -506,7 +506,7 @@ namespace Devart.Data.PostgreSql
 		[RefreshProperties(RefreshProperties.Repaint)]
 		[MergableProperty(false)]
 		[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-		[n("DbConnectionString_InitialSchema")]
+		[LocalizedDescription("DbConnectionString_InitialSchema")]
 		[Browsable(true)]
 		public string Schema
 		{
@@ -558,7 +558,7 @@ namespace Devart.Data.PostgreSql
 		[Category("Source")]
 		[RefreshProperties(RefreshProperties.Repaint)]
 		[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-		[n("DbConnectionString_Port")]
+		[LocalizedDescription("DbConnectionString_Port")]
 		public int Port
 		{
 			get { return (ConnectionOptions is PgSqlConnectionOptions) ? ((PgSqlConnectionOptions)ConnectionOptions).Port : 5432; }
@@ -592,7 +592,7 @@ namespace Devart.Data.PostgreSql
 		[Category("Initialization")]
 		[RefreshProperties(RefreshProperties.Repaint)]
 		[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-		[n("DbConnection_ConnectionTimeout")]
+		[LocalizedDescription("DbConnection_ConnectionTimeout")]
 		public new int ConnectionTimeout
 		{
 			get
@@ -615,7 +615,7 @@ namespace Devart.Data.PostgreSql
 		/// </summary>
 		[Browsable(true)]
 		[Category("Source")]
-		[n("DbConnectionString_ServerVersion")]
+		[LocalizedDescription("DbConnectionString_ServerVersion")]
 		public new string ServerVersion
 		{
 			get { return base.ServerVersion; }
@@ -639,7 +639,7 @@ namespace Devart.Data.PostgreSql
 		/// </remarks>
 		[DefaultValue(true)]
 		[Browsable(false)]
-		[n("DbConnectionString_AutoCommit")]
+		[LocalizedDescription("DbConnectionString_AutoCommit")]
 		[Obsolete("Only for PostgreSQL 7.3", false)]
 		public bool AutoCommit
 		{
@@ -675,7 +675,7 @@ namespace Devart.Data.PostgreSql
 		[DefaultValue(false)]
 		[Category("Initialization")]
 		[RefreshProperties(RefreshProperties.Repaint)]
-		[n("DbConnectionString_Unicode")]
+		[LocalizedDescription("DbConnectionString_Unicode")]
 		public bool Unicode
 		{
 			get
@@ -722,7 +722,7 @@ namespace Devart.Data.PostgreSql
 		[Category("Initialization")]
 		[RefreshProperties(RefreshProperties.Repaint)]
 		[MergableProperty(false)]
-		[n("DbConnectionString_CharSet")]
+		[LocalizedDescription("DbConnectionString_CharSet")]
 		public string Charset
 		{
 			get
@@ -770,7 +770,7 @@ namespace Devart.Data.PostgreSql
 		[DefaultValue("")]
 		[Category("Data")]
 		[RefreshProperties(RefreshProperties.Repaint)]
-		[n("DbConnectionString_ConnectionString")]
+		[LocalizedDescription("DbConnectionString_ConnectionString")]
 		public override string ConnectionString
 		{
 			get { return base.ConnectionString; }
@@ -785,7 +785,7 @@ namespace Devart.Data.PostgreSql
 		[Category("Initialization")]
 		[RefreshProperties(RefreshProperties.Repaint)]
 		[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-		[n("DbConnection_State")]
+		[LocalizedDescription("DbConnection_State")]
 		[Browsable(true)]
 		public new ConnectionState State
 		{
@@ -824,7 +824,7 @@ namespace Devart.Data.PostgreSql
 		/// <summary>
 		/// Occurs after a database server sends a message to client.
 		/// </summary>
-		[n("PgSqlConnection_InfoMessage")]
+		[LocalizedDescription("PgSqlConnection_InfoMessage")]
 		public event PgSqlInfoMessageEventHandler InfoMessage
 		{
 			add { Events.AddHandler(EventInfoMessage, value); }
@@ -834,7 +834,7 @@ namespace Devart.Data.PostgreSql
 		/// <summary>
 		/// Occurs when PostgreSQL returns a NOTICE_RESPONSE.
 		/// </summary>
-		[n("PgSqlConnection_Notification")]
+		[LocalizedDescription("PgSqlConnection_Notification")]
 		public event PgSqlNotificationEventHandler Notification
 		{
 			add { Events.AddHandler(EventNotification, value); }
@@ -844,7 +844,7 @@ namespace Devart.Data.PostgreSql
 		/// <summary>
 		/// Occurs after a PostgreSql server cannot complete an operation.
 		/// </summary>
-		[n("PgSqlConnection_Error")]
+		[LocalizedDescription("PgSqlConnection_Error")]
 		public event PgSqlErrorEventHandler Error
 		{
 			add { Events.AddHandler(EventError, value); }
@@ -891,7 +891,7 @@ namespace Devart.Data.PostgreSql
 		/// </summary>
 		[Category("Initialization")]
 		[RefreshProperties(RefreshProperties.Repaint)]
-		[n("PgSqlConnection_LocalFailover")]
+		[LocalizedDescription("PgSqlConnection_LocalFailover")]
 		[DefaultValue(false)]
 		public new bool LocalFailover
 		{
@@ -902,7 +902,7 @@ namespace Devart.Data.PostgreSql
 		/// <summary>
 		/// Occurs when the connection to the server is lost.
 		/// </summary>
-		[n("PgSqlConnection_ConnectionLost")]
+		[LocalizedDescription("PgSqlConnection_ConnectionLost")]
 		new public event ConnectionLostEventHandler ConnectionLost
 		{
 			add { base.ConnectionLost += value; }

@@ -4,7 +4,7 @@ using System.Collections;
 using System.Runtime.InteropServices;
 
 using ErrorMessages = Devart.Common.ErrorMessages;
-using LocalizedDescription = Devart.Common.n;
+using LocalizedDescription = Devart.Common.LocalizedDescriptionAttribute;
 
 namespace Devart.Data.PostgreSql
 {

@@ -7,9 +7,9 @@ namespace Devart.Common
   /// the description text.
   /// </summary>
   [AttributeUsage(AttributeTargets.Class | AttributeTargets.Property | AttributeTargets.Event)]
-  public class n : System.ComponentModel.DescriptionAttribute
+  public class LocalizedDescriptionAttribute : System.ComponentModel.DescriptionAttribute
   {
-    public n(string resourceKey)
+    public LocalizedDescriptionAttribute(string resourceKey)
       : base(resourceKey)
     {
     }
@@ -18,7 +18,7 @@ namespace Devart.Common
   /// <summary>
   /// The same description attribute under the name used on adapters and command builders.
   /// </summary>
-  public class ResourceKeyAttribute : n
+  public class ResourceKeyAttribute : LocalizedDescriptionAttribute
   {
     public ResourceKeyAttribute(string resourceKey)
       : base(resourceKey)
@@ -29,7 +29,7 @@ namespace Devart.Common
   /// <summary>
   /// The same description attribute under the name used on parameters.
   /// </summary>
-  public class DescriptionAttribute : n
+  public class DescriptionAttribute : LocalizedDescriptionAttribute
   {
     public DescriptionAttribute(string resourceKey)
       : base(resourceKey)
