@@ -11,7 +11,7 @@ namespace Devart.Common
     private ValueConverter() {
     }
 
-    internal static bool ToBoolean2(object value) {
+    internal static bool ToBoolean(object value) {
       Utils.CheckArgumentNull(value, "value");
 
       string strValue = value as string;
@@ -37,7 +37,7 @@ namespace Devart.Common
       }
     }
 
-    internal static int ToInt322(object value) {
+    internal static int ToInt32(object value) {
       Utils.CheckArgumentNull(value, "value");
 
       try {

@@ -205,7 +205,7 @@ namespace Devart.Common
     /// Exact "true", "yes", "false" or "no" are matched first, then the same words after trimming,
     /// so " yes " returns true. Any other string goes to bool.Parse.
     /// </summary>
-    internal static bool ToBoolean3(object value)
+    internal static bool ToBoolean(object value)
     {
       Utils.CheckArgumentNull(value, "value");
       
@@ -246,7 +246,7 @@ namespace Devart.Common
       }
     }
 
-    internal static int ToInt323(object value)
+    internal static int ToInt32(object value)
     {
       Utils.CheckArgumentNull(value, "value");
 

@@ -631,16 +631,16 @@ namespace Devart.Data.PostgreSql
           switch (GetIndex(keyword))
           {
             case Keyword.Pooling2:
-              Pooling = Devart.Common.ValueConverter.ToBoolean2(value);
+              Pooling = Devart.Common.ValueConverter.ToBoolean(value);
               return;
             case Keyword.MinPoolSize2:
-              MinPoolSize = Devart.Common.ValueConverter.ToInt322(value);
+              MinPoolSize = Devart.Common.ValueConverter.ToInt32(value);
               return;
             case Keyword.MaxPoolSize2:
-              MaxPoolSize = Devart.Common.ValueConverter.ToInt322(value);
+              MaxPoolSize = Devart.Common.ValueConverter.ToInt32(value);
               return;
             case Keyword.ConnectionLifetime2:
-              ConnectionLifetime = Devart.Common.ValueConverter.ToInt322(value);
+              ConnectionLifetime = Devart.Common.ValueConverter.ToInt32(value);
               return;
             case Keyword.UserId2:
               UserId = Devart.Common.ValueConverter.ToText(value);
@@ -655,19 +655,19 @@ namespace Devart.Data.PostgreSql
               Database = Devart.Common.ValueConverter.ToText(value);
               return;
             case Keyword.Port2:
-              Port = Devart.Common.ValueConverter.ToInt322(value);
+              Port = Devart.Common.ValueConverter.ToInt32(value);
               return;
             case Keyword.ConnectionTimeout2:
-              ConnectionTimeout = Devart.Common.ValueConverter.ToInt322(value);
+              ConnectionTimeout = Devart.Common.ValueConverter.ToInt32(value);
               return;
             case Keyword.DefaultCommandTimeout2:
-              DefaultCommandTimeout = Devart.Common.ValueConverter.ToInt322(value);
+              DefaultCommandTimeout = Devart.Common.ValueConverter.ToInt32(value);
               return;
             case Keyword.Charset2:
               Charset = Devart.Common.ValueConverter.ToText(value);
               return;
             case Keyword.Unicode2:
-              Unicode = Devart.Common.ValueConverter.ToBoolean2(value);
+              Unicode = Devart.Common.ValueConverter.ToBoolean(value);
               return;
             case Keyword.Protocol2:
               Protocol = ParseProtocol(value);
@@ -676,22 +676,22 @@ namespace Devart.Data.PostgreSql
               Schema = Devart.Common.ValueConverter.ToText(value);
               return;
             case Keyword.PersistSecurityInfo2:
-              PersistSecurityInfo = Devart.Common.ValueConverter.ToBoolean2(value);
+              PersistSecurityInfo = Devart.Common.ValueConverter.ToBoolean(value);
               return;
             case Keyword.IntegratedSecurity2:
-              IntegratedSecurity = Devart.Common.ValueConverter.ToBoolean2(value);
+              IntegratedSecurity = Devart.Common.ValueConverter.ToBoolean(value);
               return;
             case Keyword.Enlist2:
-              Enlist = Devart.Common.ValueConverter.ToBoolean2(value);
+              Enlist = Devart.Common.ValueConverter.ToBoolean(value);
               return;
             case Keyword.TransactionScopeLocal2:
-              TransactionScopeLocal = Devart.Common.ValueConverter.ToBoolean2(value);
+              TransactionScopeLocal = Devart.Common.ValueConverter.ToBoolean(value);
               return;
             case Keyword.UnpreparedExecute2:
-              UnpreparedExecute = Devart.Common.ValueConverter.ToBoolean2(value);
+              UnpreparedExecute = Devart.Common.ValueConverter.ToBoolean(value);
               return;
             case Keyword.ValidateConnection2:
-              ValidateConnection = Devart.Common.ValueConverter.ToBoolean2(value);
+              ValidateConnection = Devart.Common.ValueConverter.ToBoolean(value);
               return;
           }
           // This is reached only for a Keyword the switch does not handle.
