@@ -339,7 +339,7 @@ namespace Devart.Common
     public const int Outer = 2015;
     public const int Join = 2016;
     public const int Cross = 2017;
-    public const int ErrorMessages = 2018;
+    public const int Null = 2018;
     public const int Or = 2019;
     public const int And = 2020;
     public const int Into = 2021;
@@ -410,7 +410,7 @@ namespace Devart.Common
       KeywordCodes.Add("OUTER", Outer);
       KeywordCodes.Add("CROSS", Cross);
       KeywordCodes.Add("JOIN", Join);
-      KeywordCodes.Add("NULL", ErrorMessages);
+      KeywordCodes.Add("NULL", Null);
       KeywordCodes.Add("OR", Or);
       KeywordCodes.Add("ON", On);
       KeywordCodes.Add("AND", And);
