@@ -33,7 +33,7 @@ namespace Devart.Common
 			/// <summary>
 			/// A tag of 0 matches every entry. When NotifyItem returns false, the entry is cleared.
 			/// </summary>
-			public bool Notify2(int message, int tag, object connectionInternal, DbReferenceCollection parent)
+			public bool Notify(int message, int tag, object connectionInternal, DbReferenceCollection parent)
 			{
 				if (!IsAlive)
 					return true;
@@ -84,7 +84,7 @@ namespace Devart.Common
 
 		public IEnumerator GetEnumerator()
 		{
-			return new SeverityParser(_items);
+			return new WeakEntryEnumerator(_items);
 		}
 
 		#endregion
@@ -115,12 +115,12 @@ namespace Devart.Common
 			_items.Add(new WeakEntry(value, tag));
 		}
 
-		private sealed class SeverityParser : IEnumerator
+		private sealed class WeakEntryEnumerator : IEnumerator
 		{
 			private int _position = -1;
 			private readonly List<WeakEntry> _items;
 
-			internal SeverityParser(List<WeakEntry> items)
+			internal WeakEntryEnumerator(List<WeakEntry> items)
 			{
 				_items = items;
 				_position = -1;
@@ -161,10 +161,10 @@ namespace Devart.Common
 		{
 			for (int i = 0; i < _items.Count; i++)
 			{
-				// WeakEntry is a struct, so Notify2 changes only this copy. The copy is written
+				// WeakEntry is a struct, so Notify changes only this copy. The copy is written
 				// back only once the entry is no longer alive.
 				WeakEntry item = _items[i];
-				item.Notify2(message, tag, connectionInternal, this);
+				item.Notify(message, tag, connectionInternal, this);
 				if (!item.IsAlive)
 					_items[i] = item;
 			}
