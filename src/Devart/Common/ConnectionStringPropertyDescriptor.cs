@@ -12,7 +12,7 @@ namespace Devart.Common
     private Type m_componentType;
     private Type m_propType;
     private bool m_isReadOnly;
-    private bool m_addToHistory = false;
+    private bool m_notifyOnChange = false;
     private string m_attrDisplayName;
     public ConnectionStringPropertyDescriptor(
       string name, Type componentType, Type propertyType, bool isReadOnly, Attribute[] attributes)
@@ -66,8 +66,8 @@ namespace Devart.Common
 
     public override void SetValue(object component, object value)
     {
-      DbConnectionStringBuilder rgCsb = component as DbConnectionStringBuilder;
-      if (rgCsb == null)
+      DbConnectionStringBuilder csBuilder = component as DbConnectionStringBuilder;
+      if (csBuilder == null)
       {
         return;
       }
@@ -76,9 +76,9 @@ namespace Devart.Common
       {
         value = null;
       }
-      rgCsb[this.DisplayName] = value;
+      csBuilder[this.DisplayName] = value;
       if (this.ShouldNotify())
-        OnValueChanged(rgCsb);
+        OnValueChanged(csBuilder);
     }
 
     /// <summary>
@@ -110,12 +110,12 @@ namespace Devart.Common
 
     internal bool ShouldNotify()
     {
-      return m_addToHistory;
+      return m_notifyOnChange;
     }
 
     internal void SetNotifyOnChange(bool value)
     {
-      m_addToHistory = value;
+      m_notifyOnChange = value;
     }
 
     public override string DisplayName

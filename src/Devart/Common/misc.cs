@@ -431,11 +431,11 @@ namespace Devart.Common
       private System.Type componentType;
       private System.Type propertyType;
       private bool isReadOnly;
-      private bool refreshed;
-      public ConnectionStringPropertyDescriptor2(string propName, System.Type allowedOpts, System.Type propType, bool isReadOnly, Attribute[] attrs)
+      private bool persistOnChange;
+      public ConnectionStringPropertyDescriptor2(string propName, System.Type componentType, System.Type propType, bool isReadOnly, Attribute[] attrs)
         : base(propName, attrs)
       {
-        this.componentType = allowedOpts;
+        this.componentType = componentType;
         this.propertyType = propType;
         this.isReadOnly = isReadOnly;
         // The first DisplayNameAttribute in attrs replaces the base display name, and so sets the
@@ -529,13 +529,13 @@ namespace Devart.Common
       [System.Runtime.CompilerServices.SpecialName]
       internal bool GetPersistOnChange()
       {
-        return refreshed;
+        return persistOnChange;
       }
 
       [System.Runtime.CompilerServices.SpecialName]
       internal void SetPersistOnChange(bool value)
       {
-        refreshed = value;
+        persistOnChange = value;
       }
 
       string displayName;
