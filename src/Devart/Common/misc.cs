@@ -299,13 +299,10 @@ namespace Devart.Common
       this.posEndOnLine = peol;
     }
 
-    [System.Runtime.CompilerServices.SpecialName]
     public override int StartOffset { get { return posStartOnLine; } }
 
-    [System.Runtime.CompilerServices.SpecialName]
     public override int EndOffset { get { return posEndOnLine; } }
 
-    [System.Runtime.CompilerServices.SpecialName]
     public override int Length { get { return posEndOnLine - posStartOnLine; } }
   }
   #endregion PositionedToken
@@ -526,13 +523,11 @@ namespace Devart.Common
         get { return this.propertyType; }
       }
 
-      [System.Runtime.CompilerServices.SpecialName]
       internal bool GetPersistOnChange()
       {
         return persistOnChange;
       }
 
-      [System.Runtime.CompilerServices.SpecialName]
       internal void SetPersistOnChange(bool value)
       {
         persistOnChange = value;
