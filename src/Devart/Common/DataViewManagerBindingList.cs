@@ -177,8 +177,7 @@ namespace Devart.Common {
               localPropertyDescriptors.Add(internalDescriptorCollection[i]);
               continue;
             }
-            PropertyDescriptor descriptor = new DataViewManagerPropertyDescriptor(internalDescriptorCollection[i], 
-              (DbDataTable)ViewManager.DataSet.Tables[i]);
+            PropertyDescriptor descriptor = new DataViewManagerPropertyDescriptor(internalDescriptorCollection[i], dataTable);
             localPropertyDescriptors.Add(descriptor);
           }
         }

@@ -67,9 +67,7 @@ namespace Devart.Common
 
 		private Timer CreatePruningTimer()
 		{
-			TimerCallback timerCallback = new TimerCallback(PruneConnectionPoolGroups);
-			Timer timer = new Timer(timerCallback, null, PruningDueTime, PruningPeriod);
-			return timer;
+			return new Timer(new TimerCallback(PruneConnectionPoolGroups), null, PruningDueTime, PruningPeriod);
 		}
 
 		/// <summary>

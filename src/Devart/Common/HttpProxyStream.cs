@@ -31,15 +31,15 @@ namespace Devart.Common
 
       // Finalizers are suppressed for this object and its socket; they are released only by
       // CloseSocket or Dispose.
-      GC.SuppressFinalize((object)this);
-      GC.SuppressFinalize((object)tcpClient.Client);
+      GC.SuppressFinalize(this);
+      GC.SuppressFinalize(tcpClient.Client);
     }
 
     protected override void SetBlockingMode(bool reopening)
     {
       stream = Start(host, port);
 
-      GC.SuppressFinalize((object)stream);
+      GC.SuppressFinalize(stream);
     }
 
     private void Negotiate(byte[] data)

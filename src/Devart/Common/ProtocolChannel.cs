@@ -71,8 +71,7 @@ namespace Devart.Common
         // A closed channel fails through the handler, like any other read error.
         if (!IsOpen())
           throw new ChannelClosedException();
-        int num = ReadBuffered(buffer, offset, count);
-        return num;
+        return ReadBuffered(buffer, offset, count);
       }
       catch (Exception ex)
       {
