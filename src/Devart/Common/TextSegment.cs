@@ -23,12 +23,12 @@ internal class TextSegment
       _endPosition = endPosition;
   }
 
-  public TextSegment(TextSegment vr)
+  public TextSegment(TextSegment source)
   {
-    _reference = vr._reference;
-    _value = vr._value;
-    _startPosition = vr._startPosition;
-    _endPosition = vr._endPosition;
+    _reference = source._reference;
+    _value = source._value;
+    _startPosition = source._startPosition;
+    _endPosition = source._endPosition;
   }
 
   public string GetName() { return _reference; }
