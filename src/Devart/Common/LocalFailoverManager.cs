@@ -41,32 +41,31 @@ namespace Devart.Common {
         /// Returning this lets the call sit in a using block.
         /// </summary>
         public ILocalFailoverManager StartUse(bool forceReconnect) {
-            this.useCount = (this.useCount + 1);
-            if ((this.useCount <= 1)) {
+            this.useCount = this.useCount + 1;
+            if (this.useCount <= 1) {
                 this.forceReconnect = forceReconnect;
             }
             return this;
         }
         
         public RetryMode DoLocalFailoverEvent(object sender, ConnectionLostCause cause, RetryMode mode, System.Exception exception) {
-            if (((this.retryMode == RetryMode.Reexecute) 
-                        && (mode == RetryMode.Raise))) {
+            if (this.retryMode == RetryMode.Reexecute && mode == RetryMode.Raise) {
                 this.retryMode = RetryMode.Raise;
             }
             // Only the outermost use passes the loss to the connection. retryCount goes by
             // reference, so it builds up across calls until the last Dispose. Nested uses always
             // get Raise.
-            if ((this.useCount <= 1)) {
+            if (this.useCount <= 1) {
                 return this.connection.OnConnectionLost(sender, cause, mode, exception, ref this.retryCount, this.forceReconnect);
             }
             return RetryMode.Raise;
         }
         
         public void Dispose() {
-            this.useCount = (this.useCount - 1);
+            this.useCount = this.useCount - 1;
             // At zero, the mode, retry count and reconnect flag go back to their defaults for the
             // next use.
-            if ((this.useCount == 0)) {
+            if (this.useCount == 0) {
                 this.retryMode = RetryMode.Reexecute;
                 this.retryCount = 0;
                 this.forceReconnect = false;
