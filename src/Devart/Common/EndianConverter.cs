@@ -1,7 +1,5 @@
 using System.Text;
 
-using Devart.Common;
-
 namespace Devart.Common
 {
     /// <summary>

@@ -1,8 +1,4 @@
-using Devart.Data;
 using System;
-using System.ComponentModel.Design;
-using System.Data.Common;
-using System.Security.Cryptography;
 
 namespace Devart.Common
 {
