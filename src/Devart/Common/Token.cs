@@ -29,14 +29,14 @@ namespace Devart.Common
         private int id;
 
         /// <summary>
-        /// sl, el and lc (start line, end line, line count) are given by PositionedToken and not kept.
+        /// startLine, endLine and lineCount are given by PositionedToken and not kept.
         /// </summary>
-        public Token(TokenType type, object val, int sl, int el, int sp, int ep, int lc)
+        public Token(TokenType type, object val, int startLine, int endLine, int startPosition, int endPosition, int lineCount)
         {
             this.type = type;
             this.value = val;
-            this.startPosition = sp;
-            this.endPosition = ep;
+            this.startPosition = startPosition;
+            this.endPosition = endPosition;
         }
 
         public TokenType Type { get { return type; } }

@@ -289,14 +289,14 @@ namespace Devart.Common
     private readonly int posStartOnLine;
 
     /// <summary>
-    /// psol and peol replace the base offsets. Length is their difference, e.g. psol 4 and peol 10
-    /// give 6.
+    /// startColumn and endColumn replace the base offsets. Length is their difference, e.g.
+    /// startColumn 4 and endColumn 10 give 6.
     /// </summary>
-    public PositionedToken(TokenType type, object val, int sl, int el, int sp, int ep, int lc, int psol, int peol)
-      : base(type, val, sl, el, sp, ep, lc)
+    public PositionedToken(TokenType type, object val, int startLine, int endLine, int startPosition, int endPosition, int lineCount, int startColumn, int endColumn)
+      : base(type, val, startLine, endLine, startPosition, endPosition, lineCount)
     {
-      this.posStartOnLine = psol;
-      this.posEndOnLine = peol;
+      this.posStartOnLine = startColumn;
+      this.posEndOnLine = endColumn;
     }
 
     public override int StartOffset { get { return posStartOnLine; } }
