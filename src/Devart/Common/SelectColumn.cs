@@ -35,16 +35,15 @@ namespace Devart.Common
     /// </summary>
 
     internal SelectColumn(string database, string schema, string table, string name
-      , string alias, string expression, int index, int begin)
+      , string alias, string expression, int startPosition, int endPosition)
     {
       FDatabase = database;
       FSchema = schema;
       FTable = table;
       FName = name;
       FExpression = expression;
-      // index and begin go to StartPosition and EndPosition, in that order.
-      StartPosition = index;
-      EndPosition = begin;
+      StartPosition = startPosition;
+      EndPosition = endPosition;
       FAlias = alias;
     }
 

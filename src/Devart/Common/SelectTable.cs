@@ -16,20 +16,17 @@ namespace Devart.Common
       : this(database, schema, name, alias, null, -1, -1)
     { }
 
-    /// <summary>
-    /// index and begin go to StartPosition and EndPosition, in that order.
-    /// </summary>
     internal SelectTable(
       string database, string schema, string name, string alias, string subQuery
-      , int index, int begin)
+      , int startPosition, int endPosition)
     {
       FDatabase = database;
       FSchema = schema;
       FName = name;
       FAlias = alias;
       FSubQuery = subQuery;
-      StartPosition = index;
-      EndPosition = begin;
+      StartPosition = startPosition;
+      EndPosition = endPosition;
     }
 
     private string FDatabase;
