@@ -1,8 +1,4 @@
-using Devart.Data;
 using System;
-using System.ComponentModel.Design;
-using System.Data.Common;
-using System.Security.Cryptography;
 
 namespace Devart.Common
 {
@@ -11,7 +7,7 @@ namespace Devart.Common
     private ValueConverter() {
     }
 
-    internal static bool ToBoolean2(object value) {
+    internal static bool ToBoolean(object value) {
       Utils.CheckArgumentNull(value, "value");
 
       string strValue = value as string;
@@ -37,7 +33,7 @@ namespace Devart.Common
       }
     }
 
-    internal static int ToInt322(object value) {
+    internal static int ToInt32(object value) {
       Utils.CheckArgumentNull(value, "value");
 
       try {

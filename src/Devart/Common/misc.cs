@@ -205,7 +205,7 @@ namespace Devart.Common
     /// Exact "true", "yes", "false" or "no" are matched first, then the same words after trimming,
     /// so " yes " returns true. Any other string goes to bool.Parse.
     /// </summary>
-    internal static bool ToBoolean3(object value)
+    internal static bool ToBoolean(object value)
     {
       Utils.CheckArgumentNull(value, "value");
       
@@ -246,7 +246,7 @@ namespace Devart.Common
       }
     }
 
-    internal static int ToInt323(object value)
+    internal static int ToInt32(object value)
     {
       Utils.CheckArgumentNull(value, "value");
 
@@ -289,23 +289,20 @@ namespace Devart.Common
     private readonly int posStartOnLine;
 
     /// <summary>
-    /// psol and peol replace the base offsets. Length is their difference, e.g. psol 4 and peol 10
-    /// give 6.
+    /// startColumn and endColumn replace the base offsets. Length is their difference, e.g.
+    /// startColumn 4 and endColumn 10 give 6.
     /// </summary>
-    public PositionedToken(TokenType type, object val, int sl, int el, int sp, int ep, int lc, int psol, int peol)
-      : base(type, val, sl, el, sp, ep, lc)
+    public PositionedToken(TokenType type, object val, int startLine, int endLine, int startPosition, int endPosition, int lineCount, int startColumn, int endColumn)
+      : base(type, val, startLine, endLine, startPosition, endPosition, lineCount)
     {
-      this.posStartOnLine = psol;
-      this.posEndOnLine = peol;
+      this.posStartOnLine = startColumn;
+      this.posEndOnLine = endColumn;
     }
 
-    [System.Runtime.CompilerServices.SpecialName]
     public override int StartOffset { get { return posStartOnLine; } }
 
-    [System.Runtime.CompilerServices.SpecialName]
     public override int EndOffset { get { return posEndOnLine; } }
 
-    [System.Runtime.CompilerServices.SpecialName]
     public override int Length { get { return posEndOnLine - posStartOnLine; } }
   }
   #endregion PositionedToken
@@ -339,7 +336,7 @@ namespace Devart.Common
     public const int Outer = 2015;
     public const int Join = 2016;
     public const int Cross = 2017;
-    public const int ErrorMessages = 2018;
+    public const int Null = 2018;
     public const int Or = 2019;
     public const int And = 2020;
     public const int Into = 2021;
@@ -410,7 +407,7 @@ namespace Devart.Common
       KeywordCodes.Add("OUTER", Outer);
       KeywordCodes.Add("CROSS", Cross);
       KeywordCodes.Add("JOIN", Join);
-      KeywordCodes.Add("NULL", ErrorMessages);
+      KeywordCodes.Add("NULL", Null);
       KeywordCodes.Add("OR", Or);
       KeywordCodes.Add("ON", On);
       KeywordCodes.Add("AND", And);
@@ -431,11 +428,11 @@ namespace Devart.Common
       private System.Type componentType;
       private System.Type propertyType;
       private bool isReadOnly;
-      private bool refreshed;
-      public ConnectionStringPropertyDescriptor2(string propName, System.Type allowedOpts, System.Type propType, bool isReadOnly, Attribute[] attrs)
+      private bool persistOnChange;
+      public ConnectionStringPropertyDescriptor2(string propName, System.Type componentType, System.Type propType, bool isReadOnly, Attribute[] attrs)
         : base(propName, attrs)
       {
-        this.componentType = allowedOpts;
+        this.componentType = componentType;
         this.propertyType = propType;
         this.isReadOnly = isReadOnly;
         // The first DisplayNameAttribute in attrs replaces the base display name, and so sets the
@@ -526,16 +523,14 @@ namespace Devart.Common
         get { return this.propertyType; }
       }
 
-      [System.Runtime.CompilerServices.SpecialName]
       internal bool GetPersistOnChange()
       {
-        return refreshed;
+        return persistOnChange;
       }
 
-      [System.Runtime.CompilerServices.SpecialName]
       internal void SetPersistOnChange(bool value)
       {
-        refreshed = value;
+        persistOnChange = value;
       }
 
       string displayName;
