@@ -110,7 +110,7 @@ namespace Devart.Data.PostgreSql
 
       if (indices.Length == Rank)
       {
-        return GetSinglValue(indices);
+        return GetSingleValue(indices);
       }
       else
       {
@@ -325,7 +325,7 @@ namespace Devart.Data.PostgreSql
       List<string> vals = new List<string>();
       if (s != string.Empty)
       {
-        if (IsNeedQuts(pgSqlType) || NeedTwoBrackets(pgSqlType))
+        if (NeedsQuotes(pgSqlType) || NeedTwoBrackets(pgSqlType))
         {
           int i = 0;
           bool needComma = false;
@@ -377,7 +377,7 @@ namespace Devart.Data.PostgreSql
       }
     }
 
-    private static bool IsNeedQuts(PgSqlType pgSqlType)
+    private static bool NeedsQuotes(PgSqlType pgSqlType)
     {
       switch (pgSqlType)
       {
@@ -457,7 +457,7 @@ namespace Devart.Data.PostgreSql
     /// Turns 1-based indices into a row-major offset. Example: with dims {2,3} and index {2,1},
     /// size becomes 6/2 = 3, so ind = (2-1)*3 + 1 = 4, which reads elements[3].
     /// </summary>
-    private object GetSinglValue(int[] index)
+    private object GetSingleValue(int[] index)
     {
       int ind = 0;
       int size = elements.Length;
@@ -503,7 +503,7 @@ namespace Devart.Data.PostgreSql
     }
 
     /// <summary>
-    /// Uses the same row-major offset as GetSinglValue. The value is converted to the element type
+    /// Uses the same row-major offset as GetSingleValue. The value is converted to the element type
     /// before it is stored.
     /// </summary>
     private void SetElementValue(object value, int[] indices)

@@ -575,7 +575,7 @@ namespace Devart.Data.PostgreSql
         return;
 
       if (_memoryStream == null)
-        LoadCachedContentsfromBackend();
+        LoadCachedContentsFromBackend();
     }
 
     private void Reset()
@@ -585,7 +585,7 @@ namespace Devart.Data.PostgreSql
         _memoryStream.SetLength(0);
     }
 
-    private void LoadCachedContentsfromBackend()
+    private void LoadCachedContentsFromBackend()
     {
       int length = GetSize();
 

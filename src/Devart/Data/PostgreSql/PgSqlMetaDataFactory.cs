@@ -75,7 +75,7 @@ namespace Devart.Data.PostgreSql
         case "functions":
           return GetFunctionsCollection(connection, restrictions);
         case "aggregatefunctions":
-          return GetAggreagtesCollection(connection, restrictions);
+          return GetAggregatesCollection(connection, restrictions);
         case "arguments":
           return GetArgumentsCollection(connection, restrictions);
         case "sequences":
@@ -771,7 +771,7 @@ namespace Devart.Data.PostgreSql
       );
     }
 
-    private DataTable GetAggreagtesCollection(System.Data.Common.DbConnection connection, string[] restrictions)
+    private DataTable GetAggregatesCollection(System.Data.Common.DbConnection connection, string[] restrictions)
     {
       string query = "SELECT \r\n" +
       "        proname AS Function, \r\n" +

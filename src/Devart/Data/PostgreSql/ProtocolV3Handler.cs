@@ -839,7 +839,7 @@ namespace Devart.Data.PostgreSql
 
 		public void Unlink(int loOID)
 		{
-			connection.CallFunctionInt32(new int[] { loUnlickFunctionOID, loOID });
+			connection.CallFunctionInt32(new int[] { loUnlinkFunctionOID, loOID });
 		}
 
 		#region Private Members
@@ -885,7 +885,7 @@ namespace Devart.Data.PostgreSql
 							loCloseFunctionOID = rdr.GetInt32(1);
 							break;
 						case "lo_unlink":
-							loUnlickFunctionOID = rdr.GetInt32(1);
+							loUnlinkFunctionOID = rdr.GetInt32(1);
 							break;
 					}
 				}
@@ -899,7 +899,7 @@ namespace Devart.Data.PostgreSql
 		private int loReadFunctionOID;
 		private int loWriteFunctionOID;
 		private int loCloseFunctionOID;
-		private int loUnlickFunctionOID;
+		private int loUnlinkFunctionOID;
 		#endregion
     }
 	#endregion
