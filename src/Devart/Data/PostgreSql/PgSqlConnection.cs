@@ -34,7 +34,7 @@ namespace Devart.Data.PostgreSql
 		/// Initializes a new instance of the <see cref="PgSqlConnection"/> object.
 		/// </summary>
 		public PgSqlConnection()
-			: base((DbConnectionFactory)PgSqlConnectionFactory.Instance2)
+			: base((DbConnectionFactory)PgSqlConnectionFactory.Instance)
 		{
 		}
 
@@ -106,7 +106,7 @@ namespace Devart.Data.PostgreSql
 		/// </summary>
 		public static void ClearAllPools()
 		{
-			PgSqlConnectionFactory.Instance2.ClearAllPools();
+			PgSqlConnectionFactory.Instance.ClearAllPools();
 		}
 
 		/// <summary>
@@ -115,7 +115,7 @@ namespace Devart.Data.PostgreSql
 		/// <param name="connection">Connection to be referenced to connection pool.</param>
 		public static void ClearPool(PgSqlConnection connection)
 		{
-			PgSqlConnectionFactory.Instance2.ClearPool((DbConnectionBase)connection);
+			PgSqlConnectionFactory.Instance.ClearPool((DbConnectionBase)connection);
 		}
 
 		private void SetAutocommit()

@@ -24,7 +24,7 @@ namespace Devart.Data.PostgreSql
     /// Set once by the static constructor; the private constructor stops any other instance from
     /// being created.
     /// </summary>
-    public static PgSqlConnectionFactory Instance2;
+    public static PgSqlConnectionFactory Instance;
 
     private PgSqlConnectionFactory()
     {
@@ -32,7 +32,7 @@ namespace Devart.Data.PostgreSql
 
     static PgSqlConnectionFactory()
     {
-      PgSqlConnectionFactory.Instance2 = new PgSqlConnectionFactory();
+      PgSqlConnectionFactory.Instance = new PgSqlConnectionFactory();
     }
 
     public override DbProviderFactory ProviderFactory
