@@ -26,7 +26,7 @@ namespace Devart.Data.PostgreSql
 		private int m_totalLength;
 		private PgSqlAttribute m_leadingAttribute;
 		private PgSqlType m_dbType;
-		private bool m_isunnamed = false;
+		private bool m_isArrayType = false;
 		private bool m_isTextFormat = false;
 
 		#region Internal methods
@@ -66,7 +66,7 @@ namespace Devart.Data.PostgreSql
 	
 		internal void SetIsArrayType(bool value)
 		{
-			m_isunnamed = value;
+			m_isArrayType = value;
 		}
 
 		internal void SetTypeOid(int value)
