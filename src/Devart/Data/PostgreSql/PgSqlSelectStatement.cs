@@ -213,7 +213,7 @@ namespace Devart.Data.PostgreSql
     /// Regenerates the whole text from the parts, so the original formatting and comments are lost.
     /// Items are joined by commas.
     /// </summary>
-    private void BuildQuery_Old()
+    private void RegenerateQuery()
     {
       StringBuilder Result = new StringBuilder();
       Result.Append("SELECT ");
@@ -300,7 +300,7 @@ namespace Devart.Data.PostgreSql
       if (this.Columns.CollectionNode.Node.Binded)
         this.BuildQuery();
       else
-        this.BuildQuery_Old();
+        this.RegenerateQuery();
       return true;
     }
 
