@@ -293,12 +293,9 @@ internal sealed class PgSqlStream {
 
 	#region Properties
 
-	public bool get_IsBuffered() {
-		return isBuffered;
-	}
-
-	public void set_IsBuffered(bool value) {
-		isBuffered = value;
+	public bool IsBuffered {
+		get { return isBuffered; }
+		set { isBuffered = value; }
 	}
 
 	public Encoding Encoding {
