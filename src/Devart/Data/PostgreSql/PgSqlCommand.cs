@@ -168,7 +168,7 @@ namespace Devart.Data.PostgreSql
       int positionalParametersCount = 0;
       string paramName = "";
       int createdParamIndex = 0;
-      // A text of several statements runs as a simple Query (ResultSet.BinaryMode) and takes literals.
+      // A text of several statements runs as a simple Query (ResultSet.SetSimpleQuery) and takes literals.
       bool severalStatements = replaceParameters && ResultSet.HasSeveralStatements(sqlStatement);
       while (index < textLength)
       {
@@ -892,10 +892,10 @@ namespace Devart.Data.PostgreSql
       }
 
       ResultSet stmt = new ResultSet(innerConnection.Protocol, UpdateSQLForPaging(Sql, startRecord, maxRecords, CommandBehavior.Default), fetchAll);
-      stmt.BinaryMode(UnpreparedExecute);
+      stmt.SetSimpleQuery(UnpreparedExecute);
       stmt.IsReady = implicitPrepare;
       innerConnection.Protocol.SetCommandTimeout(CommandTimeout);
-      if (!stmt.UseExtendedProtocol())
+      if (!stmt.UseSimpleQuery())
       {
         try
         {
@@ -1032,7 +1032,7 @@ namespace Devart.Data.PostgreSql
       ResultSet pgStmt = (ResultSet)stmt;
       try
       {
-        if (pgStmt.UseExtendedProtocol())
+        if (pgStmt.UseSimpleQuery())
           pgStmt.CommandText = RewriteParameterMarkers(UpdateSQLForPaging(Sql, startRecord, maxRecords, behavior), true);
         else
           pgStmt.BinaryValues = CreateParamBufs(innerConnection.ServerVersionNormalized, innerConnection.Session.Encoding, parameterGL, innerConnection.IntegerDatetimes);

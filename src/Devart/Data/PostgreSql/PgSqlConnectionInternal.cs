@@ -292,9 +292,9 @@ namespace Devart.Data.PostgreSql
             session.Encoding = encoding;
         }
 
-        internal int CallFunction(int functionId, byte[][] arguments, int[] argumentLengths, int[] argumentFormats, byte[] result, int resultOffset)
+        internal int CallFunction(int functionId, byte[][] arguments, int[] argumentOffsets, int[] argumentLengths, byte[] result, int resultOffset)
         {
-            return this.Protocol.ReadRowsInto(functionId, arguments, argumentLengths, argumentFormats, result, resultOffset);
+            return this.Protocol.CallFunction(functionId, arguments, argumentOffsets, argumentLengths, result, resultOffset);
         }
 
         /// <summary>

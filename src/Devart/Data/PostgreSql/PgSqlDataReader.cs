@@ -107,7 +107,7 @@ namespace Devart.Data.PostgreSql
 		{
 			try
 			{
-				if (!resultSet.UseExtendedProtocol())
+				if (!resultSet.UseSimpleQuery())
 				{
 					fetchCount = 0;
 
@@ -1369,7 +1369,7 @@ namespace Devart.Data.PostgreSql
 
 			// With the extended protocol the raw value is decoded first, so offsets and lengths
 			// refer to the decoded bytes.
-			if (resultSet.UseExtendedProtocol())
+			if (resultSet.UseSimpleQuery())
 			{
 				byte[] actual = conversions[ordinal].ReadBytes(buf, actualOffset, actualLength);
 				int realLen = actual.Length;

@@ -25,22 +25,22 @@ namespace Devart.Data.PostgreSql
             }
         }
 
-        public override void ExecuteQuery2(ResultSet result)
+        public override void PrepareStatement(ResultSet result)
         {
             throw new NotSupportedException("Supported in 3.0 protocol only");
         }
 
-        public override void FetchCursor(ResultSet result)
+        public override void UnprepareStatement(ResultSet result)
         {
             throw new NotSupportedException("Supported in 3.0 protocol only");
         }
 
-        public override void Parse(ResultSet result)
+        public override void FetchNext(ResultSet result)
         {
             throw new NotSupportedException("Supported in 3.0 protocol only");
         }
 
-        public override void Describe(ResultSet result)
+        public override void ExecutePrepared(ResultSet result)
         {
             throw new NotSupportedException("Supported in 3.0 protocol only");
         }
@@ -73,7 +73,7 @@ namespace Devart.Data.PostgreSql
         /// Fast-path function call: 'F', a filler string, the function id, the argument count, then
         /// for each argument its length and bytes, with -1 for null.
         /// </summary>
-        internal override int ReadRowsInto(int functionId, byte[][] arguments, int[] argumentOffset, int[] argumentLenght, byte[] rawbuf, int offset)
+        internal override int CallFunction(int functionId, byte[][] arguments, int[] argumentOffset, int[] argumentLength, byte[] rawbuf, int offset)
         {
             // This total is computed but never written, because the v2 fast-path message has no
             // length prefix.
@@ -86,8 +86,8 @@ namespace Devart.Data.PostgreSql
                 else
                 {
                     int paramLength = arguments[i].Length;
-                    if (argumentLenght != null)
-                        paramLength = argumentLenght[i];
+                    if (argumentLength != null)
+                        paramLength = argumentLength[i];
                     length += 4 + paramLength;
                 }
             }
@@ -109,8 +109,8 @@ namespace Devart.Data.PostgreSql
 
                     if (argumentOffset != null)
                         offset2 = argumentOffset[i];
-                    if (argumentLenght != null)
-                        paramLength = argumentLenght[i];
+                    if (argumentLength != null)
+                        paramLength = argumentLength[i];
 
                     Stream.Send(paramLength);
                     Stream.Send(arguments[i], offset2, paramLength);

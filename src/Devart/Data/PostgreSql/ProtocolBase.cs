@@ -92,26 +92,26 @@ namespace Devart.Data.PostgreSql
 		/// True when the current result runs as a simple Query with the parameters inlined; false
 		/// when it uses Parse, Bind and Execute.
 		/// </summary>
-		public bool IsExtendedProtocol
+		public bool IsSimpleQuery
 		{
-			get { return currentResult != null && currentResult.UseExtendedProtocol(); }
+			get { return currentResult != null && currentResult.UseSimpleQuery(); }
 		}
 
 		#endregion
 
 		#region Abstract members
 
-		public abstract void ExecuteQuery2(ResultSet result);
+		public abstract void PrepareStatement(ResultSet result);
 
-		public abstract void FetchCursor(ResultSet result);
+		public abstract void UnprepareStatement(ResultSet result);
 
-		public abstract void Parse(ResultSet result);
+		public abstract void FetchNext(ResultSet result);
 
-		public abstract void Describe(ResultSet result);
+		public abstract void ExecutePrepared(ResultSet result);
 
 		public abstract bool ProcessResponse(bool async, bool throwError);
 
-		internal abstract int ReadRowsInto(int functionId, byte[][] arguments, int[] offsets, int[] lengths, byte[] result, int resultOffset);
+		internal abstract int CallFunction(int functionId, byte[][] arguments, int[] offsets, int[] lengths, byte[] result, int resultOffset);
 
 		protected abstract void SendPassword(string password);
 
@@ -422,7 +422,7 @@ namespace Devart.Data.PostgreSql
 		private void EndFailedExchange()
 		{
 			if (Version == ProtocolVersion.Ver30 && state == PgSqlStage.Stage8 && currentResult != null
-				&& !IsExtendedProtocol && !currentResult.Prefetch)
+				&& !IsSimpleQuery && !currentResult.Prefetch)
 			{
 				ProcessResponse(true, true);
 				return;

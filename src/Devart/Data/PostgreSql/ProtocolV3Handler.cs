@@ -32,7 +32,7 @@ namespace Devart.Data.PostgreSql
 		/// statement is closed before the exception leaves, so a retry can parse the same name
 		/// again.
 		/// </summary>
-		public override void ExecuteQuery2(ResultSet command)
+		public override void PrepareStatement(ResultSet command)
 		{
 			SetState(PgSqlStage.Stage6, command);
             try
@@ -51,11 +51,11 @@ namespace Devart.Data.PostgreSql
 		/// <summary>
 		/// Errors while closing the statement are swallowed, so this call never throws.
 		/// </summary>
-		public override void FetchCursor(ResultSet command)
+		public override void UnprepareStatement(ResultSet command)
 		{
 			try
 			{
-				if (!IsExtendedProtocol)
+				if (!IsSimpleQuery)
 				{
 					ReleaseStatement(command);
 				}
@@ -67,7 +67,7 @@ namespace Devart.Data.PostgreSql
 		/// Runs the portal again to fetch the next batch. A FetchedCount of 0 asks for 100 rows per
 		/// Execute.
 		/// </summary>
-		public override void Parse(ResultSet command)
+		public override void FetchNext(ResultSet command)
 		{
 			SetState(PgSqlStage.Stage8, command);
 			
@@ -94,7 +94,7 @@ namespace Devart.Data.PostgreSql
 			}
 		}
 
-		public override void Describe(ResultSet command) 
+		public override void ExecutePrepared(ResultSet command) 
 		{
 			SetState(PgSqlStage.Stage8, command);
 			
@@ -180,7 +180,7 @@ namespace Devart.Data.PostgreSql
 
 			// The simple protocol keeps no named statement after execution, so it is closed at
 			// once. Errors are ignored.
-			if (!IsExtendedProtocol)
+			if (!IsSimpleQuery)
 			{
 				try
 				{
@@ -212,10 +212,10 @@ namespace Devart.Data.PostgreSql
 		/// Each argument is length-prefixed; a null argument is sent as length -1. The last short
 		/// asks for the result in format 1.
 		/// </summary>
-		internal override int ReadRowsInto(int portal, byte[][] buf, int[] offset, int[] len, byte[] serverCursorBuffer, int serverCursorOffset)
+		internal override int CallFunction(int functionId, byte[][] buf, int[] offset, int[] len, byte[] result, int resultOffset)
 		{
 			HandleMessageType('F');
-			Stream.Send(portal);
+			Stream.Send(functionId);
 			Stream.SendShort(1);
 			Stream.SendShort(1);
 			Stream.SendShort((short)buf.Length);
@@ -246,11 +246,11 @@ namespace Devart.Data.PostgreSql
 			FlushAndProcess();
 
 			// Skips one int, then reads the result length. Exactly that many bytes go into
-			// serverCursorBuffer.
+			// result.
 			Stream.RecvInt();
 			int msgLengthSrv = Stream.RecvInt();
 
-			Stream.RecvBytes(serverCursorBuffer, serverCursorOffset, msgLengthSrv);
+			Stream.RecvBytes(result, resultOffset, msgLengthSrv);
 
 			Sync(true);
 			
@@ -356,7 +356,7 @@ namespace Devart.Data.PostgreSql
 				case 'C':
 				{
 					bool b = base.HandleMessage(msg, throwError, wantUnknown);
-					if (IsExtendedProtocol)
+					if (IsSimpleQuery)
 						return b;
 					// Under the simple protocol without prefetch, CommandComplete resets the state
 					// and returns false to stop reading.
@@ -384,7 +384,7 @@ namespace Devart.Data.PostgreSql
 				// PortalSuspended
 				case 's':
 				{
-					if (IsExtendedProtocol)
+					if (IsSimpleQuery)
 						return base.HandleMessage(msg, throwError, wantUnknown);
 					// Under the simple protocol, PortalSuspended is passed to the base handler but
 					// still returns false to stop reading.
@@ -485,7 +485,7 @@ namespace Devart.Data.PostgreSql
 				
 				// The simple protocol sets Flags to 0 for plain types and 1 otherwise.
 				// SendFormatCodes later uses these Flags as format codes.
-				if (!IsExtendedProtocol)
+				if (!IsSimpleQuery)
 					field.Flags = (short)(OidTypeMapper.IsPlainType(field.TypeOid) ? 0 : 1);
 			
 				CurrentResult.Fields[i] = field;
@@ -662,7 +662,7 @@ namespace Devart.Data.PostgreSql
 				else
 					CurrentResult.SecondaryFields[n].TypeOid = (int)OidTypeMapper.ResolveSqlType(typeId, true);
 
-				if (!IsExtendedProtocol)
+				if (!IsSimpleQuery)
 					CurrentResult.SecondaryFields[n].Flags = (short)(OidTypeMapper.IsPlainType(CurrentResult.SecondaryFields[n].TypeOid) ? 0 : 1);
 			}
 		}

@@ -14,8 +14,8 @@ namespace Devart.Data.PostgreSql
 	/// of a multi-statement query, rows affected and the OID of an inserted row.
 	/// </summary>
 	/// <remarks>
-	/// The mode flag is set by BinaryMode and read by UseExtendedProtocol (and by the protocol as
-	/// IsExtendedProtocol). Despite the names, true means the simple Query message: literals are
+	/// The mode flag is set by SetSimpleQuery and read by UseSimpleQuery (and by the protocol as
+	/// IsSimpleQuery). True means the simple Query message: literals are
 	/// inlined, values come back as text, the whole reply is buffered and several statements may
 	/// run in one text. False means Parse/Bind/Execute on the named statement "PRSTMT"+CursorName
 	/// and portal "PORTAL"+CursorName, with binary values and batches of FetchedCount rows.
@@ -225,7 +225,7 @@ namespace Devart.Data.PostgreSql
 
 			// Only a statement that described rows gives a result set (the reader maps result set
 			// i to the i-th SELECT of the text).
-			if (!UseExtendedProtocol() || !described)
+			if (!UseSimpleQuery() || !described)
 				return;
 
 			results.Add(Current());
@@ -246,7 +246,7 @@ namespace Devart.Data.PostgreSql
 		/// several statements always runs as a simple Query, since one named statement holds only
 		/// one; each statement then gives its own result set.
 		/// </summary>
-		public void BinaryMode(bool value)
+		public void SetSimpleQuery(bool value)
 		{
 			simpleQuery = value || HasSeveralStatements(commandText);
 		}
@@ -274,7 +274,7 @@ namespace Devart.Data.PostgreSql
 		/// <summary>
 		/// True when the statement runs as a simple Query (see the class remarks).
 		/// </summary>
-		public bool UseExtendedProtocol()
+		public bool UseSimpleQuery()
 		{
 			return simpleQuery || protocol.Version == ProtocolVersion.Ver20;
 		}
@@ -285,7 +285,7 @@ namespace Devart.Data.PostgreSql
 		public void AssignCursorName()
 		{
 			CursorName = Interlocked.Increment(ref cursorCounter).ToString();
-			protocol.ExecuteQuery2(this);
+			protocol.PrepareStatement(this);
 		}
 
 		public ColumnInfo[] ExtraFields()
@@ -305,7 +305,7 @@ namespace Devart.Data.PostgreSql
 			insertedId = 0;
 			cursorStatements = null;
 
-			if (UseExtendedProtocol())
+			if (UseSimpleQuery())
 			{
 				fields = null;
 				columnCount = 0;
@@ -319,7 +319,7 @@ namespace Devart.Data.PostgreSql
 			{
 				rows = new ArrayList();
 				pendingFetch = !prefetch;
-				protocol.Describe(this);
+				protocol.ExecutePrepared(this);
 			}
 		}
 
@@ -329,10 +329,10 @@ namespace Devart.Data.PostgreSql
 		public bool FetchNext()
 		{
 			rows = new ArrayList();
-			if (UseExtendedProtocol() || !pendingFetch)
+			if (UseSimpleQuery() || !pendingFetch)
 				return false;
 
-			protocol.Parse(this);
+			protocol.FetchNext(this);
 			return rows.Count > 0;
 		}
 
@@ -462,8 +462,8 @@ namespace Devart.Data.PostgreSql
 		/// </summary>
 		public void ReleaseResources()
 		{
-			if (!UseExtendedProtocol() && !string.IsNullOrEmpty(CursorName))
-				protocol.FetchCursor(this);
+			if (!UseSimpleQuery() && !string.IsNullOrEmpty(CursorName))
+				protocol.UnprepareStatement(this);
 			pendingFetch = false;
 		}
 
@@ -481,7 +481,7 @@ namespace Devart.Data.PostgreSql
 
 		private void FinishPending()
 		{
-			if (UseExtendedProtocol())
+			if (UseSimpleQuery())
 				return;
 
 			if (isReady)
