@@ -172,8 +172,8 @@ namespace Devart.Data.PostgreSql
 		{
 			try
 			{
-				HandleMessageType('X');
-				OnStartup();
+				BeginMessage('X');
+				EndMessage();
 				FlushStream();
 			}
 			finally
@@ -329,7 +329,7 @@ namespace Devart.Data.PostgreSql
 		/// <summary>
 		/// Writes the type byte of a message. Version 3 adds the length word.
 		/// </summary>
-		protected virtual void HandleMessageType(char type)
+		protected virtual void BeginMessage(char type)
 		{
 			stream.Send(type);
 		}
@@ -337,7 +337,7 @@ namespace Devart.Data.PostgreSql
 		/// <summary>
 		/// Ends a message. Version 3 writes its length here.
 		/// </summary>
-		protected virtual void OnStartup()
+		protected virtual void EndMessage()
 		{
 		}
 

@@ -167,7 +167,7 @@ namespace Devart.Data.PostgreSql
 		/// </summary>
 		public void SendSync(bool async)
 		{
-			SendSyncComplete();
+			SendSyncMessage();
 			FlushStream();
 			
 			if (async)
@@ -214,7 +214,7 @@ namespace Devart.Data.PostgreSql
 		/// </summary>
 		internal override int CallFunction(int functionId, byte[][] buf, int[] offset, int[] len, byte[] result, int resultOffset)
 		{
-			HandleMessageType('F');
+			BeginMessage('F');
 			Stream.Send(functionId);
 			Stream.SendShort(1);
 			Stream.SendShort(1);
@@ -242,7 +242,7 @@ namespace Devart.Data.PostgreSql
 			}
 
 			Stream.SendShort(1);
-			OnStartup();
+			EndMessage();
 			FlushAndProcess();
 
 			// Skips one int, then reads the result length. Exactly that many bytes go into
@@ -259,10 +259,10 @@ namespace Devart.Data.PostgreSql
 		
 		protected override void SendPassword(string password)
 		{
-			HandleMessageType('p');
+			BeginMessage('p');
 
 			Stream.Send(password);
-			OnStartup();
+			EndMessage();
 
             FlushStream();
 		}
@@ -275,10 +275,10 @@ namespace Devart.Data.PostgreSql
 			byte[] salt = new byte[2];
 			salt[0] = (byte)Stream.RecvByteStrict();
 			salt[1] = (byte)Stream.RecvByteStrict();
-			HandleMessageType('p');
+			BeginMessage('p');
 
 			Stream.Send(Md5PasswordHasher.Crypt(System.Text.Encoding.ASCII.GetString(salt, 0, 2), password));
-			OnStartup();
+			EndMessage();
 
 			FlushStream();
 		}
@@ -303,21 +303,21 @@ namespace Devart.Data.PostgreSql
 		
 		protected override void SendGssToken(byte[] data)
 		{
-			HandleMessageType('p');
+			BeginMessage('p');
 
 			Stream.Send(data);
-			OnStartup();
+			EndMessage();
 
 			FlushStream();
 		}
 
-		protected override void HandleMessageType(char b)
+		protected override void BeginMessage(char b)
 		{
 			Stream.Send(b);
 			Stream.BeginMessage();
 		}
 		
-		protected override void OnStartup()
+		protected override void EndMessage()
 		{
 			Stream.EndMessage();
 		}
@@ -495,9 +495,9 @@ namespace Devart.Data.PostgreSql
 		protected override void SendExecute(ResultSet command)
 		{
 			SetState(PgSqlStage.Stage8, command);
-			HandleMessageType('Q');
+			BeginMessage('Q');
 			Stream.Send(command.CommandText);
-			OnStartup();
+			EndMessage();
 			FlushStream();
 		}
 		
@@ -588,7 +588,7 @@ namespace Devart.Data.PostgreSql
 		
 		private void FlushAndProcess()
 		{
-			SendExecuteComplete();
+			SendFlushMessage();
 			FlushStream();
 			Sync(false);
 		}
@@ -680,7 +680,7 @@ namespace Devart.Data.PostgreSql
 		/// <summary>
 		/// Flush message: type 'H' and a length of 4, which counts only the length word itself.
 		/// </summary>
-		private void SendExecuteComplete()
+		private void SendFlushMessage()
 		{
 			Stream.Send('H');
 			Stream.Send(4);
@@ -689,7 +689,7 @@ namespace Devart.Data.PostgreSql
 		/// <summary>
 		/// Sync message: type 'S' with the same empty body of length 4.
 		/// </summary>
-		private void SendSyncComplete()
+		private void SendSyncMessage()
 		{
 			Stream.Send('S');
 			Stream.Send(4);
@@ -697,39 +697,39 @@ namespace Devart.Data.PostgreSql
 
 		private void SendClose(string portalName)
 		{
-			HandleMessageType('C');
+			BeginMessage('C');
 			Stream.Send('P');
 			Stream.Send(portalName);
-			OnStartup();
+			EndMessage();
 		}
 
 		private void SendCloseStatement(string statementName)
 		{
-			HandleMessageType('C');
+			BeginMessage('C');
 			Stream.Send('S');
 			Stream.Send(statementName);
-			OnStartup();
+			EndMessage();
 		}
 
 		private void SendParse(string statementName, string sqlQuery)
 		{
-			HandleMessageType('P');
+			BeginMessage('P');
 			Stream.Send(statementName);
 			Stream.Send(sqlQuery);
 			Stream.SendShort(0);
-			OnStartup();
+			EndMessage();
 
-			HandleMessageType('D');
+			BeginMessage('D');
 			Stream.Send('S');
 			Stream.Send(statementName);
-			OnStartup();
+			EndMessage();
 		}
 
 		private void SendBind(ResultSet command, byte[][] values)
 		{
 			int valuesCount = values == null ? 0 : values.Length;
 
-			HandleMessageType('B');
+			BeginMessage('B');
 			Stream.Send(PrepareName(command.CursorName));
 			Stream.Send(StatementName(command.CursorName));
 
@@ -752,15 +752,15 @@ namespace Devart.Data.PostgreSql
 			}
 
 			SendFormatCodes(CurrentResult.Fields);
-			OnStartup();
+			EndMessage();
 		}
 
 		private void SendExecute(string portalName, int fetchSize)
 		{
-			HandleMessageType('E');
+			BeginMessage('E');
 			Stream.Send(portalName);
 			Stream.Send(fetchSize);
-			OnStartup();
+			EndMessage();
 		}
 	}
 	#endregion
