@@ -293,7 +293,7 @@ namespace Devart.Data.PostgreSql
 
         protected override void SendExecute(ResultSet result)
         {
-            SetState(PgSqlStage.Stage8, result);
+            SetState(PgSqlStage.Executing, result);
             Stream.Send('Q');
             Stream.Send(result.CommandText);
             FlushStream();

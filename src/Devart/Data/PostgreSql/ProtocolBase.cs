@@ -15,17 +15,17 @@ namespace Devart.Data.PostgreSql
 	internal enum PgSqlStage
 	{
 		/// <summary>Idle: ReadyForQuery was received, or the last batch ended.</summary>
-		Stage0,
+		Idle,
 		/// <summary>Startup and authentication are in progress.</summary>
-		Stage1,
+		Connecting,
 		/// <summary>A statement has been parsed and described.</summary>
-		Stage5,
+		Prepared,
 		/// <summary>Parse and Describe are being sent.</summary>
-		Stage6,
+		Preparing,
 		/// <summary>A query or a portal is executing.</summary>
-		Stage8,
+		Executing,
 		/// <summary>The portal is suspended; more rows can be fetched.</summary>
-		Stage9
+		Suspended
 	}
 
 	#endregion
@@ -58,7 +58,7 @@ namespace Devart.Data.PostgreSql
 		protected ProtocolBase(PgSqlConnectionInternal connection)
 		{
 			this.connection = connection;
-			this.state = PgSqlStage.Stage0;
+			this.state = PgSqlStage.Idle;
 		}
 
 		#endregion
@@ -154,7 +154,7 @@ namespace Devart.Data.PostgreSql
 			this.password = password;
 			try
 			{
-				SetState(PgSqlStage.Stage1, null);
+				SetState(PgSqlStage.Connecting, null);
 				SendStartup(database, userName);
 				Sync(true);
 			}
@@ -179,7 +179,7 @@ namespace Devart.Data.PostgreSql
 			finally
 			{
 				stream.Close();
-				SetState(PgSqlStage.Stage0, null);
+				SetState(PgSqlStage.Idle, null);
 			}
 		}
 
@@ -227,7 +227,7 @@ namespace Devart.Data.PostgreSql
 		/// </summary>
 		public void Recover()
 		{
-			if (state != PgSqlStage.Stage0 && stream != null && !stream.IsClosed)
+			if (state != PgSqlStage.Idle && stream != null && !stream.IsClosed)
 			{
 				try
 				{
@@ -237,7 +237,7 @@ namespace Devart.Data.PostgreSql
 				{
 				}
 			}
-			SetState(PgSqlStage.Stage0, null);
+			SetState(PgSqlStage.Idle, null);
 		}
 
 		#endregion
@@ -254,7 +254,7 @@ namespace Devart.Data.PostgreSql
 		/// </summary>
 		public virtual void ExecuteQuery(ResultSet result)
 		{
-			SetState(PgSqlStage.Stage8, result);
+			SetState(PgSqlStage.Executing, result);
 			SendExecute(result);
 			Sync(true);
 		}
@@ -315,13 +315,13 @@ namespace Devart.Data.PostgreSql
 			}
 			catch (PgSqlException e)
 			{
-				if (!(e.InnerException is TimeoutException) || state == PgSqlStage.Stage1)
+				if (!(e.InnerException is TimeoutException) || state == PgSqlStage.Connecting)
 					throw;
 				SendCancelRequest();
 				if (Version == ProtocolVersion.Ver30)
 					ProcessResponse(false, false);
 				stream.DrainInput();
-				SetState(PgSqlStage.Stage0, null);
+				SetState(PgSqlStage.Idle, null);
 				throw new PgSqlException(e.Message, e.InnerException);
 			}
 		}
@@ -363,7 +363,7 @@ namespace Devart.Data.PostgreSql
 					secretKey = stream.RecvInt();
 					return true;
 				case 'Z':
-					SetState(PgSqlStage.Stage0, currentResult);
+					SetState(PgSqlStage.Idle, currentResult);
 					return false;
 				case 'T':
 					HandleRowDescription();
@@ -382,7 +382,7 @@ namespace Devart.Data.PostgreSql
 					return true;
 				case 's':
 					ReadMessageType();
-					SetState(PgSqlStage.Stage9, currentResult);
+					SetState(PgSqlStage.Suspended, currentResult);
 					return false;
 				case 'V':
 					return false;
@@ -399,7 +399,7 @@ namespace Devart.Data.PostgreSql
 				case 'E':
 				{
 					PgSqlError error = ReadError(type);
-					if (state != PgSqlStage.Stage1)
+					if (state != PgSqlStage.Connecting)
 						EndFailedExchange();
 					if (!throwError)
 					{
@@ -421,7 +421,7 @@ namespace Devart.Data.PostgreSql
 		/// </summary>
 		private void EndFailedExchange()
 		{
-			if (Version == ProtocolVersion.Ver30 && state == PgSqlStage.Stage8 && currentResult != null
+			if (Version == ProtocolVersion.Ver30 && state == PgSqlStage.Executing && currentResult != null
 				&& !IsSimpleQuery && !currentResult.Prefetch)
 			{
 				ProcessResponse(true, true);

@@ -34,7 +34,7 @@ namespace Devart.Data.PostgreSql
 		/// </summary>
 		public override void PrepareStatement(ResultSet command)
 		{
-			SetState(PgSqlStage.Stage6, command);
+			SetState(PgSqlStage.Preparing, command);
             try
 			{
             	SendParse(StatementName(command.CursorName), command.CommandText);
@@ -45,7 +45,7 @@ namespace Devart.Data.PostgreSql
 				ReleaseStatement(command);
 				throw e;
 			}
-			SetState(PgSqlStage.Stage5, null);
+			SetState(PgSqlStage.Prepared, null);
 		}
 		
 		/// <summary>
@@ -69,7 +69,7 @@ namespace Devart.Data.PostgreSql
 		/// </summary>
 		public override void FetchNext(ResultSet command)
 		{
-			SetState(PgSqlStage.Stage8, command);
+			SetState(PgSqlStage.Executing, command);
 			
 			int limit = command.FetchedCount;
 			
@@ -79,9 +79,9 @@ namespace Devart.Data.PostgreSql
 			SendExecute(PrepareName(command.CursorName), limit);
 			
 			FlushAndProcess();
-			// Any state other than Stage9 ends the pending fetch. A ready command has its
+			// Any state other than Suspended ends the pending fetch. A ready command has its
 			// statement closed; otherwise a Sync closes the exchange.
-			if (State != PgSqlStage.Stage9)
+			if (State != PgSqlStage.Suspended)
 			{	
 				CurrentResult.PendingFetch = false;
 				if (command.IsReady)
@@ -96,7 +96,7 @@ namespace Devart.Data.PostgreSql
 
 		public override void ExecutePrepared(ResultSet command) 
 		{
-			SetState(PgSqlStage.Stage8, command);
+			SetState(PgSqlStage.Executing, command);
 			
 			// Closes the portal before Bind, so Bind can reuse the same portal name.
 			SendClose(PrepareName(command.CursorName));
@@ -362,7 +362,7 @@ namespace Devart.Data.PostgreSql
 					// and returns false to stop reading.
 					if (!CurrentResult.Prefetch)
 					{
-						SetState(PgSqlStage.Stage0, CurrentResult);
+						SetState(PgSqlStage.Idle, CurrentResult);
 						return false;
 					}
 					return b;
@@ -494,7 +494,7 @@ namespace Devart.Data.PostgreSql
 		
 		protected override void SendExecute(ResultSet command)
 		{
-			SetState(PgSqlStage.Stage8, command);
+			SetState(PgSqlStage.Executing, command);
 			BeginMessage('Q');
 			Stream.Send(command.CommandText);
 			EndMessage();
