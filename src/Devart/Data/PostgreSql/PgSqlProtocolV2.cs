@@ -211,7 +211,7 @@ namespace Devart.Data.PostgreSql
             }
         }
 
-        protected override int ReadMessageType()
+        protected override int ReadMessageLength()
         {
             // In v2 the message type is not read here, so 0 is returned.
             return 0;
@@ -291,7 +291,7 @@ namespace Devart.Data.PostgreSql
             CurrentResult.Rows = new ArrayList();
         }
 
-        protected override void SendExecute(ResultSet result)
+        protected override void SendQuery(ResultSet result)
         {
             SetState(PgSqlStage.Executing, result);
             Stream.Send('Q');

@@ -127,7 +127,7 @@ namespace Devart.Data.PostgreSql
 		/// Reads the length word of a message: the version 3 length, or 0 in version 2, which has
 		/// none.
 		/// </summary>
-		protected abstract int ReadMessageType();
+		protected abstract int ReadMessageLength();
 
 		protected abstract void HandleNotification();
 
@@ -135,7 +135,7 @@ namespace Devart.Data.PostgreSql
 
 		protected abstract void HandleRowDescription();
 
-		protected abstract void SendExecute(ResultSet result);
+		protected abstract void SendQuery(ResultSet result);
 
 		protected abstract PgSqlError ReadError(char messageType);
 
@@ -255,7 +255,7 @@ namespace Devart.Data.PostgreSql
 		public virtual void ExecuteQuery(ResultSet result)
 		{
 			SetState(PgSqlStage.Executing, result);
-			SendExecute(result);
+			SendQuery(result);
 			Sync(true);
 		}
 
@@ -351,7 +351,7 @@ namespace Devart.Data.PostgreSql
 			switch (type)
 			{
 				case 'R':
-					ReadMessageType();
+					ReadMessageLength();
 					Authenticate(stream.RecvInt());
 					return true;
 				case 'S':
@@ -372,16 +372,16 @@ namespace Devart.Data.PostgreSql
 					HandleDataRow(false);
 					return true;
 				case 'C':
-					ReadMessageType();
+					ReadMessageLength();
 					HandleCommandComplete(stream.RecvString());
 					return true;
 				case 'I':
 					return true;
 				case 'n':
-					ReadMessageType();
+					ReadMessageLength();
 					return true;
 				case 's':
-					ReadMessageType();
+					ReadMessageLength();
 					SetState(PgSqlStage.Suspended, currentResult);
 					return false;
 				case 'V':

@@ -76,7 +76,7 @@ namespace Devart.Data.PostgreSql
 			if (limit == 0)
 				limit = 100;
 			
-			SendExecute(PrepareName(command.CursorName), limit);
+			SendExecute(PortalName(command.CursorName), limit);
 			
 			FlushAndProcess();
 			// Any state other than Suspended ends the pending fetch. A ready command has its
@@ -99,7 +99,7 @@ namespace Devart.Data.PostgreSql
 			SetState(PgSqlStage.Executing, command);
 			
 			// Closes the portal before Bind, so Bind can reuse the same portal name.
-			SendClose(PrepareName(command.CursorName));
+			SendClose(PortalName(command.CursorName));
 
 			int limit = command.FetchedCount;
 			byte[][] values = command.BinaryValues;
@@ -108,7 +108,7 @@ namespace Devart.Data.PostgreSql
 
 			SendBind(command, values);
 
-			SendExecute(PrepareName(command.CursorName), limit);
+			SendExecute(PortalName(command.CursorName), limit);
 
 			// With prefetch, rows are not read here; only a Sync is sent, or the statement is
 			// closed once the command is ready.
@@ -369,7 +369,7 @@ namespace Devart.Data.PostgreSql
 				}
 				case 'G':
 				{
-					RecvTupleDescription();
+					RecvCopyInResponse();
 					return base.HandleMessage(msg, throwError, wantUnknown);
 				}
 				// EmptyQueryResponse
@@ -402,21 +402,21 @@ namespace Devart.Data.PostgreSql
 				}
 				case 't':
 				{
-					RecvRowDescription();
+					RecvParameterDescription();
 					return true;
 				}
 			}
 			return base.HandleMessage(msg, throwError, wantUnknown);
 		}
 		
-		protected override int ReadMessageType()
+		protected override int ReadMessageLength()
 		{
 			return Stream.RecvInt();
 		}
 
 		protected override void HandleNotification()
 		{
-			ReadMessageType();
+			ReadMessageLength();
 			int severity = Stream.RecvInt();
 
 			string messageSeverity = Stream.RecvString();
@@ -429,7 +429,7 @@ namespace Devart.Data.PostgreSql
 		{
 			// The length word counts itself (4) and the column-count short (2), so a length of 26
 			// leaves 20 bytes of column data.
-			int length = ReadMessageType() - 6;
+			int length = ReadMessageLength() - 6;
 			Stream.RecvShort();
 
 			if (CurrentResult.HasPackedRows)
@@ -457,7 +457,7 @@ namespace Devart.Data.PostgreSql
 		
 		protected override void HandleRowDescription()
 		{
-			ReadMessageType();
+			ReadMessageLength();
 
 			CurrentResult.ColumnCount = Stream.RecvShort();
 			CurrentResult.Fields = new ColumnInfo[CurrentResult.ColumnCount];
@@ -479,7 +479,7 @@ namespace Devart.Data.PostgreSql
 				
 				// The connection's geometry type is mapped to type 17 rather than resolved.
 				if (Connection != null && Connection.GeometryOid == field.Length)
-					field.TypeOid = 17;
+					field.TypeOid = (int)PgSqlType.ByteA;
 				else 
 					field.TypeOid = (int)OidTypeMapper.ResolveSqlType(field.Length, true);
 				
@@ -492,7 +492,7 @@ namespace Devart.Data.PostgreSql
 			}
 		}
 		
-		protected override void SendExecute(ResultSet command)
+		protected override void SendQuery(ResultSet command)
 		{
 			SetState(PgSqlStage.Executing, command);
 			BeginMessage('Q');
@@ -507,7 +507,7 @@ namespace Devart.Data.PostgreSql
 			Severity severity = Severity.Error;
 			PgSqlError result = null;
 
-			int startUp = ReadMessageType();
+			int startUp = ReadMessageLength();
 
 			// This value means the reply is plain text rather than a field list. The four bytes
 			// read as a length are put back as the "FATA" prefix, and the text is split at the
@@ -635,9 +635,9 @@ namespace Devart.Data.PostgreSql
 				Stream.SendShort(values[i].Flags);
 		}
 
-		private void RecvTupleDescription()
+		private void RecvCopyInResponse()
 		{
-			ReadMessageType();
+			ReadMessageLength();
 			Stream.RecvByteStrict();
 			int columns = Stream.RecvShort();
 			short[] res = new short[columns];
@@ -647,9 +647,9 @@ namespace Devart.Data.PostgreSql
 			}
 		}
 		
-		private void RecvRowDescription()
+		private void RecvParameterDescription()
 		{
-			ReadMessageType();
+			ReadMessageLength();
 			CurrentResult.PendingCount = Stream.RecvShort();
 			
 			CurrentResult.SecondaryFields = new ColumnInfo[CurrentResult.PendingCount];
@@ -658,7 +658,7 @@ namespace Devart.Data.PostgreSql
 				CurrentResult.SecondaryFields[n] = new ColumnInfo();
 				int typeId = Stream.RecvInt();
 				if (Connection != null && Connection.GeometryOid == typeId)
-					CurrentResult.SecondaryFields[n].TypeOid = 17;
+					CurrentResult.SecondaryFields[n].TypeOid = (int)PgSqlType.ByteA;
 				else
 					CurrentResult.SecondaryFields[n].TypeOid = (int)OidTypeMapper.ResolveSqlType(typeId, true);
 
@@ -667,7 +667,7 @@ namespace Devart.Data.PostgreSql
 			}
 		}
 
-		private string PrepareName(string shortStatementName)
+		private string PortalName(string shortStatementName)
 		{
 			return "PORTAL" + shortStatementName;
 		}
@@ -730,7 +730,7 @@ namespace Devart.Data.PostgreSql
 			int valuesCount = values == null ? 0 : values.Length;
 
 			BeginMessage('B');
-			Stream.Send(PrepareName(command.CursorName));
+			Stream.Send(PortalName(command.CursorName));
 			Stream.Send(StatementName(command.CursorName));
 
 			SendFormatCodes(CurrentResult.SecondaryFields);
