@@ -19,16 +19,16 @@ namespace Devart.Data.PostgreSql
 		public short ColumnId;
 
 		/// <summary>The type OID as sent by the server (not resolved).</summary>
-		public int Length;
+		public int ServerTypeOid;
 
 		/// <summary>Type size (typlen); negative for variable-width types.</summary>
-		public short Format;
+		public short TypeSize;
 
 		/// <summary>Type modifier (typmod).</summary>
 		public int Modifier;
 
 		/// <summary>Format code: 0 text, 1 binary.</summary>
-		public short Flags;
+		public short FormatCode;
 
 		/// <summary>The type OID resolved to a PgSqlType value.</summary>
 		public int TypeOid;

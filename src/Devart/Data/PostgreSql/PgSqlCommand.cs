@@ -1045,7 +1045,7 @@ namespace Devart.Data.PostgreSql
         CheckRowType(dataReader);
 
         if (pgStmt.Fields != null && pgStmt.Fields.Length == 1 &&
-            pgStmt.Fields[0].Length == 1790 &&
+            pgStmt.Fields[0].ServerTypeOid == OidTypeMapper.CursorTypeId &&
             pgStmt.Fields[0].Name == "return_value" &&
             pgStmt.FieldSetCount() == 1 &&
             pgStmt.RowCount() == 1)

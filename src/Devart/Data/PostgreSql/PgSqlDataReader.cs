@@ -179,7 +179,7 @@ namespace Devart.Data.PostgreSql
 					}
 
 					result[i] = PgSqlValueConverter.Create(connection, OidTypeMapper.GetSqlTypeForConnection(fields[i].TypeOid, connection),
-						fields[i].Length, fields[i].Flags == 0, innerConnection);
+						fields[i].ServerTypeOid, fields[i].FormatCode == 0, innerConnection);
 				}
 			}
 
@@ -1110,7 +1110,7 @@ namespace Devart.Data.PostgreSql
 		internal int GetFieldTypeOid(int i)
 		{
 			assertValidColumnIndex(i);
-			return resultSet.FieldAt(i).Length;
+			return resultSet.FieldAt(i).ServerTypeOid;
 		}
 
 		internal PgSqlType GetPgSqlType(int i)
@@ -1123,7 +1123,7 @@ namespace Devart.Data.PostgreSql
 		{
 			assertValidColumnIndex(i);
 			// The Length field of the column info is read here as the type oid.
-			int typeOid = resultSet.FieldAt(i).Length;
+			int typeOid = resultSet.FieldAt(i).ServerTypeOid;
 			if (innerConnection != null && typeOid == innerConnection.GeometryOid)
 				return "GEOMETRY";
 			if (Enum.IsDefined(typeof(PgSqlType), typeOid))

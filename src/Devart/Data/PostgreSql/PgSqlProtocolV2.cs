@@ -272,15 +272,15 @@ namespace Devart.Data.PostgreSql
                 fdesc.Name = Stream.RecvString();
                 // In v2 this Int32 is the type OID, which is why it is passed to the type mapping
                 // below.
-                fdesc.Length = Stream.RecvInt();
-                fdesc.Format = Stream.RecvShort();
+                fdesc.ServerTypeOid = Stream.RecvInt();
+                fdesc.TypeSize = Stream.RecvShort();
                 fdesc.Modifier = Stream.RecvInt();
 
                 // A column whose OID matches the connection's geometry OID is read as raw bytes.
-                if (Connection != null && Connection.GeometryOid == fdesc.Length)
+                if (Connection != null && Connection.GeometryOid == fdesc.ServerTypeOid)
                     fdesc.TypeOid = (int)PgSqlType.ByteA;
                 else
-                    fdesc.TypeOid = (int)OidTypeMapper.ResolveSqlType(fdesc.Length, true);
+                    fdesc.TypeOid = (int)OidTypeMapper.ResolveSqlType(fdesc.ServerTypeOid, true);
                 fdescs[i] = fdesc;
             }
 

@@ -472,21 +472,21 @@ namespace Devart.Data.PostgreSql
 				field.Name = Stream.RecvString();
 				field.TableOid = Stream.RecvInt();
 				field.ColumnId = Stream.RecvShort();
-				field.Length = Stream.RecvInt();
-				field.Format = Stream.RecvShort();
+				field.ServerTypeOid = Stream.RecvInt();
+				field.TypeSize = Stream.RecvShort();
 				field.Modifier = Stream.RecvInt();
-				field.Flags = Stream.RecvShort();
+				field.FormatCode = Stream.RecvShort();
 				
 				// The connection's geometry type is mapped to type 17 rather than resolved.
-				if (Connection != null && Connection.GeometryOid == field.Length)
+				if (Connection != null && Connection.GeometryOid == field.ServerTypeOid)
 					field.TypeOid = (int)PgSqlType.ByteA;
 				else 
-					field.TypeOid = (int)OidTypeMapper.ResolveSqlType(field.Length, true);
+					field.TypeOid = (int)OidTypeMapper.ResolveSqlType(field.ServerTypeOid, true);
 				
-				// The simple protocol sets Flags to 0 for plain types and 1 otherwise.
-				// SendFormatCodes later uses these Flags as format codes.
+				// The extended protocol sets FormatCode to 0 for plain types and 1 otherwise.
+				// SendFormatCodes later sends these format codes.
 				if (!IsSimpleQuery)
-					field.Flags = (short)(OidTypeMapper.IsPlainType(field.TypeOid) ? 0 : 1);
+					field.FormatCode = (short)(OidTypeMapper.IsPlainType(field.TypeOid) ? 0 : 1);
 			
 				CurrentResult.Fields[i] = field;
 			}
@@ -613,7 +613,7 @@ namespace Devart.Data.PostgreSql
 			if (values != null)
 				for (int i = 0; i < values.Length; i++)
 				{
-					if (values[i].Flags == 0)
+					if (values[i].FormatCode == 0)
 					{
 						allText = false;
 						break;
@@ -632,7 +632,7 @@ namespace Devart.Data.PostgreSql
 			Stream.SendShort((short)values.Length);
 
 			for (int i = 0; i < values.Length; i++)
-				Stream.SendShort(values[i].Flags);
+				Stream.SendShort(values[i].FormatCode);
 		}
 
 		private void RecvCopyInResponse()
@@ -663,7 +663,7 @@ namespace Devart.Data.PostgreSql
 					CurrentResult.SecondaryFields[n].TypeOid = (int)OidTypeMapper.ResolveSqlType(typeId, true);
 
 				if (!IsSimpleQuery)
-					CurrentResult.SecondaryFields[n].Flags = (short)(OidTypeMapper.IsPlainType(CurrentResult.SecondaryFields[n].TypeOid) ? 0 : 1);
+					CurrentResult.SecondaryFields[n].FormatCode = (short)(OidTypeMapper.IsPlainType(CurrentResult.SecondaryFields[n].TypeOid) ? 0 : 1);
 			}
 		}
 

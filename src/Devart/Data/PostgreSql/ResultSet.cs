@@ -422,7 +422,7 @@ namespace Devart.Data.PostgreSql
 				if (data.Fields == null || data.ColumnCount == 0)
 					return false;
 				for (int c = 0; c < data.ColumnCount; c++)
-					if (data.Fields[c].Length != OidTypeMapper.CursorTypeId)
+					if (data.Fields[c].ServerTypeOid != OidTypeMapper.CursorTypeId)
 						return false;
 				Encoding encoding = protocol.Stream.Encoding;
 				foreach (byte[] value in data.Rows)
