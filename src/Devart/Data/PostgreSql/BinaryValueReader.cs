@@ -45,7 +45,7 @@ namespace Devart.Data.PostgreSql
       1000000000000000000000000000m,
       10000000000000000000000000000m};
 
-    private bool timeAsDouble = false;
+    private bool integerDatetimes = false;
 
     /// <summary>
     /// Creates a new instance of the value accessor.
@@ -63,11 +63,11 @@ namespace Devart.Data.PostgreSql
     /// <param name="type">PostgreSQL type.</param>
     /// <param name="typeOid">The type object identifier.</param>
     /// <param name="encoding">Text encoding.</param>
-    /// <param name="timeAsDouble">Says whether date and time values are sent as 64-bit integer microseconds.</param>
-    public BinaryValueReader(PgSqlConnection connection, PgSqlType type, int typeOid, Encoding encoding, bool timeAsDouble)
+    /// <param name="integerDatetimes">Says whether date and time values are sent as 64-bit integer microseconds.</param>
+    public BinaryValueReader(PgSqlConnection connection, PgSqlType type, int typeOid, Encoding encoding, bool integerDatetimes)
       : base(connection, type, typeOid, false, encoding)
     {
-      this.timeAsDouble = timeAsDouble;
+      this.integerDatetimes = integerDatetimes;
     }
 
     #region GetValue functions
@@ -226,7 +226,7 @@ namespace Devart.Data.PostgreSql
       PgSqlConverter.ReverseByteOrder(b, 0, b.Length, false);
       
       double seconds = 0;
-      if (timeAsDouble)
+      if (integerDatetimes)
       {
         long Ms = BitConverter.ToInt64(b, 0);
         if (Ms == long.MaxValue)
@@ -281,7 +281,7 @@ namespace Devart.Data.PostgreSql
       int month = BitConverter.ToInt32(value, 0);
       // Time in days
       day = BitConverter.ToInt32(value, 4);
-      if (timeAsDouble)
+      if (integerDatetimes)
       {
         long Ms = BitConverter.ToInt64(value, 8);
         seconds = Ms / 1000000.0;
@@ -771,7 +771,7 @@ namespace Devart.Data.PostgreSql
         PgSqlConverter.ReverseByteOrder(b, 0, 8, false);
         // The time of day since midnight
         double seconds = 0;
-        if (timeAsDouble)
+        if (integerDatetimes)
         {
           long Ms = BitConverter.ToInt64(b, 0);
           seconds = Ms / 1000000.0;
@@ -843,7 +843,7 @@ namespace Devart.Data.PostgreSql
 
         // Number of seconds since 2000-01-01 00:00:00
         double seconds = 0;
-        if (timeAsDouble)
+        if (integerDatetimes)
         {
           long Ms = BitConverter.ToInt64(b, 0);
           if (Ms == long.MaxValue)
@@ -1053,7 +1053,7 @@ namespace Devart.Data.PostgreSql
         if (len > 0)
         {
           row[attribute] = PgSqlValueConverter.Create(connection, OidTypeMapper.GetSqlTypeForConnection(attribute.TypeOid, connection),
-            attribute.TypeOid, binaryFormat, pw, timeAsDouble).ReadValue(data, index, len);
+            attribute.TypeOid, textFormat, pw, integerDatetimes).ReadValue(data, index, len);
           index += len;
         }
         else

@@ -36,12 +36,12 @@ namespace Devart.Data.PostgreSql
         PgSqlConnection connection,
         PgSqlType fieldType,
         int fieldTypeOID,
-        bool binaryEncoding,
+        bool textFormat,
         PgSqlConnectionInternal charFormat)
     {
       return Create(
           connection,
-          fieldType, fieldTypeOID, binaryEncoding,
+          fieldType, fieldTypeOID, textFormat,
           charFormat.Session.Encoding, charFormat.IntegerDatetimes);
     }
 
@@ -53,23 +53,23 @@ namespace Devart.Data.PostgreSql
         PgSqlConnection connection,
         PgSqlType fieldType,
         int fieldTypeOID,
-        bool binaryEncoding,
+        bool textFormat,
         Encoding charSet,
-        bool hex_ByteA)
+        bool integerDatetimes)
     {
       if (((int)fieldType) == 0)
         throw new PgSqlException("FieldType == 0");
 
       bool utf8 = charSet == Encoding.UTF8;
 
-      // Each combination of transfer mode, UTF-8 and hex bytea gets its own number below 100000,
-      // kept apart from the OID. For example, OID 23 read as text over UTF-8 without hex bytea
-      // gets key 2320000.
-      int hashCode = (binaryEncoding) 
+      // Each combination of transfer mode, UTF-8 and integer datetimes gets its own number below
+      // 100000, kept apart from the OID. For example, OID 23 read in binary over UTF-8 without
+      // integer datetimes gets key 2320000.
+      int hashCode = (textFormat) 
           ? ((utf8) ? 50000 : 40000)
           : ((utf8) 
-                ? ((hex_ByteA) ? 30000 : 20000)
-                : ((hex_ByteA) ? 10000 : 0));
+                ? ((integerDatetimes) ? 30000 : 20000)
+                : ((integerDatetimes) ? 10000 : 0));
 
       // The lookup and the Add form one check-then-insert under the lock; Hashtable.Add throws on
       // a duplicate key.
@@ -82,12 +82,12 @@ namespace Devart.Data.PostgreSql
 
         if (parserData == null)
         {
-          // The class chosen depends on binaryEncoding exactly as written; the two branches are
+          // The class chosen depends on textFormat exactly as written; the two branches are
           // not interchangeable.
-          if (binaryEncoding)
-            parserData = new PgSqlValueConverter(connection, fieldType, fieldTypeOID, binaryEncoding, charSet);
+          if (textFormat)
+            parserData = new PgSqlValueConverter(connection, fieldType, fieldTypeOID, textFormat, charSet);
           else
-            parserData = new BinaryValueReader(connection, fieldType, fieldTypeOID, charSet, hex_ByteA);
+            parserData = new BinaryValueReader(connection, fieldType, fieldTypeOID, charSet, integerDatetimes);
 
           _hashtable.Add(key, parserData);
         }
@@ -113,12 +113,12 @@ namespace Devart.Data.PostgreSql
         PgSqlConnection connection,
         PgSqlType fieldType,
         int fieldTypeOID,
-        bool binaryEncoding,
+        bool textFormat,
         System.Text.Encoding charSet)
         : base(PgSqlValueConverter.ToDbType(fieldType), PgSqlValueConverter.ToDbType(fieldType), charSet)
     {
       sqlType = fieldType;
-      binaryFormat = binaryEncoding;
+      this.textFormat = textFormat;
       typeOid = fieldTypeOID;
       this.connection = connection;
     }
@@ -130,7 +130,7 @@ namespace Devart.Data.PostgreSql
     protected PgSqlType sqlType;
     protected int typeOid;
 
-    protected bool binaryFormat; //  Indicates if PgSqlParser should use binary or text conversion methods.
+    protected bool textFormat; //  True when the values come in text format, false for binary.
 
     protected PgSqlConnection connection; // Used for Cursor
 
@@ -139,7 +139,7 @@ namespace Devart.Data.PostgreSql
     #region Props
 
     public bool IsUtf8() { return base.pw == Encoding.UTF8; }
-    public bool IsBinary() { return binaryFormat; }
+    public bool IsTextFormat() { return textFormat; }
     public PgSqlType GetSqlType() { return sqlType; }
 
     #endregion Props
@@ -606,10 +606,10 @@ namespace Devart.Data.PostgreSql
     public virtual Int16[] ReadInt16Array(Byte[] aVarBindI, Int32 anOffset, Int32 aLen)
     {
       Int16[] ret = null;
-      // When binaryFormat is false, the value is read as a fixed layout: a 20-byte header, then
+      // When textFormat is false, the value is read as a fixed layout: a 20-byte header, then
       // 6-byte elements whose last two bytes hold a big-endian Int16. For example, aLen 32 gives
       // (32 - 20) / 6 = 2 elements.
-      if (!binaryFormat)
+      if (!textFormat)
       {
         if (aVarBindI != null && aLen > 20)
         {
