@@ -944,7 +944,7 @@ namespace Devart.Data.PostgreSql
       }
     }
 
-    private static byte[][] CreateParamBufs(string serverVersion, System.Text.Encoding encoding, ArrayList arrParams, bool standardCS)
+    private static byte[][] CreateParamBufs(string serverVersion, System.Text.Encoding encoding, ArrayList arrParams, bool integerDatetimes)
     {
       if (arrParams != null)
       {
@@ -953,7 +953,7 @@ namespace Devart.Data.PostgreSql
         for (int i = 0; i < arrParams.Count; i++)
         {
           PgSqlParameter param = (PgSqlParameter)arrParams[i];
-          paramsBufs[i] = PgSqlConverter.GetBinaryValue(serverVersion, encoding, param.PgSqlType, param.Value, param.TypeOid, standardCS);
+          paramsBufs[i] = PgSqlConverter.GetBinaryValue(serverVersion, encoding, param.PgSqlType, param.Value, param.TypeOid, integerDatetimes);
         }
         return paramsBufs;
       }

@@ -1512,7 +1512,7 @@ namespace Devart.Data.PostgreSql
 				}
 		}
 
-		internal static byte[] GetBinaryValue(string serverVersion, Encoding encoding, PgSqlType dataTypeOID, object val, int length, bool binary)
+		internal static byte[] GetBinaryValue(string serverVersion, Encoding encoding, PgSqlType dataTypeOID, object val, int typeOid, bool integerDatetimes)
 		{
 			if (val == null || val == DBNull.Value || val is INullable && ((INullable)val).IsNull) 
 				return null;
@@ -1523,7 +1523,7 @@ namespace Devart.Data.PostgreSql
 				{
 					PgSqlArray ps;
 					if (val is string)
-						ps = PgSqlArray.Parse((string)val, OidTypeMapper.GetPrimitiveSqlType(length));
+						ps = PgSqlArray.Parse((string)val, OidTypeMapper.GetPrimitiveSqlType(typeOid));
 					else
 						ps = ((PgSqlArray)val);
 
@@ -1542,7 +1542,7 @@ namespace Devart.Data.PostgreSql
 						if (ps.elements[j] == null)
 							continue;
 						if (ps.PgSqlType == PgSqlType.Bit || ps.PgSqlType == PgSqlType.VarBit)
-							length2 += GetBinaryValue(serverVersion, encoding, ps.PgSqlType, ps.elements[j], (int)ps.PgSqlType, binary).Length;
+							length2 += GetBinaryValue(serverVersion, encoding, ps.PgSqlType, ps.elements[j], (int)ps.PgSqlType, integerDatetimes).Length;
 						else if (ps.PgSqlType == PgSqlType.Uuid)
 							length2 += 16;
 						else
@@ -1580,7 +1580,7 @@ namespace Devart.Data.PostgreSql
 					{
 						// Elements are encoded recursively with the element type; a null element
 						// is written as length -1 with no data.
-						byte[] res = GetBinaryValue(serverVersion, encoding, ps.PgSqlType, ps.elements[j], (int)ps.PgSqlType, binary);
+						byte[] res = GetBinaryValue(serverVersion, encoding, ps.PgSqlType, ps.elements[j], (int)ps.PgSqlType, integerDatetimes);
 						if (res == null)
 						{
 							Buffer.BlockCopy(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(-1)), 0, arr, ind, 4);
@@ -1613,7 +1613,7 @@ namespace Devart.Data.PostgreSql
 
 					if (val is string)
 					{
-						PgSqlRowType rowType = PgSqlRowType.GetCachedRowTypeByOid(length);
+						PgSqlRowType rowType = PgSqlRowType.GetCachedRowTypeByOid(typeOid);
 						PgSqlRow row = PgSqlRow.Parse(rowType, (string)val);
 						if (row != null)
 							return row.GetBytes(encoding);
@@ -1918,7 +1918,7 @@ namespace Devart.Data.PostgreSql
 
 					byte[] ret;
 
-					if (binary)
+					if (integerDatetimes)
 						ret = BitConverter.GetBytes(tmms);
 					else
 						ret = BitConverter.GetBytes(tms);
@@ -1964,7 +1964,7 @@ namespace Devart.Data.PostgreSql
 						{
 							PgSqlTimeStamp bdate = new PgSqlTimeStamp(2000, 1, 1);
 
-							if (binary)
+							if (integerDatetimes)
 								tmms = Convert.ToInt64((Math.Abs(ts.Days) - Math.Abs(bdate.Days)) * 86400d) * 1000000L + ts.TimeTicks;
 							else
 							{
@@ -1978,7 +1978,7 @@ namespace Devart.Data.PostgreSql
 								// on an extreme date.
 								DateTime dt = ts.Value == DateTime.MinValue ? new DateTime(2000, ts.Month, ts.Day, ts.Hour, ts.Minute, ts.Second, ts.Microsecond/1000) : (ts.Value == DateTime.MaxValue ? new DateTime(DateTime.MaxValue.Year, ts.Month, ts.Day, ts.Hour, ts.Minute, ts.Second, ts.Microsecond/1000) : ts.Value);
 								TimeSpan time = TimeZone.CurrentTimeZone.GetUtcOffset(dt);
-								if (binary)
+								if (integerDatetimes)
 									tmms -= Convert.ToInt64(time.TotalSeconds * 1000000);
 								else
                                     tms -= time.TotalSeconds;
@@ -1986,7 +1986,7 @@ namespace Devart.Data.PostgreSql
 						}
 					
 					byte[] val1 = null;
-					if (binary)
+					if (integerDatetimes)
 						val1 = BitConverter.GetBytes(tmms);
 					else
 						val1 = BitConverter.GetBytes(tms);
@@ -2057,7 +2057,7 @@ namespace Devart.Data.PostgreSql
 						sec += days * 86400;
 
 					tmms = (long)(sec * 1000000);
-					if (binary)
+					if (integerDatetimes)
 						Buffer.BlockCopy(BitConverter.GetBytes(tmms), 0, vals, ind, 8);
 					else
 						Buffer.BlockCopy(BitConverter.GetBytes(sec), 0, vals, ind, 8);
@@ -2200,7 +2200,7 @@ namespace Devart.Data.PostgreSql
 			}
 		}
 
-		private static string MoneyToString(long val)
+		private static string FormatMicroseconds(long val)
 		{
 			string result = val.ToString();
 
@@ -2508,7 +2508,7 @@ namespace Devart.Data.PostgreSql
 					{
 						TimeSpan tms = (TimeSpan)val;
 						ret = q + String.Format("{0}:{1}:{2}.{3}", 
-							tms.Hours, tms.Minutes, tms.Seconds, MoneyToString(tms.Ticks)) + q;
+							tms.Hours, tms.Minutes, tms.Seconds, FormatMicroseconds(tms.Ticks)) + q;
 					}
 					else
 						if (val is DateTime)
@@ -2516,7 +2516,7 @@ namespace Devart.Data.PostgreSql
 						DateTime dt = (DateTime)val;
 						TimeSpan tms = dt.TimeOfDay;
 						ret = q + String.Format("{0}:{1}:{2}.{3}", 
-							tms.Hours, tms.Minutes, tms.Seconds, MoneyToString(tms.Ticks)) + q;
+							tms.Hours, tms.Minutes, tms.Seconds, FormatMicroseconds(tms.Ticks)) + q;
 					}
 					else
 						if (val is PgSqlTimeStamp)
