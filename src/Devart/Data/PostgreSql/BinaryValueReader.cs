@@ -371,11 +371,11 @@ namespace Devart.Data.PostgreSql
         return PgSqlLSeg.Null;
 
       byte[] value = PgSqlConverter.ReverseByteOrder(data, index, length, true);
-      double p2 = BitConverter.ToDouble(value, 24);
-      double p1 = BitConverter.ToDouble(value, 16);
-      double x0 = BitConverter.ToDouble(value, 8);
-      double y0 = BitConverter.ToDouble(value, 0);
-      return new PgSqlLSeg(p2, p1, x0, y0);
+      double x1 = BitConverter.ToDouble(value, 24);
+      double y1 = BitConverter.ToDouble(value, 16);
+      double x2 = BitConverter.ToDouble(value, 8);
+      double y2 = BitConverter.ToDouble(value, 0);
+      return new PgSqlLSeg(x1, y1, x2, y2);
     }
     #endregion
 
@@ -393,10 +393,10 @@ namespace Devart.Data.PostgreSql
         return PgSqlCircle.Null;
 
       byte[] value = PgSqlConverter.ReverseByteOrder(data, index, length, true);
-      double r = BitConverter.ToDouble(value, 16);
+      double x = BitConverter.ToDouble(value, 16);
       double y = BitConverter.ToDouble(value, 8);
-      double x = BitConverter.ToDouble(value, 0);
-      return new PgSqlCircle(r, y, x);
+      double radius = BitConverter.ToDouble(value, 0);
+      return new PgSqlCircle(x, y, radius);
     }
     #endregion
 
@@ -414,11 +414,11 @@ namespace Devart.Data.PostgreSql
         return PgSqlBox.Null;
 
       byte[] value = PgSqlConverter.ReverseByteOrder(data, index, length, true);
-      double ul_y = BitConverter.ToDouble(value, 24);
-      double ul_x = BitConverter.ToDouble(value, 16);
-      double lr_y = BitConverter.ToDouble(value, 8);
-      double lr_x = BitConverter.ToDouble(value, 0);
-      return new PgSqlBox(ul_y, ul_x, lr_y, lr_x);
+      double x1 = BitConverter.ToDouble(value, 24);
+      double y1 = BitConverter.ToDouble(value, 16);
+      double x2 = BitConverter.ToDouble(value, 8);
+      double y2 = BitConverter.ToDouble(value, 0);
+      return new PgSqlBox(x1, y1, x2, y2);
     }
     #endregion
 
