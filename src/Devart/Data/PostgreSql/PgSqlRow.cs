@@ -640,7 +640,7 @@ namespace Devart.Data.PostgreSql
 				if (i > 0)
 					sb.Append(",");
 				PgSqlAttribute attribute = m_rowType.Attributes[i];
-				bool hasSpaces = false;
+				bool needsQuoting = false;
         object value = GetPgSqlValue(attribute);
         if (value == null || value == DBNull.Value)
           continue;
@@ -653,10 +653,10 @@ namespace Devart.Data.PostgreSql
 
         // Nested rows are always double-quoted, and so are non-numeric values that need quoting;
         // embedded double quotes are doubled.
-        hasSpaces = attribute.DbType == PgSqlType.Row ||
+        needsQuoting = attribute.DbType == PgSqlType.Row ||
           (!Utils.IsNumber(res) && Utils.NeedQuote(res, ReservedWordCatalog.QuoteChars,
           ReservedWordCatalog.IdentBeginQuote, ReservedWordCatalog.IdentEndQuote,  false));
-				if (hasSpaces)
+				if (needsQuoting)
 				{
           res = res.Replace("\"", "\"\"");
 					sb.Append("\"");
