@@ -16,8 +16,8 @@ namespace Devart.Data.PostgreSql
       return stream;
     }
 
-    public PgSqlMetaDataFactory(string resourceName, string baseResourceName)
-      : base(GetMetaDataStream(), resourceName, baseResourceName)
+    public PgSqlMetaDataFactory(string serverVersion, string normalizedServerVersion)
+      : base(GetMetaDataStream(), serverVersion, normalizedServerVersion)
     {
     }
 
