@@ -16,10 +16,10 @@ namespace Devart.Data.PostgreSql
     private LexerBehavior FLexerBehavior;
 
     /// <summary>
-    /// Lexer id 3017 is treated specially only once. RemoveSkippedToken deletes it from this list
+    /// The LIMIT id is treated specially only once. RemoveSkippedToken deletes it from this list
     /// on first use, so later calls for the same id go to the base class.
     /// </summary>
-    ArrayList Result_NotMod = new System.Collections.ArrayList(new int[] { 3017 });
+    ArrayList Result_NotMod = new System.Collections.ArrayList(new int[] { ReservedWordCatalog.Limit });
 
     /// <summary>
     /// Double quotes both open and close quoted identifiers. The AlWrap helpers in the collections
@@ -98,19 +98,19 @@ namespace Devart.Data.PostgreSql
       if (Lexer.Current.ToString() != "")
         switch (Lexer.Current.Id)
         {
-          case 2006:
-          case 2022:
-          case 3003:
-          case 3005:
-          case 3018:
-          case 3019:
+          case TokenCodes.Union:
+          case TokenCodes.Having:
+          case ReservedWordCatalog.For:
+          case ReservedWordCatalog.Except:
+          case ReservedWordCatalog.Intersect:
+          case ReservedWordCatalog.Fetch:
             Lexer.GetNextToken();
             break;
 
           // These ids start a LimitClause. It is kept in FLimit so the Limit property can later
           // replace it in place.
-          case 3014:
-          case 3017:
+          case ReservedWordCatalog.Offset:
+          case ReservedWordCatalog.Limit:
             FLimit = LimitClause.Parse(Lexer);
             Lexer.GetNextToken();
             break;
@@ -124,7 +124,7 @@ namespace Devart.Data.PostgreSql
     }
 
     /// <summary>
-    /// Runs only when the current token is 2002 (WhereIsAlreadyGot) or 2022; otherwise returns true
+    /// Runs only when the current token is WHERE (WhereIsAlreadyGot) or HAVING; otherwise returns true
     /// without moving. It stops on the listed keywords and does not consume them.
     /// </summary>
     protected override bool SkipToClauseEnd(object LexerBase, bool WhereIsAlreadyGot)
@@ -133,7 +133,7 @@ namespace Devart.Data.PostgreSql
       Token Token;
       Token = Lexer.Current;
       // first element of where
-      if (Token.Id == (WhereIsAlreadyGot ? 2002 : 2022))
+      if (Token.Id == (WhereIsAlreadyGot ? TokenCodes.Where : TokenCodes.Having))
       {
         // CountBrackets tracks nesting depth. Keywords end the clause only at depth zero, so those
         // inside parentheses are skipped.
@@ -152,16 +152,16 @@ namespace Devart.Data.PostgreSql
               if (CountBrackets == 0)
                 switch (Token.Id)
                 {
-                  case 2022:
-                  case 3003:
-                  case 3014:
-                  case 3017:
+                  case TokenCodes.Having:
+                  case ReservedWordCatalog.For:
+                  case ReservedWordCatalog.Offset:
+                  case ReservedWordCatalog.Limit:
                     return true;
 
-                  // After 2003 or 2005 at depth zero, the loop stops once the next token reads
+                  // After ORDER or GROUP at depth zero, the loop stops once the next token reads
                   // "BY" in any case. Current is then left on the token before BY.
-                  case 2003:
-                  case 2005:
+                  case TokenCodes.Order:
+                  case TokenCodes.Group:
                     Callifng = "BY";
                     break;
                 }
@@ -169,11 +169,11 @@ namespace Devart.Data.PostgreSql
               break;
 
             case TokenType.Symbol:
-              // 1009 opens a level and 1008 closes one. A close at depth zero means unbalanced
+              // OpenParen opens a level and CloseParen closes one. A close at depth zero means unbalanced
               // input and fails the parse.
-              if (Token.Id == 1009)
+              if (Token.Id == TokenCodes.OpenParen)
                 CountBrackets++;
-              else if (Token.Id == 1008 && (CountBrackets--) == 0) //закрывающая скобка
+              else if (Token.Id == TokenCodes.CloseParen && (CountBrackets--) == 0) //закрывающая скобка
                 return SetError("Error occurred while parsing condition: invalid parentheses count.");
               break;
           }
@@ -188,11 +188,11 @@ namespace Devart.Data.PostgreSql
     }
 
     /// <summary>
-    /// Every id except 3017 and 3003 may be skipped.
+    /// Every id except LIMIT and FOR may be skipped.
     /// </summary>
     protected override bool IsSkippableToken(int LexerId)
     {
-      return LexerId != 3017 && LexerId != 3003;
+      return LexerId != ReservedWordCatalog.Limit && LexerId != ReservedWordCatalog.For;
     }
 
     /// <summary>
@@ -305,7 +305,7 @@ namespace Devart.Data.PostgreSql
     }
 
     /// <summary>
-    /// Returns true the first time id 3017 is seen. After that it defers to the base class.
+    /// Returns true the first time the LIMIT id is seen. After that it defers to the base class.
     /// </summary>
     protected override bool RemoveSkippedToken(int LexId)
     {
