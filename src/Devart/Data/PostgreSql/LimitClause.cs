@@ -15,7 +15,7 @@ namespace Devart.Data.PostgreSql
 
 		private const int LimitKeywordId = 3017;
 		private const int OffsetKeywordId = 3014;
-		private const int HavingKeywordId = 3003;
+		private const int ForKeywordId = 3003;
 		private const int OrderKeywordId = 3015;
 		private const int GroupKeywordId = 3016;
 
@@ -225,7 +225,7 @@ namespace Devart.Data.PostgreSql
 						return null;
 				}
 				else if ((nextToken.Type == TokenType.End) ||
-					(nextToken.Type == TokenType.Identifier && (nextToken.Id == HavingKeywordId ||
+					(nextToken.Type == TokenType.Identifier && (nextToken.Id == ForKeywordId ||
 					nextToken.Id == OrderKeywordId ||
 					nextToken.Id == GroupKeywordId)))
 				{
