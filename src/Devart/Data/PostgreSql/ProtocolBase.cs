@@ -350,53 +350,53 @@ namespace Devart.Data.PostgreSql
 		{
 			switch (type)
 			{
-				case 'R':
+				case ProtocolCodes.AuthenticationTag:
 					ReadMessageLength();
 					Authenticate(stream.RecvInt());
 					return true;
-				case 'S':
+				case ProtocolCodes.ParameterStatusTag:
 					stream.RecvString();
 					stream.RecvString();
 					return true;
-				case 'K':
+				case ProtocolCodes.BackendKeyDataTag:
 					processId = stream.RecvInt();
 					secretKey = stream.RecvInt();
 					return true;
-				case 'Z':
+				case ProtocolCodes.ReadyForQueryTag:
 					SetState(PgSqlStage.Idle, currentResult);
 					return false;
-				case 'T':
+				case ProtocolCodes.RowDescriptionTag:
 					HandleRowDescription();
 					return true;
-				case 'D':
+				case ProtocolCodes.DataRowTag:
 					HandleDataRow(false);
 					return true;
-				case 'C':
+				case ProtocolCodes.CommandCompleteTag:
 					ReadMessageLength();
 					HandleCommandComplete(stream.RecvString());
 					return true;
-				case 'I':
+				case ProtocolCodes.EmptyQueryTag:
 					return true;
-				case 'n':
+				case ProtocolCodes.NoDataTag:
 					ReadMessageLength();
 					return true;
-				case 's':
+				case ProtocolCodes.PortalSuspendedTag:
 					ReadMessageLength();
 					SetState(PgSqlStage.Suspended, currentResult);
 					return false;
-				case 'V':
+				case ProtocolCodes.FunctionResultTag:
 					return false;
-				case 'A':
+				case ProtocolCodes.NotificationTag:
 					HandleNotification();
 					return true;
-				case 'N':
+				case ProtocolCodes.NoticeTag:
 				{
 					PgSqlErrorCollection errors = new PgSqlErrorCollection();
 					errors.Add(ReadError(type));
 					connection.ReportErrors(errors);
 					return true;
 				}
-				case 'E':
+				case ProtocolCodes.ErrorResponseTag:
 				{
 					PgSqlError error = ReadError(type);
 					if (state != PgSqlStage.Connecting)

@@ -346,14 +346,14 @@ namespace Devart.Data.PostgreSql
 			{
 				// These replies carry only a length word. It is consumed and the message counts as
 				// handled.
-				case '1':
-				case '2':
-				case '3':
+				case ProtocolCodes.ParseCompleteTag:
+				case ProtocolCodes.BindCompleteTag:
+				case ProtocolCodes.CloseCompleteTag:
 				{
 					Stream.RecvInt();
 					return true;
 				}
-				case 'C':
+				case ProtocolCodes.CommandCompleteTag:
 				{
 					bool b = base.HandleMessage(msg, throwError, wantUnknown);
 					if (IsSimpleQuery)
@@ -367,22 +367,22 @@ namespace Devart.Data.PostgreSql
 					}
 					return b;
 				}
-				case 'G':
+				case ProtocolCodes.CopyInTag:
 				{
 					RecvCopyInResponse();
 					return base.HandleMessage(msg, throwError, wantUnknown);
 				}
 				// EmptyQueryResponse
-				case 'I':
-				case 'K':
+				case ProtocolCodes.EmptyQueryTag:
+				case ProtocolCodes.BackendKeyDataTag:
 				// ParameterStatus
-				case 'S':
+				case ProtocolCodes.ParameterStatusTag:
 				{
 					Stream.RecvInt();
 					return base.HandleMessage(msg, throwError, wantUnknown);
 				}
 				// PortalSuspended
-				case 's':
+				case ProtocolCodes.PortalSuspendedTag:
 				{
 					if (IsSimpleQuery)
 						return base.HandleMessage(msg, throwError, wantUnknown);
@@ -392,7 +392,7 @@ namespace Devart.Data.PostgreSql
 					return false;
 				}
 				// ReadyForQuery
-				case 'Z':
+				case ProtocolCodes.ReadyForQueryTag:
 				{
 					// Length word, then the transaction-status byte, both consumed before the base
 					// handler runs.
@@ -400,7 +400,7 @@ namespace Devart.Data.PostgreSql
 					Stream.RecvByteStrict();
 					return base.HandleMessage(msg, throwError, wantUnknown);
 				}
-				case 't':
+				case ProtocolCodes.ParameterDescriptionTag:
 				{
 					RecvParameterDescription();
 					return true;
