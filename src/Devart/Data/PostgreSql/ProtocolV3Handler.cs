@@ -178,7 +178,7 @@ namespace Devart.Data.PostgreSql
 		{
 			base.ExecuteQuery(command);
 
-			// The simple protocol keeps no named statement after execution, so it is closed at
+			// Outside the simple Query no named statement is kept after execution, so it is closed at
 			// once. Errors are ignored.
 			if (!IsSimpleQuery)
 			{
@@ -358,7 +358,7 @@ namespace Devart.Data.PostgreSql
 					bool b = base.HandleMessage(msg, throwError, wantUnknown);
 					if (IsSimpleQuery)
 						return b;
-					// Under the simple protocol without prefetch, CommandComplete resets the state
+					// Under the extended protocol without prefetch, CommandComplete resets the state
 					// and returns false to stop reading.
 					if (!CurrentResult.Prefetch)
 					{
@@ -386,7 +386,7 @@ namespace Devart.Data.PostgreSql
 				{
 					if (IsSimpleQuery)
 						return base.HandleMessage(msg, throwError, wantUnknown);
-					// Under the simple protocol, PortalSuspended is passed to the base handler but
+					// Under the extended protocol, PortalSuspended is passed to the base handler but
 					// still returns false to stop reading.
 					base.HandleMessage(msg, throwError, wantUnknown);
 					return false;
