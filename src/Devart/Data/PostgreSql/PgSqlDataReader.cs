@@ -1367,7 +1367,7 @@ namespace Devart.Data.PostgreSql
 			if (actualLength == -1 || actualLength == 0)
 				return 0;
 
-			// With the extended protocol the raw value is decoded first, so offsets and lengths
+			// In simple Query mode the raw value is decoded first, so offsets and lengths
 			// refer to the decoded bytes.
 			if (resultSet.UseSimpleQuery())
 			{
