@@ -23,8 +23,8 @@ namespace Devart.Data.PostgreSql
 
     private PgSqlConnection connection;
     private PgSqlParameterCollection parameters;
-    private ArrayList parameterGL;
-    private ArrayList rowDescriptionParametersGL;
+    private ArrayList inputParameters;
+    private ArrayList outputParameters;
     private int fetchSize = 0;
     private long insertOid = 0;
     private bool fetchAll = true;
@@ -211,27 +211,27 @@ namespace Devart.Data.PostgreSql
                     {
                       case ':':
                         paramName = sqlBuilder.ToString(paramIndex, index - paramIndex);
-                        if (parameterGL != null)
-                          arrayIndex = IndexOf(parameterGL, paramName);
+                        if (inputParameters != null)
+                          arrayIndex = IndexOf(inputParameters, paramName);
                         else
                           arrayIndex = -1;
 
                         if (arrayIndex < 0)
                           ThrowParameterMissingException = true;
                         else
-                          param = (PgSqlParameter)parameterGL[arrayIndex];
+                          param = (PgSqlParameter)inputParameters[arrayIndex];
 
                         break;
 
                       case '?':
-                        if (parameterGL == null || positionalParametersCount > parameterGL.Count)
+                        if (inputParameters == null || positionalParametersCount > inputParameters.Count)
                         {
                           paramName = "$" + positionalParametersCount;
                           ThrowParameterMissingException = true;
                         }
                         else
                         {
-                          param = (PgSqlParameter)parameterGL[positionalParametersCount - 1];
+                          param = (PgSqlParameter)inputParameters[positionalParametersCount - 1];
                           paramName = param.ParameterName;
                         }
                         break;
@@ -243,21 +243,21 @@ namespace Devart.Data.PostgreSql
                           continue;
 
                         int position = int.Parse(paramName);
-                        if (parameterGL == null || position < 0 || position > parameterGL.Count)
+                        if (inputParameters == null || position < 0 || position > inputParameters.Count)
                           continue;
 
-                        param = (PgSqlParameter)parameterGL[position - 1];
+                        param = (PgSqlParameter)inputParameters[position - 1];
                         paramName = param.ParameterName;
                         break;
 
                       case '@':
                         paramName = sqlBuilder.ToString(paramIndex - 1, index - paramIndex + 1);
-                        arrayIndex = this.IndexOf(parameterGL, paramName);
+                        arrayIndex = this.IndexOf(inputParameters, paramName);
 
                         if (arrayIndex < 0)
                           continue;
                         else
-                          param = (PgSqlParameter)parameterGL[arrayIndex];
+                          param = (PgSqlParameter)inputParameters[arrayIndex];
 
                         break;
 
@@ -274,7 +274,7 @@ namespace Devart.Data.PostgreSql
                     string strParam = null;
 
                     if (Connection.ProtocolVersion == ProtocolVersion.Ver30 && !UnpreparedExecute && !severalStatements)
-                      strParam = "$" + (this.IndexOf(parameterGL, paramName) + 1);
+                      strParam = "$" + (this.IndexOf(inputParameters, paramName) + 1);
                     else
                     {
                       strParam = PgSqlConverter.FormatSqlLiteral(Connection.GetInnerConnection().Session.Encoding, param.PgSqlType, param.Value, true);
@@ -322,25 +322,25 @@ namespace Devart.Data.PostgreSql
                     if (paramsCollection == null)
                       paramsCollection = new PgSqlParameterCollection(null);
 
-                    int parameterGLIndex = IndexOf(parameterGL, paramName);
+                    int inputParameterIndex = IndexOf(inputParameters, paramName);
 
-                    if (!ParameterCheck && parameterGLIndex != -1 && ch != '?' && ch != '$')
+                    if (!ParameterCheck && inputParameterIndex != -1 && ch != '?' && ch != '$')
                       continue;
 
                     int parameterIndex = paramsCollection.IndexOf(paramName);
 
                     if (parameterIndex == -1 || ch == '?')
                     {
-                      if (parameterGLIndex != -1)
+                      if (inputParameterIndex != -1)
                       {
-                        param = (PgSqlParameter)((PgSqlParameter)parameterGL[parameterGLIndex]).Clone();
+                        param = (PgSqlParameter)((PgSqlParameter)inputParameters[inputParameterIndex]).Clone();
                         param.relatedItems.Add(paramIndex - 1);
                       }
                       else
                       {
-                        if (!ParameterCheck && ch == '?' && parameterGL != null && createdParamIndex < parameterGL.Count)
+                        if (!ParameterCheck && ch == '?' && inputParameters != null && createdParamIndex < inputParameters.Count)
                         {
-                          param = (PgSqlParameter)((PgSqlParameter)parameterGL[createdParamIndex]).Clone();
+                          param = (PgSqlParameter)((PgSqlParameter)inputParameters[createdParamIndex]).Clone();
                           if (param.ParameterName == "")
                             param.ParameterName = paramName;
                           createdParamIndex++;
@@ -491,7 +491,7 @@ namespace Devart.Data.PostgreSql
       int callCounter;
       name = ProcessProcedureName(name, out callCounter);
 
-      if (parameterGL != null && parameterGL.Count > 0)
+      if (inputParameters != null && inputParameters.Count > 0)
       {
         StringBuilder callText = new StringBuilder("");
         if (isRecord)
@@ -499,11 +499,11 @@ namespace Devart.Data.PostgreSql
         else
           callText.Append("SELECT * from " + name + "(");
 
-        for (int i = 0; i < parameterGL.Count; i++)
+        for (int i = 0; i < inputParameters.Count; i++)
         {
           if (callCounter > 0 || Connection.ProtocolVersion == ProtocolVersion.Ver20)
           {
-            PgSqlParameter param = (PgSqlParameter)parameterGL[i];
+            PgSqlParameter param = (PgSqlParameter)inputParameters[i];
             if (param.PgSqlType != PgSqlType.Row)
             {
               string paramType = PgSqlConverter.GetSqlTypeName(param.PgSqlType);
@@ -613,9 +613,9 @@ namespace Devart.Data.PostgreSql
 
     private void RemoveInputParameters()
     {
-      if (parameterGL != null)
+      if (inputParameters != null)
       {
-        parameterGL.Clear();
+        inputParameters.Clear();
 
         int remove = 0;
         while (remove < parameters.Count)
@@ -830,8 +830,8 @@ namespace Devart.Data.PostgreSql
       if (parameters == null)
         return;
 
-      parameterGL.Clear();
-      rowDescriptionParametersGL.Clear();
+      inputParameters.Clear();
+      outputParameters.Clear();
 
       if (parameters.Count == 0)
         return;
@@ -844,7 +844,7 @@ namespace Devart.Data.PostgreSql
         switch (direction)
         {
           case ParameterDirection.Input:
-            (parameterGL).Add(param);
+            inputParameters.Add(param);
             continue;
           case ParameterDirection.InputOutput:
             string version = "";
@@ -857,8 +857,8 @@ namespace Devart.Data.PostgreSql
             }
             if (String.Compare(version, "08.01") >= 0)
             {
-              (parameterGL).Add(param);
-              (rowDescriptionParametersGL).Add(param);
+              inputParameters.Add(param);
+              outputParameters.Add(param);
               continue;
             }
             else if (version != "")
@@ -870,7 +870,7 @@ namespace Devart.Data.PostgreSql
           default:
             continue;
         }
-        rowDescriptionParametersGL.Add(param);
+        outputParameters.Add(param);
       }
     }
 
@@ -900,7 +900,7 @@ namespace Devart.Data.PostgreSql
         try
         {
           stmt.AssignCursorName();
-          if (parameterGL != null && parameterGL.Count > 0)
+          if (inputParameters != null && inputParameters.Count > 0)
           {
             ColumnInfo[] dpArr = stmt.ExtraFields();
             SetParametersProviderTypes(dpArr);
@@ -923,17 +923,17 @@ namespace Devart.Data.PostgreSql
     {
       if (dpArr == null)
         return;
-      if (dpArr.Length != parameterGL.Count)
+      if (dpArr.Length != inputParameters.Count)
       {
-        if (dpArr.Length > parameterGL.Count)
+        if (dpArr.Length > inputParameters.Count)
           throw new PgSqlException(ErrorMessages.GetString("ParameterValueMissing"));
 
         throw new PgSqlException(ErrorMessages.GetString("ParameterNameMissing"));
       }
 
-      for (int i = 0; i < parameterGL.Count; i++)
+      for (int i = 0; i < inputParameters.Count; i++)
       {
-        PgSqlParameter param = (PgSqlParameter)parameterGL[i];
+        PgSqlParameter param = (PgSqlParameter)inputParameters[i];
         if (OidTypeMapper.IsKnownType(dpArr[i].TypeOid))
           param.PgSqlType = (PgSqlType)dpArr[i].TypeOid;
         else if (OidTypeMapper.IsArrayType(dpArr[i].TypeOid))
@@ -1001,16 +1001,16 @@ namespace Devart.Data.PostgreSql
 
     private void CheckRowType(PgSqlDataReader dataReader)
     {
-      if (rowDescriptionParametersGL == null || rowDescriptionParametersGL.Count == 0)
+      if (outputParameters == null || outputParameters.Count == 0)
         return;
       try
       {
         if (!dataReader.Read())
           return;
 
-        for (int i = 0; i < rowDescriptionParametersGL.Count; i++)
+        for (int i = 0; i < outputParameters.Count; i++)
         {
-          PgSqlParameter param = (PgSqlParameter)rowDescriptionParametersGL[i];
+          PgSqlParameter param = (PgSqlParameter)outputParameters[i];
 
           // If we here, dataReader.Read() get data. Call CheckRowType.
           CheckRowType(dataReader, param);
@@ -1035,7 +1035,7 @@ namespace Devart.Data.PostgreSql
         if (pgStmt.UseSimpleQuery())
           pgStmt.CommandText = RewriteParameterMarkers(UpdateSQLForPaging(Sql, startRecord, maxRecords, behavior), true);
         else
-          pgStmt.BinaryValues = CreateParamBufs(innerConnection.ServerVersionNormalized, innerConnection.Session.Encoding, parameterGL, innerConnection.IntegerDatetimes);
+          pgStmt.BinaryValues = CreateParamBufs(innerConnection.ServerVersionNormalized, innerConnection.Session.Encoding, inputParameters, innerConnection.IntegerDatetimes);
 
         PgSqlDataReader dataReader = new PgSqlDataReader(this, pgStmt, behavior);
         dataReader.FetchRows(fetchSize);  // should be initialized before calling CheckRowType
@@ -1162,8 +1162,8 @@ namespace Devart.Data.PostgreSql
         return;
 
       parameters.Clear();
-      parameterGL.Clear();
-      rowDescriptionParametersGL.Clear();
+      inputParameters.Clear();
+      outputParameters.Clear();
     }
 
     /// <summary>
@@ -1202,7 +1202,7 @@ namespace Devart.Data.PostgreSql
     {
       if (parameters != null)
       {
-        (rowDescriptionParametersGL).Clear();
+        outputParameters.Clear();
         for (int i = 0; i < parameters.Count; i++)
         {
           if (parameters[i].Direction == ParameterDirection.ReturnValue || parameters[i].Direction == ParameterDirection.Output)
@@ -1297,8 +1297,8 @@ namespace Devart.Data.PostgreSql
         if (parameters == null)
         {
           parameters = new PgSqlParameterCollection(this);
-          parameterGL = new ArrayList();
-          rowDescriptionParametersGL = new ArrayList();
+          inputParameters = new ArrayList();
+          outputParameters = new ArrayList();
         }
         return parameters;
       }
@@ -1317,8 +1317,8 @@ namespace Devart.Data.PostgreSql
       if (parameters != null)
       {
         parameters.Clear();
-        parameterGL.Clear();
-        rowDescriptionParametersGL.Clear();
+        inputParameters.Clear();
+        outputParameters.Clear();
       }
     }
     #endregion
