@@ -21,27 +21,27 @@ namespace Devart.Data.PostgreSql
     /// </summary>
     private enum Keyword
     {
-      UserId2 = 0,
-      Password2 = 1,
-      Host2 = 2,
-      Port2 = 3,
-      Database2 = 4,
-      Charset2 = 6,
-      Unicode2 = 5,
-      Protocol2 = 7,
-      ConnectionTimeout2 = 8,
-      DefaultCommandTimeout2 = 9,
-      Pooling2 = 10,
-      MinPoolSize2 = 11,
-      MaxPoolSize2 = 12,
-      ConnectionLifetime2 = 13,
-      Schema2 = 16,
-      PersistSecurityInfo2 = 14,
-      IntegratedSecurity2 = 15,
-      Enlist2 = 17,
-      TransactionScopeLocal2 = 18,
-      UnpreparedExecute2 = 19,
-      ValidateConnection2 = 20,
+      UserId = 0,
+      Password = 1,
+      Host = 2,
+      Port = 3,
+      Database = 4,
+      Charset = 6,
+      Unicode = 5,
+      Protocol = 7,
+      ConnectionTimeout = 8,
+      DefaultCommandTimeout = 9,
+      Pooling = 10,
+      MinPoolSize = 11,
+      MaxPoolSize = 12,
+      ConnectionLifetime = 13,
+      Schema = 16,
+      PersistSecurityInfo = 14,
+      IntegratedSecurity = 15,
+      Enlist = 17,
+      TransactionScopeLocal = 18,
+      UnpreparedExecute = 19,
+      ValidateConnection = 20,
     }
 
     #region Fields
@@ -114,42 +114,42 @@ namespace Devart.Data.PostgreSql
       // only a hint, and the table grows past it. Adding the same name twice, even in a different
       // case, would throw here.
       Hashtable hash = new Hashtable(22, StringComparer.InvariantCultureIgnoreCase);
-      hash.Add("User Id", Keyword.UserId2);
-      hash.Add("UserId", Keyword.UserId2);
-      hash.Add("Password", Keyword.Password2);
-      hash.Add("Host", Keyword.Host2);
-      hash.Add("Database", Keyword.Database2);
-      hash.Add("Port", Keyword.Port2);
-      hash.Add("Connection Timeout", Keyword.ConnectionTimeout2);
-      hash.Add("Default Command Timeout", Keyword.DefaultCommandTimeout2);
-      hash.Add("Character Set", Keyword.Charset2);
-      hash.Add("Unicode", Keyword.Unicode2);
-      hash.Add("Protocol", Keyword.Protocol2);
-      hash.Add("Pooling", Keyword.Pooling2);
-      hash.Add("Min Pool Size", Keyword.MinPoolSize2);
-      hash.Add("Max Pool Size", Keyword.MaxPoolSize2);
-      hash.Add("Connection Lifetime", Keyword.ConnectionLifetime2);
+      hash.Add("User Id", Keyword.UserId);
+      hash.Add("UserId", Keyword.UserId);
+      hash.Add("Password", Keyword.Password);
+      hash.Add("Host", Keyword.Host);
+      hash.Add("Database", Keyword.Database);
+      hash.Add("Port", Keyword.Port);
+      hash.Add("Connection Timeout", Keyword.ConnectionTimeout);
+      hash.Add("Default Command Timeout", Keyword.DefaultCommandTimeout);
+      hash.Add("Character Set", Keyword.Charset);
+      hash.Add("Unicode", Keyword.Unicode);
+      hash.Add("Protocol", Keyword.Protocol);
+      hash.Add("Pooling", Keyword.Pooling);
+      hash.Add("Min Pool Size", Keyword.MinPoolSize);
+      hash.Add("Max Pool Size", Keyword.MaxPoolSize);
+      hash.Add("Connection Lifetime", Keyword.ConnectionLifetime);
       // These aliases resolve to the same keyword as the canonical name. The value is still
       // written under the canonical name, so "server=x" and "Host=x" produce the same entry.
-      hash.Add("user", Keyword.UserId2);
-      hash.Add("uid", Keyword.UserId2);
-      hash.Add("pwd", Keyword.Password2);
-      hash.Add("data source", Keyword.Host2);
-      hash.Add("server", Keyword.Host2);
-      hash.Add("connect timeout", Keyword.ConnectionTimeout2);
-      hash.Add("charset", Keyword.Charset2);
-      hash.Add("Schema", Keyword.Schema2);
-      hash.Add("initial schema", Keyword.Schema2);
-      hash.Add("Persist Security Info", Keyword.PersistSecurityInfo2);
-      hash.Add("Integrated Security", Keyword.IntegratedSecurity2);
-      hash.Add("IntegratedSecurity", Keyword.IntegratedSecurity2);
-      hash.Add("Enlist", Keyword.Enlist2);
-      hash.Add("Transaction Scope Local", Keyword.TransactionScopeLocal2);
-      hash.Add("TransactionScopeLocal", Keyword.TransactionScopeLocal2);
-      hash.Add("UnpreparedExecute", Keyword.UnpreparedExecute2);
-      hash.Add("Unprepared Execute", Keyword.UnpreparedExecute2);
-      hash.Add("Validate Connection", Keyword.ValidateConnection2);
-      hash.Add("ValidateConnection", Keyword.ValidateConnection2);
+      hash.Add("user", Keyword.UserId);
+      hash.Add("uid", Keyword.UserId);
+      hash.Add("pwd", Keyword.Password);
+      hash.Add("data source", Keyword.Host);
+      hash.Add("server", Keyword.Host);
+      hash.Add("connect timeout", Keyword.ConnectionTimeout);
+      hash.Add("charset", Keyword.Charset);
+      hash.Add("Schema", Keyword.Schema);
+      hash.Add("initial schema", Keyword.Schema);
+      hash.Add("Persist Security Info", Keyword.PersistSecurityInfo);
+      hash.Add("Integrated Security", Keyword.IntegratedSecurity);
+      hash.Add("IntegratedSecurity", Keyword.IntegratedSecurity);
+      hash.Add("Enlist", Keyword.Enlist);
+      hash.Add("Transaction Scope Local", Keyword.TransactionScopeLocal);
+      hash.Add("TransactionScopeLocal", Keyword.TransactionScopeLocal);
+      hash.Add("UnpreparedExecute", Keyword.UnpreparedExecute);
+      hash.Add("Unprepared Execute", Keyword.UnpreparedExecute);
+      hash.Add("Validate Connection", Keyword.ValidateConnection);
+      hash.Add("ValidateConnection", Keyword.ValidateConnection);
 
       _KeywordsMap = hash;
     }
@@ -268,27 +268,27 @@ namespace Devart.Data.PostgreSql
     {
       switch (value)
       {
-        case Keyword.UserId2: return UserId;
-        case Keyword.Password2: return Password;
-        case Keyword.Host2: return Host;
-        case Keyword.Database2: return Database;
-        case Keyword.Port2: return Port;
-        case Keyword.ConnectionTimeout2: return ConnectionTimeout;
-        case Keyword.DefaultCommandTimeout2: return DefaultCommandTimeout;
-        case Keyword.Charset2: return Charset;
-        case Keyword.Unicode2: return Unicode;
-        case Keyword.Protocol2: return Protocol;
-        case Keyword.Pooling2: return Pooling;
-        case Keyword.MinPoolSize2: return MinPoolSize;
-        case Keyword.MaxPoolSize2: return MaxPoolSize;
-        case Keyword.ConnectionLifetime2: return ConnectionLifetime;
-        case Keyword.Schema2: return _Schema;
-        case Keyword.PersistSecurityInfo2 : return PersistSecurityInfo;
-        case Keyword.IntegratedSecurity2 : return IntegratedSecurity;
-        case Keyword.Enlist2 : return Enlist;
-        case Keyword.TransactionScopeLocal2 : return TransactionScopeLocal;
-        case Keyword.UnpreparedExecute2: return UnpreparedExecute;
-        case Keyword.ValidateConnection2: return ValidateConnection;
+        case Keyword.UserId: return UserId;
+        case Keyword.Password: return Password;
+        case Keyword.Host: return Host;
+        case Keyword.Database: return Database;
+        case Keyword.Port: return Port;
+        case Keyword.ConnectionTimeout: return ConnectionTimeout;
+        case Keyword.DefaultCommandTimeout: return DefaultCommandTimeout;
+        case Keyword.Charset: return Charset;
+        case Keyword.Unicode: return Unicode;
+        case Keyword.Protocol: return Protocol;
+        case Keyword.Pooling: return Pooling;
+        case Keyword.MinPoolSize: return MinPoolSize;
+        case Keyword.MaxPoolSize: return MaxPoolSize;
+        case Keyword.ConnectionLifetime: return ConnectionLifetime;
+        case Keyword.Schema: return _Schema;
+        case Keyword.PersistSecurityInfo : return PersistSecurityInfo;
+        case Keyword.IntegratedSecurity : return IntegratedSecurity;
+        case Keyword.Enlist : return Enlist;
+        case Keyword.TransactionScopeLocal : return TransactionScopeLocal;
+        case Keyword.UnpreparedExecute: return UnpreparedExecute;
+        case Keyword.ValidateConnection: return ValidateConnection;
       }
       // This is reached only for a Keyword with no case above. The message uses the canonical name
       // from _Keywords.
@@ -391,67 +391,67 @@ namespace Devart.Data.PostgreSql
     {
       switch (index)
       {
-        case Keyword.Pooling2:
+        case Keyword.Pooling:
           _Pooling = true;
           break;
-        case Keyword.MinPoolSize2:
+        case Keyword.MinPoolSize:
           _MinPoolSize = 0;
           break;
-        case Keyword.MaxPoolSize2:
+        case Keyword.MaxPoolSize:
           _MaxPoolSize = 100;
           break;
-        case Keyword.ConnectionLifetime2:
+        case Keyword.ConnectionLifetime:
           _ConnectionLifetime = 0;
           break;
-        case Keyword.UserId2:
+        case Keyword.UserId:
           _UserId = "";
           break;
-        case Keyword.Password2:
+        case Keyword.Password:
           _Password = "";
           break;
-        case Keyword.Host2:
+        case Keyword.Host:
           _Host = "";
           break;
-        case Keyword.Database2:
+        case Keyword.Database:
           _Database = "";
           break;
-        case Keyword.Port2:
+        case Keyword.Port:
           _Port = 5432;
           break;
-        case Keyword.ConnectionTimeout2:
+        case Keyword.ConnectionTimeout:
           _ConnectionTimeout = 15;
           break;
-        case Keyword.DefaultCommandTimeout2:
+        case Keyword.DefaultCommandTimeout:
           _DefaultCommandTimeout = 30;
           break;
-        case Keyword.Charset2:
+        case Keyword.Charset:
           _Charset = "";
           break;
-        case Keyword.Unicode2:
+        case Keyword.Unicode:
           _Unicode = false;
           break;
-        case Keyword.Protocol2:
+        case Keyword.Protocol:
           _Protocol = ProtocolVersion.Undefined;
           break;
-        case Keyword.PersistSecurityInfo2:
+        case Keyword.PersistSecurityInfo:
           _KerberosPersistSecurityInfo = false;
           break;
-        case Keyword.IntegratedSecurity2:
+        case Keyword.IntegratedSecurity:
           _KerberosIntegratedSecurity = false;
           break;
-        case Keyword.Enlist2:
+        case Keyword.Enlist:
           _Enlist = true;
           break;
-        case Keyword.TransactionScopeLocal2:
+        case Keyword.TransactionScopeLocal:
           _TransactionScopeLocal = false;
           break;
-        case Keyword.Schema2:
+        case Keyword.Schema:
           _Schema = "";
           break;
-        case Keyword.UnpreparedExecute2:
+        case Keyword.UnpreparedExecute:
           _UnpreparedExecute = false;
           break;
-        case Keyword.ValidateConnection2:
+        case Keyword.ValidateConnection:
           _ValidateConnection = false;
           break;
         default:
@@ -630,67 +630,67 @@ namespace Devart.Data.PostgreSql
           // updated together.
           switch (GetIndex(keyword))
           {
-            case Keyword.Pooling2:
+            case Keyword.Pooling:
               Pooling = Devart.Common.ValueConverter.ToBoolean2(value);
               return;
-            case Keyword.MinPoolSize2:
+            case Keyword.MinPoolSize:
               MinPoolSize = Devart.Common.ValueConverter.ToInt322(value);
               return;
-            case Keyword.MaxPoolSize2:
+            case Keyword.MaxPoolSize:
               MaxPoolSize = Devart.Common.ValueConverter.ToInt322(value);
               return;
-            case Keyword.ConnectionLifetime2:
+            case Keyword.ConnectionLifetime:
               ConnectionLifetime = Devart.Common.ValueConverter.ToInt322(value);
               return;
-            case Keyword.UserId2:
+            case Keyword.UserId:
               UserId = Devart.Common.ValueConverter.ToText(value);
               return;
-            case Keyword.Password2:
+            case Keyword.Password:
               Password = Devart.Common.ValueConverter.ToText(value);
               return;
-            case Keyword.Host2:
+            case Keyword.Host:
               Host = Devart.Common.ValueConverter.ToText(value);
               return;
-            case Keyword.Database2:
+            case Keyword.Database:
               Database = Devart.Common.ValueConverter.ToText(value);
               return;
-            case Keyword.Port2:
+            case Keyword.Port:
               Port = Devart.Common.ValueConverter.ToInt322(value);
               return;
-            case Keyword.ConnectionTimeout2:
+            case Keyword.ConnectionTimeout:
               ConnectionTimeout = Devart.Common.ValueConverter.ToInt322(value);
               return;
-            case Keyword.DefaultCommandTimeout2:
+            case Keyword.DefaultCommandTimeout:
               DefaultCommandTimeout = Devart.Common.ValueConverter.ToInt322(value);
               return;
-            case Keyword.Charset2:
+            case Keyword.Charset:
               Charset = Devart.Common.ValueConverter.ToText(value);
               return;
-            case Keyword.Unicode2:
+            case Keyword.Unicode:
               Unicode = Devart.Common.ValueConverter.ToBoolean2(value);
               return;
-            case Keyword.Protocol2:
+            case Keyword.Protocol:
               Protocol = ParseProtocol(value);
               return;
-            case Keyword.Schema2:
+            case Keyword.Schema:
               Schema = Devart.Common.ValueConverter.ToText(value);
               return;
-            case Keyword.PersistSecurityInfo2:
+            case Keyword.PersistSecurityInfo:
               PersistSecurityInfo = Devart.Common.ValueConverter.ToBoolean2(value);
               return;
-            case Keyword.IntegratedSecurity2:
+            case Keyword.IntegratedSecurity:
               IntegratedSecurity = Devart.Common.ValueConverter.ToBoolean2(value);
               return;
-            case Keyword.Enlist2:
+            case Keyword.Enlist:
               Enlist = Devart.Common.ValueConverter.ToBoolean2(value);
               return;
-            case Keyword.TransactionScopeLocal2:
+            case Keyword.TransactionScopeLocal:
               TransactionScopeLocal = Devart.Common.ValueConverter.ToBoolean2(value);
               return;
-            case Keyword.UnpreparedExecute2:
+            case Keyword.UnpreparedExecute:
               UnpreparedExecute = Devart.Common.ValueConverter.ToBoolean2(value);
               return;
-            case Keyword.ValidateConnection2:
+            case Keyword.ValidateConnection:
               ValidateConnection = Devart.Common.ValueConverter.ToBoolean2(value);
               return;
           }
