@@ -19,7 +19,7 @@ namespace Devart.Data.PostgreSql
     /// The LIMIT id is treated specially only once. RemoveSkippedToken deletes it from this list
     /// on first use, so later calls for the same id go to the base class.
     /// </summary>
-    ArrayList Result_NotMod = new System.Collections.ArrayList(new int[] { ReservedWordCatalog.Limit });
+    ArrayList skippedOnceIds = new System.Collections.ArrayList(new int[] { ReservedWordCatalog.Limit });
 
     /// <summary>
     /// Double quotes both open and close quoted identifiers. The AlWrap helpers in the collections
@@ -139,7 +139,7 @@ namespace Devart.Data.PostgreSql
         // inside parentheses are skipped.
         bool End = true;
         byte CountBrackets = 0;
-        string Callifng = string.Empty;
+        string stopWord = string.Empty;
         Token = Lexer.GetNextToken();
         while (End)
         {
@@ -162,7 +162,7 @@ namespace Devart.Data.PostgreSql
                   // "BY" in any case. Current is then left on the token before BY.
                   case TokenCodes.Order:
                   case TokenCodes.Group:
-                    Callifng = "BY";
+                    stopWord = "BY";
                     break;
                 }
 
@@ -178,8 +178,8 @@ namespace Devart.Data.PostgreSql
               break;
           }
           // checking additional statements
-          if (Callifng.Length != 0 && Lexer.PeekNextToken().Value is string
-                                   && string.Compare(Callifng, (string)Lexer.PeekNextToken().Value, true) == 0)
+          if (stopWord.Length != 0 && Lexer.PeekNextToken().Value is string
+                                   && string.Compare(stopWord, (string)Lexer.PeekNextToken().Value, true) == 0)
             return true;
           Token = Lexer.GetNextToken();
         }
@@ -309,9 +309,9 @@ namespace Devart.Data.PostgreSql
     /// </summary>
     protected override bool RemoveSkippedToken(int LexId)
     {
-      if (this.Result_NotMod.IndexOf(LexId) != -1)
+      if (this.skippedOnceIds.IndexOf(LexId) != -1)
       {
-        this.Result_NotMod.Remove(LexId);
+        this.skippedOnceIds.Remove(LexId);
         return true;
       }
 
