@@ -268,12 +268,12 @@ namespace Devart.Data.PostgreSql
 
         public static bool operator ==(OidTypeMapper left, int right)
         {
-            return left.Equals((object)right);
+            return left.Equals(right);
         }
 
         public static bool operator !=(OidTypeMapper left, int right)
         {
-            return !left.Equals((object)right);
+            return !left.Equals(right);
         }
 
         /// <summary>

@@ -34,7 +34,7 @@ namespace Devart.Data.PostgreSql
 		/// Initializes a new instance of the <see cref="PgSqlConnection"/> object.
 		/// </summary>
 		public PgSqlConnection()
-			: base((DbConnectionFactory)PgSqlConnectionFactory.Instance)
+			: base(PgSqlConnectionFactory.Instance)
 		{
 		}
 
@@ -49,7 +49,7 @@ namespace Devart.Data.PostgreSql
 		}
 
 		internal PgSqlConnection(PgSqlConnection connection)
-			: base((DbConnectionBase)connection)
+			: base(connection)
 		{
 		}
 
@@ -115,7 +115,7 @@ namespace Devart.Data.PostgreSql
 		/// <param name="connection">Connection to be referenced to connection pool.</param>
 		public static void ClearPool(PgSqlConnection connection)
 		{
-			PgSqlConnectionFactory.Instance.ClearPool((DbConnectionBase)connection);
+			PgSqlConnectionFactory.Instance.ClearPool(connection);
 		}
 
 		private void SetAutocommit()
@@ -259,7 +259,7 @@ namespace Devart.Data.PostgreSql
 				}
 				finally
 				{
-					((IDisposable)cmd).Dispose();
+					cmd.Dispose();
 				}
 			}
 		}

@@ -35,7 +35,7 @@ namespace Devart.Data.PostgreSql
         case "metadatacollections":
           return GetMetaDataCollections(connection, restrictions);
         case "reservedwords":
-          return GetReservedWordsCollection((DbConnectionBase)(object)connection, restrictions);
+          return GetReservedWordsCollection((DbConnectionBase)connection, restrictions);
         case "users":
           return GetUsersCollection(connection, restrictions);
         case "userprivileges":
@@ -105,7 +105,7 @@ namespace Devart.Data.PostgreSql
         case "restrictions":
           return GetRestrictions();
         default:
-          throw new ArgumentException(ErrorMessages.GetString("RequestedCollectionNotDefined", (object)collectionName));
+          throw new ArgumentException(ErrorMessages.GetString("RequestedCollectionNotDefined", collectionName));
       }
     }
 

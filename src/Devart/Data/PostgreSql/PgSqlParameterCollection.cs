@@ -61,7 +61,7 @@ namespace Devart.Data.PostgreSql
     /// </summary>
     public PgSqlParameter Add(PgSqlParameter value)
     {
-      base.Add((object)value);
+      base.Add(value);
       value.Parent = this;
       return value;
     }
