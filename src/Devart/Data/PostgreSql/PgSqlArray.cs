@@ -837,8 +837,7 @@ namespace Devart.Data.PostgreSql
 
     public IEnumerator GetEnumerator()
     {
-      IEnumerator e = new ArrayEnumerator(this);
-      return e;
+      return new ArrayEnumerator(this);
     }
 
     #region ArrayEnumerator

@@ -281,8 +281,7 @@ namespace Devart.Data.PostgreSql
 
 		new public PgSqlCommand CreateCommand()
 		{
-			PgSqlCommand command = (PgSqlCommand)this.CreateDbCommand();
-			return command;
+			return (PgSqlCommand)this.CreateDbCommand();
 		}
 
 		protected override DbCommand CreateDbCommand()

@@ -1751,8 +1751,7 @@ namespace Devart.Data.PostgreSql
 					}
 					else
 					{
-						byte[] ret1 = new byte[1];
-						return ret1;
+						return new byte[1];
 					}
 				}
 

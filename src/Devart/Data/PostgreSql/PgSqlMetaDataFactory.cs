@@ -12,8 +12,7 @@ namespace Devart.Data.PostgreSql
   internal class PgSqlMetaDataFactory : DbMetaDataFactory
   {
     private static System.IO.Stream GetMetaDataStream() {
-      System.IO.Stream stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("Devart.Data.PostgreSql.MetaData.xml");
-      return stream;
+      return System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("Devart.Data.PostgreSql.MetaData.xml");
     }
 
     public PgSqlMetaDataFactory(string serverVersion, string normalizedServerVersion)

@@ -232,11 +232,9 @@ namespace Devart.Data.PostgreSql
 
 		private ProtocolVersion ConvertValueToProtocolVersion(string keywordName, ProtocolVersion defaultValue)
 		{
-			ProtocolVersion result;
 			// The default is formatted and parsed back so that an absent key and an explicit one
 			// go through the same parse. Undefined therefore round-trips as the default.
-			result = PgSqlConnectionStringBuilder.ParseProtocol(ConvertValueToString(keywordName, PgSqlConnectionStringBuilder.FormatProtocol(defaultValue)));
-			return result;
+			return PgSqlConnectionStringBuilder.ParseProtocol(ConvertValueToString(keywordName, PgSqlConnectionStringBuilder.FormatProtocol(defaultValue)));
 		}
 		
 		public override bool Equals(object connectionOptions)
