@@ -18,7 +18,7 @@ namespace Devart.Data.PostgreSql
 	/// </summary>
 	internal class PgSqlConverter
 	{
-		private const PgSqlType OidType = (PgSqlType)26;
+		private const PgSqlType OidType = PgSqlType.Oid;
 		private const PgSqlType RealAltType = (PgSqlType)188;
 		private const PgSqlType CidrType = (PgSqlType)650;
 		private const PgSqlType AbsTimeType = (PgSqlType)702;

@@ -11,8 +11,8 @@ namespace Devart.Data.PostgreSql
 	[ComVisible(true)]
 	public class PgSqlDataReader : DbDataReaderBase, IDataReader, IEnumerable
 	{
-		const PgSqlType OidPgType = (PgSqlType)26;
-		const int ByteAOid = 17;
+		const PgSqlType OidPgType = PgSqlType.Oid;
+		const int ByteAOid = (int)PgSqlType.ByteA;
 		const int SemicolonTokenId = 1010;
 		const int FetchTokenId = 2028;
 

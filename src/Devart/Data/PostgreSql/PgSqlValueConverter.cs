@@ -22,9 +22,9 @@ namespace Devart.Data.PostgreSql
     /// <summary>
     /// These type codes have no named PgSqlType member, so they are cast from their numeric values.
     /// </summary>
-    private const PgSqlType Int2VectorType = (PgSqlType)22;
-    private const PgSqlType OidType = (PgSqlType)26;
-    private const PgSqlType OidVectorType = (PgSqlType)30;
+    private const PgSqlType Int2VectorType = PgSqlType.Int2Vector;
+    private const PgSqlType OidType = PgSqlType.Oid;
+    private const PgSqlType OidVectorType = PgSqlType.OidVector;
     private const PgSqlType OidVectorAltType = (PgSqlType)10001;
     private const int RefCursorTypeOid = 1790;
 
