@@ -902,7 +902,7 @@ namespace Devart.Data.PostgreSql
           stmt.AssignCursorName();
           if (inputParameters != null && inputParameters.Count > 0)
           {
-            ColumnInfo[] dpArr = stmt.ExtraFields();
+            ColumnInfo[] dpArr = stmt.GetParameterFields();
             SetParametersProviderTypes(dpArr);
           }
         }

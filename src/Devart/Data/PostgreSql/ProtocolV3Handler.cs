@@ -650,20 +650,20 @@ namespace Devart.Data.PostgreSql
 		private void RecvParameterDescription()
 		{
 			ReadMessageLength();
-			CurrentResult.PendingCount = Stream.RecvShort();
+			CurrentResult.ParameterCount = Stream.RecvShort();
 			
-			CurrentResult.SecondaryFields = new ColumnInfo[CurrentResult.PendingCount];
-			for (int n = 0; n < CurrentResult.PendingCount; n++)
+			CurrentResult.ParameterFields = new ColumnInfo[CurrentResult.ParameterCount];
+			for (int n = 0; n < CurrentResult.ParameterCount; n++)
 			{
-				CurrentResult.SecondaryFields[n] = new ColumnInfo();
+				CurrentResult.ParameterFields[n] = new ColumnInfo();
 				int typeId = Stream.RecvInt();
 				if (Connection != null && Connection.GeometryOid == typeId)
-					CurrentResult.SecondaryFields[n].TypeOid = (int)PgSqlType.ByteA;
+					CurrentResult.ParameterFields[n].TypeOid = (int)PgSqlType.ByteA;
 				else
-					CurrentResult.SecondaryFields[n].TypeOid = (int)OidTypeMapper.ResolveSqlType(typeId, true);
+					CurrentResult.ParameterFields[n].TypeOid = (int)OidTypeMapper.ResolveSqlType(typeId, true);
 
 				if (!IsSimpleQuery)
-					CurrentResult.SecondaryFields[n].FormatCode = (short)(OidTypeMapper.IsPlainType(CurrentResult.SecondaryFields[n].TypeOid) ? 0 : 1);
+					CurrentResult.ParameterFields[n].FormatCode = (short)(OidTypeMapper.IsPlainType(CurrentResult.ParameterFields[n].TypeOid) ? 0 : 1);
 			}
 		}
 
@@ -733,7 +733,7 @@ namespace Devart.Data.PostgreSql
 			Stream.Send(PortalName(command.CursorName));
 			Stream.Send(StatementName(command.CursorName));
 
-			SendFormatCodes(CurrentResult.SecondaryFields);
+			SendFormatCodes(CurrentResult.ParameterFields);
 
 			Stream.SendShort((short)valuesCount);
 

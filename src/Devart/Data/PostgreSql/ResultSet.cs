@@ -42,8 +42,8 @@ namespace Devart.Data.PostgreSql
 		private ColumnInfo[] fields;
 		private ArrayList rows;
 		private byte[] rawBuffer;
-		private ColumnInfo[] secondaryFields;
-		private int pendingCount;
+		private ColumnInfo[] parameterFields;
+		private int parameterCount;
 
 		private bool described;
 		private ArrayList results = new ArrayList();
@@ -173,16 +173,16 @@ namespace Devart.Data.PostgreSql
 		/// <summary>
 		/// Parameter descriptions of the prepared statement.
 		/// </summary>
-		public ColumnInfo[] SecondaryFields
+		public ColumnInfo[] ParameterFields
 		{
-			get { return secondaryFields; }
-			set { secondaryFields = value; }
+			get { return parameterFields; }
+			set { parameterFields = value; }
 		}
 
-		public int PendingCount
+		public int ParameterCount
 		{
-			get { return pendingCount; }
-			set { pendingCount = value; }
+			get { return parameterCount; }
+			set { parameterCount = value; }
 		}
 
 		/// <summary>
@@ -288,9 +288,9 @@ namespace Devart.Data.PostgreSql
 			protocol.PrepareStatement(this);
 		}
 
-		public ColumnInfo[] ExtraFields()
+		public ColumnInfo[] GetParameterFields()
 		{
-			return SecondaryFields;
+			return ParameterFields;
 		}
 
 		/// <summary>
