@@ -505,14 +505,13 @@ namespace Devart.Data.PostgreSql
 		{
 			string messageText = String.Empty;
 			Severity severity = Severity.Error;
-			PgSqlError result = null;
 
-			int startUp = ReadMessageLength();
+			int length = ReadMessageLength();
 
 			// This value means the reply is plain text rather than a field list. The four bytes
 			// read as a length are put back as the "FATA" prefix, and the text is split at the
 			// first colon into severity and message.
-			if (startUp == 1178686529)
+			if (length == 1178686529)
 			{
 				string s = "FATA" + Stream.RecvString();
 				string[] ms = s.Split(new char[] { ':' }, 2);
@@ -528,14 +527,14 @@ namespace Devart.Data.PostgreSql
 				return new PgSqlError(severity, messageText);
 			}
 
-			string messageDetail = string.Empty;
-			string detailMsg = string.Empty;
+			string errorCode = string.Empty;
+			string detailMessage = string.Empty;
 			string hint = string.Empty;
 			int position = 0;
-			string context = string.Empty;
-			string internalQuery = string.Empty;
-			int internalPosition = 0;
-			string where = string.Empty;
+			string callStack = string.Empty;
+			string fileName = string.Empty;
+			int lineNumber = 0;
+			string procedureName = string.Empty;
 
 			while (true)
 			{
@@ -552,13 +551,13 @@ namespace Devart.Data.PostgreSql
 						severity = PgSqlConverter.ParseSeverity(value);
 						break;
 					case 'C':
-						messageDetail = value;
+						errorCode = value;
 						break;
 					case 'M':
 						messageText = value;
 						break;
 					case 'D':
-						detailMsg = value;
+						detailMessage = value;
 						break;
 					case 'H':
 						hint = value;
@@ -568,22 +567,21 @@ namespace Devart.Data.PostgreSql
 						position = int.Parse(value);
 						break;
 					case 'W':
-						context = value;
+						callStack = value;
 						break;
 					case 'F':
-						internalQuery = value;
+						fileName = value;
 						break;
 					case 'L':
-						internalPosition = int.Parse(value);
+						lineNumber = int.Parse(value);
 						break;
 					case 'R':
-						where = value;
+						procedureName = value;
 						break;
 				}
 			}
 
-			result = new PgSqlError(severity, messageDetail, messageText, detailMsg, hint, position, context, internalQuery, internalPosition, where);
-			return result;
+			return new PgSqlError(severity, errorCode, messageText, detailMessage, hint, position, callStack, fileName, lineNumber, procedureName);
 		}
 		
 		private void FlushAndProcess()
