@@ -195,7 +195,7 @@ namespace Devart.Data.PostgreSql
             FlushStream();
         }
 
-        protected override bool HandleMessage(char messageType, bool readMessageLength, bool synchronous)
+        protected override bool HandleMessage(char messageType, bool throwError, bool synchronous)
         {
             switch (messageType)
             {
@@ -207,7 +207,7 @@ namespace Devart.Data.PostgreSql
                     Stream.RecvString();
                     return true;
                 default:
-                    return base.HandleMessage(messageType, readMessageLength, synchronous);
+                    return base.HandleMessage(messageType, throwError, synchronous);
             }
         }
 

@@ -340,7 +340,7 @@ namespace Devart.Data.PostgreSql
 			FlushStream();
 		}
 
-		protected override bool HandleMessage(char msg, bool throwError, bool wantUnknown)
+		protected override bool HandleMessage(char msg, bool throwError, bool synchronous)
 		{
 			switch (msg)
 			{
@@ -355,7 +355,7 @@ namespace Devart.Data.PostgreSql
 				}
 				case ProtocolCodes.CommandCompleteTag:
 				{
-					bool b = base.HandleMessage(msg, throwError, wantUnknown);
+					bool b = base.HandleMessage(msg, throwError, synchronous);
 					if (IsSimpleQuery)
 						return b;
 					// Under the extended protocol without prefetch, CommandComplete resets the state
@@ -370,7 +370,7 @@ namespace Devart.Data.PostgreSql
 				case ProtocolCodes.CopyInTag:
 				{
 					RecvCopyInResponse();
-					return base.HandleMessage(msg, throwError, wantUnknown);
+					return base.HandleMessage(msg, throwError, synchronous);
 				}
 				// EmptyQueryResponse
 				case ProtocolCodes.EmptyQueryTag:
@@ -379,16 +379,16 @@ namespace Devart.Data.PostgreSql
 				case ProtocolCodes.ParameterStatusTag:
 				{
 					Stream.RecvInt();
-					return base.HandleMessage(msg, throwError, wantUnknown);
+					return base.HandleMessage(msg, throwError, synchronous);
 				}
 				// PortalSuspended
 				case ProtocolCodes.PortalSuspendedTag:
 				{
 					if (IsSimpleQuery)
-						return base.HandleMessage(msg, throwError, wantUnknown);
+						return base.HandleMessage(msg, throwError, synchronous);
 					// Under the extended protocol, PortalSuspended is passed to the base handler but
 					// still returns false to stop reading.
-					base.HandleMessage(msg, throwError, wantUnknown);
+					base.HandleMessage(msg, throwError, synchronous);
 					return false;
 				}
 				// ReadyForQuery
@@ -398,7 +398,7 @@ namespace Devart.Data.PostgreSql
 					// handler runs.
 					Stream.RecvInt();
 					Stream.RecvByteStrict();
-					return base.HandleMessage(msg, throwError, wantUnknown);
+					return base.HandleMessage(msg, throwError, synchronous);
 				}
 				case ProtocolCodes.ParameterDescriptionTag:
 				{
@@ -406,7 +406,7 @@ namespace Devart.Data.PostgreSql
 					return true;
 				}
 			}
-			return base.HandleMessage(msg, throwError, wantUnknown);
+			return base.HandleMessage(msg, throwError, synchronous);
 		}
 		
 		protected override int ReadMessageLength()
