@@ -51,7 +51,7 @@ namespace Devart.Data.PostgreSql
 		/// <summary>
 		/// Names of statements to close after the next query.
 		/// </summary>
-		protected readonly ArrayList notices = new ArrayList();
+		protected readonly ArrayList statementsToClose = new ArrayList();
 
 		#region Constructors
 

@@ -189,9 +189,9 @@ namespace Devart.Data.PostgreSql
 				catch {}
 			}
 
-			lock (notices)
+			lock (statementsToClose)
 			{
-				IEnumerator enumerator = notices.GetEnumerator();
+				IEnumerator enumerator = statementsToClose.GetEnumerator();
 				while (enumerator.MoveNext())
 				{
 					_ = (string)enumerator.Current;
@@ -201,7 +201,7 @@ namespace Devart.Data.PostgreSql
 					}
 					catch {}
 				}
-				notices.Clear();
+				statementsToClose.Clear();
 			}
 
 			CurrentResult = null;
