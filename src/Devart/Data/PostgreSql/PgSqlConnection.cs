@@ -34,7 +34,7 @@ namespace Devart.Data.PostgreSql
 		/// Initializes a new instance of the <see cref="PgSqlConnection"/> object.
 		/// </summary>
 		public PgSqlConnection()
-			: base((DbConnectionFactory)PgSqlConnectionFactory.Instance2)
+			: base(PgSqlConnectionFactory.Instance)
 		{
 		}
 
@@ -49,7 +49,7 @@ namespace Devart.Data.PostgreSql
 		}
 
 		internal PgSqlConnection(PgSqlConnection connection)
-			: base((DbConnectionBase)connection)
+			: base(connection)
 		{
 		}
 
@@ -106,7 +106,7 @@ namespace Devart.Data.PostgreSql
 		/// </summary>
 		public static void ClearAllPools()
 		{
-			PgSqlConnectionFactory.Instance2.ClearAllPools();
+			PgSqlConnectionFactory.Instance.ClearAllPools();
 		}
 
 		/// <summary>
@@ -115,7 +115,7 @@ namespace Devart.Data.PostgreSql
 		/// <param name="connection">Connection to be referenced to connection pool.</param>
 		public static void ClearPool(PgSqlConnection connection)
 		{
-			PgSqlConnectionFactory.Instance2.ClearPool((DbConnectionBase)connection);
+			PgSqlConnectionFactory.Instance.ClearPool(connection);
 		}
 
 		private void SetAutocommit()
@@ -259,7 +259,7 @@ namespace Devart.Data.PostgreSql
 				}
 				finally
 				{
-					((IDisposable)cmd).Dispose();
+					cmd.Dispose();
 				}
 			}
 		}
@@ -281,8 +281,7 @@ namespace Devart.Data.PostgreSql
 
 		new public PgSqlCommand CreateCommand()
 		{
-			PgSqlCommand command = (PgSqlCommand)this.CreateDbCommand();
-			return command;
+			return (PgSqlCommand)this.CreateDbCommand();
 		}
 
 		protected override DbCommand CreateDbCommand()

@@ -11,8 +11,8 @@ namespace Devart.Data.PostgreSql
 	[ComVisible(true)]
 	public class PgSqlDataReader : DbDataReaderBase, IDataReader, IEnumerable
 	{
-		const PgSqlType OidPgType = (PgSqlType)26;
-		const int ByteAOid = 17;
+		const PgSqlType OidPgType = PgSqlType.Oid;
+		const int ByteAOid = (int)PgSqlType.ByteA;
 		const int SemicolonTokenId = 1010;
 		const int FetchTokenId = 2028;
 
@@ -107,7 +107,7 @@ namespace Devart.Data.PostgreSql
 		{
 			try
 			{
-				if (!resultSet.UseExtendedProtocol())
+				if (!resultSet.UseSimpleQuery())
 				{
 					fetchCount = 0;
 
@@ -179,7 +179,7 @@ namespace Devart.Data.PostgreSql
 					}
 
 					result[i] = PgSqlValueConverter.Create(connection, OidTypeMapper.GetSqlTypeForConnection(fields[i].TypeOid, connection),
-						fields[i].Length, fields[i].Flags == 0, innerConnection);
+						fields[i].ServerTypeOid, fields[i].FormatCode == 0, innerConnection);
 				}
 			}
 
@@ -1110,7 +1110,7 @@ namespace Devart.Data.PostgreSql
 		internal int GetFieldTypeOid(int i)
 		{
 			assertValidColumnIndex(i);
-			return resultSet.FieldAt(i).Length;
+			return resultSet.FieldAt(i).ServerTypeOid;
 		}
 
 		internal PgSqlType GetPgSqlType(int i)
@@ -1123,7 +1123,7 @@ namespace Devart.Data.PostgreSql
 		{
 			assertValidColumnIndex(i);
 			// The Length field of the column info is read here as the type oid.
-			int typeOid = resultSet.FieldAt(i).Length;
+			int typeOid = resultSet.FieldAt(i).ServerTypeOid;
 			if (innerConnection != null && typeOid == innerConnection.GeometryOid)
 				return "GEOMETRY";
 			if (Enum.IsDefined(typeof(PgSqlType), typeOid))
@@ -1367,9 +1367,9 @@ namespace Devart.Data.PostgreSql
 			if (actualLength == -1 || actualLength == 0)
 				return 0;
 
-			// With the extended protocol the raw value is decoded first, so offsets and lengths
+			// In simple Query mode the raw value is decoded first, so offsets and lengths
 			// refer to the decoded bytes.
-			if (resultSet.UseExtendedProtocol())
+			if (resultSet.UseSimpleQuery())
 			{
 				byte[] actual = conversions[ordinal].ReadBytes(buf, actualOffset, actualLength);
 				int realLen = actual.Length;

@@ -12,12 +12,11 @@ namespace Devart.Data.PostgreSql
   internal class PgSqlMetaDataFactory : DbMetaDataFactory
   {
     private static System.IO.Stream GetMetaDataStream() {
-      System.IO.Stream stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("Devart.Data.PostgreSql.MetaData.xml");
-      return stream;
+      return System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("Devart.Data.PostgreSql.MetaData.xml");
     }
 
-    public PgSqlMetaDataFactory(string resourceName, string baseResourceName)
-      : base(GetMetaDataStream(), resourceName, baseResourceName)
+    public PgSqlMetaDataFactory(string serverVersion, string normalizedServerVersion)
+      : base(GetMetaDataStream(), serverVersion, normalizedServerVersion)
     {
     }
 
@@ -35,7 +34,7 @@ namespace Devart.Data.PostgreSql
         case "metadatacollections":
           return GetMetaDataCollections(connection, restrictions);
         case "reservedwords":
-          return GetReservedWordsCollection((DbConnectionBase)(object)connection, restrictions);
+          return GetReservedWordsCollection((DbConnectionBase)connection, restrictions);
         case "users":
           return GetUsersCollection(connection, restrictions);
         case "userprivileges":
@@ -75,7 +74,7 @@ namespace Devart.Data.PostgreSql
         case "functions":
           return GetFunctionsCollection(connection, restrictions);
         case "aggregatefunctions":
-          return GetAggreagtesCollection(connection, restrictions);
+          return GetAggregatesCollection(connection, restrictions);
         case "arguments":
           return GetArgumentsCollection(connection, restrictions);
         case "sequences":
@@ -105,7 +104,7 @@ namespace Devart.Data.PostgreSql
         case "restrictions":
           return GetRestrictions();
         default:
-          throw new ArgumentException(ErrorMessages.GetString("RequestedCollectionNotDefined", (object)collectionName));
+          throw new ArgumentException(ErrorMessages.GetString("RequestedCollectionNotDefined", collectionName));
       }
     }
 
@@ -771,7 +770,7 @@ namespace Devart.Data.PostgreSql
       );
     }
 
-    private DataTable GetAggreagtesCollection(System.Data.Common.DbConnection connection, string[] restrictions)
+    private DataTable GetAggregatesCollection(System.Data.Common.DbConnection connection, string[] restrictions)
     {
       string query = "SELECT \r\n" +
       "        proname AS Function, \r\n" +

@@ -25,22 +25,22 @@ namespace Devart.Data.PostgreSql
             }
         }
 
-        public override void ExecuteQuery2(ResultSet result)
+        public override void PrepareStatement(ResultSet result)
         {
             throw new NotSupportedException("Supported in 3.0 protocol only");
         }
 
-        public override void FetchCursor(ResultSet result)
+        public override void UnprepareStatement(ResultSet result)
         {
             throw new NotSupportedException("Supported in 3.0 protocol only");
         }
 
-        public override void Parse(ResultSet result)
+        public override void FetchNext(ResultSet result)
         {
             throw new NotSupportedException("Supported in 3.0 protocol only");
         }
 
-        public override void Describe(ResultSet result)
+        public override void ExecutePrepared(ResultSet result)
         {
             throw new NotSupportedException("Supported in 3.0 protocol only");
         }
@@ -73,7 +73,7 @@ namespace Devart.Data.PostgreSql
         /// Fast-path function call: 'F', a filler string, the function id, the argument count, then
         /// for each argument its length and bytes, with -1 for null.
         /// </summary>
-        internal override int ReadRowsInto(int functionId, byte[][] arguments, int[] argumentOffset, int[] argumentLenght, byte[] rawbuf, int offset)
+        internal override int CallFunction(int functionId, byte[][] arguments, int[] argumentOffset, int[] argumentLength, byte[] rawbuf, int offset)
         {
             // This total is computed but never written, because the v2 fast-path message has no
             // length prefix.
@@ -86,8 +86,8 @@ namespace Devart.Data.PostgreSql
                 else
                 {
                     int paramLength = arguments[i].Length;
-                    if (argumentLenght != null)
-                        paramLength = argumentLenght[i];
+                    if (argumentLength != null)
+                        paramLength = argumentLength[i];
                     length += 4 + paramLength;
                 }
             }
@@ -109,8 +109,8 @@ namespace Devart.Data.PostgreSql
 
                     if (argumentOffset != null)
                         offset2 = argumentOffset[i];
-                    if (argumentLenght != null)
-                        paramLength = argumentLenght[i];
+                    if (argumentLength != null)
+                        paramLength = argumentLength[i];
 
                     Stream.Send(paramLength);
                     Stream.Send(arguments[i], offset2, paramLength);
@@ -195,7 +195,7 @@ namespace Devart.Data.PostgreSql
             FlushStream();
         }
 
-        protected override bool HandleMessage(char messageType, bool readMessageLength, bool synchronous)
+        protected override bool HandleMessage(char messageType, bool throwError, bool synchronous)
         {
             switch (messageType)
             {
@@ -207,11 +207,11 @@ namespace Devart.Data.PostgreSql
                     Stream.RecvString();
                     return true;
                 default:
-                    return base.HandleMessage(messageType, readMessageLength, synchronous);
+                    return base.HandleMessage(messageType, throwError, synchronous);
             }
         }
 
-        protected override int ReadMessageType()
+        protected override int ReadMessageLength()
         {
             // In v2 the message type is not read here, so 0 is returned.
             return 0;
@@ -272,15 +272,15 @@ namespace Devart.Data.PostgreSql
                 fdesc.Name = Stream.RecvString();
                 // In v2 this Int32 is the type OID, which is why it is passed to the type mapping
                 // below.
-                fdesc.Length = Stream.RecvInt();
-                fdesc.Format = Stream.RecvShort();
+                fdesc.ServerTypeOid = Stream.RecvInt();
+                fdesc.TypeSize = Stream.RecvShort();
                 fdesc.Modifier = Stream.RecvInt();
 
                 // A column whose OID matches the connection's geometry OID is read as raw bytes.
-                if (Connection != null && Connection.GeometryOid == fdesc.Length)
+                if (Connection != null && Connection.GeometryOid == fdesc.ServerTypeOid)
                     fdesc.TypeOid = (int)PgSqlType.ByteA;
                 else
-                    fdesc.TypeOid = (int)OidTypeMapper.ResolveSqlType(fdesc.Length, true);
+                    fdesc.TypeOid = (int)OidTypeMapper.ResolveSqlType(fdesc.ServerTypeOid, true);
                 fdescs[i] = fdesc;
             }
 
@@ -291,9 +291,9 @@ namespace Devart.Data.PostgreSql
             CurrentResult.Rows = new ArrayList();
         }
 
-        protected override void SendExecute(ResultSet result)
+        protected override void SendQuery(ResultSet result)
         {
-            SetState(PgSqlStage.Stage8, result);
+            SetState(PgSqlStage.Executing, result);
             Stream.Send('Q');
             Stream.Send(result.CommandText);
             FlushStream();

@@ -16,10 +16,10 @@ namespace Devart.Data.PostgreSql
     private LexerBehavior FLexerBehavior;
 
     /// <summary>
-    /// Lexer id 3017 is treated specially only once. RemoveSkippedToken deletes it from this list
+    /// The LIMIT id is treated specially only once. RemoveSkippedToken deletes it from this list
     /// on first use, so later calls for the same id go to the base class.
     /// </summary>
-    ArrayList Result_NotMod = new System.Collections.ArrayList(new int[] { 3017 });
+    ArrayList skippedOnceIds = new System.Collections.ArrayList(new int[] { ReservedWordCatalog.Limit });
 
     /// <summary>
     /// Double quotes both open and close quoted identifiers. The AlWrap helpers in the collections
@@ -98,19 +98,19 @@ namespace Devart.Data.PostgreSql
       if (Lexer.Current.ToString() != "")
         switch (Lexer.Current.Id)
         {
-          case 2006:
-          case 2022:
-          case 3003:
-          case 3005:
-          case 3018:
-          case 3019:
+          case TokenCodes.Union:
+          case TokenCodes.Having:
+          case ReservedWordCatalog.For:
+          case ReservedWordCatalog.Except:
+          case ReservedWordCatalog.Intersect:
+          case ReservedWordCatalog.Fetch:
             Lexer.GetNextToken();
             break;
 
           // These ids start a LimitClause. It is kept in FLimit so the Limit property can later
           // replace it in place.
-          case 3014:
-          case 3017:
+          case ReservedWordCatalog.Offset:
+          case ReservedWordCatalog.Limit:
             FLimit = LimitClause.Parse(Lexer);
             Lexer.GetNextToken();
             break;
@@ -124,7 +124,7 @@ namespace Devart.Data.PostgreSql
     }
 
     /// <summary>
-    /// Runs only when the current token is 2002 (WhereIsAlreadyGot) or 2022; otherwise returns true
+    /// Runs only when the current token is WHERE (WhereIsAlreadyGot) or HAVING; otherwise returns true
     /// without moving. It stops on the listed keywords and does not consume them.
     /// </summary>
     protected override bool SkipToClauseEnd(object LexerBase, bool WhereIsAlreadyGot)
@@ -133,13 +133,13 @@ namespace Devart.Data.PostgreSql
       Token Token;
       Token = Lexer.Current;
       // first element of where
-      if (Token.Id == (WhereIsAlreadyGot ? 2002 : 2022))
+      if (Token.Id == (WhereIsAlreadyGot ? TokenCodes.Where : TokenCodes.Having))
       {
         // CountBrackets tracks nesting depth. Keywords end the clause only at depth zero, so those
         // inside parentheses are skipped.
         bool End = true;
         byte CountBrackets = 0;
-        string Callifng = string.Empty;
+        string stopWord = string.Empty;
         Token = Lexer.GetNextToken();
         while (End)
         {
@@ -152,34 +152,34 @@ namespace Devart.Data.PostgreSql
               if (CountBrackets == 0)
                 switch (Token.Id)
                 {
-                  case 2022:
-                  case 3003:
-                  case 3014:
-                  case 3017:
+                  case TokenCodes.Having:
+                  case ReservedWordCatalog.For:
+                  case ReservedWordCatalog.Offset:
+                  case ReservedWordCatalog.Limit:
                     return true;
 
-                  // After 2003 or 2005 at depth zero, the loop stops once the next token reads
+                  // After ORDER or GROUP at depth zero, the loop stops once the next token reads
                   // "BY" in any case. Current is then left on the token before BY.
-                  case 2003:
-                  case 2005:
-                    Callifng = "BY";
+                  case TokenCodes.Order:
+                  case TokenCodes.Group:
+                    stopWord = "BY";
                     break;
                 }
 
               break;
 
             case TokenType.Symbol:
-              // 1009 opens a level and 1008 closes one. A close at depth zero means unbalanced
+              // OpenParen opens a level and CloseParen closes one. A close at depth zero means unbalanced
               // input and fails the parse.
-              if (Token.Id == 1009)
+              if (Token.Id == TokenCodes.OpenParen)
                 CountBrackets++;
-              else if (Token.Id == 1008 && (CountBrackets--) == 0) //закрывающая скобка
+              else if (Token.Id == TokenCodes.CloseParen && (CountBrackets--) == 0) //закрывающая скобка
                 return SetError("Error occurred while parsing condition: invalid parentheses count.");
               break;
           }
           // checking additional statements
-          if (Callifng.Length != 0 && Lexer.PeekNextToken().Value is string
-                                   && string.Compare(Callifng, (string)Lexer.PeekNextToken().Value, true) == 0)
+          if (stopWord.Length != 0 && Lexer.PeekNextToken().Value is string
+                                   && string.Compare(stopWord, (string)Lexer.PeekNextToken().Value, true) == 0)
             return true;
           Token = Lexer.GetNextToken();
         }
@@ -188,11 +188,11 @@ namespace Devart.Data.PostgreSql
     }
 
     /// <summary>
-    /// Every id except 3017 and 3003 may be skipped.
+    /// Every id except LIMIT and FOR may be skipped.
     /// </summary>
     protected override bool IsSkippableToken(int LexerId)
     {
-      return LexerId != 3017 && LexerId != 3003;
+      return LexerId != ReservedWordCatalog.Limit && LexerId != ReservedWordCatalog.For;
     }
 
     /// <summary>
@@ -213,7 +213,7 @@ namespace Devart.Data.PostgreSql
     /// Regenerates the whole text from the parts, so the original formatting and comments are lost.
     /// Items are joined by commas.
     /// </summary>
-    private void BuildQuery_Old()
+    private void RegenerateQuery()
     {
       StringBuilder Result = new StringBuilder();
       Result.Append("SELECT ");
@@ -300,18 +300,18 @@ namespace Devart.Data.PostgreSql
       if (this.Columns.CollectionNode.Node.Binded)
         this.BuildQuery();
       else
-        this.BuildQuery_Old();
+        this.RegenerateQuery();
       return true;
     }
 
     /// <summary>
-    /// Returns true the first time id 3017 is seen. After that it defers to the base class.
+    /// Returns true the first time the LIMIT id is seen. After that it defers to the base class.
     /// </summary>
     protected override bool RemoveSkippedToken(int LexId)
     {
-      if (this.Result_NotMod.IndexOf(LexId) != -1)
+      if (this.skippedOnceIds.IndexOf(LexId) != -1)
       {
-        this.Result_NotMod.Remove(LexId);
+        this.skippedOnceIds.Remove(LexId);
         return true;
       }
 

@@ -15,17 +15,17 @@ namespace Devart.Data.PostgreSql
 	internal enum PgSqlStage
 	{
 		/// <summary>Idle: ReadyForQuery was received, or the last batch ended.</summary>
-		Stage0,
+		Idle,
 		/// <summary>Startup and authentication are in progress.</summary>
-		Stage1,
+		Connecting,
 		/// <summary>A statement has been parsed and described.</summary>
-		Stage5,
+		Prepared,
 		/// <summary>Parse and Describe are being sent.</summary>
-		Stage6,
+		Preparing,
 		/// <summary>A query or a portal is executing.</summary>
-		Stage8,
+		Executing,
 		/// <summary>The portal is suspended; more rows can be fetched.</summary>
-		Stage9
+		Suspended
 	}
 
 	#endregion
@@ -51,14 +51,14 @@ namespace Devart.Data.PostgreSql
 		/// <summary>
 		/// Names of statements to close after the next query.
 		/// </summary>
-		protected readonly ArrayList notices = new ArrayList();
+		protected readonly ArrayList statementsToClose = new ArrayList();
 
 		#region Constructors
 
 		protected ProtocolBase(PgSqlConnectionInternal connection)
 		{
 			this.connection = connection;
-			this.state = PgSqlStage.Stage0;
+			this.state = PgSqlStage.Idle;
 		}
 
 		#endregion
@@ -92,26 +92,26 @@ namespace Devart.Data.PostgreSql
 		/// True when the current result runs as a simple Query with the parameters inlined; false
 		/// when it uses Parse, Bind and Execute.
 		/// </summary>
-		public bool IsExtendedProtocol
+		public bool IsSimpleQuery
 		{
-			get { return currentResult != null && currentResult.UseExtendedProtocol(); }
+			get { return currentResult != null && currentResult.UseSimpleQuery(); }
 		}
 
 		#endregion
 
 		#region Abstract members
 
-		public abstract void ExecuteQuery2(ResultSet result);
+		public abstract void PrepareStatement(ResultSet result);
 
-		public abstract void FetchCursor(ResultSet result);
+		public abstract void UnprepareStatement(ResultSet result);
 
-		public abstract void Parse(ResultSet result);
+		public abstract void FetchNext(ResultSet result);
 
-		public abstract void Describe(ResultSet result);
+		public abstract void ExecutePrepared(ResultSet result);
 
 		public abstract bool ProcessResponse(bool async, bool throwError);
 
-		internal abstract int ReadRowsInto(int functionId, byte[][] arguments, int[] offsets, int[] lengths, byte[] result, int resultOffset);
+		internal abstract int CallFunction(int functionId, byte[][] arguments, int[] offsets, int[] lengths, byte[] result, int resultOffset);
 
 		protected abstract void SendPassword(string password);
 
@@ -127,7 +127,7 @@ namespace Devart.Data.PostgreSql
 		/// Reads the length word of a message: the version 3 length, or 0 in version 2, which has
 		/// none.
 		/// </summary>
-		protected abstract int ReadMessageType();
+		protected abstract int ReadMessageLength();
 
 		protected abstract void HandleNotification();
 
@@ -135,7 +135,7 @@ namespace Devart.Data.PostgreSql
 
 		protected abstract void HandleRowDescription();
 
-		protected abstract void SendExecute(ResultSet result);
+		protected abstract void SendQuery(ResultSet result);
 
 		protected abstract PgSqlError ReadError(char messageType);
 
@@ -154,7 +154,7 @@ namespace Devart.Data.PostgreSql
 			this.password = password;
 			try
 			{
-				SetState(PgSqlStage.Stage1, null);
+				SetState(PgSqlStage.Connecting, null);
 				SendStartup(database, userName);
 				Sync(true);
 			}
@@ -172,14 +172,14 @@ namespace Devart.Data.PostgreSql
 		{
 			try
 			{
-				HandleMessageType('X');
-				OnStartup();
+				BeginMessage('X');
+				EndMessage();
 				FlushStream();
 			}
 			finally
 			{
 				stream.Close();
-				SetState(PgSqlStage.Stage0, null);
+				SetState(PgSqlStage.Idle, null);
 			}
 		}
 
@@ -227,7 +227,7 @@ namespace Devart.Data.PostgreSql
 		/// </summary>
 		public void Recover()
 		{
-			if (state != PgSqlStage.Stage0 && stream != null && !stream.IsClosed)
+			if (state != PgSqlStage.Idle && stream != null && !stream.IsClosed)
 			{
 				try
 				{
@@ -237,7 +237,7 @@ namespace Devart.Data.PostgreSql
 				{
 				}
 			}
-			SetState(PgSqlStage.Stage0, null);
+			SetState(PgSqlStage.Idle, null);
 		}
 
 		#endregion
@@ -254,8 +254,8 @@ namespace Devart.Data.PostgreSql
 		/// </summary>
 		public virtual void ExecuteQuery(ResultSet result)
 		{
-			SetState(PgSqlStage.Stage8, result);
-			SendExecute(result);
+			SetState(PgSqlStage.Executing, result);
+			SendQuery(result);
 			Sync(true);
 		}
 
@@ -315,13 +315,13 @@ namespace Devart.Data.PostgreSql
 			}
 			catch (PgSqlException e)
 			{
-				if (!(e.InnerException is TimeoutException) || state == PgSqlStage.Stage1)
+				if (!(e.InnerException is TimeoutException) || state == PgSqlStage.Connecting)
 					throw;
 				SendCancelRequest();
 				if (Version == ProtocolVersion.Ver30)
 					ProcessResponse(false, false);
 				stream.DrainInput();
-				SetState(PgSqlStage.Stage0, null);
+				SetState(PgSqlStage.Idle, null);
 				throw new PgSqlException(e.Message, e.InnerException);
 			}
 		}
@@ -329,7 +329,7 @@ namespace Devart.Data.PostgreSql
 		/// <summary>
 		/// Writes the type byte of a message. Version 3 adds the length word.
 		/// </summary>
-		protected virtual void HandleMessageType(char type)
+		protected virtual void BeginMessage(char type)
 		{
 			stream.Send(type);
 		}
@@ -337,7 +337,7 @@ namespace Devart.Data.PostgreSql
 		/// <summary>
 		/// Ends a message. Version 3 writes its length here.
 		/// </summary>
-		protected virtual void OnStartup()
+		protected virtual void EndMessage()
 		{
 		}
 
@@ -350,56 +350,56 @@ namespace Devart.Data.PostgreSql
 		{
 			switch (type)
 			{
-				case 'R':
-					ReadMessageType();
+				case ProtocolCodes.AuthenticationTag:
+					ReadMessageLength();
 					Authenticate(stream.RecvInt());
 					return true;
-				case 'S':
+				case ProtocolCodes.ParameterStatusTag:
 					stream.RecvString();
 					stream.RecvString();
 					return true;
-				case 'K':
+				case ProtocolCodes.BackendKeyDataTag:
 					processId = stream.RecvInt();
 					secretKey = stream.RecvInt();
 					return true;
-				case 'Z':
-					SetState(PgSqlStage.Stage0, currentResult);
+				case ProtocolCodes.ReadyForQueryTag:
+					SetState(PgSqlStage.Idle, currentResult);
 					return false;
-				case 'T':
+				case ProtocolCodes.RowDescriptionTag:
 					HandleRowDescription();
 					return true;
-				case 'D':
+				case ProtocolCodes.DataRowTag:
 					HandleDataRow(false);
 					return true;
-				case 'C':
-					ReadMessageType();
+				case ProtocolCodes.CommandCompleteTag:
+					ReadMessageLength();
 					HandleCommandComplete(stream.RecvString());
 					return true;
-				case 'I':
+				case ProtocolCodes.EmptyQueryTag:
 					return true;
-				case 'n':
-					ReadMessageType();
+				case ProtocolCodes.NoDataTag:
+					ReadMessageLength();
 					return true;
-				case 's':
-					ReadMessageType();
-					SetState(PgSqlStage.Stage9, currentResult);
+				case ProtocolCodes.PortalSuspendedTag:
+					ReadMessageLength();
+					SetState(PgSqlStage.Suspended, currentResult);
 					return false;
-				case 'V':
+				case ProtocolCodes.FunctionResultTag:
 					return false;
-				case 'A':
+				case ProtocolCodes.NotificationTag:
 					HandleNotification();
 					return true;
-				case 'N':
+				case ProtocolCodes.NoticeTag:
 				{
 					PgSqlErrorCollection errors = new PgSqlErrorCollection();
 					errors.Add(ReadError(type));
 					connection.ReportErrors(errors);
 					return true;
 				}
-				case 'E':
+				case ProtocolCodes.ErrorResponseTag:
 				{
 					PgSqlError error = ReadError(type);
-					if (state != PgSqlStage.Stage1)
+					if (state != PgSqlStage.Connecting)
 						EndFailedExchange();
 					if (!throwError)
 					{
@@ -421,8 +421,8 @@ namespace Devart.Data.PostgreSql
 		/// </summary>
 		private void EndFailedExchange()
 		{
-			if (Version == ProtocolVersion.Ver30 && state == PgSqlStage.Stage8 && currentResult != null
-				&& !IsExtendedProtocol && !currentResult.Prefetch)
+			if (Version == ProtocolVersion.Ver30 && state == PgSqlStage.Executing && currentResult != null
+				&& !IsSimpleQuery && !currentResult.Prefetch)
 			{
 				ProcessResponse(true, true);
 				return;

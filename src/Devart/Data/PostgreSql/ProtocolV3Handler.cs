@@ -32,9 +32,9 @@ namespace Devart.Data.PostgreSql
 		/// statement is closed before the exception leaves, so a retry can parse the same name
 		/// again.
 		/// </summary>
-		public override void ExecuteQuery2(ResultSet command)
+		public override void PrepareStatement(ResultSet command)
 		{
-			SetState(PgSqlStage.Stage6, command);
+			SetState(PgSqlStage.Preparing, command);
             try
 			{
             	SendParse(StatementName(command.CursorName), command.CommandText);
@@ -45,17 +45,17 @@ namespace Devart.Data.PostgreSql
 				ReleaseStatement(command);
 				throw e;
 			}
-			SetState(PgSqlStage.Stage5, null);
+			SetState(PgSqlStage.Prepared, null);
 		}
 		
 		/// <summary>
 		/// Errors while closing the statement are swallowed, so this call never throws.
 		/// </summary>
-		public override void FetchCursor(ResultSet command)
+		public override void UnprepareStatement(ResultSet command)
 		{
 			try
 			{
-				if (!IsExtendedProtocol)
+				if (!IsSimpleQuery)
 				{
 					ReleaseStatement(command);
 				}
@@ -67,21 +67,21 @@ namespace Devart.Data.PostgreSql
 		/// Runs the portal again to fetch the next batch. A FetchedCount of 0 asks for 100 rows per
 		/// Execute.
 		/// </summary>
-		public override void Parse(ResultSet command)
+		public override void FetchNext(ResultSet command)
 		{
-			SetState(PgSqlStage.Stage8, command);
+			SetState(PgSqlStage.Executing, command);
 			
 			int limit = command.FetchedCount;
 			
 			if (limit == 0)
 				limit = 100;
 			
-			SendExecute(PrepareName(command.CursorName), limit);
+			SendExecute(PortalName(command.CursorName), limit);
 			
 			FlushAndProcess();
-			// Any state other than Stage9 ends the pending fetch. A ready command has its
+			// Any state other than Suspended ends the pending fetch. A ready command has its
 			// statement closed; otherwise a Sync closes the exchange.
-			if (State != PgSqlStage.Stage9)
+			if (State != PgSqlStage.Suspended)
 			{	
 				CurrentResult.PendingFetch = false;
 				if (command.IsReady)
@@ -94,12 +94,12 @@ namespace Devart.Data.PostgreSql
 			}
 		}
 
-		public override void Describe(ResultSet command) 
+		public override void ExecutePrepared(ResultSet command) 
 		{
-			SetState(PgSqlStage.Stage8, command);
+			SetState(PgSqlStage.Executing, command);
 			
 			// Closes the portal before Bind, so Bind can reuse the same portal name.
-			SendClose(PrepareName(command.CursorName));
+			SendClose(PortalName(command.CursorName));
 
 			int limit = command.FetchedCount;
 			byte[][] values = command.BinaryValues;
@@ -108,7 +108,7 @@ namespace Devart.Data.PostgreSql
 
 			SendBind(command, values);
 
-			SendExecute(PrepareName(command.CursorName), limit);
+			SendExecute(PortalName(command.CursorName), limit);
 
 			// With prefetch, rows are not read here; only a Sync is sent, or the statement is
 			// closed once the command is ready.
@@ -167,7 +167,7 @@ namespace Devart.Data.PostgreSql
 		/// </summary>
 		public void SendSync(bool async)
 		{
-			SendSyncComplete();
+			SendSyncMessage();
 			FlushStream();
 			
 			if (async)
@@ -178,9 +178,9 @@ namespace Devart.Data.PostgreSql
 		{
 			base.ExecuteQuery(command);
 
-			// The simple protocol keeps no named statement after execution, so it is closed at
+			// Outside the simple Query no named statement is kept after execution, so it is closed at
 			// once. Errors are ignored.
-			if (!IsExtendedProtocol)
+			if (!IsSimpleQuery)
 			{
 				try
 				{
@@ -189,9 +189,9 @@ namespace Devart.Data.PostgreSql
 				catch {}
 			}
 
-			lock (notices)
+			lock (statementsToClose)
 			{
-				IEnumerator enumerator = notices.GetEnumerator();
+				IEnumerator enumerator = statementsToClose.GetEnumerator();
 				while (enumerator.MoveNext())
 				{
 					_ = (string)enumerator.Current;
@@ -201,7 +201,7 @@ namespace Devart.Data.PostgreSql
 					}
 					catch {}
 				}
-				notices.Clear();
+				statementsToClose.Clear();
 			}
 
 			CurrentResult = null;
@@ -212,10 +212,10 @@ namespace Devart.Data.PostgreSql
 		/// Each argument is length-prefixed; a null argument is sent as length -1. The last short
 		/// asks for the result in format 1.
 		/// </summary>
-		internal override int ReadRowsInto(int portal, byte[][] buf, int[] offset, int[] len, byte[] serverCursorBuffer, int serverCursorOffset)
+		internal override int CallFunction(int functionId, byte[][] buf, int[] offset, int[] len, byte[] result, int resultOffset)
 		{
-			HandleMessageType('F');
-			Stream.Send(portal);
+			BeginMessage('F');
+			Stream.Send(functionId);
 			Stream.SendShort(1);
 			Stream.SendShort(1);
 			Stream.SendShort((short)buf.Length);
@@ -242,15 +242,15 @@ namespace Devart.Data.PostgreSql
 			}
 
 			Stream.SendShort(1);
-			OnStartup();
+			EndMessage();
 			FlushAndProcess();
 
 			// Skips one int, then reads the result length. Exactly that many bytes go into
-			// serverCursorBuffer.
+			// result.
 			Stream.RecvInt();
 			int msgLengthSrv = Stream.RecvInt();
 
-			Stream.RecvBytes(serverCursorBuffer, serverCursorOffset, msgLengthSrv);
+			Stream.RecvBytes(result, resultOffset, msgLengthSrv);
 
 			Sync(true);
 			
@@ -259,10 +259,10 @@ namespace Devart.Data.PostgreSql
 		
 		protected override void SendPassword(string password)
 		{
-			HandleMessageType('p');
+			BeginMessage('p');
 
 			Stream.Send(password);
-			OnStartup();
+			EndMessage();
 
             FlushStream();
 		}
@@ -275,10 +275,10 @@ namespace Devart.Data.PostgreSql
 			byte[] salt = new byte[2];
 			salt[0] = (byte)Stream.RecvByteStrict();
 			salt[1] = (byte)Stream.RecvByteStrict();
-			HandleMessageType('p');
+			BeginMessage('p');
 
 			Stream.Send(Md5PasswordHasher.Crypt(System.Text.Encoding.ASCII.GetString(salt, 0, 2), password));
-			OnStartup();
+			EndMessage();
 
 			FlushStream();
 		}
@@ -303,21 +303,21 @@ namespace Devart.Data.PostgreSql
 		
 		protected override void SendGssToken(byte[] data)
 		{
-			HandleMessageType('p');
+			BeginMessage('p');
 
 			Stream.Send(data);
-			OnStartup();
+			EndMessage();
 
 			FlushStream();
 		}
 
-		protected override void HandleMessageType(char b)
+		protected override void BeginMessage(char b)
 		{
 			Stream.Send(b);
 			Stream.BeginMessage();
 		}
 		
-		protected override void OnStartup()
+		protected override void EndMessage()
 		{
 			Stream.EndMessage();
 		}
@@ -340,83 +340,83 @@ namespace Devart.Data.PostgreSql
 			FlushStream();
 		}
 
-		protected override bool HandleMessage(char msg, bool throwError, bool wantUnknown)
+		protected override bool HandleMessage(char msg, bool throwError, bool synchronous)
 		{
 			switch (msg)
 			{
 				// These replies carry only a length word. It is consumed and the message counts as
 				// handled.
-				case '1':
-				case '2':
-				case '3':
+				case ProtocolCodes.ParseCompleteTag:
+				case ProtocolCodes.BindCompleteTag:
+				case ProtocolCodes.CloseCompleteTag:
 				{
 					Stream.RecvInt();
 					return true;
 				}
-				case 'C':
+				case ProtocolCodes.CommandCompleteTag:
 				{
-					bool b = base.HandleMessage(msg, throwError, wantUnknown);
-					if (IsExtendedProtocol)
+					bool b = base.HandleMessage(msg, throwError, synchronous);
+					if (IsSimpleQuery)
 						return b;
-					// Under the simple protocol without prefetch, CommandComplete resets the state
+					// Under the extended protocol without prefetch, CommandComplete resets the state
 					// and returns false to stop reading.
 					if (!CurrentResult.Prefetch)
 					{
-						SetState(PgSqlStage.Stage0, CurrentResult);
+						SetState(PgSqlStage.Idle, CurrentResult);
 						return false;
 					}
 					return b;
 				}
-				case 'G':
+				case ProtocolCodes.CopyInTag:
 				{
-					RecvTupleDescription();
-					return base.HandleMessage(msg, throwError, wantUnknown);
+					RecvCopyInResponse();
+					return base.HandleMessage(msg, throwError, synchronous);
 				}
 				// EmptyQueryResponse
-				case 'I':
-				case 'K':
+				case ProtocolCodes.EmptyQueryTag:
+				case ProtocolCodes.BackendKeyDataTag:
 				// ParameterStatus
-				case 'S':
+				case ProtocolCodes.ParameterStatusTag:
 				{
 					Stream.RecvInt();
-					return base.HandleMessage(msg, throwError, wantUnknown);
+					return base.HandleMessage(msg, throwError, synchronous);
 				}
 				// PortalSuspended
-				case 's':
+				case ProtocolCodes.PortalSuspendedTag:
 				{
-					if (IsExtendedProtocol)
-						return base.HandleMessage(msg, throwError, wantUnknown);
-					// Under the simple protocol, PortalSuspended is passed to the base handler but
+					if (IsSimpleQuery)
+						return base.HandleMessage(msg, throwError, synchronous);
+					// Under the extended protocol, PortalSuspended is passed to the base handler but
 					// still returns false to stop reading.
-					base.HandleMessage(msg, throwError, wantUnknown);
+					base.HandleMessage(msg, throwError, synchronous);
 					return false;
 				}
 				// ReadyForQuery
-				case 'Z':
+				case ProtocolCodes.ReadyForQueryTag:
 				{
 					// Length word, then the transaction-status byte, both consumed before the base
 					// handler runs.
 					Stream.RecvInt();
 					Stream.RecvByteStrict();
-					return base.HandleMessage(msg, throwError, wantUnknown);
+					return base.HandleMessage(msg, throwError, synchronous);
 				}
-				case 't':
+				case ProtocolCodes.ParameterDescriptionTag:
 				{
-					RecvRowDescription();
+					RecvParameterDescription();
 					return true;
 				}
 			}
-			return base.HandleMessage(msg, throwError, wantUnknown);
+			return base.HandleMessage(msg, throwError, synchronous);
 		}
 		
-		protected override int ReadMessageType()
+		protected override int ReadMessageLength()
 		{
 			return Stream.RecvInt();
 		}
 
 		protected override void HandleNotification()
 		{
-			ReadMessageType();
+			ReadMessageLength();
 			int severity = Stream.RecvInt();
 
 			string messageSeverity = Stream.RecvString();
@@ -429,7 +429,7 @@ namespace Devart.Data.PostgreSql
 		{
 			// The length word counts itself (4) and the column-count short (2), so a length of 26
 			// leaves 20 bytes of column data.
-			int length = ReadMessageType() - 6;
+			int length = ReadMessageLength() - 6;
 			Stream.RecvShort();
 
 			if (CurrentResult.HasPackedRows)
@@ -457,7 +457,7 @@ namespace Devart.Data.PostgreSql
 		
 		protected override void HandleRowDescription()
 		{
-			ReadMessageType();
+			ReadMessageLength();
 
 			CurrentResult.ColumnCount = Stream.RecvShort();
 			CurrentResult.Fields = new ColumnInfo[CurrentResult.ColumnCount];
@@ -472,32 +472,32 @@ namespace Devart.Data.PostgreSql
 				field.Name = Stream.RecvString();
 				field.TableOid = Stream.RecvInt();
 				field.ColumnId = Stream.RecvShort();
-				field.Length = Stream.RecvInt();
-				field.Format = Stream.RecvShort();
+				field.ServerTypeOid = Stream.RecvInt();
+				field.TypeSize = Stream.RecvShort();
 				field.Modifier = Stream.RecvInt();
-				field.Flags = Stream.RecvShort();
+				field.FormatCode = Stream.RecvShort();
 				
 				// The connection's geometry type is mapped to type 17 rather than resolved.
-				if (Connection != null && Connection.GeometryOid == field.Length)
-					field.TypeOid = 17;
+				if (Connection != null && Connection.GeometryOid == field.ServerTypeOid)
+					field.TypeOid = (int)PgSqlType.ByteA;
 				else 
-					field.TypeOid = (int)OidTypeMapper.ResolveSqlType(field.Length, true);
+					field.TypeOid = (int)OidTypeMapper.ResolveSqlType(field.ServerTypeOid, true);
 				
-				// The simple protocol sets Flags to 0 for plain types and 1 otherwise.
-				// SendFormatCodes later uses these Flags as format codes.
-				if (!IsExtendedProtocol)
-					field.Flags = (short)(OidTypeMapper.IsPlainType(field.TypeOid) ? 0 : 1);
+				// The extended protocol sets FormatCode to 0 for plain types and 1 otherwise.
+				// SendFormatCodes later sends these format codes.
+				if (!IsSimpleQuery)
+					field.FormatCode = (short)(OidTypeMapper.IsPlainType(field.TypeOid) ? 0 : 1);
 			
 				CurrentResult.Fields[i] = field;
 			}
 		}
 		
-		protected override void SendExecute(ResultSet command)
+		protected override void SendQuery(ResultSet command)
 		{
-			SetState(PgSqlStage.Stage8, command);
-			HandleMessageType('Q');
+			SetState(PgSqlStage.Executing, command);
+			BeginMessage('Q');
 			Stream.Send(command.CommandText);
-			OnStartup();
+			EndMessage();
 			FlushStream();
 		}
 		
@@ -505,14 +505,13 @@ namespace Devart.Data.PostgreSql
 		{
 			string messageText = String.Empty;
 			Severity severity = Severity.Error;
-			PgSqlError result = null;
 
-			int startUp = ReadMessageType();
+			int length = ReadMessageLength();
 
 			// This value means the reply is plain text rather than a field list. The four bytes
 			// read as a length are put back as the "FATA" prefix, and the text is split at the
 			// first colon into severity and message.
-			if (startUp == 1178686529)
+			if (length == 1178686529)
 			{
 				string s = "FATA" + Stream.RecvString();
 				string[] ms = s.Split(new char[] { ':' }, 2);
@@ -528,14 +527,14 @@ namespace Devart.Data.PostgreSql
 				return new PgSqlError(severity, messageText);
 			}
 
-			string messageDetail = string.Empty;
-			string detailMsg = string.Empty;
+			string errorCode = string.Empty;
+			string detailMessage = string.Empty;
 			string hint = string.Empty;
 			int position = 0;
-			string context = string.Empty;
-			string internalQuery = string.Empty;
-			int internalPosition = 0;
-			string where = string.Empty;
+			string callStack = string.Empty;
+			string fileName = string.Empty;
+			int lineNumber = 0;
+			string procedureName = string.Empty;
 
 			while (true)
 			{
@@ -552,13 +551,13 @@ namespace Devart.Data.PostgreSql
 						severity = PgSqlConverter.ParseSeverity(value);
 						break;
 					case 'C':
-						messageDetail = value;
+						errorCode = value;
 						break;
 					case 'M':
 						messageText = value;
 						break;
 					case 'D':
-						detailMsg = value;
+						detailMessage = value;
 						break;
 					case 'H':
 						hint = value;
@@ -568,27 +567,26 @@ namespace Devart.Data.PostgreSql
 						position = int.Parse(value);
 						break;
 					case 'W':
-						context = value;
+						callStack = value;
 						break;
 					case 'F':
-						internalQuery = value;
+						fileName = value;
 						break;
 					case 'L':
-						internalPosition = int.Parse(value);
+						lineNumber = int.Parse(value);
 						break;
 					case 'R':
-						where = value;
+						procedureName = value;
 						break;
 				}
 			}
 
-			result = new PgSqlError(severity, messageDetail, messageText, detailMsg, hint, position, context, internalQuery, internalPosition, where);
-			return result;
+			return new PgSqlError(severity, errorCode, messageText, detailMessage, hint, position, callStack, fileName, lineNumber, procedureName);
 		}
 		
 		private void FlushAndProcess()
 		{
-			SendExecuteComplete();
+			SendFlushMessage();
 			FlushStream();
 			Sync(false);
 		}
@@ -613,7 +611,7 @@ namespace Devart.Data.PostgreSql
 			if (values != null)
 				for (int i = 0; i < values.Length; i++)
 				{
-					if (values[i].Flags == 0)
+					if (values[i].FormatCode == 0)
 					{
 						allText = false;
 						break;
@@ -632,12 +630,12 @@ namespace Devart.Data.PostgreSql
 			Stream.SendShort((short)values.Length);
 
 			for (int i = 0; i < values.Length; i++)
-				Stream.SendShort(values[i].Flags);
+				Stream.SendShort(values[i].FormatCode);
 		}
 
-		private void RecvTupleDescription()
+		private void RecvCopyInResponse()
 		{
-			ReadMessageType();
+			ReadMessageLength();
 			Stream.RecvByteStrict();
 			int columns = Stream.RecvShort();
 			short[] res = new short[columns];
@@ -647,27 +645,27 @@ namespace Devart.Data.PostgreSql
 			}
 		}
 		
-		private void RecvRowDescription()
+		private void RecvParameterDescription()
 		{
-			ReadMessageType();
-			CurrentResult.PendingCount = Stream.RecvShort();
+			ReadMessageLength();
+			CurrentResult.ParameterCount = Stream.RecvShort();
 			
-			CurrentResult.SecondaryFields = new ColumnInfo[CurrentResult.PendingCount];
-			for (int n = 0; n < CurrentResult.PendingCount; n++)
+			CurrentResult.ParameterFields = new ColumnInfo[CurrentResult.ParameterCount];
+			for (int n = 0; n < CurrentResult.ParameterCount; n++)
 			{
-				CurrentResult.SecondaryFields[n] = new ColumnInfo();
+				CurrentResult.ParameterFields[n] = new ColumnInfo();
 				int typeId = Stream.RecvInt();
 				if (Connection != null && Connection.GeometryOid == typeId)
-					CurrentResult.SecondaryFields[n].TypeOid = 17;
+					CurrentResult.ParameterFields[n].TypeOid = (int)PgSqlType.ByteA;
 				else
-					CurrentResult.SecondaryFields[n].TypeOid = (int)OidTypeMapper.ResolveSqlType(typeId, true);
+					CurrentResult.ParameterFields[n].TypeOid = (int)OidTypeMapper.ResolveSqlType(typeId, true);
 
-				if (!IsExtendedProtocol)
-					CurrentResult.SecondaryFields[n].Flags = (short)(OidTypeMapper.IsPlainType(CurrentResult.SecondaryFields[n].TypeOid) ? 0 : 1);
+				if (!IsSimpleQuery)
+					CurrentResult.ParameterFields[n].FormatCode = (short)(OidTypeMapper.IsPlainType(CurrentResult.ParameterFields[n].TypeOid) ? 0 : 1);
 			}
 		}
 
-		private string PrepareName(string shortStatementName)
+		private string PortalName(string shortStatementName)
 		{
 			return "PORTAL" + shortStatementName;
 		}
@@ -680,7 +678,7 @@ namespace Devart.Data.PostgreSql
 		/// <summary>
 		/// Flush message: type 'H' and a length of 4, which counts only the length word itself.
 		/// </summary>
-		private void SendExecuteComplete()
+		private void SendFlushMessage()
 		{
 			Stream.Send('H');
 			Stream.Send(4);
@@ -689,7 +687,7 @@ namespace Devart.Data.PostgreSql
 		/// <summary>
 		/// Sync message: type 'S' with the same empty body of length 4.
 		/// </summary>
-		private void SendSyncComplete()
+		private void SendSyncMessage()
 		{
 			Stream.Send('S');
 			Stream.Send(4);
@@ -697,43 +695,43 @@ namespace Devart.Data.PostgreSql
 
 		private void SendClose(string portalName)
 		{
-			HandleMessageType('C');
+			BeginMessage('C');
 			Stream.Send('P');
 			Stream.Send(portalName);
-			OnStartup();
+			EndMessage();
 		}
 
 		private void SendCloseStatement(string statementName)
 		{
-			HandleMessageType('C');
+			BeginMessage('C');
 			Stream.Send('S');
 			Stream.Send(statementName);
-			OnStartup();
+			EndMessage();
 		}
 
 		private void SendParse(string statementName, string sqlQuery)
 		{
-			HandleMessageType('P');
+			BeginMessage('P');
 			Stream.Send(statementName);
 			Stream.Send(sqlQuery);
 			Stream.SendShort(0);
-			OnStartup();
+			EndMessage();
 
-			HandleMessageType('D');
+			BeginMessage('D');
 			Stream.Send('S');
 			Stream.Send(statementName);
-			OnStartup();
+			EndMessage();
 		}
 
 		private void SendBind(ResultSet command, byte[][] values)
 		{
 			int valuesCount = values == null ? 0 : values.Length;
 
-			HandleMessageType('B');
-			Stream.Send(PrepareName(command.CursorName));
+			BeginMessage('B');
+			Stream.Send(PortalName(command.CursorName));
 			Stream.Send(StatementName(command.CursorName));
 
-			SendFormatCodes(CurrentResult.SecondaryFields);
+			SendFormatCodes(CurrentResult.ParameterFields);
 
 			Stream.SendShort((short)valuesCount);
 
@@ -752,15 +750,15 @@ namespace Devart.Data.PostgreSql
 			}
 
 			SendFormatCodes(CurrentResult.Fields);
-			OnStartup();
+			EndMessage();
 		}
 
 		private void SendExecute(string portalName, int fetchSize)
 		{
-			HandleMessageType('E');
+			BeginMessage('E');
 			Stream.Send(portalName);
 			Stream.Send(fetchSize);
-			OnStartup();
+			EndMessage();
 		}
 	}
 	#endregion
@@ -839,7 +837,7 @@ namespace Devart.Data.PostgreSql
 
 		public void Unlink(int loOID)
 		{
-			connection.CallFunctionInt32(new int[] { loUnlickFunctionOID, loOID });
+			connection.CallFunctionInt32(new int[] { loUnlinkFunctionOID, loOID });
 		}
 
 		#region Private Members
@@ -885,7 +883,7 @@ namespace Devart.Data.PostgreSql
 							loCloseFunctionOID = rdr.GetInt32(1);
 							break;
 						case "lo_unlink":
-							loUnlickFunctionOID = rdr.GetInt32(1);
+							loUnlinkFunctionOID = rdr.GetInt32(1);
 							break;
 					}
 				}
@@ -899,7 +897,7 @@ namespace Devart.Data.PostgreSql
 		private int loReadFunctionOID;
 		private int loWriteFunctionOID;
 		private int loCloseFunctionOID;
-		private int loUnlickFunctionOID;
+		private int loUnlinkFunctionOID;
 		#endregion
     }
 	#endregion
