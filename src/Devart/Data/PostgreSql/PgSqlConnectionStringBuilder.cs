@@ -85,7 +85,7 @@ namespace Devart.Data.PostgreSql
     static PgSqlConnectionStringBuilder()
     {
       // Entry order must match the Keyword values. For example, _Keywords[16] must be "Schema"
-      // because Schema2 is 16.
+      // because Schema is 16.
       _Keywords = new string[] {
         "User Id",
         "Password",

@@ -13,8 +13,6 @@ namespace Devart.Data.PostgreSql
 	{
 		const PgSqlType OidPgType = PgSqlType.Oid;
 		const int ByteAOid = (int)PgSqlType.ByteA;
-		const int SemicolonTokenId = 1010;
-		const int FetchTokenId = 2028;
 
 		PgSqlConnection	connection;
 		PgSqlConnectionInternal innerConnection;
@@ -1795,7 +1793,7 @@ namespace Devart.Data.PostgreSql
 		/// </summary>
 		internal void ParseCommandStatements()
 		{
-			// Collects every FETCH statement in the command text, each ended by a semicolon or the
+			// Collects every SELECT statement in the command text, each ended by a semicolon or the
 			// end of text, as one cursor command per result set.
 			Lexer lexer = new Lexer(this.fetchCommandText, TokenCodes.KeywordCodes, TokenCodes.SymbolCodes, LexerBehavior.OmitComment | LexerBehavior.QuotedIdent);
 
@@ -1808,7 +1806,7 @@ namespace Devart.Data.PostgreSql
 			{
 				token = lexer.GetNextToken();
 
-				if(token.Id == SemicolonTokenId)
+				if(token.Id == TokenCodes.Semicolon)
 				{
 					curstat = false;
 
@@ -1818,9 +1816,9 @@ namespace Devart.Data.PostgreSql
 						fetch = string.Empty;
 					}
 				}
-				// Tokens are appended without separators, so the stored FETCH text is rebuilt from
+				// Tokens are appended without separators, so the stored SELECT text is rebuilt from
 				// token values only.
-				if (token.Id == FetchTokenId)
+				if (token.Id == TokenCodes.Select)
 				{
 					curstat = true;
 					fetch += token.Value;
@@ -1832,7 +1830,7 @@ namespace Devart.Data.PostgreSql
 			}while(token.Type != TokenType.End);
 
 			bool has_additional = ( fetch != string.Empty );
-			// The list is set only when at least one FETCH was found, leaving it null otherwise.
+			// The list is set only when at least one SELECT was found, leaving it null otherwise.
 			if (statements.Count >= 1 || has_additional)
 			{
 				if( fetch != string.Empty)
